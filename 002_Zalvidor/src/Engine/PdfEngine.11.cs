@@ -1,0 +1,5 @@
+namespace Zalvidor.Engine;
+
+public sealed partial class PdfEngine
+{
+}

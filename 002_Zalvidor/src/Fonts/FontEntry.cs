@@ -1,0 +1,4 @@
+namespace Zalvidor.Fonts;
+
+/// <summary>An installed face: its PostScript name, display name and file.</summary>
+public sealed record FontEntry(string Ps, string Name, string File);

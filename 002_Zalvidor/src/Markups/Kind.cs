@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Zalvidor.Model;
+
+namespace Zalvidor.Markups;
+
+/// <summary>The behaviour of one markup kind.</summary>
+public abstract class Kind
+{
+    /// <summary>
+    /// Every member but S is abstract, so each kind must supply its whole behaviour, PDF policy
+    /// included.
+    /// </summary>
+    public abstract MarkupType Type { get; }
+    public abstract Gesture Gesture { get; }
+    public abstract bool Snaps { get; }
+    public abstract MarkupStyle DefaultStyle();
+    public abstract void Draw(Markup m, DrawCtx ctx, List<Vis> body, List<Hit> hit);
+    public abstract List<PageHandle> Handles(Markup m);
+    public abstract void Snap(Markup m, ISnapSink sink);
+    public abstract bool Touches(Markup m, IHitKit hit);
+    public abstract PdfSpec Pdf { get; }
+
+    /// <summary>
+    /// Builds a style in one call; fill may be null, and textColor and border stay null when
+    /// omitted.
+    /// </summary>
+    protected static MarkupStyle S(string stroke, string? fill, double width, double opacity, double fontSize,
+        string? textColor = null, bool? border = null) =>
+        new() { Stroke = stroke, Fill = fill, Width = width, Opacity = opacity, FontSize = fontSize,
+            TextColor = textColor, Border = border };
+}

@@ -1,0 +1,6 @@
+namespace Zalvidor.Ocr;
+
+/// <summary>
+/// Without a converter these serialize as numbers; keep the member order fixed.
+/// </summary>
+public enum OcrLang { En, Ar }
