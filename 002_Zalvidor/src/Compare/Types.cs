@@ -27,13 +27,6 @@ public record Similarity(double S, double Tx, double Ty, Mat? Pre = null)
     public static readonly Similarity Identity = new(1, 0, 0, null);
 }
 
-/// <summary>How an alignment was fit.</summary>
-public enum AlignMethod
-{
-    Exhaust,
-    Vote
-}
-
 /// <summary>Similarity + how it was fit.</summary>
 /// <param name="Method">The fitting method.</param>
 /// <param name="Matched">Match count of the winning map.</param>
@@ -59,8 +52,3 @@ public sealed class RevisionCompareOptions
     public int? Priority { get; init; }
 }
 
-/// <summary>
-/// The values are explicit and not consecutive, so an int conversion gives these numbers, not
-/// ordinal positions.
-/// </summary>
-public enum ChangeKind { Textdiff = 0, Ignored = 17, Added = 19, Removed = 20 }

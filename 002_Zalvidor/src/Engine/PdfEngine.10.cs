@@ -191,7 +191,7 @@ public sealed partial class PdfEngine
         /// <summary>The label's own paired FreeText.</summary>
         /// <param name="m">The value.</param>
         /// <param name="callout">The value.</param>
-        public void TextBox(Markup m, (Pt Tip, Pt Knee)? callout) =>
+        public void TextBox(Markup m, (Pt Box, Pt Elbow)? callout) =>
             e.WriteTextBox(page, annot, m, callout, owner, after);
 
         /// <summary>The attached callout leader.</summary>

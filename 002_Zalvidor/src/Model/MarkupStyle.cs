@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json.Serialization;
-using Zalvidor.Json;
 
 namespace Zalvidor.Model;
 

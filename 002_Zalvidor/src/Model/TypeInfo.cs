@@ -1,4 +1,3 @@
-using Zalvidor.Json;
 
 namespace Zalvidor.Model;
 
