@@ -192,7 +192,7 @@ public partial class MainWindow : Window, IInteractionHost
         { review.Close();
           Notice("The review was closed: the pages changed. Compare again to review them as they are now"); }
         // Every key used here was filled in just above, so the lookup finds each page.
-        t.Pages = [.. store.Pages.Select((p, i) => new ViewPage(p.Src, p.Index, p.Rotate, t.ViewRotate, infoCache[(p.Src, p.Index, (p.Rotate + t.ViewRotate) % 4)].Width, infoCache[(p.Src, p.Index, (p.Rotate + t.ViewRotate) % 4)].Height) { IsIllustration = p.Was?.Role == PageRoles.Illustration, OcrTier = p.Was?.Role == PageRoles.Drawn && store.Ocr.ContainsKey(p.Uid) ? store.OcrTier.GetValueOrDefault(p.Uid) : 0, SourceLabel = p.Was is { Role: PageRoles.Base, Label: var l } ? "Your file: " + l : null })];
+        t.Pages = [.. store.Pages.Select(new PageLayout { t = t, owner = this }.ViewOf)];
         peek?.CloseFrom(0);
         viewer.SetPages(t.Pages, keepView, focus);
         ribbon.SetPage(viewer.CurrentPage(), t.Pages.Count, t);

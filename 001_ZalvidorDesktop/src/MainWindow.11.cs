@@ -278,7 +278,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
         return t with
         {
             Pages = [.. t.Pages.Select((x, k) => (copies[k].Doc, copies[k].Page,
-                t.Pages[k].Rotate, x.Info, x.Layer))],
+                t.Pages[k].Rotate, x.Label, x.Uid))],
             TextEdits = [.. t.TextEdits.Select(e => t.Pages.Select((p, k) => (p, k)).FirstOrDefault(x => x.p.Src == e.Src && x.p.Index == e.Page, (default, -1)) is var (_, eo) && eo >= 0 ? e with { Src = copies[eo].Doc, Page = copies[eo].Page } : (Model.TextEditRef?)null).OfType<Model.TextEditRef>()],
             Ocr = ocr,
         };

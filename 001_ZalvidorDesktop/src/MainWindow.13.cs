@@ -409,7 +409,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
     /// The clipboard payload for the selection: the markups (their image ids
     /// intact) plus their PNGs, so copy/paste moves the images too. Returns the
     /// copied images and the markups-JSON.
-    public (Dictionary<string, ImageAsset> images, string json) Copied(List<Markup> ms)
+    public (Dictionary<string, ImageAsset> Images, string Json) Copied(List<Markup> ms)
     {
         var copied = new Dictionary<string, ImageAsset>();
         var images = new System.Text.Json.Nodes.JsonObject();

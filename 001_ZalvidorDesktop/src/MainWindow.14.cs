@@ -17,7 +17,7 @@ using SaveFileDialog = Zalvidor.Desktop.Ui.SaveFileDialog;
 public partial class MainWindow : Window, IInteractionHost
 {
     /// <summary>Validate a clipboard payload without touching the store.</summary>
-    public (List<Markup> Items, Dictionary<string, ImageAsset> Images)? FromClipboard(string json)
+    public (List<Markup> Markups, Dictionary<string, ImageAsset> Images)? FromClipboard(string json)
     {
         // Any malformed payload gives null instead of an exception, and the store is left
         // untouched.
@@ -49,7 +49,7 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     /// <summary>A picture pasted or dragged in is opened as an image.</summary>
-    public (string DocId, int Width, int Height)? ImageFromPicture(Avalonia.Media.Imaging.Bitmap picture)
+    public (string Id, int W, int H)? ImageFromPicture(Avalonia.Media.Imaging.Bitmap picture)
     {
         try { return ImageFrom(Encode(picture, true)); }
         catch { Notice("Could not read that picture"); return null; }

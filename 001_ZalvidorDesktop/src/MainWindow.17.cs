@@ -30,11 +30,17 @@ public partial class MainWindow : Window, IInteractionHost
         var d = new Options(this, isNew ? "New table" : "Table", "OK");
         d.Body.MaxWidth = 900;
         var row = d.Row();
+        var ed = new TableDialog { d = d, row = row, t = t };
+        NumberBox TableDim(string label, string name, int v, int max) => ed.Field(label, name, v, max);
+        void Build() => ed.Build();
+        void Resize(int rows, int cols) => ed.Resize(rows, cols);
+        void SyncCells() => ed.Save();
         var rowsIn = TableDim("Rows", "rows", t.Rows, 100);
         var colsIn = TableDim("Columns", "cols", t.Cols, MaxCols);
         var hdr = d.Named("header", d.Check("First row is a header", t.Header, row));
+        (ed.rowsIn, ed.colsIn, ed.hdr) = (rowsIn, colsIn, hdr);
         d.Note("Tab moves to the next cell. Rows copied from Excel can be pasted into a cell. Colours, line width and font size: Properties.");
-        var grid = new UniformGrid2();
+        var grid = ed.grid = new UniformGrid2();
         var host = new ScrollViewer { Content = grid, MaxHeight = 420,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };

@@ -19,7 +19,6 @@ using Zalvidor.Model;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Text.Json;
-using static Zalvidor.Desktop.Native.NativeFile;
 using static Zalvidor.Desktop.Ui.Res;
 using static Zalvidor.Desktop.Ui.UiExt;
 
@@ -102,9 +101,6 @@ public partial class MainWindow : Window, IInteractionHost {
         item.Click += (_, _) => act();
         return item;
     }
-
-    /// <summary>Does the text typed so far end in a space?</summary>
-    static bool AtSpace(ref TypingState state) { return state.Output.Length > 0 && state.Output[^1] == ' '; }
 
     /// <summary>The page in slot i of the document's page list.</summary>
     PageRef Self(int i) => store.Pages[i];
@@ -228,14 +224,14 @@ public partial class MainWindow : Window, IInteractionHost {
         }
         public Task<LineWork> Geometry(int docId, int page, double[]? within = null) => engine.Geometry(docId, page, within);
         public Task<PageText> Text(int docId, int page) => engine.Text(docId, page);
-        public Task<IReadOnlyList<PageInfo>> PageInfos(IReadOnlyList<(int Doc, int Page, int Of)> reqs) => engine.PageInfos(reqs);
+        public Task<IReadOnlyList<PageInfo>> PageInfos(IReadOnlyList<(int docId, int from, int to)> reqs) => engine.PageInfos(reqs);
     }
 
     /// <summary>What this window offers the review view, and nothing more.</summary>
     private sealed class ReviewHost(MainWindow w) : IReviewHost {
         public ICompareEngine Engine { get; } = new CompareEngine(w.engine);
         public PageViewer Viewer => w.viewer;
-        public Task<(int Page, double[]? Uv)?> PickRegion(string hint) => w.PickRegion(hint);
+        public Task<(int Page, double[] R)?> PickRegion(string hint) => w.PickRegion(hint);
         public List<Markup> CloudMarkups(int page, Change c, string comment, string tag) => w.RevisionClouds(page, c, comment, tag);
         public void AddMarkups(List<Markup> ms, IReadOnlyCollection<string> replacing) => w.store.AddMany(ms, replacing);
         public bool HasMarkup(string id) => w.store.Get(id) is not null;
@@ -244,7 +240,7 @@ public partial class MainWindow : Window, IInteractionHost {
         public string ThisName => w.shown?.Name ?? "document.pdf";
         public void Notice(string text) => w.Notice(text);
         public void ShowTab(bool show) => w.ShowCompareTab(show);
-        public Task OpenSide(string title, IReadOnlyList<(int Doc, int Page, int Total)> pages, Func<int, SidePageLink?> left, Func<int, SidePageLink?> right, Action onClose) =>
+        public Task OpenSide(string title, IReadOnlyList<(int, int, int)> pages, Func<int, SidePageLink> left, Func<int, SidePageLink> right, Action onClose) =>
             w.OpenSide(title, pages, left, right, onClose);
         public void CloseSide() => w.CloseSide();
         public bool SideActive => w.SideActive;

@@ -180,17 +180,12 @@ public partial class MainWindow : Window, IInteractionHost {
             var ms = w.store.Markups.Where(m => m.Page == page && w.store.IsVisible(m)).ToList();
             layer.Show(ms, w.ShownPages[page].Info.Matrix, zoom, w.store.ScaleOf, w.DrawnByPage, w.Dpi);
         }
-        public (string Label, PeekTarget Peek, Action Open)? LinkAt(int page, Pt p) {
+        public (string Label, PeekTarget Target, Action Go)? LinkAt(int page, Pt p) {
             var l = w.LinkTargetAt(page, p);
             return l is null ? null : (l.Label, l.Peek, l.Open);
         }
         public void GoTo(PeekTarget t) => w.GoToTarget(t);
     }
-        private sealed record LinkDesc(string Label, PeekTarget Peek, Action Open, string? MarkupId = null);
     /// <summary>A point to return to after following links: the page, the position that was centered and the zoom.</summary>
     public readonly record struct ViewSpot(int Page, double X, double Y, double Zoom);
-    /// <summary>A pages-of-an-original selection being saved.</summary>
-    private sealed partial record TakenPages(List<(int, int, int, string, string)> Pages, List<Markup> Markups,
-        Dictionary<int, PageScale> Scales, Dictionary<string, ImageAsset> Images, List<Layer> Layers,
-        List<int> Docs, List<TextEditRef> TextEdits, Dictionary<string, List<OcrText>> Ocr);
 }

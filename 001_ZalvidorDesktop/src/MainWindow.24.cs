@@ -17,13 +17,8 @@ using Avalonia.Platform.Storage;
 using Avalonia.Rendering;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Zalvidor.Core;
-using Zalvidor.Core.Serialization;
-using Zalvidor.Desktop.Config;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Model;
-using Zalvidor.Render;
-using PdfDocument = Zalvidor.Core.PdfDocument;
 
 namespace Zalvidor.Desktop;
 
@@ -31,7 +26,7 @@ public partial class MainWindow : Window, IInteractionHost
 {
     /// Page-set command.
     private sealed partial record TakenPages(
-        List<(int Doc, int Page, int Rot, string Before, string After)> Pages,
+        List<(int Src, int Index, int Rotate, string Label, string Uid)> Pages,
         List<Markup> Markups,
         Dictionary<int, PageScale> Scales,
         Dictionary<string, ImageAsset> Images,

@@ -265,7 +265,7 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     // ============ Page layout ============
-    private sealed class PageSetup
+    private sealed class PageLayout
     {
         public DocTab t;
         public MainWindow owner;

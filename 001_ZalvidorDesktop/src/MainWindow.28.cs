@@ -196,7 +196,7 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     // ---- table editor ----
-    private sealed class TableEditor
+    private sealed class TableDialog
     {
         public StackPanel row = null!;
         public Options d = null!;

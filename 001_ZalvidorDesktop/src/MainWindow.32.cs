@@ -10,8 +10,6 @@ using Zalvidor.Desktop.Ui;
 using Zalvidor.Engine;
 using Zalvidor.Model;
 using Zalvidor.Ocr;
-using static Zalvidor.Desktop.DrawTool;
-using static Zalvidor.Desktop.Ui.Theme;
 
 namespace Zalvidor.Desktop;
 

@@ -21,9 +21,6 @@ public partial class MainWindow : Window, IInteractionHost
 {
     enum SplitWay { None, Vertical, Horizontal }
 
-    /// <summary>What one cut command did to the page's sheets - the report the menu shows.</summary>
-    public enum TextOutcome { Edited, Covered, Unchanged, Failed }
-
     /// <summary>Splits the shown document into several PDFs - every n pages, at each
     /// top-level bookmark, or by page ranges - and saves them into a folder.</summary>
     private async Task SplitIntoFiles(string? toFolder = null)

@@ -16,7 +16,6 @@ using Zalvidor.Engine;
 using Zalvidor.Model;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Desktop.Viewer;
-using Zalvidor.Desktop.Workspace;
 
 namespace Zalvidor.Desktop;
 

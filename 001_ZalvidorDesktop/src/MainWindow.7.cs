@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Zalvidor.Core;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Desktop.Viewer;
 using Zalvidor.Model;

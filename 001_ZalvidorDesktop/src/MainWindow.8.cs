@@ -20,9 +20,6 @@ namespace Zalvidor.Desktop;
 
 public partial class MainWindow : Window, IInteractionHost
 {
-    public bool SnapMarkups;
-    public bool SnapContent;
-
     void InitializeComponent()
     {
         Title = "ZALVIDOR"; Width = 1400; Height = 900; MinWidth = SideMax; MinHeight = 480;

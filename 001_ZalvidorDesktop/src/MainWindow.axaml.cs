@@ -19,7 +19,7 @@ using Avalonia.Threading;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Desktop.Viewer;
 using Zalvidor.Engine;
-using Zalvidor.Markups.Snapping;
+using static Zalvidor.Markups.Snapping;
 using Zalvidor.Model;
 using Zalvidor.Ocr;
 

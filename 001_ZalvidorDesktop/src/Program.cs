@@ -3,7 +3,6 @@ namespace Zalvidor.Desktop;
 using System;
 using System.Globalization;
 using Avalonia;
-using Zalvidor.Desktop;
 
 public static class Program
 {

@@ -3,7 +3,6 @@ namespace Zalvidor.Desktop.Ui;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
-using Zalvidor.Pdf;
 
 /// <summary>A chosen earlier sheet: where it lives and its real name.</summary>
 public sealed record EarlierPage(int Src, int Index, string Name);

@@ -15,7 +15,7 @@ using System.IO.Pipes;
 namespace Zalvidor.Desktop.Ui;
 
 /// <summary>Small fluent helpers for building controls in code.</summary>
-public static class UiExt
+public static partial class UiExt
 {
     /// <summary>
     /// Each helper returns its control so calls chain inside initializers.
