@@ -94,7 +94,7 @@ public partial class MainWindow : Window, IInteractionHost
         // Text edited down to nothing is not placed.
         if (box.Text?.Trim().Length is 0 or null) return;
         ReplaceArea(area.src, [new Pt(area.rect[0], area.rect[1]), new Pt(area.rect[2], area.rect[3])],
-            box.Text.Trim(), tools.Styles[MarkupType.TextBox].FontSize, false);
+            box.Text.Trim(), tools.Styles[MarkupType.Text].FontSize, false);
     }
 
     // Drag a box on the view and see it select over the page as you go.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     // The reference to write for page i of the file just opened: its own id and the file's label for that page.
-    static PageRef RefOf(OpenResult res, int i) => new(Markups.NewId(), res.DocId, i, 0, res.Labels.ElementAtOrDefault(i), null);
+    static PageRef RefOf(OpenResult res, int i) => new(Model.Markups.NewId(), res.DocId, i, 0, res.Labels.ElementAtOrDefault(i), null);
 
     // A link to a page by number comes to point at that page by id, counting from the first page
     // it was added at; a number outside those pages leaves the link with no target.
@@ -250,7 +250,7 @@ public partial class MainWindow : Window, IInteractionHost
             var remap = new Dictionary<string, string>();
             // Only markups whose ids are already in use get new ones. The rest keep theirs.
             foreach (var m in res.Markups)
-                if (have.Contains(m.Id)) { var n = Markups.NewId(); remap[m.Id] = n; m.Id = n; }
+                if (have.Contains(m.Id)) { var n = Model.Markups.NewId(); remap[m.Id] = n; m.Id = n; }
             // The text the engine read off an imported scan is keyed by the old ids, so it has to be
             // re-pointed too.
             foreach (var ls in remap.Count > 0 && res.Ocr != null ? res.Ocr.Values.ToList() : [])
@@ -321,7 +321,7 @@ public partial class MainWindow : Window, IInteractionHost
         // A bookmark counts as present when both its title and its page match. The separator keeps
         // one title from running into the page id.
         var have = store.Bookmarks.Select(b => b.Title + "\0" + b.Page).ToHashSet();
-        var added = named.Select(i => new Bookmark(Markups.NewId(), store.Pages[i].Label, store.Pages[i].Uid, [])).Where(b => !have.Contains(b.Title + "\0" + b.Page)).ToList();
+        var added = named.Select(i => new Bookmark(Model.Markups.NewId(), store.Pages[i].Label, store.Pages[i].Uid, [])).Where(b => !have.Contains(b.Title + "\0" + b.Page)).ToList();
         store.SetBookmarks([.. store.Bookmarks, .. added]);
         Notice(added.Count > 0 ? $"Added {added.Count} bookmark(s) from page names" : "Those bookmarks are there already");
     }
@@ -344,7 +344,7 @@ public partial class MainWindow : Window, IInteractionHost
         // The blank source is released if the tab changed while it was made.
         if (!StillShown(tab, "Insert a blank page")) { engine.Close(res.DocId); return; }
         tab.Sources.Add(res.DocId);
-        store.InsertPages(at, [new(Markups.NewId(), res.DocId, 0, 0, null, null)]);
+        store.InsertPages(at, [new(Model.Markups.NewId(), res.DocId, 0, 0, null, null)]);
         // The rebuild has to measure the new page before the view can go to it.
         await RebuildView(keepView: true, focus: at); viewer.GoToPage(at);
     }

@@ -134,7 +134,7 @@ public partial class MainWindow : Window, IInteractionHost
         doc.Sources.AddRange(sources);
         var taken2 = Moved(t, copies);
         // Fresh ids, so pasting the same clip twice never gives two pages one identity.
-        var refs = taken2.Pages.Select(p => new PageRef(Markups.NewId(), p.Src, p.Index, p.Rotate, p.Label)).ToList();
+        var refs = taken2.Pages.Select(p => new PageRef(Model.Markups.NewId(), p.Src, p.Index, p.Rotate, p.Label)).ToList();
         // each taken page's identity maps to its pasted copy
         var uidOf = t.Pages.Select((p, k) => (old: p.Uid, @new: refs[k].Uid)).DistinctBy(x => x.old).ToDictionary(x => x.old, x => x.@new);
         // Filled while the markups are cloned; ToList runs that before the recognised text below
@@ -143,7 +143,7 @@ public partial class MainWindow : Window, IInteractionHost
         var markups = taken2.Markups.Select(m =>
         {
             var c = m.Clone();
-            c.Id = idOf[m.Id] = Markups.NewId();
+            c.Id = idOf[m.Id] = Model.Markups.NewId();
             if (c.Link?.Page is { } to)
             {
                 // a link to a pasted page follows it; one to a page of this document stays, any other is cleared

@@ -366,7 +366,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
             string.Join(",", new object[]
             {
                 m.Page + 1, m.Seq ?? "", m.Subject, Json.Name(m.Type),
-                Measure.MeasurementOf(m, store.ScaleOf(m)), m.Text,
+                Model.Measure.MeasurementOf(m, store.ScaleOf(m)), m.Text,
                 m.Comment, m.Author, m.Created, m.Modified, m.Style.Stroke, m.Status?.ToString() ?? "",
                 m.StatusBy ?? "", m.Locked == true ? "yes" : "", m.Layer ?? "", RepliesText(m),
             }.Select(Csv)));

@@ -97,19 +97,19 @@ public partial class MainWindow : Window, IInteractionHost
     {
         // Measured on the drawing — the value and unit come together, so the sheet never shows a unit
         // that disagrees with the number beside it.
-        var s = store.ScaleOf(m); var u = s.Unit == LengthUnit.Footinch ? "ft" : Measure.UnitName(s.Unit);
+        var s = store.ScaleOf(m); var u = s.Unit == LengthUnit.FtIn ? "ft" : Model.Measure.UnitName(s.Unit);
         // Feet-and-inches scales give a single decimal number here, labelled "ft".
         return m.Type switch
         {
-            MarkupType.Line or MarkupType.Polyline => (Measure.PolylineLength(m.Points) * s.UnitsPerPoint, u),
-            MarkupType.Highlighter => (Measure.AreaValue(Measure.NetArea(m), s), Measure.UnitName(Measure.AreaUnitOf(s)) + "²"),
+            MarkupType.Line or MarkupType.Polyline => (Model.Measure.PolylineLength(m.Points) * s.UnitsPerPoint, u),
+            MarkupType.Area => (Model.Measure.AreaValue(Model.Measure.NetArea(m), s), Model.Measure.UnitName(Model.Measure.AreaUnitOf(s)) + "²"),
             MarkupType.Callout => ((double)m.Points.Count, "items"),
             _ => null
         };
     }
 
     (double, string)? VolumeOf(Markup m)
-        => m.Type == MarkupType.Highlighter && Measure.VolumeValue(m, store.ScaleOf(m)) is { } v ? (v, Measure.UnitName(Measure.AreaUnitOf(store.ScaleOf(m))) + "³") : null;
+        => m.Type == MarkupType.Area && Model.Measure.VolumeValue(m, store.ScaleOf(m)) is { } v ? (v, Model.Measure.UnitName(Model.Measure.AreaUnitOf(store.ScaleOf(m))) + "³") : null;
 
     /// <summary>
     /// Counts and millimetre units, including mm² and mm³, show no decimals. Everything else shows

@@ -31,7 +31,7 @@ public partial class MainWindow : Window, IInteractionHost
             // The live page's scale (measurements come from the active page).
             PageScale sc = viewer.Pages.Count > 0
                 ? store.ScaleFor(viewer.CurrentPage())
-                : Measure.DefaultScale;
+                : Model.Measure.DefaultScale;
             // A label such as "1:48" yields the ratio "48"; any label without the "1:" prefix
             // (e.g. "Calibrated") selects the "cal" item.
             string ratio = sc.Label.StartsWith("1:", StringComparison.Ordinal)
@@ -78,7 +78,7 @@ public partial class MainWindow : Window, IInteractionHost
         PageScale sc = store.ScaleFor(page);
         // Invariant "G6" keeps the text the same in every locale, e.g. 0.0138889 rather than a
         // comma decimal.
-        return $"{sc.Label} {Measure.UnitName(sc.Unit)} upp {sc.UnitsPerPoint.ToString("G6", System.Globalization.CultureInfo.InvariantCulture)} prec {sc.Precision?.ToString() ?? "-"} area {(sc.AreaUnit.HasValue ? Measure.UnitName(sc.AreaUnit.Value) : "-")}";
+        return $"{sc.Label} {Model.Measure.UnitName(sc.Unit)} upp {sc.UnitsPerPoint.ToString("G6", System.Globalization.CultureInfo.InvariantCulture)} prec {sc.Precision?.ToString() ?? "-"} area {(sc.AreaUnit.HasValue ? Model.Measure.UnitName(sc.AreaUnit.Value) : "-")}";
     }
 
     public PagesPanel? PagesTab => pagesPanel;
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, IInteractionHost
         // The arrow verbs appear only for a callout with more than one tip; with a single tip the
         // plain Delete is offered.
         bool pickedArrow = sel.Count == 1 && tools.PickedArrow(sel[0]) is not null
-            && Markups.CalloutTips(sel[0]).Count > 1;
+            && Model.Markups.CalloutTips(sel[0]).Count > 1;
         // Collected when the menu opens; markups count as on the page when their X, Y anchor falls
         // inside the page's rectangle.
         var onPage = pv is not null ? store.Markups.Where(m => pv.Pdf.Contains(m.X, m.Y)).ToList() : new List<Markup>();

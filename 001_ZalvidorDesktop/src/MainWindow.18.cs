@@ -108,7 +108,7 @@ public partial class MainWindow : Window, IInteractionHost
             if (m.Page != page) continue;
             // Markups on hidden layers are not searched.
             if (store.Layer(m.Layer)?.Hidden == true) continue;
-            if (m.Type is MarkupType.Text or MarkupType.Callout or MarkupType.Comment)
+            if (m.Type is MarkupType.Text or MarkupType.Callout or MarkupType.CloudCallout)
                 foreach (var (a, b) in TextGeom.FindIn(m.Text, q))
                     ret.Add(new SearchHit(page, a, b, m.Id, null));
 

@@ -168,7 +168,7 @@ bool CoverText(int page,TextObjectInfo info,string value,string why, bool quiet=
 
 /// Cover an area of a page with a white text box containing `text`; `remove` also marks the area for removal from the saved pdf. Shared by the Replace-text-here action and the Replace dialog.
 public void ReplaceArea(int page,IReadOnlyList<Pt> area,string text,double fontSize,bool remove,string? color=null){
- var b=Markups.Bbox(area);var lines=text.Split('\n');
+ var b=Model.Markups.Bbox(area);var lines=text.Split('\n');
  // The box grows to fit the text. For example 3 lines, longest 20 characters, size 10, need at
  // least 118 wide and 40.5 high. It grows down from the area's top edge; the removal area stays
  // the original box.
@@ -177,7 +177,7 @@ public void ReplaceArea(int page,IReadOnlyList<Pt> area,string text,double fontS
  var s=tools.Styles[MarkupType.Text].Clone();s.Fill="#ffffff";s.Opacity=1;s.FontSize=fontSize;s.Border=false;
  if(color!=null){s.TextColor=color;s.Stroke=color;}
  var now=Iso.Now();
- store.Add(new Markup{Id=Markups.NewId(),Page=page,Type=MarkupType.Text,Points=[new(b.X0,b.Y1-v),new(b.X0+h,b.Y1)],Style=s,Text=text,Comment="",Subject=Markups.DefaultSubject(MarkupType.Text),Author=Author,Created=now,Modified=now,Redact=remove?[new(b.X0,b.Y0),new(b.X1,b.Y1)]:null});
+ store.Add(new Markup{Id=Model.Markups.NewId(),Page=page,Type=MarkupType.Text,Points=[new(b.X0,b.Y1-v),new(b.X0+h,b.Y1)],Style=s,Text=text,Comment="",Subject=Model.Markups.DefaultSubject(MarkupType.Text),Author=Author,Created=now,Modified=now,Redact=remove?[new(b.X0,b.Y0),new(b.X1,b.Y1)]:null});
 }
 
 void ReplaceSelection(){
@@ -192,7 +192,7 @@ void ReplaceSelection(){
  // 0.75 of the first quad's smaller side, rounded to half units, at least 4. A zero width falls
  // back to the height, so height 12 gives 9.
  var size=Math.Max(4,Math.Round(Math.Min(first.Y1-first.Y0,first.X1-first.X0>0?first.X1-first.X0:double.PositiveInfinity)*.75*2)/2);
- var box=Markups.Bbox(sel.Value.quads.SelectMany(TextGeom.QuadOf));
+ var box=Model.Markups.Bbox(sel.Value.quads.SelectMany(TextGeom.QuadOf));
  ReplaceArea(sel.Value.page,[new Pt(box.X0-.5,box.Y0-.5),new Pt(box.X1+.5,box.Y1+.5)],text,size,remove.IsChecked==true);
  SetTextSel(null);
 }

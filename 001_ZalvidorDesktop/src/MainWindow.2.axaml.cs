@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             var v = VolumeOf(m);
             list.Add(new List<object?>
             {
-                (double)(m.Page + 1), m.Seq ?? "", m.Subject, Markups.DefaultSubject(m.Type),
+                (double)(m.Page + 1), m.Seq ?? "", m.Subject, Model.Markups.DefaultSubject(m.Type),
                 Zalvidor.Model.Measure.MeasurementOf(m, store.ScaleOf(m)),
                 q is { } qq ? Fixed4(qq.Item1) : null, q is { } qq2 ? qq2.Item2 : null,
                 v is { } vv2 ? Fixed4(vv2.Item1) : null, v is { } vv3 ? vv3.Item2 : null,

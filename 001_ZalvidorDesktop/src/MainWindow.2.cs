@@ -66,7 +66,7 @@ public partial class MainWindow : Window, IInteractionHost
             // The existing bookmarks are copied before they are replaced, so they survive as
             // children of the first file's bookmark.
             var own = store.Bookmarks.ToList();
-            store.SetBookmarks(parts.Select((p, i) => new Bookmark(Markups.NewId(), Path.GetFileNameWithoutExtension(p.Name), firsts[i],
+            store.SetBookmarks(parts.Select((p, i) => new Bookmark(Model.Markups.NewId(), Path.GetFileNameWithoutExtension(p.Name), firsts[i],
                 i == 0 ? own : new List<Bookmark>())).ToList());
         }
         await RebuildView(true, null);
@@ -195,7 +195,7 @@ public partial class MainWindow : Window, IInteractionHost
 
         Markup Base(MarkupType type, List<Pt> pts, string cm) => new()
         {
-            Id = Markups.NewId(), Page = page, Type = type, Points = pts, Style = style.Clone(), Text = "",
+            Id = Model.Markups.NewId(), Page = page, Type = type, Points = pts, Style = style.Clone(), Text = "",
             Comment = cm, Subject = "Revision change", Author = Author, Created = now, Modified = now,
             Layer = layer is { Hidden: not true, Locked: not true } ? layer.Name : null,
         };

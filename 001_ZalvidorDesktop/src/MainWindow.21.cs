@@ -58,12 +58,12 @@ public partial class MainWindow : Window, IInteractionHost
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly (LengthUnit Unit, string Name)[] UnitNames =
     {
-        (LengthUnit.Millimetre, "Millimetres (mm)"),
-        (LengthUnit.Centimetre, "Centimetres (cm)"),
-        (LengthUnit.Metre, "Metres (m)"),
-        (LengthUnit.Inch, "Inches (in)"),
-        (LengthUnit.Foot, "Feet (ft)"),
-        (LengthUnit.FootInch, "Feet and inches (12'-6\")"),
+        (LengthUnit.Mm, "Millimetres (mm)"),
+        (LengthUnit.Cm, "Centimetres (cm)"),
+        (LengthUnit.M, "Metres (m)"),
+        (LengthUnit.In, "Inches (in)"),
+        (LengthUnit.Ft, "Feet (ft)"),
+        (LengthUnit.FtIn, "Feet and inches (12'-6\")"),
     };
     static readonly string[] Ratios = { "50", "100", "200", "500", "1" };
     static readonly IBrush SelFill = Frozen(Color.FromArgb(71, 31, 111, 235));
@@ -96,7 +96,7 @@ public partial class MainWindow : Window, IInteractionHost
         }
         // Swaps bytes 0 and 2 of each pixel to turn BGRA into RGBA.
         for (int i = 0; i < pixels.Length; i += 4) { (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]); }
-        string id = Markups.NewId();
+        string id = Model.Markups.NewId();
         store.Images[id] = new ImageAsset(w, h, pixels);
         return (id, w, h);
     }
@@ -126,7 +126,7 @@ public partial class MainWindow : Window, IInteractionHost
             int si = (sy * w + sx) * 4, di = (oy * ow + ox) * 4;
             outp[di] = px[si]; outp[di + 1] = px[si + 1]; outp[di + 2] = px[si + 2]; outp[di + 3] = px[si + 3];
         }
-        string id = Markups.NewId();
+        string id = Model.Markups.NewId();
         store.Images[id] = new ImageAsset(ow, oh, outp);
         // The source is dropped only when it is not being kept and no markup still points at it.
         if (!keep && !store.Markups.Any(m => m.ImageId == img.Id)) store.Images.Remove(img.Id);
@@ -139,8 +139,8 @@ public partial class MainWindow : Window, IInteractionHost
         if (m.Page >= viewer.Pages.Count) return;
         var pv = viewer.Pages[m.Page];
         editingId = m.Id; editingNew = isNew;
-        int degrees = Markups.TextDegrees(m, pv.Info.Matrix);
-        var box = Markups.Bbox(Markups.BoxCorners(m).Select(p => { var s = viewer.ToViewport(pv, p); return viewer.Viewport.TranslatePoint(s, editorLayer) ?? s; }).ToList().Select(p => new Pt(p.X, p.Y)));
+        int degrees = Model.Markups.TextDegrees(m, pv.Info.Matrix);
+        var box = Model.Markups.Bbox(Model.Markups.BoxCorners(m).Select(p => { var s = viewer.ToViewport(pv, p); return viewer.Viewport.TranslatePoint(s, editorLayer) ?? s; }).ToList().Select(p => new Pt(p.X, p.Y)));
         double w, h;
         // At 90 or 270 degrees the editor is laid out unrotated and then turned, so the box's
         // width and height trade places.
@@ -158,7 +158,7 @@ public partial class MainWindow : Window, IInteractionHost
         var s = m.Style;
         // Font size follows the zoom but never drops below 1.
         editor.FontSize = Math.Max(1, s.FontSize * viewer.Zoom);
-        editor.Foreground = VisRenderer.Brush(Markups.TextColorOf(s));
+        editor.Foreground = VisRenderer.Brush(Model.Markups.TextColorOf(s));
         editor.FontFamily = FontLook.Family(s.Font); editor.FontWeight = s.Bold == true ? FontWeight.Bold : FontWeight.Normal; editor.FontStyle = s.Italic == true ? FontStyle.Italic : FontStyle.Normal;
         editor.Text = m.Text; editor.IsVisible = true;
         editor.Focus(); editor.SelectAll();
@@ -173,8 +173,8 @@ public partial class MainWindow : Window, IInteractionHost
         // Cancel keeps the stored text. Commit normalises CRLF to LF and trims.
         string text = commit ? (editor.Text ?? "").Replace("\r\n", "\n").Trim() : m.Text;
         // A new stamp left without text stays as it is.
-        if (text.Length == 0 && (m.Type == MarkupType.Stamp || m.Type == MarkupType.StampText) && editingNew) return;
-        if (text.Length == 0 && m.Type == MarkupType.StampText)
+        if (text.Length == 0 && (m.Type == MarkupType.Stamp || m.Type == MarkupType.Stamp) && editingNew) return;
+        if (text.Length == 0 && m.Type == MarkupType.Stamp)
         {
             // Emptying the text turns the stamp back to picture only; undo restores the old text.
             if (m.Text.Length > 0) store.Update(id, x => x.Text = "", undoable: true);

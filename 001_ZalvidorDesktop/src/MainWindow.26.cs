@@ -517,7 +517,7 @@ public partial class MainWindow : Window, IInteractionHost
             precSel.Items.Clear();
             // The item's position is the precision level passed on by Scale, so both lists must
             // keep five steps in this order.
-            string[] steps = u == LengthUnit.Inch
+            string[] steps = u == LengthUnit.In
                 ? new[] { "1\"", "1/2\"", "1/4\"", "1/8\"", "1/16\"" }
                 : new[] { "0", "0.0", "0.00", "0.000", "0.0000" };
             for (int i = 0; i < steps.Length; i++)

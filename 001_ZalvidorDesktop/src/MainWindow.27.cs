@@ -32,10 +32,10 @@ public partial class MainWindow : Window, IInteractionHost
         /// A new length unit resets precision to that unit's default decimals and picks the
         /// matching area unit. Units without a match get square metres.
         /// </summary>
-        internal void OnLengthUnitChanged(object a, SelectionChangedEventArgs b) { var u = boe(); bof(u, Measure.Decimals(u)); areaSel.SelectedIndex = boh(u switch { LengthUnit.Millimetres => AreaUnit.SquareMillimetres, LengthUnit.Centimetres => AreaUnit.SquareCentimetres, LengthUnit.Inches => AreaUnit.SquareInches, LengthUnit.Points => AreaUnit.SquarePoints, _ => AreaUnit.SquareMetres }); boj(); }
+        internal void OnLengthUnitChanged(object a, SelectionChangedEventArgs b) { var u = boe(); bof(u, Model.Measure.Decimals(u)); areaSel.SelectedIndex = boh(u switch { LengthUnit.Mm => AreaUnit.Mm, LengthUnit.Cm => AreaUnit.Cm, LengthUnit.In => AreaUnit.In, LengthUnit.Ft => AreaUnit.Ft, _ => AreaUnit.M }); boj(); }
         internal void OnPrecisionChanged(object a, SelectionChangedEventArgs b) { boj(); }
         internal void OnAreaUnitChanged(object a, SelectionChangedEventArgs b) { boj(); }
-        internal PageScale WithUnits(PageScale x) { return Measure.WithUnits(x, unit, prec, area); }
+        internal PageScale WithUnits(PageScale x) { return Model.Measure.WithUnits(x, unit, prec, area); }
         internal bool HasUnit(ValueTuple<LengthUnit, string> x) { return x.Item1 == unit; }
     }
 
@@ -68,7 +68,7 @@ public partial class MainWindow : Window, IInteractionHost
     private sealed class MarkupCopy
     {
         public Markup taken;
-        internal void Apply(Markup x) { Markups.Assign(x, taken); }
+        internal void Apply(Markup x) { Model.Markups.Assign(x, taken); }
     }
 
     private sealed class PageMenu
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, IInteractionHost
         /// The name is the file name cut to 60 characters, and the new picture becomes the chosen
         /// one. Any read or encode failure only shows a notice.
         /// </summary>
-        internal void Become(string path) { try { var fresh = new SavedPicture(Markups.NewId(), Path.GetFileNameWithoutExtension(path) is { Length: > 60 } nm ? nm[..60] : Path.GetFileNameWithoutExtension(path), PictureUrl(File.ReadAllBytes(path))); sigs.Add(fresh); owner.SaveSignatures(sigs); chosen = fresh.Id; Rebuild(); } catch { owner.Notice("Could not read that picture"); } }
+        internal void Become(string path) { try { var fresh = new SavedPicture(Model.Markups.NewId(), Path.GetFileNameWithoutExtension(path) is { Length: > 60 } nm ? nm[..60] : Path.GetFileNameWithoutExtension(path), PictureUrl(File.ReadAllBytes(path))); sigs.Add(fresh); owner.SaveSignatures(sigs); chosen = fresh.Id; Rebuild(); } catch { owner.Notice("Could not read that picture"); } }
         internal void AddPicture(object? a, Avalonia.Interactivity.RoutedEventArgs b) { var pick = new OpenFileDialog { Filter = "Pictures|*.png;*.jpg;*.jpeg;*.webp;*.gif;*.bmp" }; if (pick.ShowDialog(dialog) == true) Become(pick.FileName); }
         internal bool IsChosen(SavedPicture y) { return y.Id == chosen; }
     }

@@ -384,7 +384,7 @@ public partial class MainWindow : Window, IInteractionHost
                 var pr = store.Pages[m.Page];
                 if (pr.Src == tab.Result.DocId && pr.Index == nat.Page
                     && perPage.GetValueOrDefault((pr.Src, pr.Index)) == 1
-                    && Markups.SnapOf(m) == nat.Snap)
+                    && Model.Markups.SnapOf(m) == nat.Snap)
                 {
                     want.Add(m.Id);
                 }
@@ -437,7 +437,7 @@ public partial class MainWindow : Window, IInteractionHost
         : (store.Images.TryGetValue(id, out var img) ? (pictures[id] = Pictures.FromRgba(img.W, img.H, img.Data)) : null);
 
     static List<Bookmark> BookmarksOf(IReadOnlyList<RawBookmark> raw, IReadOnlyList<PageRef> pages) =>
-        [.. raw.Select(b => new Bookmark(Markups.NewId(), b.Title, b.Page is { } i && i < pages.Count ? pages[i].Uid : null, BookmarksOf(b.Children, pages)))];
+        [.. raw.Select(b => new Bookmark(Model.Markups.NewId(), b.Title, b.Page is { } i && i < pages.Count ? pages[i].Uid : null, BookmarksOf(b.Children, pages)))];
 
     void Show(DocTab t)
     {
@@ -500,7 +500,7 @@ public partial class MainWindow : Window, IInteractionHost
             var res = t.Result;
             // The engine's own pages are untouchable, so this file's are mirrored
             // before anything is asked of it.
-            var pages = res.Pages.Select(p => new PageRef(Markups.NewId(), res.DocId, p.Index, 0, res.Labels.ElementAtOrDefault(p.Index))).ToList();
+            var pages = res.Pages.Select(p => new PageRef(Model.Markups.NewId(), res.DocId, p.Index, 0, res.Labels.ElementAtOrDefault(p.Index))).ToList();
             store.Images.Clear();
             foreach (var (id, img) in res.Images)
             {

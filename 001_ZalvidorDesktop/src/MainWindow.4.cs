@@ -279,9 +279,9 @@ public partial class MainWindow : Window, IInteractionHost
             case Key.Home when cmd: viewer.GoToPage(0); break;
             case Key.End when cmd: viewer.GoToPage(viewer.Pages.Count - 1); break;
             case Key.OemCloseBrackets when cmd:
-                ArrangeSelection(m.HasFlag(KeyModifiers.Shift) ? StackMove.ToFront : StackMove.Front); break;
+                ArrangeSelection(m.HasFlag(KeyModifiers.Shift) ? StackMove.Front : StackMove.Forward); break;
             case Key.OemOpenBrackets when cmd:
-                ArrangeSelection(m.HasFlag(KeyModifiers.Shift) ? StackMove.ToBack : StackMove.Back); break;
+                ArrangeSelection(m.HasFlag(KeyModifiers.Shift) ? StackMove.Back : StackMove.Backward); break;
             case Key.PageDown: viewer.Step(1); break;
             case Key.PageUp: viewer.Step(-1); break;
             default: return;

@@ -210,7 +210,7 @@ public partial class MainWindow : Window, IInteractionHost
         {
             var m = store.Markups[i];
             if (m.Page != page || m.Type != MarkupType.Link || m.Link == null) continue;
-            var r = Markups.Bbox(m.Points);
+            var r = Model.Markups.Bbox(m.Points);
             if (p.X >= r.X0 && p.X <= r.X1 && p.Y >= r.Y0 && p.Y <= r.Y1)
                 return Describe(m.Link.Url, m.Link.Page is { } dp ? store.PageIndexOf(dp) : null, markupId: m.Id);
         }

@@ -100,8 +100,8 @@ public partial class MainWindow
     /// <summary>
     /// Feet is never offered when calibrating, so a feet scale calibrates in inches.
     /// </summary>
-    static LengthUnit DepthUnitOf(PageScale s) => s.Unit == LengthUnit.Feet ? LengthUnit.Inch : s.Unit;
-    public static string ShortUnit(LengthUnit u) => u == LengthUnit.Feet ? "ft" : Measure.UnitName(u);
+    static LengthUnit DepthUnitOf(PageScale s) => s.Unit == LengthUnit.FtIn ? LengthUnit.In : s.Unit;
+    public static string ShortUnit(LengthUnit u) => u == LengthUnit.FtIn ? "ft" : Model.Measure.UnitName(u);
 
     Func<List<int>?> ScopeFields(Options d, int page, bool withPage)
     {
@@ -142,17 +142,17 @@ public partial class MainWindow
     // Calibrate: a known length from two clicks. Over a viewport it edits only that one.
     public void Calibrate(int page, double lengthPt, Pt start)
     {
-        var vp = Measure.ViewportAt(store.Markups, page, start);
+        var vp = Model.Measure.ViewportAt(store.Markups, page, start);
         var cur = vp?.Scale ?? store.ScaleFor(page);
         var depth = DepthUnitOf(cur);
         var d = new Options(this, vp != null ? "Calibrate viewport" + (vp.Text.Length > 0 ? $" \"{vp.Text}\"" : "") : "Calibrate scale", "OK");
-        d.Note($"Enter the real length of the line you drew{(cur.Unit == LengthUnit.Feet ? " (in feet: 12.5 = 12'-6\")" : "")}.");
+        d.Note($"Enter the real length of the line you drew{(cur.Unit == LengthUnit.FtIn ? " (in feet: 12.5 = 12'-6\")" : "")}.");
         var row = d.Row();
         var len = d.Named<NumberBox>("len", new NumberBox(0, double.PositiveInfinity, 1, "e.g. 7.5") { Width = 130, Margin = new Avalonia.Thickness(0, 0, 8, 0) });
         var unit = d.Named<ComboBox>("unit", new ComboBox { Width = 70 });
-        foreach (var u in new[] { LengthUnit.Meter, LengthUnit.Millimetre, LengthUnit.Centimetre, LengthUnit.Inch, LengthUnit.Decimal })
-            unit.Items.Add(Measure.UnitName(u));
-        unit.SelectedItem = Measure.UnitName(depth);
+        foreach (var u in new[] { LengthUnit.M, LengthUnit.Mm, LengthUnit.Cm, LengthUnit.In, LengthUnit.Ft })
+            unit.Items.Add(Model.Measure.UnitName(u));
+        unit.SelectedItem = Model.Measure.UnitName(depth);
         row.Children.Add(len);
         row.Children.Add(unit);
         var scope = vp == null ? ScopeFields(d, page, true) : null;
@@ -163,7 +163,7 @@ public partial class MainWindow
         // nothing.
         if (!ok || len.Number is not ({ } v and > 0)) return;
         var type = Enum.GetValues<LengthUnit>().First(u =>
-            u != LengthUnit.Feet && Measure.UnitName(u) == (string)unit.SelectedItem!);
+            u != LengthUnit.FtIn && Model.Measure.UnitName(u) == (string)unit.SelectedItem!);
         var pages = vp != null ? new List<int>() : scope!();
         if (pages == null) { Notice("Pages: e.g. 1-3, 5"); return; }
         var calibrated = new PageScale
@@ -173,15 +173,15 @@ public partial class MainWindow
             Label = "Calibrated",
         };
         // Inches entered over a feet scale keep showing feet and inches.
-        var show = cur.Unit == LengthUnit.Feet && type == LengthUnit.Inch ? LengthUnit.Feet : type;
+        var show = cur.Unit == LengthUnit.FtIn && type == LengthUnit.In ? LengthUnit.FtIn : type;
         // Precision and area unit carry over only when the shown unit stays the same; otherwise
         // WithUnits picks them.
-        var applied = show == cur.Unit ? Measure.WithUnits(calibrated, show, cur.Precision, cur.AreaUnit)
-            : Measure.WithUnits(calibrated, show);
+        var applied = show == cur.Unit ? Model.Measure.WithUnits(calibrated, show, cur.Precision, cur.AreaUnit)
+            : Model.Measure.WithUnits(calibrated, show);
         // A viewport keeps its scale on its markup, so page scales are untouched.
         if (vp != null) store.Update(vp.Id, m => m.Scale = applied, moved: true);
         else store.SetScale(page, applied, pages);
-        Notice($"{(vp != null ? "Viewport" : "Scale")} calibrated{(vp != null ? "" : " " + ScopeText(pages, page))}: 1 pt = {calibrated.UnitsPerPoint.ToString("G4", CultureInfo.InvariantCulture)} {Measure.UnitName(type)}");
+        Notice($"{(vp != null ? "Viewport" : "Scale")} calibrated{(vp != null ? "" : " " + ScopeText(pages, page))}: 1 pt = {calibrated.UnitsPerPoint.ToString("G4", CultureInfo.InvariantCulture)} {Model.Measure.UnitName(type)}");
         SyncScaleSelect();
     }
 
@@ -205,8 +205,8 @@ public partial class MainWindow
         var pages = scope();
         if (pages == null) { Notice("Pages: e.g. 1-3, 5"); return; }
         // The ratio is applied per page, keeping each page's own length unit and user unit.
-        store.SetScales(pages.ToDictionary(p => p, p => Measure.RatioScale(r, store.ScaleFor(p).Unit, store.ScaleFor(p), UserUnitAt(p))));
-        Notice("Scale set to 1:" + Measure.Js(r) + " " + ScopeText(pages, pages[0]));
+        store.SetScales(pages.ToDictionary(p => p, p => Model.Measure.RatioScale(r, store.ScaleFor(p).Unit, store.ScaleFor(p), UserUnitAt(p))));
+        Notice("Scale set to 1:" + Model.Measure.Js(r) + " " + ScopeText(pages, pages[0]));
         SyncScaleSelect();
     }
 
@@ -218,14 +218,14 @@ public partial class MainWindow
         var s = store.ScaleFor(page);
         var d = new Options(this, "Units and precision", "OK");
         var unitSel = d.Bod("Length", "unit");
-        foreach (var (u, name) in UnitNames) unitSel.Items.Add(new ComboBoxItem { Content = name, Tag = Measure.UnitName(u) });
+        foreach (var (u, name) in UnitNames) unitSel.Items.Add(new ComboBoxItem { Content = name, Tag = Model.Measure.UnitName(u) });
         var precSel = d.Bod("Precision", "prec");
         var areaSel = d.Bod("Area and volume", "area");
         // Square and Meter first, then the rest in enum order. areaRow keeps this order, so list
         // index and array index match.
-        Zalvidor.Model.AreaUnit[] areas = [Zalvidor.Model.AreaUnit.Square, Zalvidor.Model.AreaUnit.Meter, .. Enum.GetValues<Zalvidor.Model.AreaUnit>().Except([Zalvidor.Model.AreaUnit.Square, Zalvidor.Model.AreaUnit.Meter])];
+        Zalvidor.Model.AreaUnit[] areas = [Zalvidor.Model.AreaUnit.Mm, Zalvidor.Model.AreaUnit.M, .. Enum.GetValues<Zalvidor.Model.AreaUnit>().Except([Zalvidor.Model.AreaUnit.Mm, Zalvidor.Model.AreaUnit.M])];
         foreach (var u in areas)
-            areaSel.Items.Add(new ComboBoxItem { Content = $"{Measure.UnitName(u)}² · {Measure.UnitName(u)}³", Tag = Measure.UnitName(u) });
+            areaSel.Items.Add(new ComboBoxItem { Content = $"{Model.Measure.UnitName(u)}² · {Model.Measure.UnitName(u)}³", Tag = Model.Measure.UnitName(u) });
         var example = d.Note("");
         var all = d.Named("all", d.Check("Apply to all pages", true));
         d.Note("The scale itself stays as it is; viewports change with their page.");
@@ -237,7 +237,7 @@ public partial class MainWindow
         void Prec(LengthUnit lu, int selected)
         {
             precSel.Items.Clear();
-            var fractional = lu == LengthUnit.Feet || lu == LengthUnit.Inch;
+            var fractional = lu == LengthUnit.FtIn || lu == LengthUnit.In;
             for (var p = 0; p <= 6; p++)
                 precSel.Items.Add(fractional ? $"1/{1 << p}" : p == 0 ? "1" : "0." + new string('0', p - 1) + "1");
             precSel.SelectedIndex = Math.Clamp(selected, 0, 6);
@@ -245,13 +245,13 @@ public partial class MainWindow
         void Preview()
         {
             var l = SelectedUnit();
-            example.Text = Measure.IsLinear(l) ? "12.5 = " + Measure.Format(12.5 / s.UnitsPerPoint, l) : Measure.UnitName(l);
+            example.Text = Model.Measure.IsLinear(l) ? "12.5 = " + Model.Measure.Format(12.5 / s.UnitsPerPoint, l) : Model.Measure.UnitName(l);
         }
         // If the unit is not listed, nothing is selected and SelectedUnit falls back to the first
         // entry.
         unitSel.SelectedIndex = Array.FindIndex(UnitNames, p => p.Item1 == s.Unit);
-        Prec(s.Unit, s.Precision ?? Measure.Decimals(s.Unit));
-        areaSel.SelectedIndex = Array.IndexOf(areaRow, Measure.AreaUnitOf(s));
+        Prec(s.Unit, s.Precision ?? Model.Measure.Decimals(s.Unit));
+        areaSel.SelectedIndex = Array.IndexOf(areaRow, Model.Measure.AreaUnitOf(s));
         unitSel.SelectionChanged += (_, _) =>
         {
             var lu = SelectedUnit();
@@ -269,7 +269,7 @@ public partial class MainWindow
         var pages = all.IsChecked == true
             ? Enumerable.Range(0, viewer.Pages.Count).ToList() : new List<int> { page };
         // Precision 0 on a linear unit is stored as null rather than 0.
-        store.ChangeScales(pages, x => Measure.WithUnits(x, unit, prec == 0 && Measure.IsLinear(unit) ? null : prec, area));
+        store.ChangeScales(pages, x => Model.Measure.WithUnits(x, unit, prec == 0 && Model.Measure.IsLinear(unit) ? null : prec, area));
         SyncScaleSelect();
         Notice("Units: " + UnitNames.First(p => p.Item1 == unit).Item2
             + (all.IsChecked == true ? " on all pages" : $" on page {page + 1}"));
@@ -306,7 +306,7 @@ public partial class MainWindow
         if (nm.Length > 60) nm = nm[..60];
         // With no ratio, a viewport without its own scale gets the page's scale.
         var scale = ratio.Number is ({ } r and > 0)
-            ? Measure.RatioScale(r, cur.Unit, cur, UserUnitAt(m.Page)) : cur;
+            ? Model.Measure.RatioScale(r, cur.Unit, cur, UserUnitAt(m.Page)) : cur;
         // Editing an existing viewport is passed as moved; a new one is not.
         store.Update(m.Id, x => { x.Text = nm; x.Scale = scale; }, moved: !isNew);
     }
@@ -331,7 +331,7 @@ public partial class MainWindow
             var cur = store.ScaleFor(p);
             // The remaining tags are ratio numbers in invariant format, applied to the current
             // page only.
-            store.SetScale(p, Measure.RatioScale(double.Parse(tag, CultureInfo.InvariantCulture), cur.Unit, cur, UserUnitAt(p)));
+            store.SetScale(p, Model.Measure.RatioScale(double.Parse(tag, CultureInfo.InvariantCulture), cur.Unit, cur, UserUnitAt(p)));
             Notice($"Scale set to 1:{tag} on page {p + 1} (other pages: Set scale…)");
         };
         SyncScaleSelect();

@@ -127,7 +127,7 @@ public partial class MainWindow
     private List<(Box Box, ImageAsset Image, double Opacity, string Id)> PicturesOn(int page) =>
         store.Markups.Where(m => m.Page == page && m.Type == MarkupType.Image && m.ImageId is not null
             && store.IsVisible(m) && store.Images.ContainsKey(m.ImageId))
-            .Select(m => (Markups.Bbox(m.Points), store.Images[m.ImageId!], m.Style.Opacity, m.Id)).ToList();
+            .Select(m => (Model.Markups.Bbox(m.Points), store.Images[m.ImageId!], m.Style.Opacity, m.Id)).ToList();
 
     /// The lines for the save: the words as the page now shows them, every Text set taken over.
     private List<OcrT> LiveOcr(List<OcrT> lines) => SaveRequests.LiveOcr(store, lines);

@@ -70,7 +70,7 @@ public sealed partial class Interaction
                 return type switch
                 {
                     MarkupType.Highlight => NewMarkup(type, page, [dr.Start, dr.Cur], m => PrepareHighlight(m, dr)),
-                    MarkupType.Measure => NewMarkup(type, page, [dr.Start, dr.Cur], m => PrepareMeasure(m, dr)),
+                    MarkupType.Length => NewMarkup(type, page, [dr.Start, dr.Cur], m => PrepareMeasure(m, dr)),
                     MarkupType.Image => pendingImage is { } img
                         ? NewMarkup(type, page, ImagePts(dr.Pv, dr.Start, dr.Cur), m => PrepareImage(m, dr, img))
                         : null,
@@ -78,14 +78,14 @@ public sealed partial class Interaction
                         ? NewMarkup(type, page, CalloutPts(dr.Pv, dr.Start, dr.Cur), null)
                         : null,
                     // the cloud-text box is dragged out as a plain cloud in the cloud-text style
-                    MarkupType.CloudText => NewMarkup(MarkupType.Cloud, page, [dr.Start, dr.Cur],
-                        m => m.Style = StyleOf(MarkupType.CloudText).Clone()),
+                    MarkupType.CloudCallout => NewMarkup(MarkupType.Cloud, page, [dr.Start, dr.Cur],
+                        m => m.Style = StyleOf(MarkupType.CloudCallout).Clone()),
                     MarkupType.Stamp => NewMarkup(type, page, StampPts(dr.Pv, dr.Start, dr.Cur), m => m.Text = StampText),
                     _ => NewMarkup(type, page, [dr.Start, dr.Cur], null),
                 };
             }
             case CloudText ct:
-                return NewMarkup(MarkupType.CloudText, ct.Pv.Info.Index, CloudTextPts(ct.Pv, ct.Cloud, ct.Cur), null);
+                return NewMarkup(MarkupType.CloudCallout, ct.Pv.Info.Index, CloudTextPts(ct.Pv, ct.Cloud, ct.Cur), null);
             case Poly poly:
                 // The fixed vertices plus the live cursor as the last one.
                 return NewMarkup(TypeOf(Tool).Value, poly.Pv.Info.Index, [.. poly.Pts, poly.Cur], null);
@@ -273,17 +273,17 @@ public sealed partial class Interaction
         {
             switch (sn.Kind)
             {
-                case SnapKind.Square:
+                case SnapKind.End:
                     ctx.BeginFigure(new Point(p.X - r, p.Y - r), false);
                     ctx.LineTo(new Point(p.X + r, p.Y - r)); ctx.LineTo(new Point(p.X + r, p.Y + r));
                     ctx.LineTo(new Point(p.X - r, p.Y + r)); ctx.EndFigure(true);
                     break;
-                case SnapKind.Cross:
+                case SnapKind.Int:
                     // The cross is two open strokes, so neither closes into a shape.
                     ctx.BeginFigure(new Point(p.X - r, p.Y - r), false); ctx.LineTo(new Point(p.X + r, p.Y + r)); ctx.EndFigure(false);
                     ctx.BeginFigure(new Point(p.X - r, p.Y + r), false); ctx.LineTo(new Point(p.X + r, p.Y - r)); ctx.EndFigure(false);
                     break;
-                case SnapKind.Triangle:
+                case SnapKind.Mid:
                     ctx.BeginFigure(new Point(p.X, p.Y - r), false);
                     ctx.LineTo(new Point(p.X + r, p.Y + r * 0.8)); ctx.LineTo(new Point(p.X - r, p.Y + r * 0.8));
                     ctx.EndFigure(true);

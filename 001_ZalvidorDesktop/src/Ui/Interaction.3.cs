@@ -188,7 +188,7 @@ public sealed partial class Interaction
             return;
         }
         if (Tool == "image" && pendingImage == null) return;
-        s = new Draw(pv, d) { Cur = d, Mouse = d, Ink = type == MarkupType.Freehand ? new List<Pt> { d } : null };
+        s = new Draw(pv, d) { Cur = d, Mouse = d, Ink = type == MarkupType.Ink ? new List<Pt> { d } : null };
         host.Redraw(pv.Info.Index);
     }
 
@@ -246,7 +246,7 @@ public sealed partial class Interaction
         switch (s)
         {
             case Draw d:
-                if (GestureOf(Tool) == Gesture.Line)
+                if (GestureOf(Tool) == Gesture.TwoPoint)
                 {
                     d.Mouse = viewer.ToPage(d.Pv, at); d.Cur = LineEnd(d, at); host.Redraw(d.Pv.Info.Index);
                     // No live readout while calibrating.

@@ -110,7 +110,7 @@ public sealed partial class Interaction
         else if (was is TextMoving tm)
         {
             s = new Idle();
-            host.TextMove(tm.Pv.Info.Index, tm.Moved ? TextMovePhase.Apply : TextMovePhase.Cancel, new(0, 0));
+            host.TextMove(tm.Pv.Info.Index, tm.Moved ? TextMovePhase.End : TextMovePhase.Cancel, new(0, 0));
         }
         else if (was is TextSel ts) { s = new Idle(); host.TextDrag(ts.Pv.Info.Index, viewer.ToPage(ts.Pv, at), TextPhase.End, 0); }
         else if (was is BoxSel bs)
@@ -136,7 +136,7 @@ public sealed partial class Interaction
             if (!ct.Clicked) return;      // a mere pause between the end corners: keep waiting for the text point
             s = new Idle();
             host.Hint(Hints[Tool]);
-            Markup m = NewMarkup(MarkupType.CloudText, ct.Pv.Info.Index, CloudTextPts(ct.Pv, ct.Cloud, ct.Cur), null);
+            Markup m = NewMarkup(MarkupType.CloudCallout, ct.Pv.Info.Index, CloudTextPts(ct.Pv, ct.Cloud, ct.Cur), null);
             AddNew(m);
             host.Redraw(ct.Pv.Info.Index);
             host.EditText(m, true);
@@ -147,7 +147,7 @@ public sealed partial class Interaction
             bool committed = (D(d.Pv, d.Cur) - D(d.Pv, d.Start)).Length * Zoom >= 4;
             // Dynamic input exists for line tools only; on every other tool a click
             // simply ends the drag.
-            if (GestureOf(Tool) == Gesture.Line && !committed)
+            if (GestureOf(Tool) == Gesture.TwoPoint && !committed)
             {
                 d.Waiting = true;
                 host.Hint(Tool == "calibrate" ? "Click the end of the known dimension · Esc to cancel" : "Click the end point · or type a length (Tab: angle) and press Enter · Shift = 45° · Esc to cancel");
@@ -218,14 +218,14 @@ public sealed partial class Interaction
         {
             AddNew(NewMarkup(type, pg, StampPts(d.Pv, d.Start, d.Cur), mk => Fit(mk, 20, 12)));
         }
-        else if (type == MarkupType.Note && widthPx < 6)      // a click: a note standing where it was clicked
+        else if (type == MarkupType.Text && widthPx < 6)      // a click: a note standing where it was clicked
         {
             Markup m = NewMarkup(type, pg, [d.Start, Offset(d.Pv, d.Start, 160, 36)]);
             AddNew(m);
             host.EditText(m, true);
         }
         else if (widthPx < 4) return;             // too short a drag places nothing
-        else if (type == MarkupType.CloudText)
+        else if (type == MarkupType.CloudCallout)
         {
             // Two corners, then the text point.
             s = new CloudText(d.Pv, [d.Start, d.Cur]) { Cur = d.Cur };
@@ -241,7 +241,7 @@ public sealed partial class Interaction
         {
             Markup m = NewMarkup(type, pg, [d.Start, d.Cur]);
             AddNew(m);
-            if (type == MarkupType.Note) host.EditText(m, true);
+            if (type == MarkupType.Text) host.EditText(m, true);
             if (type == MarkupType.Link) host.EditLink(m, true);   // a new link needs a destination
             if (type == MarkupType.Viewport) host.EditViewport(m, true);   // a new viewport stands empty until a plan is linked
         }

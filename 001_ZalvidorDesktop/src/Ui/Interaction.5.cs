@@ -214,12 +214,12 @@ public sealed partial class Interaction
         // whole text is trimmed.
         var clean = string.Join("\n", text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n').Select(l => l.TrimEnd(' ', '\t'))).Trim();
         if (clean.Length > 5000) clean = clean[..5000];
-        var fs = StyleOf(MarkupType.TextBox).FontSize;
+        var fs = StyleOf(MarkupType.Text).FontSize;
         var lines = clean.Split('\n');
         // Rough estimate of the space the text needs at its font size.
         var w = lines.Max(l => l.Length) * fs * 0.55 + 8;
         var h = lines.Length * fs * 1.15 + 6;
-        store.Add(NewMarkup(MarkupType.TextBox, pv.Info.Index, [Offset(pv, c, 0, 0), Offset(pv, c, w, h)], m => m.Text = clean));
+        store.Add(NewMarkup(MarkupType.Text, pv.Info.Index, [Offset(pv, c, 0, 0), Offset(pv, c, w, h)], m => m.Text = clean));
         host.Hint("Text pasted as a text box · double-click it to change it");
     }
 
@@ -285,7 +285,7 @@ public sealed partial class Interaction
             // box. For example, "a:1" gives point 3.
             if (part.StartsWith("a:", StringComparison.Ordinal)) { var i = int.Parse(part[2..]); return [i == 0 ? 0 : i + 2]; }
         }
-        if (m.Type == MarkupType.CloudPlus)
+        if (m.Type == MarkupType.CloudCallout)
         {
             if (part == "cloud") return [0, 1];
             if (part == "box") return [2, 3];

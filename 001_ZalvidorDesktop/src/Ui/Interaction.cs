@@ -57,7 +57,7 @@ public sealed partial class Interaction
     public static MarkupType? TypeOf(string tool) => TypeOfTool.TryGetValue(tool, out var type) ? type : null;
 
     /// <summary>The markup type a tool draws; calibration draws a plain length line.</summary>
-    private static MarkupType? DrawType(string tool) => tool == "calibrate" ? MarkupType.Distance : TypeOf(tool);
+    private static MarkupType? DrawType(string tool) => tool == "calibrate" ? MarkupType.Length : TypeOf(tool);
 
     private static Gesture? GestureOf(string tool) => DrawType(tool) is { } type ? Kinds.Of(type).Gesture : null;
 
@@ -233,7 +233,7 @@ public sealed partial class Interaction
             // the nearest one; otherwise the host's geometry snap gets that lock as its guide
             // line.
             if (lines.Count >= 2 && Crossing(lines[0], lines[1]) is { } x && (x - lines[0].To).Length <= tol)
-                snap = new(x, SnapKind.AngularCrossing, null);     // one vertex both ways
+                snap = new(x, SnapKind.Int, null);     // one vertex both ways
             else
                 snap = host.Snap(pv.Info.Index, raw, tol, exclude, lines.Count > 0 ? lines[0] : null);
         }
@@ -255,7 +255,7 @@ public sealed partial class Interaction
             if (m.Points.Count != 2) return [];
             return [m.Points[1 - int.Parse(parts[1])]];     // the other end of the selected segment
         }
-        if (g != Gesture.Closed) return [];
+        if (g != Gesture.Poly) return [];
         // A cutout reference is honoured only when its index is in range; its vertex index then
         // sits in parts[2].
         var hole = parts[0] == "c" && m.Cutouts is not null && int.Parse(parts[1]) < m.Cutouts.Count

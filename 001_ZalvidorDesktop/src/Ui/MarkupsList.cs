@@ -82,7 +82,7 @@ public sealed class MarkupsList : DockPanel {
         // Only a plain click or key reveals, and it uses the first selected row. The view goes to
         // the bounding box of all of the markup's points.
         if (list.SelectedItem is Row row && !listMods.HasFlag(KeyModifiers.Shift) && !ctrl)
-            w.View.Reveal(row.M.Page, Markups.Bbox(Markups.AllPoints(row.M)));
+            w.View.Reveal(row.M.Page, Model.Markups.Bbox(Model.Markups.AllPoints(row.M)));
     }
 
     /// <summary>Headless-test seam: the panel's selection and filter, not just the model.</summary>
@@ -106,7 +106,7 @@ public sealed class MarkupsList : DockPanel {
         string q = (filter.Text ?? "").Trim().ToLowerInvariant();
         // rows sort by page, then by creation time
         var rows = Store.Markups.Where(Store.IsVisible).Select(m => new Row(m,
-            Measure.MeasurementOf(m, Store.ScaleOf(m)), Store.IsLocked(m), w.MarkedText(m)))
+            Model.Measure.MeasurementOf(m, Store.ScaleOf(m)), Store.IsLocked(m), w.MarkedText(m)))
             .Where(r => q.Length == 0 || string.Join(" ", new[] {
                 r.M.Seq ?? "", r.M.Subject, r.M.Comment, r.M.Text, r.M.Author, r.Measurement, r.Marked,
                 r.M.Status?.ToString() ?? "", r.M.Layer ?? ""}
@@ -154,8 +154,8 @@ public sealed class MarkupsList : DockPanel {
         // hidden sets, not from the buttons.
         typeChips.Children.Clear(); authorChips.Children.Clear();
         foreach (var t in Store.Markups.Select(m => m.Type).Distinct().OrderBy(
-                t => Markups.DefaultSubject(t), StringComparer.CurrentCulture))
-            typeChips.Children.Add(Chip(Markups.DefaultSubject(t), !Store.HiddenTypes.Contains(t),
+                t => Model.Markups.DefaultSubject(t), StringComparer.CurrentCulture))
+            typeChips.Children.Add(Chip(Model.Markups.DefaultSubject(t), !Store.HiddenTypes.Contains(t),
                 on => { if (on) Store.HiddenTypes.Remove(t); else Store.HiddenTypes.Add(t); }));
         // An empty author is labelled "(no author)", but the hidden-set entry stays the empty
         // string.

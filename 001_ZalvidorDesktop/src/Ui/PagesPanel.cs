@@ -683,7 +683,7 @@ public sealed class PagesPanel : DockPanel
         var p = page ?? w.View.CurrentPage();
         // Page indices past the end are ignored.
         if (p >= Store.Pages.Count) return;
-        var b = new Bookmark(Markups.NewId(), $"Page {p + 1}", Store.Pages[p].Uid, []);
+        var b = new Bookmark(Model.Markups.NewId(), $"Page {p + 1}", Store.Pages[p].Uid, []);
         EditTree((t, find) =>
         {
             // The new bookmark becomes the next sibling of the selected one, at its level. If

@@ -42,11 +42,10 @@ public static partial class ToolChest
     // the markup kinds the chest keeps
     static readonly HashSet<MarkupType> ChestTypes = new()
     {
-        MarkupType.Area, MarkupType.Line, MarkupType.PolyLine, MarkupType.Polygon, MarkupType.Cloud,
-        MarkupType.Pen, MarkupType.Ellipse, MarkupType.Label, MarkupType.Rectangle, MarkupType.FreeText,
-        MarkupType.Callout, MarkupType.Arrow, MarkupType.Dimension, MarkupType.Radius, MarkupType.Angle,
-        MarkupType.Text, MarkupType.Distance, MarkupType.Length, MarkupType.Area2, MarkupType.Arc3, MarkupType.Perimeter,
-        MarkupType.Redaction, MarkupType.Laser
+        MarkupType.Area, MarkupType.Line, MarkupType.Polyline, MarkupType.Polygon, MarkupType.Cloud,
+        MarkupType.Ink, MarkupType.Ellipse, MarkupType.Stamp, MarkupType.Rect, MarkupType.Text,
+        MarkupType.Callout, MarkupType.Arrow, MarkupType.Span, MarkupType.Radius, MarkupType.Angle,
+        MarkupType.Text, MarkupType.Length, MarkupType.Perimeter
     };
 
     public static List<ToolPreset> Tools { get; private set; } = Load();

@@ -555,8 +555,8 @@ public sealed partial class PropertiesPanel : ScrollViewer
     /// is left out of sequences too.
     /// </summary>
     private static readonly HashSet<MarkupType> SeqTypes = Enum.GetValues<MarkupType>().Where(t =>
-        t is not ((>= MarkupType.Highlight and <= MarkupType.StrikeOut)
-            or (>= MarkupType.Mark and <= MarkupType.ImportedGroup))).ToHashSet();
+        t is not ((>= MarkupType.Highlight and <= MarkupType.Strikeout)
+            or (>= MarkupType.Count and <= MarkupType.Table))).ToHashSet();
 
     /// <summary>
     /// Loaded once per process and shared by every panel. A parse error leaves an empty map, so
@@ -802,8 +802,8 @@ public sealed partial class PropertiesPanel : ScrollViewer
         var types = TargetTypes();
         var infos = types.Select(t => t == null ? null : Model.Markups.Info(t.Value)).ToList();
         var allText = infos.All(i => i?.TextBox == true);
-        var allBorder = infos.All(i => i?.Border == BorderKind.Border);
-        var allStrokeBorder = infos.All(i => i?.StrokeIsBorder == true && i.Border == BorderKind.Border);
+        var allBorder = infos.All(i => i?.Border == BorderKind.Optional);
+        var allStrokeBorder = infos.All(i => i?.StrokeIsBorder == true && i.Border == BorderKind.Optional);
         var anyStrokeBorder = infos.All(i => i?.StrokeIsBorder == true);
 
         Show(rowText, allText);
@@ -828,7 +828,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         Show(rowWidth, !allOpacityOnly);
         Show(rowFill, !allOpacityOnly);
         Show(rowFillOp, types.All(t => t != null && Model.Markups.FillOpacityTypes.Contains(t.Value)));
-        var allCloud = types.All(t => t.GetValueOrDefault() == MarkupType.CloudPlus);
+        var allCloud = types.All(t => t.GetValueOrDefault() == MarkupType.CloudCallout);
         Show(rowBoxFill, allCloud);
         Show(rowBoxOp, allCloud);
         lblFill.Text = allCloud ? "Cloud fill" : "Fill";
@@ -862,7 +862,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         }
 
         Show(rowFont, !allOpacityOnly && !allStamp);
-        lblFont.Text = types.All(t => t.GetValueOrDefault() == MarkupType.Mark) ? "Mark size" : "Font size";
+        lblFont.Text = types.All(t => t.GetValueOrDefault() == MarkupType.Count) ? "Mark size" : "Font size";
         lblStroke.Text = anyStrokeBorder ? "Border colour" : "Colour";
         lblWidth.Text = anyStrokeBorder ? "Border width" : "Line width";
         lblDash.Text = allText ? "Border style" : "Line style";
@@ -1028,13 +1028,13 @@ public sealed partial class PropertiesPanel : ScrollViewer
             // The stored depth is divided by MPer of the display unit and rounded to six places.
             // Zero or none shows empty (None). The commit multiplies by the same factor, so the
             // two must stay inverse.
-            SetText(pDepth, sel.Depth is { } d && d != 0 ? Math.Round(d / Measure.MPer(unit), 6).Js() : "");
+            SetText(pDepth, sel.Depth is { } d && d != 0 ? Math.Round(d / Model.Measure.MPer(unit), 6).Js() : "");
             pDepth.IsEnabled = !Store.IsLocked(sel);
             btnRemoveCutout.IsEnabled = sel.Cutouts is { Count: > 0 } && !Store.IsLocked(sel);
             btnAddCutout.IsEnabled = !Store.IsLocked(sel);
         }
 
-        var bits = Measure.MeasurementOf(sel, Store.ScaleOf(sel));
+        var bits = Model.Measure.MeasurementOf(sel, Store.ScaleOf(sel));
         var inl = new Avalonia.Controls.Documents.InlineCollection();
         if (bits.Length > 0) { inl.Add(new Avalonia.Controls.Documents.Run(bits) { FontWeight = FontWeight.Bold }); inl.Add(new Avalonia.Controls.Documents.LineBreak()); }
         // Times are parsed as round-trip values and shown in local time. An unparseable time is
@@ -1057,7 +1057,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         meta.Inlines = inl;   // the measurement readout is bold
     }
 
-    private static LengthUnit DepthUnit(PageScale s) => s.Unit is LengthUnit.Unlinked ? LengthUnit.PaperMillimetre : s.Unit;
+    private static LengthUnit DepthUnit(PageScale s) => s.Unit is LengthUnit.FtIn ? LengthUnit.In : s.Unit;
 
     private void RenderReplies(Markup m)
     {
@@ -1226,7 +1226,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         }, final: true);
         pBorder.Click += (_, _) => EditStyle((s, type, _) =>
         {
-            if (Model.Markups.Info(type).Border != BorderKind.Border)
+            if (Model.Markups.Info(type).Border != BorderKind.Optional)
             {
                 return;
             }
@@ -1298,14 +1298,14 @@ public sealed partial class PropertiesPanel : ScrollViewer
         }, oFillOp, Pct);
         pBoxFill.Changed += v => EditStyle((s, type, _) =>
         {
-            if (type == MarkupType.CloudPlus)
+            if (type == MarkupType.CloudCallout)
             {
                 s.BoxFill = v.Length > 0 ? v : null;
             }
         }, final: true);
         BindSlider(pBoxOp, (s, type, _) =>
         {
-            if (type == MarkupType.CloudPlus)
+            if (type == MarkupType.CloudCallout)
             {
                 s.BoxOpacity = pBoxOp.Value < 1 ? pBoxOp.Value : null;
             }
@@ -1363,10 +1363,10 @@ public sealed partial class PropertiesPanel : ScrollViewer
                     ends[i] = val;
                     // An arrow with arrowheads at both ends becomes a double
                     // arrow, and back; a default subject follows the type.
-                    if (m != null && type is MarkupType.Arrow or MarkupType.DoubleArrow)
+                    if (m != null && type is MarkupType.Arrow or MarkupType.Arrow2)
                     {
                         var newType = Model.Markups.ArrowEnds.Contains(ends[0]) && Model.Markups.ArrowEnds.Contains(ends[1])
-                            ? MarkupType.DoubleArrow : MarkupType.Arrow;
+                            ? MarkupType.Arrow2 : MarkupType.Arrow;
                         if (newType != type)
                         {
                             if (m.Subject == Model.Markups.DefaultSubject(type))
@@ -1625,7 +1625,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
 
             // An empty, zero, negative or infinite entry clears the depth. An unchanged value
             // makes no history edit.
-            double? depth = pDepth.Number is { } dd && double.IsFinite(dd) && dd > 0 ? dd * Measure.MPer(DepthUnit(Store.ScaleOf(m)))
+            double? depth = pDepth.Number is { } dd && double.IsFinite(dd) && dd > 0 ? dd * Model.Measure.MPer(DepthUnit(Store.ScaleOf(m)))
                 : null;
             if (depth == m.Depth)
             {

@@ -1023,8 +1023,8 @@ public sealed class Review: ITablePointer
 		// 99.50 %".
 		var scale = a.S == 1 ? "" : ", scaled " + (a.S * 100).ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + " %";
 		if (a.Method == AlignMethod.None) return "not lined up (compared as placed)";
-		if (a.Method == AlignMethod.Place || (moved == 0 && a.S == 1)) return "lines up as placed" + scale;
-		return $"lined up by {(a.Method == AlignMethod.Ink ? "line work" : a.Method == AlignMethod.Manual ? "hand" : "the drawing")}"
+		if (a.Method == AlignMethod.Placed || (moved == 0 && a.S == 1)) return "lines up as placed" + scale;
+		return $"lined up by {(a.Method == AlignMethod.Lines ? "line work" : a.Method == AlignMethod.Given ? "hand" : "the drawing")}"
 			+ $": moved {moved.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)} pt{scale}";
 	}
 

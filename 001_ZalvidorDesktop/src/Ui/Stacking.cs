@@ -136,7 +136,7 @@ public static class Stacking
     /// stroke width, at least 1.</summary>
     private static Box StackBox(Markup m)
     {
-        var b = Markups.Bbox(Markups.AllPoints(m));
+        var b = Model.Markups.Bbox(Model.Markups.AllPoints(m));
         // At least 1 so thin strokes still meet neighbours. A width of 3 grows the box by 3 on
         // every side.
         var pad = Math.Max(m.Style.Width, 1);

@@ -333,29 +333,29 @@ public sealed class TableEditor : ITablePointer
         Change(t => TableKind.UnmergeRange(t, g));
         return;
       case "row-above":
-        Change(t => TableKind.InsertLine(t, Axis.H, g.R0));
+        Change(t => TableKind.InsertLine(t, Axis.Row, g.R0));
         Select(g.R0, g.C0);
         return;
       case "row-below":
-        Change(t => TableKind.InsertLine(t, Axis.H, g.R1 + 1));
+        Change(t => TableKind.InsertLine(t, Axis.Row, g.R1 + 1));
         Select(g.R1 + 1, g.C0);
         return;
       case "col-left":
-        Change(t => TableKind.InsertLine(t, Axis.V, g.C0));
+        Change(t => TableKind.InsertLine(t, Axis.Col, g.C0));
         Select(g.R0, g.C0);
         return;
       case "col-right":
-        Change(t => TableKind.InsertLine(t, Axis.V, g.C1 + 1));
+        Change(t => TableKind.InsertLine(t, Axis.Col, g.C1 + 1));
         Select(g.R0, g.C1 + 1);
         return;
       case "del-rows":
-        Change(t => TableKind.DeleteLines(t, Axis.H, g.R0, g.R1));
+        Change(t => TableKind.DeleteLines(t, Axis.Row, g.R0, g.R1));
         // Stay on R0 unless it now lies past the end. For example, with 5 rows, deleting rows 3–4
         // leaves the last index at 5-2-1 = 2, so row 2 is selected.
         Select(Math.Min(g.R0, rows - (g.R1 - g.R0 + 1) - 1), g.C0);
         return;
       case "del-cols":
-        Change(t => TableKind.DeleteLines(t, Axis.V, g.C0, g.C1));
+        Change(t => TableKind.DeleteLines(t, Axis.Col, g.C0, g.C1));
         Select(g.R0, Math.Min(g.C0, cols - (g.C1 - g.C0 + 1) - 1));
         return;
       case "clear":
@@ -667,7 +667,7 @@ public sealed class TableEditor : ITablePointer
           c = t.Cols - 1;
           break;
         }
-        Change(x => TableKind.InsertLine(x, Axis.H, x.Rows));
+        Change(x => TableKind.InsertLine(x, Axis.Row, x.Rows));
         t = Markup()!.Table!;
         c = 0;
         break;
@@ -712,9 +712,9 @@ public sealed class TableEditor : ITablePointer
       // At a crossing the vertical line wins, because the horizontal loop only fills an empty
       // edge.
       for (int i = 1; i < f.Xs.Length - 1; i++)
-        if (Math.Abs(x - f.Xs[i]) <= slop) edge = (Axis.V, i - 1);
+        if (Math.Abs(x - f.Xs[i]) <= slop) edge = (Axis.Col, i - 1);
       for (int i = 1; i < f.Ys.Length - 1; i++)
-        if (edge is null && Math.Abs(y - f.Ys[i]) <= slop) edge = (Axis.H, i - 1);
+        if (edge is null && Math.Abs(y - f.Ys[i]) <= slop) edge = (Axis.Row, i - 1);
     }
     return new HitInfo(m, p, cell, edge, x, y);
   }
@@ -739,7 +739,7 @@ public sealed class TableEditor : ITablePointer
     // The pointer's fraction of the way from line i to line i+2. Grid line i sits at Xs[i+1], and
     // its neighbours are Xs[i] and Xs[i+2]. For example, Xs = 0, 40, 100 with the pointer at 70
     // gives share 0.7. The Y form is the same ratio with both signs flipped.
-    double share = kind == Axis.V
+    double share = kind == Axis.Col
       ? (h.X - f.Xs[i]) / (f.Xs[i + 2] - f.Xs[i])
       : (f.Ys[i] - h.Y) / (f.Ys[i] - f.Ys[i + 2]);
     // Moves go straight to the store with false rather than through Change. The press has already
@@ -792,7 +792,7 @@ public sealed class TableEditor : ITablePointer
     {
       if (editing is not null) Commit();
       store.Checkpoint();
-      drag = (edge.Kind == Axis.H ? "row" : "col", edge.I);
+      drag = (edge.Kind == Axis.Row ? "row" : "col", edge.I);
       return true;
     }
     (int R, int C) cell = h.Cell!.Value;
@@ -831,7 +831,7 @@ public sealed class TableEditor : ITablePointer
       // here is cleared.
       if (!leftDown && GridLineAt(at) is var line && line is not null)
       {
-        viewer.Viewport.Cursor = line.Value.Edge.Kind == Axis.V ? SizeWE : SizeNS;
+        viewer.Viewport.Cursor = line.Value.Edge.Kind == Axis.Col ? SizeWE : SizeNS;
         cursorSet = true;
         return true;
       }
@@ -845,7 +845,7 @@ public sealed class TableEditor : ITablePointer
     HitInfo? h = Hit(at);
     if (drag is not { } d)
     {
-      viewer.Viewport.Cursor = h?.Edge is { } edge ? edge.Kind == Axis.V ? SizeWE : SizeNS :
+      viewer.Viewport.Cursor = h?.Edge is { } edge ? edge.Kind == Axis.Col ? SizeWE : SizeNS :
         h?.Cell is not null ? Cross : null;
       return h is not null;
     }
@@ -856,7 +856,7 @@ public sealed class TableEditor : ITablePointer
       if (h.Cell is { } c) Select(c.R, c.C, true);
       return true;
     }
-    ResizeTo(h, d.Type == "col" ? Axis.V : Axis.H, d.I);
+    ResizeTo(h, d.Type == "col" ? Axis.Col : Axis.Row, d.I);
     return true;
   }
 
@@ -979,8 +979,8 @@ public sealed class TableEditor : ITablePointer
     Change(t =>
     {
       TableData x = t;
-      while (x.Rows < Math.Min(100, r0 + rows.Count)) x = TableKind.InsertLine(x, Axis.H, x.Rows);
-      while (x.Cols < Math.Min(30, c0 + rows.Max(l => l.Length))) x = TableKind.InsertLine(x, Axis.V, x.Cols);
+      while (x.Rows < Math.Min(100, r0 + rows.Count)) x = TableKind.InsertLine(x, Axis.Row, x.Rows);
+      while (x.Cols < Math.Min(30, c0 + rows.Max(l => l.Length))) x = TableKind.InsertLine(x, Axis.Col, x.Cols);
       // When no line was inserted, x is still the store's own table. Writing into it directly
       // would make Change compare the object with itself, see no difference and drop the paste.
       x = x.Clone();
@@ -1026,6 +1026,6 @@ public sealed class TableEditor : ITablePointer
   {
     if (Markup() is null) return;
     // Scripts move edges through Change, unlike the drag path.
-    Change(t => TableKind.MoveEdge(t, kind == "col" ? Axis.V : Axis.H, i, share, 0.02));
+    Change(t => TableKind.MoveEdge(t, kind == "col" ? Axis.Col : Axis.Row, i, share, 0.02));
   }
 }

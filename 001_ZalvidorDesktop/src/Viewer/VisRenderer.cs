@@ -245,7 +245,7 @@ public static class VisRenderer
         ft.MaxTextHeight = Math.Max(1, b.H - 2 * b.PadY + s.FontSize * 0.5);
         ft.Trimming = TextTrimming.None;
         ft.LineHeight = s.FontSize * Zalvidor.Markups.TextBoxes.LineHeightOf(s);
-        ft.TextAlignment = s.Align switch { Zalvidor.Model.TextAlign.Centre => TextAlignment.Center, Zalvidor.Model.TextAlign.Right => TextAlignment.Right, _ => TextAlignment.Left };
+        ft.TextAlignment = s.Align switch { Zalvidor.Model.TextAlign.Center => TextAlignment.Center, Zalvidor.Model.TextAlign.Right => TextAlignment.Right, _ => TextAlignment.Left };
         using var _2 = dc.PushClip(frame);
         dc.DrawText(ft, new Point(b.X + b.PadX, b.Y + b.PadY));
     }

@@ -448,5 +448,5 @@ public static partial class Measure
 
     // Culture-invariant number text: whole numbers without a decimal point or exponent,
     // anything else in round-trip form.
-    public static string Js(double v) => v == Math.Floor(v) && Math.Abs(v) < 1e21 ? ((long)v).ToString(Inv) : v.ToString("R", Inv);
+    public static string Js(this double v) => v == Math.Floor(v) && Math.Abs(v) < 1e21 ? ((long)v).ToString(Inv) : v.ToString("R", Inv);
 }
