@@ -181,7 +181,7 @@ public partial class MainWindow : Window, IInteractionHost
     async Task<string> SendToPrinter(byte[] pdf, string title)
     {
         // Windows prints from the bytes; the other systems are handed a file, written first.
-        if (OperatingSystem.IsWindows()) return await PrintWindows(pdf, title);
+        if (OperatingSystem.IsWindows()) return await PrintPdf(pdf, title);
         var path = PrintFile(title);
         await System.IO.File.WriteAllBytesAsync(path, pdf);
         if (OperatingSystem.IsMacOS()) return await PrintMac(path);

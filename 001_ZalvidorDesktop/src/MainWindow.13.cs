@@ -369,7 +369,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
                 Model.Measure.MeasurementOf(m, store.ScaleOf(m)), m.Text,
                 m.Comment, m.Author, m.Created, m.Modified, m.Style.Stroke, m.Status?.ToString() ?? "",
                 m.StatusBy ?? "", m.Locked == true ? "yes" : "", m.Layer ?? "", RepliesText(m),
-            }.Select(Csv)));
+            }.Select(Tok)));
         // Rows end in CRLF, header row first.
         return string.Join("\r\n", new[] { string.Join(",", headers) }.Concat(rows));
     }

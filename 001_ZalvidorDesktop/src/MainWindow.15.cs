@@ -281,7 +281,7 @@ public partial class MainWindow : Window, IInteractionHost
             Sep();
             if (allLocked) Item("Unlock", () => store.Lock(sel.Select(x => x.Id), false));
             else Item("Lock", () => store.Lock(sel.Select(x => x.Id), true));
-            Item("Properties…", () => SelectSide("props"));
+            Item("Properties…", () => ScriptSide("props"));
             Item("Deselect", () => { store.Deselect(); tools.CommitTransform(); store.Redraw(); }, "Esc");
         }
         else
@@ -294,8 +294,8 @@ public partial class MainWindow : Window, IInteractionHost
                 Notice($"{onPage.Count} markup{(onPage.Count == 1 ? "" : "s")} selected");
             }, null, onPage.Count == 0);
             Sep();
-            Item("Select", () => Tool("select"), "V");
-            Item("Hand", () => Tool("hand"), "H");
+            Item("Select", () => tools.SetTool("select"), "V");
+            Item("Hand", () => tools.SetTool("pan"), "H");
             Sep();
             Item("Zoom in", () => viewer.ZoomIn(), "+");
             Item("Zoom out", () => viewer.ZoomOut(), "−");

@@ -324,7 +324,7 @@ public partial class MainWindow : Window, IInteractionHost
                 grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
                 var label = new TextBlock
                 {
-                    Text = $"{SheetLabel(mine[i], pages[i])} (page {pages[i] + 1})", VerticalAlignment = VerticalAlignment.Center,
+                    Text = $"{SheetName(mine[i], pages[i])} (page {pages[i] + 1})", VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 1, 10, 1),
                 };
                 var drop = opts.Named($"p{i}", new ComboBox
@@ -333,7 +333,7 @@ public partial class MainWindow : Window, IInteractionHost
                     Items = { new ComboBoxItem { Content = "New sheet", Tag = "" } },
                 });
                 for (var j = 0; j < theirs.Count; j++)
-                    drop.Items.Add(new ComboBoxItem { Content = SheetLabel(earlier[j], j), Tag = j.ToString() });
+                    drop.Items.Add(new ComboBoxItem { Content = SheetName(earlier[j], j), Tag = j.ToString() });
                 // Item 0 is "New sheet", so earlier page j sits at item j + 1.
                 drop.SelectedIndex = pairs[i] is { } at ? at + 1 : 0;
                 Grid.SetRow(label, i);
@@ -352,7 +352,7 @@ public partial class MainWindow : Window, IInteractionHost
 
         // An earlier page that no sheet chose becomes an extra. A page chosen twice counts once.
         var used = pairs.OfType<int>().ToHashSet();
-        var plans = pages.Select((_, i) => new SheetPlan(pairs[i], pairs[i] is { } j ? SheetLabel(earlier[j], j) : "")).ToList();
+        var plans = pages.Select((_, i) => new SheetPlan(pairs[i], pairs[i] is { } j ? SheetName(earlier[j], j) : "")).ToList();
         var brought = Enumerable.Range(0, theirs.Count).Where(j => !used.Contains(j))
             .Select(j => new EarlierPage(earlier[j].Src, earlier[j].Index, earlier[j].Rotate, theirs[j])).ToList();
         return (plans, brought);

@@ -395,7 +395,7 @@ public partial class MainWindow : Window, IInteractionHost
             if (e.Key != Key.Enter) return; owner.SetAuthor(authorBox.Text ?? ""); menu.Close();
         }
         internal Task ExportMarkups() { return owner.ExportMarkups(null, false); }
-        internal Task ImportMarkups() { return owner.ImportMarkups(); }
+        internal Task ImportMarkups() { return owner.ImportMarkupsAsync(null); }
         internal Task ExportMarkupsFlagged() { return owner.ExportMarkups(null, true); }
     }
     private sealed class RecentFile

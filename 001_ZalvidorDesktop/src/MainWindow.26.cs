@@ -432,20 +432,20 @@ public partial class MainWindow : Window, IInteractionHost
         /// columns.
         /// </summary>
         internal IEnumerable<Grid> Totals(double[] cols, List<Markup> l) =>
-            owner.TotalsOf(l).Where(t => t.Item3.HasValue).Select(t => TableRow(cols, null, new[]
+            owner.TotalsOf(l).Where(t => t.Item3.HasValue).Select(t => Table(cols, null, new[]
             {
-                TableCell($"Total {t.Item1} ({t.Item2})", false, true, 2),
-                TableCell(FmtQty(t.Item3!.Value, t.Item4) + " " + t.Item4, true, true, 1),
-                TableCell("", false, false, 4)
+                Cell($"Total {t.Item1} ({t.Item2})", false, true, 2),
+                Cell(FmtQty(t.Item3!.Value, t.Item4) + " " + t.Item4, true, true, 1),
+                Cell("", false, false, 4)
             }));
 
         internal IEnumerable<Control> Rows(List<Markup> l)
         {
-            yield return TableRow(tableCols, new SolidColorBrush(Color.FromRgb(238, 241, 245), 1), new[]
+            yield return Table(tableCols, new SolidColorBrush(Color.FromRgb(238, 241, 245), 1), new[]
             {
-                TableCell("Page", false, true, 1), TableCell("Subject", false, true, 1), TableCell("Measurement", true, true, 1),
-                TableCell("Comment / text", false, true, 1), TableCell("Author", false, true, 1), TableCell("Status", false, true, 1),
-                TableCell("Layer", false, true, 1)
+                Cell("Page", false, true, 1), Cell("Subject", false, true, 1), Cell("Measurement", true, true, 1),
+                Cell("Comment / text", false, true, 1), Cell("Author", false, true, 1), Cell("Status", false, true, 1),
+                Cell("Layer", false, true, 1)
             });
             foreach (var c in l)
             {
@@ -454,15 +454,15 @@ public partial class MainWindow : Window, IInteractionHost
                 string text = string.Join("\n", new[] { c.Text, c.Comment }
                     .Concat((c.Replies ?? new List<Reply>()).Select(r => "↳ " + r.Author + ": " + r.Text))
                     .Where(x => x.Trim().Length > 0));
-                yield return TableRow(tableCols, null, new[]
+                yield return Table(tableCols, null, new[]
                 {
-                    TableCell((c.Page + 1).ToString(Inv), false, false, 1),
-                    TableCell(c.Subject, false, false, 1),
-                    TableCell(Zalvidor.Model.Measure.MeasurementOf(c, owner.store.ScaleOf(c)), true, false, 1),
-                    TableCell(text, false, false, 1),
-                    TableCell(c.Author, false, false, 1),
-                    TableCell(c.Status?.ToString() ?? "", false, false, 1),
-                    TableCell(c.Layer ?? "", false, false, 1)
+                    Cell((c.Page + 1).ToString(Inv), false, false, 1),
+                    Cell(c.Subject, false, false, 1),
+                    Cell(Zalvidor.Model.Measure.MeasurementOf(c, owner.store.ScaleOf(c)), true, false, 1),
+                    Cell(text, false, false, 1),
+                    Cell(c.Author, false, false, 1),
+                    Cell(c.Status?.ToString() ?? "", false, false, 1),
+                    Cell(c.Layer ?? "", false, false, 1)
                 });
             }
             foreach (var total in Totals(tableCols, l))
@@ -475,11 +475,11 @@ public partial class MainWindow : Window, IInteractionHost
         public double[] cols;
 
         internal Grid Row((string, int, double?, string) t) =>
-            TableRow(cols, null, new[]
+            Table(cols, null, new[]
             {
-                TableCell($"Total {t.Item1} ({t.Item2})", false, true, 2),
-                TableCell(FmtQty(t.Item3!.Value, t.Item4) + " " + t.Item4, true, true, 1),
-                TableCell("", false, false, 4)
+                Cell($"Total {t.Item1} ({t.Item2})", false, true, 2),
+                Cell(FmtQty(t.Item3!.Value, t.Item4) + " " + t.Item4, true, true, 1),
+                Cell("", false, false, 4)
             });
     }
 

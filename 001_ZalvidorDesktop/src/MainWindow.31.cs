@@ -15,7 +15,7 @@ namespace Zalvidor.Desktop;
 
 public partial class MainWindow : Window, IInteractionHost
 {
-	private async Task NameWithOcr(IReadOnlyList<int> ix)
+	internal async Task NameWithOcr(IReadOnlyList<int> ix)
 	{
 		var doc = shown;
 		if (doc == null) { Notice("Open a PDF first"); return; }

@@ -91,7 +91,7 @@ public partial class MainWindow
         if (dlg.ShowDialog() != true) return;
 
         // "excel" is the fallback when no other format is checked. These strings are what
-        // ReqExport receives.
+        // ExportOfficeAsync receives.
         var fmt = (pics.IsChecked == true ? "pictures"
                 : word.IsChecked == true ? (editable.IsChecked == true ? "word-editable" : "word")
                 : ppt.IsChecked == true ? "powerpoint" : "excel");
@@ -120,7 +120,7 @@ public partial class MainWindow
 
     public async Task ExportTo(string fmt, IReadOnlyList<int> pages, bool withMarkups, double dpi, bool png, string to)
     {
-        await ReqExport(fmt, to, pages, withMarkups, dpi, png);
+        await ExportOfficeAsync(pages, to, dpi, fmt, png, withMarkups);
         engine.Status = "Exported to " + to;
     }
 
@@ -153,7 +153,7 @@ public partial class MainWindow
 
     public async Task FlattenTo(IReadOnlyList<int> pages, bool shownOnly, string to)
     {
-        await ReqFlatten(to, pages, shownOnly);
+        await FlattenAsync(pages, to, shownOnly);
         engine.Status = "Saved a copy with the markups burnt in: " + to;
     }
 

@@ -544,7 +544,7 @@ public sealed class PagesPanel : DockPanel
             case "rename": w.RenamePages(t); break;
             case "clear-names": w.ClearNames(t); break;
             case "bookmarks-names": w.BookmarksFromNames(t); break;
-            case "name-region": w.NamePagesFromRegion(t); break;
+            case "name-region": _ = w.NameWithOcr(t); break;
         }
     }
 

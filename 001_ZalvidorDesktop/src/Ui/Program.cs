@@ -173,13 +173,13 @@ public sealed class ToolChestPanel : DockPanel
         Margin = new Avalonia.Thickness(10, 8, 10, 8);
 
         var head = new StackPanel { Margin = new Avalonia.Thickness(0, 8, 0, 0) };
-        head.Children.Add(Button("Add selected markups", "Save the selected markups' tools and formats").Also(b => b.Click += (_, _) =>
+        head.Children.Add(Button("Add selected markups", "Save the selected markups' tools and formats").Do(b => b.Click += (_, _) =>
         {
             if (w.Store.Selection.Count > 0) AddSelection();
             else w.Notice("Select markups first, then add them");
         }));
         var io = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Avalonia.Thickness(0, 6, 0, 0) };
-        var export = Button("Export…", "").Also(b => b.Margin = new(0, 0, 6, 0));
+        var export = Button("Export…", "").Do(b => b.Margin = new(0, 0, 6, 0));
         var import = Button("Import…", "");
         export.Click += (_, _) => Export();
         import.Click += (_, _) => Import();
@@ -193,7 +193,7 @@ public sealed class ToolChestPanel : DockPanel
         Children.Add(new ScrollViewer { Content = list, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto });
     }
 
-    static Button Button(string text, string tip) => new Button { Content = text, HorizontalAlignment = HorizontalAlignment.Left }.Cls("secondary").Also(b =>
+    static Button Button(string text, string tip) => new Button { Content = text, HorizontalAlignment = HorizontalAlignment.Left }.Cls("secondary").Do(b =>
     {
         if (tip.Length > 0) b.Tip(tip);
     });
