@@ -171,7 +171,7 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     internal static IControlTemplate SideTabTemplate() =>
-        new FuncControlTemplate<RadioButton>(SideTabTree);
+        new FuncControlTemplate<RadioButton>(new Selectors().BuildTab);
 
     void ShowSideTab(string id)
     {
@@ -239,11 +239,11 @@ public partial class MainWindow : Window, IInteractionHost
         var hit = tools.Tool == "select" ? tools.MarkupUnder(at) : null;
         // A markup already in the selection is not reselected, so right-clicking one member of a
         // multi-selection keeps the rest.
-        if (hit is { } pick && !store.IsSelected(pick.m.Id)) store.Select(pick.m.Id);
+        if (hit is { } pick && !store.IsSelected(pick.M.Id)) store.Select(pick.M.Id);
         // A callout arrow's part under the press picks that arrow.
-        if (hit is { } lit && lit.m is { Type: MarkupType.Arrow } && lit.part is { } part
+        if (hit is { } lit && lit.M is { Type: MarkupType.Arrow } && lit.Item is { } part
             && store.Selection.Count == 1 && part.StartsWith("a:", StringComparison.Ordinal))
-            tools.PickArrow((lit.m.Id, int.Parse(part[2..])));
+            tools.PickArrow((lit.M.Id, int.Parse(part[2..])));
         var sel = store.Selection;
         // The arrow verbs appear only for a callout with more than one tip; with a single tip the
         // plain Delete is offered.
@@ -251,7 +251,7 @@ public partial class MainWindow : Window, IInteractionHost
             && Model.Markups.CalloutTips(sel[0]).Count > 1;
         // Collected when the menu opens; markups count as on the page when their X, Y anchor falls
         // inside the page's rectangle.
-        var onPage = pv is not null ? store.Markups.Where(m => pv.Pdf.Contains(m.X, m.Y)).ToList() : new List<Markup>();
+        var onPage = pv is not null ? store.Markups.Where(m => m.Page == pv.Info.Index).ToList() : new List<Markup>();
         var menu = new ContextMenu { Placement = PlacementMode.Pointer };
         if (sel.Count > 0)
         {
@@ -262,13 +262,13 @@ public partial class MainWindow : Window, IInteractionHost
             // Copies the whole selection but removes only markups not flagged Locked.
             Item("Cut", () => { tools.Copy(); foreach (Markup x in sel.Where(x => x.Locked != true).ToList()) store.Remove(x.Id); }, "Ctrl+X", anyLocked);
             Item("Copy", tools.Copy, "Ctrl+C");
-            Item("Paste", () => { if (tools.Paste()) Notice("Pasted"); }, "Ctrl+V");
-            Item("Paste in Place", () => { if (tools.PasteInPlace()) Notice("Pasted in Place"); }, "Ctrl+Shift+V");
+            Item("Paste", () => tools.Paste(false), "Ctrl+V");
+            Item("Paste in Place", () => tools.Paste(true), "Ctrl+Shift+V");
             // An arrow under the cursor adds the compound verbs — delete that
             // arrow, or the whole callout.
             if (pickedArrow)
             {
-                Item("Delete this arrow", () => tools.DeleteArrow(),
+                Item("Delete this arrow", () => tools.RemovePickedArrow(),
                      "Del", anyLocked);
                 Item("Delete callout", tools.DeleteSelection, null, anyLocked);
             }
@@ -279,15 +279,15 @@ public partial class MainWindow : Window, IInteractionHost
             foreach (StackMove m in Enum.GetValues<StackMove>())
                 Item(Stacking.Names[m], () => ArrangeSelection(m), Stacking.Keys[m], anyLocked);
             Sep();
-            if (allLocked) Item("Unlock", () => store.Lock(sel.Select(x => x.Id), false));
-            else Item("Lock", () => store.Lock(sel.Select(x => x.Id), true));
+            if (allLocked) Item("Unlock", () => store.UpdateMany(sel.Select(x => x.Id), x => x.Locked = false));
+            else Item("Lock", () => store.UpdateMany(sel.Select(x => x.Id), x => x.Locked = true));
             Item("Properties…", () => ScriptSide("props"));
-            Item("Deselect", () => { store.Deselect(); tools.CommitTransform(); store.Redraw(); }, "Esc");
+            Item("Deselect", () => tools.Escape(), "Esc");
         }
         else
         {
-            Item("Paste", () => { if (tools.Paste()) Notice("Pasted"); }, "Ctrl+V");
-            Item("Paste in Place", () => { if (tools.PasteInPlace()) Notice("Pasted in Place"); }, "Ctrl+Shift+V");
+            Item("Paste", () => tools.Paste(false), "Ctrl+V");
+            Item("Paste in Place", () => tools.Paste(true), "Ctrl+Shift+V");
             Item("Select all on this page", () =>
             {
                 store.Select(onPage.Select(x => x.Id));
@@ -297,8 +297,8 @@ public partial class MainWindow : Window, IInteractionHost
             Item("Select", () => tools.SetTool("select"), "V");
             Item("Hand", () => tools.SetTool("pan"), "H");
             Sep();
-            Item("Zoom in", () => viewer.ZoomIn(), "+");
-            Item("Zoom out", () => viewer.ZoomOut(), "−");
+            Item("Zoom in", () => viewer.SetZoom(viewer.Zoom * 1.25), "+");
+            Item("Zoom out", () => viewer.SetZoom(viewer.Zoom / 1.25), "−");
             Item("Fit width", viewer.FitWidth, "W");
             Item("Fit page", viewer.FitPage, "F");
         }

@@ -360,7 +360,7 @@ public partial class MainWindow : Window, IInteractionHost
             return e.Length == 0;
         }
     }
-    private sealed class LinkTarget
+    private sealed class LinkMatch
     {
         public int src;
         public PageLink l;

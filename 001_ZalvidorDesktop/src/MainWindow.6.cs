@@ -121,7 +121,7 @@ public partial class MainWindow
     public async Task ExportTo(string fmt, IReadOnlyList<int> pages, bool withMarkups, double dpi, bool png, string to)
     {
         await ExportOfficeAsync(pages, to, dpi, fmt, png, withMarkups);
-        engine.Status = "Exported to " + to;
+        Notice("Exported to " + to);
     }
 
     public async Task Flatten()
@@ -154,7 +154,7 @@ public partial class MainWindow
     public async Task FlattenTo(IReadOnlyList<int> pages, bool shownOnly, string to)
     {
         await FlattenAsync(pages, to, shownOnly);
-        engine.Status = "Saved a copy with the markups burnt in: " + to;
+        Notice("Saved a copy with the markups burnt in: " + to);
     }
 
     // ---- Eyedropper: reads the actual pixels of the drawing, not the page data ------
@@ -202,7 +202,7 @@ public partial class MainWindow
         var premul = true;
         if (x1 > x0 && y1 > y0)
         {
-            var (block, pm) = src.Bgra(new PixelRect(x0, y0, x1 - x0, y1 - y0));
+            var (block, pm) = BitmapBytes.Bgra(src, new Avalonia.PixelRect(x0, y0, x1 - x0, y1 - y0));
             premul = pm;
             // Each row of the block lands at row y − (py − 5) of the window, shifted right by x0 −
             // (px − 5). Near the left edge, px = 2 gives x0 = 0 and a shift of 3, so the first
@@ -227,7 +227,7 @@ public partial class MainWindow
     {
         // Pixel (5, 5) is the centre of the 11x11 window. The bytes are B, G, R, so index 2 is
         // red.
-        var (px, _) = b.Bgra(new PixelRect(5, 5, 1, 1));
+        var (px, _) = BitmapBytes.Bgra(b, new Avalonia.PixelRect(5, 5, 1, 1));
         return $"#{px[2]:x2}{px[1]:x2}{px[0]:x2}";
     }
 
@@ -242,7 +242,7 @@ public partial class MainWindow
         if (ScriptedColorAt is { } at) // asked, not picked?
         {
             ScriptedColorAt = null;
-            return Task.FromResult(SampleAt(viewer.ToViewport(viewer.Pages[at.page], at.pt)) is { } s ? HexOf(s) : null);
+            return Task.FromResult(SampleAt(viewer.ToViewport(viewer.Pages[at.Page], at.Point)) is { } s ? HexOf(s) : null);
         }
         var tcs = new TaskCompletionSource<string?>();
         // A brush with alpha 1 keeps the canvas hit-testable over its whole area while it stays
@@ -301,9 +301,9 @@ public partial class MainWindow
         {
             e.Handled = true;
             if (e.KeyModifiers.HasFlag(KeyModifiers.Control))
-                viewer.Zoom(e.GetPosition(pick), 1.25 * e.Delta.Y);
+                viewer.SetZoom(viewer.Zoom * Math.Pow(1.25, e.Delta.Y), e.GetPosition(pick));
             else
-                viewer.SetViewport(viewer.Scroll.Offset, null, null, new Vector(0, -80 * e.Delta.Y));
+                viewer.Viewport.ScrollToVerticalOffset(viewer.Viewport.VerticalOffset - 80 * e.Delta.Y);
         };
         pick.PointerPressed += (_, e) =>
         {
@@ -311,7 +311,7 @@ public partial class MainWindow
             if (!p.Properties.IsMiddleButtonPressed) return;
             e.Handled = true; // without it the viewer behind the overlay would get a press at release
             panFrom = p.Position;
-            (sl, st) = (viewer.Scroll.Offset.X, viewer.Scroll.Offset.Y);
+            (sl, st) = (viewer.Viewport.Offset.X, viewer.Viewport.Offset.Y);
         };
         pick.PointerMoved += (_, e) =>
         {
@@ -320,9 +320,9 @@ public partial class MainWindow
                 var p = e.GetPosition(pick);
                 // Pointer travel is scaled by extent/host size. On a host 800 wide with an extent
                 // of 4000, a 10-pixel drag moves 50. A zero-sized host leaves the offset alone.
-                viewer.SetViewport(new Vector(sl, st),
-                    sl - (ViewHost.Bounds.Width > 0 ? (p.X - from.X) * viewer.Scroll.Extent.Width / ViewHost.Bounds.Width : 0),
-                    st - (ViewHost.Bounds.Height > 0 ? (p.Y - from.Y) * viewer.Scroll.Extent.Height / ViewHost.Bounds.Height : 0));
+                viewer.Viewport.ScrollTo(
+                    sl - (ViewHost.Bounds.Width > 0 ? (p.X - from.X) * viewer.Viewport.Extent.Width / ViewHost.Bounds.Width : 0),
+                    st - (ViewHost.Bounds.Height > 0 ? (p.Y - from.Y) * viewer.Viewport.Extent.Height / ViewHost.Bounds.Height : 0));
                 return;
             }
             var sample = SampleAt(e.GetPosition(viewer.Viewport));

@@ -96,9 +96,9 @@ public partial class MainWindow : Window, IInteractionHost
 		var o = new Options(this, "Stamp", "OK");
 		var named = o.Named<ComboBox>("t", new ComboBox { Margin = new Thickness(0, 0, 0, 6) });
 		foreach (var (name, _) in StampKind.Stamps) named.Items.Add(name);
-		named.SelectedItem = StampKind.Stamps.Any(s => s.Name == m.Text) ? m.Text : StampKind.Stamps[0].Name;
+		named.SelectedItem = StampKind.Stamps.Any(s => s.Label == m.Text) ? m.Text : StampKind.Stamps[0].Label;
 		o.Body.Children.Add(named);
-		var custom = o.Named<TextBox>("custom", new TextBox { MaxLength = 60, Text = StampKind.Stamps.Any(s => s.Name == m.Text) ? "" : m.Text }.Tip("Or type your own…"));
+		var custom = o.Named<TextBox>("custom", new TextBox { MaxLength = 60, Text = StampKind.Stamps.Any(s => s.Label == m.Text) ? "" : m.Text }.Tip("Or type your own…"));
 		o.Body.Children.Add(new TextBlock { Text = "Or type your own:", Foreground = Brushes.Gray, Margin = new Thickness(0, 2) });
 		o.Body.Children.Add(custom);
 		if (!o.Ask()) return;
@@ -219,7 +219,7 @@ public partial class MainWindow : Window, IInteractionHost
 		if (spot is not { } s) return;
 		// The old entry for this path is dropped and the new one put first, so each path appears
 		// once.
-		var arr = LastViews().Where(x => !string.Equals(x.Path, path, PathCase)).Prepend((path, s)).Take(100);
+		var arr = LastViews().Where(x => !string.Equals(x.Path, path, PathCase)).Prepend((Path: path, Spot: s)).Take(100);
 		AppSettings.Set(LastViewsKey, JsonSerializer.Serialize(arr.Select(x => new { path = x.Path, page = x.Spot.Page, x = Math.Round(x.Spot.X, 2), y = Math.Round(x.Spot.Y, 2), zoom = Math.Round(x.Spot.Zoom, 4) })));
 	}
 

@@ -924,7 +924,7 @@ public sealed class PageViewer : Panel
         var got = await Task.WhenAll(rects.Select((q, n) =>
             engine.Render($"{kp}d:{pv.Info.Index}:{n}{tag}",
                 new RenderRequest(pv.Data.Src, pv.Data.SrcIndex, s1, pv.Data.Rotate,
-                    new PixelRect(q.X0 * T, q.Y0 * T, Math.Min(W, q.X1 * T) - q.X0 * T, Math.Min(H, q.Y1 * T) - q.Y0 * T), false, T), priority)));
+                    new Zalvidor.Engine.PixelRect(q.X0 * T, q.Y0 * T, Math.Min(W, q.X1 * T) - q.X0 * T, Math.Min(H, q.Y1 * T) - q.Y0 * T), false, T), priority)));
         // A redraw behind the page while its tiles were rendering makes them stale.
         if (!Pages.Contains(pv) || contentGen.GetValueOrDefault(sk) != gen) return;
         var pictures = got.Where(g => g != null).ToList();
