@@ -177,10 +177,10 @@ public partial class MainWindow : Window, IInteractionHost
         if (text.Length == 0 && m.Type == MarkupType.Stamp)
         {
             // Emptying the text turns the stamp back to picture only; undo restores the old text.
-            if (m.Text.Length > 0) store.Update(id, x => x.Text = "", undoable: true);
+            if (m.Text.Length > 0) store.Update(id, x => x.Text = "", checkpoint: true);
         }
         else if (text.Length == 0) { if (editingNew) store.Rollback(); else store.Remove(id); }
-        else if (text != m.Text) store.Update(id, x => x.Text = text, undoable: !editingNew);
+        else if (text != m.Text) store.Update(id, x => x.Text = text, checkpoint: !editingNew);
     }
     public static MainWindow? LastActive { get; private set; }
     void RegisterWindow()

@@ -262,7 +262,7 @@ public partial class MainWindow : Window, IInteractionHost {
     sealed class TabDrag { public required DocTab Tab; public double X; public bool On; public int To = -1; }
 
     /// <summary>A dialog with a body of options, an OK and a Cancel button, and optional extra buttons.</summary>
-    private sealed partial class Options : DialogWindow {
+    internal sealed partial class Options : DialogWindow {
         public readonly StackPanel Body = new() { Margin = new Thickness(16, 14, 16, 6), MinWidth = 380, MaxWidth = 480 };
         public Func<bool>? Valid;
         readonly StackPanel buttons;

@@ -19,7 +19,7 @@ public partial class MainWindow : Window, IInteractionHost {
     /// <summary>
     /// A dialog with form rows.
     /// </summary>
-    private sealed partial class Options : DialogWindow {
+    internal sealed partial class Options : DialogWindow {
         /// <summary>Replaces the form: control fills, with the buttons and a note pinned below it.</summary>
         public void Fill(Control fill, Control below, double w, double h) {
             ((Panel)Content!).Children.Clear();
@@ -89,7 +89,7 @@ public partial class MainWindow : Window, IInteractionHost {
         }
         /// <summary>A form row's value as the string SetField reads back
         /// (NumberBox formats roundtrip-exact, combos store the tag when present).</summary>
-        private static string? FieldValue(Control el) => el switch {
+        internal static string? FieldValue(Control el) => el switch {
             TextBox t => t.Text ?? "",
             NumberBox n => n.Number?.ToString("R", System.Globalization.CultureInfo.InvariantCulture) ?? "",
             CheckBox c => c.IsChecked == true ? "1" : "0",

@@ -487,7 +487,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
             // the same markups gets a different coalesce flag than the first or final change. A
             // selection change mid-drag also gives a new key.
             var edit = string.Join("|", unlocked);
-            Store.UpdateMany(unlocked, x => fn(x.Style, x.Type, x), coalesce: styleEditId != edit);
+            Store.UpdateMany(unlocked, x => fn(x.Style, x.Type, x), checkpoint: styleEditId != edit);
             styleEditId = final ? null : edit;
             // The tool style of each unlocked selected type receives the same edit, with m null,
             // so new markups of that type follow. Steps that need a markup (cloudiness, arrow
@@ -658,13 +658,13 @@ public sealed partial class PropertiesPanel : ScrollViewer
 
     public static string StampTitle
     {
-        get => AppSettings.Get(StampKey) is { Length: > 0 } t ? t : Markups.StampKind.Stamps[0].Title;
+        get => AppSettings.Get(StampKey) is { Length: > 0 } t ? t : Markups.StampKind.Stamps[0].Label;
         set => AppSettings.Set(StampKey, value);
     }
 
     private void SyncStampSelect(string current)
     {
-        var presets = Markups.StampKind.Stamps.Select(x => x.Title).ToList();
+        var presets = Markups.StampKind.Stamps.Select(x => x.Label).ToList();
         // A custom current title is added to the list so it can be shown. An empty title selects
         // nothing.
         if (current.Length > 0 && !presets.Contains(current))
@@ -688,7 +688,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
     {
         // Stamps holds values, so a title that matches no preset gives the default, whose Title is
         // null. Custom titles then keep their colour.
-        var preset = Markups.StampKind.Stamps.FirstOrDefault(x => x.Title == title);
+        var preset = Markups.StampKind.Stamps.FirstOrDefault(x => x.Label == title);
         var targets = ids.Where(id =>
         {
             var s = Store.Get(id);
@@ -701,13 +701,13 @@ public sealed partial class PropertiesPanel : ScrollViewer
             {
                 m.Style.Stroke = preset.Color;
             }
-        }, coalesce: true);
+        }, checkpoint: true);
         Sync();
     }
 
     private void ApplyStamp(string title)
     {
-        var preset = Markups.StampKind.Stamps.FirstOrDefault(x => x.Title == title);   // custom titles keep their colour
+        var preset = Markups.StampKind.Stamps.FirstOrDefault(x => x.Label == title);   // custom titles keep their colour
         if (Store.Selection.Count > 0)
         {
             var stamps = Store.Selection.Where(m => m.Type == MarkupType.Stamp && !Store.IsLocked(m)).Select(m => m.Id).ToList();
@@ -718,7 +718,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 {
                     m.Style.Stroke = preset.Color;
                 }
-            }, coalesce: true);
+            }, checkpoint: true);
         }
         else if (Tools.Preset is { Type: MarkupType.Stamp } t)
         {
@@ -1072,7 +1072,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 var del = new Button { Content = "✕", Padding = new Thickness(4, 0), Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
                 del.Tip("Delete this reply");
                 // Replies are removed by id. An empty list is stored as null.
-                del.Click += (_, _) => Store.Update(m.Id, x => { x.Replies = (x.Replies ?? []).Where(y => y.Id != r.Id).ToList(); if (x.Replies.Count == 0) x.Replies = null; }, coalesce: true);
+                del.Click += (_, _) => Store.Update(m.Id, x => { x.Replies = (x.Replies ?? []).Where(y => y.Id != r.Id).ToList(); if (x.Replies.Count == 0) x.Replies = null; }, checkpoint: true);
                 DockPanel.SetDock(del, Dock.Right);
                 head.Children.Add(del);
             }
@@ -1112,7 +1112,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         Store.Update(sel.Id, x =>
         {
             x.Replies = (x.Replies ?? []).Append(new Reply(Model.Markups.NewId(), w.Author, Iso.Now(), text)).ToList();
-        }, coalesce: true);
+        }, checkpoint: true);
         pReply.Text = "";
     }
 
@@ -1471,7 +1471,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 // The prompt is prefilled only with a custom title. An empty answer or a cancel
                 // counts as cancelled.
                 picked = Ask.Text(w, "Custom stamp",
-                    Markups.StampKind.Stamps.Any(x => x.Title == current) ? "" : current,
+                    Markups.StampKind.Stamps.Any(x => x.Label == current) ? "" : current,
                     "e.g. CHECKED", 60);
                 if (string.IsNullOrEmpty(picked)) picked = null;
             }
@@ -1506,7 +1506,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 return;
             }
 
-            Store.Update(m.Id, x => x.Seq = v.Length > 0 ? v : null, coalesce: true);
+            Store.Update(m.Id, x => x.Seq = v.Length > 0 ? v : null, checkpoint: true);
         });
 
         OnCommit(pSubject, () =>
@@ -1514,7 +1514,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
             var m = Store.Selected;
             if (m != null && m.Subject != (pSubject.Text ?? ""))
             {
-                Store.Update(m.Id, x => x.Subject = pSubject.Text ?? "", coalesce: true);
+                Store.Update(m.Id, x => x.Subject = pSubject.Text ?? "", checkpoint: true);
             }
         });
         pComment.LostFocus += (_, _) =>
@@ -1524,7 +1524,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
             // no edit.
             if (m != null && m.Comment != (pComment.Text ?? "").Replace("\r\n", "\n"))
             {
-                Store.Update(m.Id, x => x.Comment = (pComment.Text ?? "").Replace("\r\n", "\n"), coalesce: true);
+                Store.Update(m.Id, x => x.Comment = (pComment.Text ?? "").Replace("\r\n", "\n"), checkpoint: true);
             }
         };
         btnDelete.Click += (_, _) => Tools.DeleteSelection();
@@ -1548,7 +1548,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                     x.Status = null;
                     x.StatusBy = null;
                 }
-            }, coalesce: true);
+            }, checkpoint: true);
         };
         pLayer.SelectionChanged += (_, _) =>
         {
@@ -1561,7 +1561,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
             // layer.
             var ids = Store.Selection.Where(x => Store.Layer(x.Layer)?.Locked != true)
                 .Select(x => x.Id).ToList();
-            Store.UpdateMany(ids, x => x.Layer = layer.Length > 0 ? layer : null, coalesce: true);
+            Store.UpdateMany(ids, x => x.Layer = layer.Length > 0 ? layer : null, checkpoint: true);
             var l = Store.Layer(layer);
             // Markups moved to a hidden layer can no longer be seen, so they are deselected.
             if (l?.Hidden == true)
@@ -1574,7 +1574,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         {
             var on = pLocked.IsChecked == true;
             // Unlocking stores null, not false.
-            Store.UpdateMany(Store.SelectedIds, x => x.Locked = on ? true : null, coalesce: true);
+            Store.UpdateMany(Store.SelectedIds, x => x.Locked = on ? true : null, checkpoint: true);
         };
         btnAddArrow.Click += (_, _) =>
         {
@@ -1593,7 +1593,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 x.Knees = Enumerable.Range(0, count)
                     .Select(i => x.Knees is { } ks && i < ks.Count ? ks[i] : null).Append(knee).ToList();
                 x.Points.Add(tip);
-            }, coalesce: true);
+            }, checkpoint: true);
         };
         btnRemoveArrow.Click += (_, _) =>
         {
@@ -1613,7 +1613,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                         // After removing the last tip, the knees are cut to the remaining tips.
                         x.Knees = x.Knees.Take(Model.Markups.CalloutTips(x).Count).ToList();
                     }
-                }, coalesce: true);
+                }, checkpoint: true);
             }
         };
         OnCommit(pDepth, () =>
@@ -1632,7 +1632,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 return;
             }
 
-            Store.Update(m.Id, x => x.Depth = depth, coalesce: true);
+            Store.Update(m.Id, x => x.Depth = depth, checkpoint: true);
         });
         btnAddCutout.Click += (_, _) =>
         {
@@ -1657,7 +1657,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                     // The most recent cut-out is removed. When none remain, null is stored.
                     x.Cutouts = x.Cutouts!.Take(x.Cutouts.Count - 1).ToList();
                     if (x.Cutouts.Count == 0) x.Cutouts = null;
-                }, coalesce: true);
+                }, checkpoint: true);
             }
         };
         btnReply.Click += (_, _) => AddReply();
@@ -1688,7 +1688,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 // "(off)". Hidden parts are skipped, with their children.
                 if (c is Avalonia.Controls.Grid g && g.Children.Count == 2 && g.Children[0] is TextBlock lbl)
                 {
-                    rows.Add(lbl.Text + "=" + ValueOf(g.Children[1]) + (g.Children[1].IsEnabled ? "" : "(off)"));
+                    rows.Add(lbl.Text + "=" + MainWindow.Options.FieldValue(g.Children[1]) + (g.Children[1].IsEnabled ? "" : "(off)"));
                 }
                 else if (c is Panel q)
                 {
