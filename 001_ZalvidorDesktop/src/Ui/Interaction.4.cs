@@ -199,7 +199,7 @@ public sealed partial class Interaction
             Pt vec = widthPx < 6 ? Offset(d.Pv, d.Start, 240, 60) : d.Cur;      // a bare click: a small table to resize afterwards
             Markup m = NewMarkup(type, pg, [d.Start, vec], mk => AddTable(mk));
             AddNew(m);
-            host.EditTable(m, true);
+            host.EditTable(m, true, null);
         }
         else if (type == MarkupType.Callout)
         {
@@ -376,5 +376,5 @@ public sealed partial class Interaction
 
     public void SpaceUp() => spaceDown = false;
     public void ReleaseKeys() { keysDown.Clear(); spaceDown = false; }   // focus lost: no key is down any more
-    public void KeyUp(Key k) { keysDown.Remove(k); if (k == Key.Space) spaceDown = false; }
+    public void KeyUp(Avalonia.Input.Key k) { keysDown.Remove(k); if (k == Avalonia.Input.Key.Space) spaceDown = false; }
 }

@@ -35,7 +35,7 @@ public sealed partial class Interaction
     private (string LinkLabel, int Digits)? counting;     // typing link-label digits, Enter applies
     private (string Key, int W, int H)? pendingImage;   // image picked, waiting to be placed
     private (string Key, int W, int H)? givenImage;     // an already loaded picture to place next
-    private (string Key, int Step)? arrowPick;            // Tab-cycled arrow in click order
+    private (string Id, int I)? arrowPick;            // Tab-cycled arrow in click order
     private Point? lastPointer;     // last pointer position (screen px), for Ctrl+V paste
     private KeyModifiers lastMods;                       // from the last pointer event
     public Func<KeyModifiers> Mods;                      // chord source: key map, falling back to the pointer

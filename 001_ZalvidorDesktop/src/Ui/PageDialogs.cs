@@ -95,7 +95,7 @@ public static partial class PageDialogs
         var cur = SheetOf(w, h);
         sheet.SelectedItem = sheet.Items.OfType<ComboBoxItem>().First(i =>
             same != null ? (string)i.Tag == "same" : (string)i.Tag == (cur.Length > 0 ? cur : "custom"));
-        var wb = NumBox(NumberBox.Parse(MmText(w)), 10, 5080), hb = NumBox(NumberBox.Parse(MmText(h)), 10, 5080);
+        NumberBox wb = NumBox(NumberBox.Parse(MmText(w)), 10, 5080), hb = NumBox(NumberBox.Parse(MmText(h)), 10, 5080);
         // A square page counts as portrait.
         var portrait = new RadioButton { Content = "Portrait", IsChecked = h >= w, Margin = new Thickness(0, 0, 14, 0), GroupName = "o" };
         var landscape = new RadioButton { Content = "Landscape", IsChecked = w > h, GroupName = "o" };
@@ -201,7 +201,7 @@ public static partial class PageDialogs
         }
         var d = new Dlg(owner, title);
         d.Note($"The file has {count} page(s).{(fixedCount is int fcn ? $" {fcn} page(s) will be replaced." : "")}");
-        var from = NumBox(1, 1, count, 1, true), tc = NumBox(count, 1, count, 1, true);
+        NumberBox from = NumBox(1, 1, count, 1, true), tc = NumBox(count, 1, count, 1, true);
         if (fixedCount == null) d.Row(Label("From"), from, Label("to"), tc); else d.Row(Label("From"), from);
         int f2 = 1, t2 = count;
         if (d.ShowDialog() != true) return null;

@@ -247,7 +247,7 @@ public sealed class ToolChestPanel : DockPanel
             border.PointerReleased += (_, e) =>
             {
                 // The menu is keyed by Id, which stays stable across renames.
-                if (e.InitialPressMouseButton == Avalonia.Input.MouseButton.Right) { e.Handled = true; w.QuickBar.Menu("chest:" + t.Id); }
+                if (e.InitialPressMouseButton == Avalonia.Input.MouseButton.Right) { e.Handled = true; w.QuickBar.Menu("chest:" + t.Id, false); }
             };
             border.DoubleTapped += (_, e) =>
             {

@@ -647,7 +647,7 @@ public sealed class PageViewer : Panel
         // Work already in the engine for pages no longer in view – renders are queued,
         // so scrolling would otherwise wait behind every page that left.
         engine.CancelRenders(k => k.StartsWith(kp, StringComparison.Ordinal) && k.EndsWith(tag, StringComparison.Ordinal) && IsViewerKey(k[kp.Length..]) &&
-                                  !vis.Select(p => p.Info.Index).ToHashSet().Contains(PageOfKey(k[kp.Length..])), foreground: true);
+                                  !vis.Select(p => p.Info.Index).ToHashSet().Contains(PageOfKey(k[kp.Length..])), inFlight: true);
         // Pictures for pages that left the view are dropped, but a page only just off
         // screen keeps its own a little longer.
         var keep = VisiblePages(KeepMargin).Select(p => p.Info.Index).ToHashSet();
@@ -840,7 +840,7 @@ public sealed class PageViewer : Panel
     void DropOffer(Offer o)
     {
         // Only this picture's render is cancelled
-        engine.CancelRenders(key => key == o.Key, foreground: true);
+        engine.CancelRenders(key => key == o.Key, inFlight: true);
         // A taken offer's image is handled by TakeOffer. An untaken one is disposed on the UI
         // thread when its picture completes.
         if (!o.Taken) o.Picture.ContinueWith(t =>
@@ -920,7 +920,7 @@ public sealed class PageViewer : Panel
         if (covered) Compose(pv, s1, req);
 
         // A newer request for the same page replaces this one.
-        engine.CancelRenders(key => key.StartsWith($"{kp}d:{pv.Info.Index}:", StringComparison.Ordinal) && key.EndsWith(tag, StringComparison.Ordinal), foreground: false);
+        engine.CancelRenders(key => key.StartsWith($"{kp}d:{pv.Info.Index}:", StringComparison.Ordinal) && key.EndsWith(tag, StringComparison.Ordinal), inFlight: false);
         var got = await Task.WhenAll(rects.Select((q, n) =>
             engine.Render($"{kp}d:{pv.Info.Index}:{n}{tag}",
                 new RenderRequest(pv.Data.Src, pv.Data.SrcIndex, s1, pv.Data.Rotate,
