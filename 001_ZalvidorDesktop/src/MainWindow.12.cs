@@ -68,7 +68,7 @@ public partial class MainWindow : Window, IInteractionHost
     public void DragPagesEnd() => draggedPages = null;
 
     /// <summary>A dragged set is between documents when it came from another document or another window; within one document dropping is a move.</summary>
-    public bool DragIsCopy => draggedPages is { } d && d.src != shown;
+    public bool DragIsCopy => draggedPages is { } d && d.Item1 != shown;
 
     /// <summary>Dropped here: out of another document or window, a copy.</summary>
     public bool DropPages(int at)
@@ -118,7 +118,7 @@ public partial class MainWindow : Window, IInteractionHost
             // Untitled 3.pdf.
             for (var k = 2; taken.Contains(name); name = $"Untitled {k++}.pdf") { }
             tab = new DocTab { Name = name, Path = null, Result = res,
-                Pages = res.Pages.Select(p => new ViewPage(p, res.DocId, p.Index)).ToList() };
+                Pages = res.Pages.Select(p => new ViewPage(p, res.DocId, p.Index, 0)).ToList() };
             tabs.Add(tab);
             Show(tab);
         }

@@ -30,7 +30,7 @@ public partial class MainWindow : IInteractionHost
     {
         if (SideActive) CloseSide();
         // The right-hand document must not change while it is being looked at beside something.
-        MergeGroups(quiet: true);
+        MergeGroups();
         var infos = await engine.PageInfos(pages.Select(p => (p.Src, p.Page, p.Rot)).ToList());
         SideActive = true; toLeft = left; toRight = right; sideOnClose = onClose ?? (() => { });
         sideSrcs = pages.Select(p => p.Src).ToHashSet();

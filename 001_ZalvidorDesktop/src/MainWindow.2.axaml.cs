@@ -424,8 +424,8 @@ public partial class MainWindow : Window
     {
         // A tab with no path, no stamp, or no stamp readable now is never treated as changed.
         if (t.Path != null && t.Stamp is { } seen && StampOf(t.Path) is { } now)
-            return now.Length != seen.Length
-                || Math.Abs((now.Time - seen.Time).TotalMilliseconds) > 1; // Linux file times are not exact enough to compare
+            return now.Item1 != seen.Item1
+                || Math.Abs((now.Item2 - seen.Item2).TotalMilliseconds) > 1; // Linux file times are not exact enough to compare
         return false;
     }
 

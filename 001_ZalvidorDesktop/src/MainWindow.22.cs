@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IInteractionHost {
         foreach (DocTab t in tabs) KeepView(t);
         // Saving the open text editor first lets its pending edit count toward the dirty check
         // below.
-        CloseTextEditor(save: true);
+        CloseTextEditor(commit: true);
         // No dirty document and no edit in flight: close without asking.
         if (pdfTextEditing is null && pdfTextWrites.IsCompleted && !tabs.Any(t => IsDirty(t, store, shown))) return;
         // The handler is async void, so Avalonia reads e.Cancel as soon as the first await yields.

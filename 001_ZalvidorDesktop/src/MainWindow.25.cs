@@ -159,7 +159,7 @@ public partial class MainWindow : Window, IInteractionHost
     private sealed class PageMapper
     {
         public OpenResult res;
-        internal Zalvidor.Desktop.Viewer.ViewPage ToViewPage(PageInfo p) { return new(p, res.DocId, p.Index); }
+        internal Zalvidor.Desktop.Viewer.ViewPage ToViewPage(PageInfo p) { return new(p, res.DocId, p.Index, 0); }
     }
     private sealed class PrintCheck
     {
