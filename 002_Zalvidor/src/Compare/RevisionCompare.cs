@@ -1051,7 +1051,7 @@ public static class RevisionCompare
             // A change is Text when changed words overlap the group and fewer than MIN_PIXELS
             // changed pixels lie outside them. Otherwise under 10% added is a removal and under
             // 10% removed an addition: 200 removed and 15 added (15 < 21.5) is Remove.
-            ChangeKind kind = coverage.Count > 0 && outside < MIN_PIXELS ? ChangeKind.Text : g.Add < 0.1 * total ? ChangeKind.Remove : g.Rem < 0.1 * total ? ChangeKind.Add : ChangeKind.Modify;
+            ChangeKind kind = coverage.Count > 0 && outside < MIN_PIXELS ? ChangeKind.Text : g.Add < 0.1 * total ? ChangeKind.Removed : g.Rem < 0.1 * total ? ChangeKind.Added : ChangeKind.Changed;
             string detail = "";
             // More than six words on either side are only counted; fewer are quoted, and identical
             // quotes before and after read as moved.

@@ -210,7 +210,7 @@ public sealed partial class PdfEngine
         /// <summary>Link-annotation action.</summary>
         /// <param name="url">The address.</param>
         /// <param name="pageIndex">The page number.</param>
-        public void Link(string url, int? pageIndex) =>
+        public void Link(string? url, int? pageIndex) =>
             e.WriteLinkAction(annot, url, pageIndex);
 
         /// <summary>Screen rotation, as its own form XObject AP.</summary>

@@ -72,11 +72,11 @@ public sealed partial class PdfEngine
 			foreach (var markup in r.Markups)
 				if (!seen.Add(markup.Id))
 				{ // a repeated id gets a fresh one
-					var old = markup.Id; var fresh = Markups.NewId();
+					var old = markup.Id; var fresh = Model.Markups.NewId();
 					markup.Id = fresh; seen.Add(fresh);
 					// The snap is derived from the markup, so it is recomputed after the id
 					// changes.
-					var freshSnap = Markups.SnapOf(markup);
+					var freshSnap = Model.Markups.SnapOf(markup);
 					foreach (var slot in r.Slots) if (slot.Id == old) { slot.Id = fresh; slot.Snap = freshSnap; }
 					for (int k = 0; k < r.Aux.Count; k++) if (r.Aux[k].Holder == old) r.Aux[k] = (r.Aux[k].Obj, fresh);
 					for (int k = 0; k < (one.Ocr?.Count ?? 0); k++) if (one.Ocr![k].From == old) one.Ocr[k] = one.Ocr[k] with { From = fresh };

@@ -449,7 +449,7 @@ public static partial class PdfPost
     {
         var o = PdfObjects.Of(pdf);
         if (o is null) return null;
-        var starts = o.Objs.Select(kv => (Num: kv.Key, Off: kv.Value.Off)).OrderBy(x => x.Off).ToList();
+        var starts = o.Objs.Select(kv => (Num: kv.Key, Off: kv.Value.offset)).OrderBy(x => x.Off).ToList();
         var names = ids.ToHashSet(); var changed = new Dictionary<int, string>(); var done = new HashSet<int>();
         // A raw byte search for every "/NM" in the file, including text inside streams.
         var text = PdfSyntax.BytesOf("/NM"); int p = 0;
@@ -704,7 +704,7 @@ public static partial class PdfPost
             }
             // The new page's generation comes from the object table, or 0 when the page is not
             // listed.
-            var g = new List<string?> { $"{move.To} {(o.Objs.TryGetValue(move.To, out var to) ? to.Gen : 0)} R" };
+            var g = new List<string?> { $"{move.To} {(o.Objs.TryGetValue(move.To, out var to) ? to.gen : 0)} R" };
             g.AddRange(el.Skip(1).Take(1));
             g.AddRange(rest);
             // Operands missing from the original array come back as null and are dropped.

@@ -80,7 +80,7 @@ namespace Zalvidor.Engine {
         private static partial Regex RefRx();
 
         // "12 0 R" → (12, 0); null for anything that is not an indirect reference.
-        public static (int, int)? RefOf(string? v) {
+        public static (int Num, int Gen)? RefOf(string? v) {
             if (v == null) return null;
             Match m = RefRx().Match(v.Trim());
             return m.Success ? (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)) : null;

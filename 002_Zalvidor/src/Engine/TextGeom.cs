@@ -133,7 +133,7 @@ public static class TextGeom
     /// </summary>
     public static string TextUnder(PageText t, IEnumerable<IReadOnlyList<Pt>> quads)
     {
-        var qb = quads.Select(Markups.Bbox).ToList();
+        var qb = quads.Select(Model.Markups.Bbox).ToList();
         var sb = new System.Text.StringBuilder();
         int last = -1;
         for (int i = 0; i < t.Text.Length; i++)

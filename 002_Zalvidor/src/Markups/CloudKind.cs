@@ -15,7 +15,7 @@ public sealed class CloudKind : Kind
     public override void Draw(Markup m, DrawCtx ctx, List<Vis> body, List<Hit> hit)
     {
         // A turned cloud scallops its own outline, so the lumps tilt with it.
-        PathGeo geo = CloudPath(m.Angle is not (> 0 or < 0) ? BoxOutline(ctx.D(BoxCorners(m))) : ctx.D(ShapeOutline(m)), CloudRadius(m.Style.Width));
+        PathGeo geo = CloudPath(m.Angle is not (> 0 or < 0) ? BoxOutline(ctx.D(m.BoxCorners())) : ctx.D(ShapeOutline(m)), CloudRadius(m.Style.Width));
         body.Add(new ShapeVis(geo, LineAndFill(m.Style)));
         hit.Add(new Hit(geo, null, true));
     }

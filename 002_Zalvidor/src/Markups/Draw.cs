@@ -137,7 +137,7 @@ public static class Draw
 
     /// <summary>Copy of `m` restyled as a fill-colored underlay with the given
     /// type, points and width.</summary>
-    public static Markup Underlay(Markup m, MarkupType type, List<Pt> points, double width)
+    public static Markup Underlay(Markup m, MarkupType type, List<Pt> points, double width = 0)
     {
         var s = m.Style;
         var f = m.Clone();
@@ -259,4 +259,4 @@ public sealed record Paint(
 
 public abstract record Geo;
 public sealed record LineGeo(Pt A, Pt B) : Geo;
-public sealed record PolyGeo(IReadOnlyList<Pt> Pts, bool Closed) : Geo;
+public sealed record PolyGeo(IReadOnlyList<Pt> Pts, bool Closed = false) : Geo;

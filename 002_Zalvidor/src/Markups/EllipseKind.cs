@@ -19,7 +19,7 @@ public sealed class EllipseKind : Kind
         if (m.Angle is { } deg && deg != 0)
         {
             // Semi-axes from the box, centre and heading mapped onto the page.
-            Box box = Bbox(BoxCorners(m));
+            Box box = Bbox(m.BoxCorners());
             // nose is one page unit along the heading, so an angle of 90 puts it at mid + (0,1).
             // Mapping both points through ctx.D gives the roll as seen on screen.
             Pt mid = BoxCentre(m), nose = new(mid.X + Math.Cos(deg * Math.PI / 180), mid.Y + Math.Sin(deg * Math.PI / 180));
@@ -29,7 +29,7 @@ public sealed class EllipseKind : Kind
         }
         else
         {
-            Box b = Bbox(ctx.D(BoxCorners(m)));
+            Box b = Bbox(ctx.D(m.BoxCorners()));
             // A screen box from (10,20) to (30,60) gives centre (20,40) and semi-axes 10 and 20.
             geo = new EllipseGeo(new Pt(b.X0 + b.Width / 2, b.Y0 + b.Height / 2), b.Width / 2, b.Height / 2, 0);
         }
@@ -73,14 +73,14 @@ public sealed class EllipseKind : Kind
         /// </summary>
         public override PdfSubtype Subtype => PdfSubtype.Circle;
 
-        public override Markup FillUnderlay(Markup m) => Underlay(m, MarkupType.Ellipse, BoxCorners(m));
+        public override Markup FillUnderlay(Markup m) => Underlay(m, MarkupType.Ellipse, m.BoxCorners());
 
         public override void Write(Markup m, IAnnotWriter w)
         {
             w.StrokeColor(m.Style.Stroke);
             if (m.Style.Fill is { } f) w.FillColor(f);
             w.Border(m.Style.Width);
-            if (m.Angle is { } a && a != 0) w.Turned(a, BoxCorners(m), m.Style.Width * 2);
+            if (m.Angle is { } a && a != 0) w.Turned(a, m.BoxCorners(), m.Style.Width * 2);
         }
 
         public override bool Reads => true;

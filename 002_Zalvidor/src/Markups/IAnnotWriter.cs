@@ -36,7 +36,7 @@ public interface IAnnotWriter
 
     void Linked(Markup part);
 
-    void Link(string url, int? page);
+    void Link(string? url, int? page = null);
 
     void Turned(double deg, IReadOnlyList<Pt> box, double pad);
 }

@@ -24,8 +24,8 @@ public abstract class Kind
     /// Builds a style in one call; fill may be null, and textColor and border stay null when
     /// omitted.
     /// </summary>
-    protected static MarkupStyle S(string stroke, string? fill, double width, double opacity, double fontSize,
+    protected static MarkupStyle S(string stroke, string? fill = null, double strokeWidth = 1, double opacity = 1, double fontSize = 10,
         string? textColor = null, bool? border = null) =>
-        new() { Stroke = stroke, Fill = fill, Width = width, Opacity = opacity, FontSize = fontSize,
+        new() { Stroke = stroke, Fill = fill, Width = strokeWidth, Opacity = opacity, FontSize = fontSize,
             TextColor = textColor, Border = border };
 }

@@ -120,7 +120,7 @@ public sealed class TextKind : Kind
     public override Gesture Gesture => Gesture.Box;
     public override bool Snaps => false;
     public override MarkupStyle DefaultStyle() =>
-        S("#e5322d", null, 1, 1, 12d, "#e5322d", defCloudy: false);
+        S("#e5322d", null, 1, 1, 12d, "#e5322d", border: false);
     public override void Draw(Model m, DrawCtx ctx, List<Vis> body, List<Hit> hit) => TextBoxes.Draw(m, ctx, body, hit);
     public override List<PageHandle> Handles(Model m) => Geom.BoxHandles(m);
     public override void Snap(Model m, ISnapSink sink) => sink.Loop(Geom.BoxOutline(m.BoxCorners()));
@@ -230,7 +230,7 @@ public sealed class CloudCalloutKind : Kind
     public override Gesture Gesture => Gesture.Own;
     public override bool Snaps => true;
     public override MarkupStyle DefaultStyle() =>
-        S("#e5322d", null, 1.5, 1, 12d, "#e5322d", defCloudy: false);
+        S("#e5322d", null, 1.5, 1, 12d, "#e5322d", border: false);
     public override void Draw(Model m, DrawCtx ctx, List<Vis> body, List<Hit> hit)
     {
         var s = m.Style;

@@ -23,7 +23,7 @@ public sealed class LinkKind : Kind
     {
         var r = Zalvidor.Markups.Draw.RectOf(M.Bbox(ctx.D(M.BoxCorners(m))));
         // The dashed edge and the 0.08-opacity tint are editor chrome only; Write emits neither.
-        body.Add(new ShapeVis(r, new Paint("#1f6feb", 1, [4, 3], Join.Round, Cap.Butt, "#1f6feb", 0.08, 10, false, Link: true)));
+        body.Add(new ShapeVis(r, new Paint("#1f6feb", 1, [4, 3], Join.Round, Cap.Butt, "#1f6feb", 0.08, 10, false, ScreenWidth: true)));
         hit.Add(new Hit(r, null, true));
     }
 

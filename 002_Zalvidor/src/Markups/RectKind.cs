@@ -28,7 +28,7 @@ public sealed class RectKind : Kind
         }
         // Bbox orders the mapped corners, so the rect is built from min and max whatever direction
         // the mapping runs.
-        geo = RectOf(Bbox(ctx.D(BoxCorners(m))));
+        geo = RectOf(Bbox(ctx.D(m.BoxCorners())));
         body.Add(new ShapeVis(geo, LineAndFill(m.Style)));
         hit.Add(new Hit(geo, null, true));
     }
@@ -43,7 +43,7 @@ public sealed class RectKind : Kind
     {
         public override PdfSubtype Subtype => PdfSubtype.Square;
 
-        public override Markup FillUnderlay(Markup m) => Underlay(m, MarkupType.Rect, BoxCorners(m));
+        public override Markup FillUnderlay(Markup m) => Underlay(m, MarkupType.Rect, m.BoxCorners());
 
         public override void Write(Markup m, IAnnotWriter w)
         {
@@ -52,7 +52,7 @@ public sealed class RectKind : Kind
             w.Border(m.Style.Width);
             // Rotation is written only for a non-zero angle; otherwise only the plain box is
             // written.
-            if (m.Angle is { } a && a != 0) w.Turned(a, BoxCorners(m), m.Style.Width * 2);
+            if (m.Angle is { } a && a != 0) w.Turned(a, m.BoxCorners(), m.Style.Width * 2);
         }
 
         public override bool Reads => true;

@@ -21,7 +21,7 @@ public static class Snapping
     // Snap kinds in this precedence order at equal distance.
     private static int Rank(SnapKind k) => k switch
     {
-        SnapKind.End or SnapKind.VertexEnd => 0,
+        SnapKind.End => 0,
         SnapKind.Mid => 1,
         _ => 2,
     };

@@ -28,7 +28,7 @@ public sealed class ViewportKind : Kind
         // Empty or null parts are skipped. With neither a name nor a scale label, the label is an
         // empty string.
         var label = string.Join(" · ", new[] { m.Text, m.Scale?.Label }.Where(x => !string.IsNullOrEmpty(x)));
-        body.Add(new ShapeVis(Zalvidor.Markups.Draw.RectOf(b), new Paint(st.Stroke, Math.Max(st.Width, 1), [6, 4], Join.Round, Cap.Butt, null, 1, 10, false, Link: true)));
+        body.Add(new ShapeVis(Zalvidor.Markups.Draw.RectOf(b), new Paint(st.Stroke, Math.Max(st.Width, 1), [6, 4], Join.Round, Cap.Butt, null, 1, 10, false, ScreenWidth: true)));
         // Offset from the (X0, Y0) corner by 3 across and fs+2 along Y.
         body.Add(new TextVis(new(b.X0 + 3, b.Y0 + fs + 2), label, fs, st.Stroke));
         // An open polyline that repeats its first point, with the last flag false. Only the frame

@@ -60,7 +60,7 @@ public static class Markups
     public static readonly IReadOnlySet<MarkupType> BoxTypes =
         Types.Where(t => t.Value.Box).Select(t => t.Key).ToHashSet();
 
-    public static bool HasTextBox(MarkupType t) => Types[t].TextBox;
+    public static bool HasTextBox(this MarkupType t) => Types[t].TextBox;
 
     public const double SingleLine = 1.15;
 
@@ -192,7 +192,7 @@ public static class Markups
     /// True when the fill's own factor is below 1: Opacity for text-box types, FillOpacity (unset
     /// counts as 1) for the rest, matching FillAlpha.
     /// </summary>
-    public static bool FillApart(Markup m)
+    public static bool FillApart(this Markup m)
         => !HasTextBox(m.Type)
             ? (m.Style.FillOpacity ?? 1) < 1
             : m.Style.Opacity < 1;
@@ -208,7 +208,7 @@ public static class Markups
     /// page "up" (upright on landscape pages and under viewers bringing their own page
     /// rotation) while <see cref="Markup.Rot"/> keeps the plain clockwise meaning.
     /// Degrees clockwise relative to the box, for every consumer.</summary>
-    public static int TextDegrees(Markup m, Mat matrix)
+    public static int TextDegrees(this Markup m, Mat matrix)
     {
         if (m.Rot is not { } r) return 0;
         // Negative or large Rot values wrap to an index 0..3, e.g. -1 becomes 3.
@@ -222,14 +222,14 @@ public static class Markups
     }
 
     /// <summary>Text color of a markup's style.</summary>
-    public static string TextColorOf(MarkupStyle s) => s.TextColor ?? s.Stroke;
+    public static string TextColorOf(this MarkupStyle s) => s.TextColor ?? s.Stroke;
 
     /// <summary>
     /// The stroke width the markup's Border setting draws with (0 = no border). Types
     /// without an editable border input: line-kind always strokes (the shape is the
     /// stroke), text box draws only when Style.Border is on, markup types cannot border.
     /// </summary>
-    public static double BorderWidth(Markup m)
+    public static double BorderWidth(this Markup m)
     {
         var b = Types[m.Type].Border;
         // Always-bordered types draw at the style width; optional ones only when Style.Border is
@@ -258,7 +258,7 @@ public static class Markups
     /// border width, flush (left/top edge) when Style.Tight is on and there is no border.
     /// One place both the artwork and the text clip boxes use.
     /// </summary>
-    public static Pt TextInset(Markup m)
+    public static Pt TextInset(this Markup m)
     {
         var t = BorderWidth(m);
         // Padding is 3 across and 2 down plus the border width, e.g. (4, 3) at width 1. Tight goes
@@ -357,7 +357,7 @@ public static class Markups
     }
 
     /// <summary>The box's two corners (text box, callout: from the tail).</summary>
-    public static List<Pt> BoxCorners(Markup m) => m.Type switch
+    public static List<Pt> BoxCorners(this Markup m) => m.Type switch
     {
         MarkupType.Callout => m.Points.GetRange(1, 2),
         MarkupType.CloudCallout => m.Points.GetRange(2, 2),
@@ -369,14 +369,14 @@ public static class Markups
     public static double CloudRadius(double width) => Math.Max(5, width * 3);
 
     /// <summary>CloudRadius scaled by the cloud's per-cloud Cloudy multiplier.</summary>
-    public static double CloudyRadius(Markup m)
+    public static double CloudyRadius(this Markup m)
         => CloudRadius(m.Style.Width) * Math.Max(1, m.Cloudy ?? 1);
 
     /// <summary>
     /// A cloud callout's leader: a straight line from a bumped point on the cloud edge
     /// out to the tip, then into the nearest edge midpoint of its box — three points.
     /// </summary>
-    public static List<Pt> CloudLeader(Markup m)
+    public static List<Pt> CloudLeader(this Markup m)
     {
         // Points 0 and 1 span the cloud box and point 4 is the tip.
         var c = Bbox(m.Points.Take(2));
@@ -391,7 +391,7 @@ public static class Markups
     /// The outline of a free-form cloud, for testing the tip against it: the outline
     /// for an irregular shape, else the 4 corners of its bbox.
     /// </summary>
-    public static List<Pt> CloudOutline(Markup m)
+    public static List<Pt> CloudOutline(this Markup m)
     {
         if (m.Outline is { } o) return o;
         var c = Bbox(m.Points.Take(2));
@@ -493,7 +493,7 @@ public static class Markups
     /// box as a text box, and the leader as a plain polyline. The cloud keeps the
     /// callout's id; leader and text box get ids derived from it.
     /// </summary>
-    public static (Markup Cloud, Markup Leader, Markup Text) CloudCalloutParts(Markup m)
+    public static (Markup Cloud, Markup Leader, Markup Text) CloudCalloutParts(this Markup m)
     {
         // Cloud/leader/text differ only in geometry, text and look; whatever neither
         // part re-sets else stays on the source, so a field added later doesn't drift.
@@ -599,7 +599,7 @@ public static class Markups
     };
 
     /// <summary>All arrow/tip points: the first tip, then the extra tips.</summary>
-    public static List<Pt> CalloutTips(Markup m)
+    public static List<Pt> CalloutTips(this Markup m)
     {
         // Callout points: tip, two box corners, then any extra tips.
         var tips = new List<Pt> { m.Points[0] };
@@ -658,7 +658,7 @@ public static class Markups
     /// Knee points for the callout's tips, absolute: <see cref="Markup.Knees"/> where
     /// set (holes from removals), the default inward knee elsewhere.
     /// </summary>
-    public static List<Pt> CalloutKnees(Markup m)
+    public static List<Pt> CalloutKnees(this Markup m)
     {
         var b = Bbox(BoxCorners(m));
         // Knees entries are box fractions; a null entry or one past the list falls back to the
@@ -750,7 +750,7 @@ public static class Markups
     }
 
     /// <summary>Every drawn point of a markup, for bbox/hit-testing.</summary>
-    public static List<Pt> AllPoints(Markup m)
+    public static List<Pt> AllPoints(this Markup m)
     {
         if (m.Type == MarkupType.Ink && m.Strokes is { } strokes)
             return strokes.SelectMany(s => s).ToList();

@@ -220,7 +220,7 @@ namespace Zalvidor.Model
                 // Stored only when at least one knee is usable.
                 if (knees.Any(k => k.HasValue)) m.Knees = knees;
             }
-            if (t is >= MarkupType.Distance and <= MarkupType.Angle or MarkupType.Viewport)
+            if (t is >= MarkupType.Length and <= MarkupType.Angle or MarkupType.Viewport)
             {
                 // A viewport needs a usable calibration; the measurement kinds keep it optional.
                 if (Scale(r.TryGetProperty("scale", out var sc) ? sc : default) is { } ps) m.Scale = ps;
