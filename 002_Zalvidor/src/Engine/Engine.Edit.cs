@@ -73,8 +73,8 @@ public sealed partial class PdfEngine
                     var dir = Writing(text, ofOp[0].I);
                     // The normal is the writing direction turned a quarter left; v is the wanted
                     // shift along the line and u the shift across it.
-                    var nrm = (-dir.B, dir.A);
-                    double v = want[0] * dir.A + want[1] * dir.B;
+                    var nrm = (-dir.Y, dir.X);
+                    double v = want[0] * dir.X + want[1] * dir.Y;
                     double u = want[0] * nrm.Item1 + want[1] * nrm.Item2;
                     // ka turns page units into thousandths of the drawn size: at size 12, a shift
                     // of 6 along the line gives a lead of -500. kp turns page units into
@@ -228,7 +228,7 @@ public sealed partial class PdfEngine
                         double ddx = ofOp[0].At.Item1 - mv.At0.X, ddy = ofOp[0].At.Item2 - mv.At0.Y;
                         // The first value is the shift along the writing direction and the second
                         // the shift across it, on the same normal as the plan.
-                        moves.Add((mv, ddx * mv.Dir.A + ddy * mv.Dir.B, ddy * mv.Dir.A - ddx * mv.Dir.B));
+                        moves.Add((mv, ddx * mv.Dir.X + ddy * mv.Dir.Y, ddy * mv.Dir.X - ddx * mv.Dir.Y));
                     }
                 }
             }
@@ -294,7 +294,7 @@ public sealed partial class PdfEngine
             nint o = FPDFPage_GetObject(page, obj);
             // A missing or non-text object reports every character as missing, with no name and as
             // not embedded.
-            if (o == 0 || FPDFPageObj_GetType(o) != Native.PdfPageObj.Text) return new(chars, "", false);
+            if (o == 0 || FPDFPageObj_GetType(o) != Pdfium.FPDF_PAGEOBJ_TEXT) return new(chars, "", false);
             nint f = FPDFTextObj_GetFont(o);
             return new(TryChars(doc, page, f, chars), FontName(f), FPDFFont_GetIsEmbedded(f) != 0);
         }

@@ -45,5 +45,5 @@ namespace Zalvidor.Engine
 		int? Page = null, double? AtX = null, double? AtY = null);
 	public sealed record PageText(string Text, float[] Boxes, IReadOnlyList<PageLink> Links);
 	public sealed record TextEdit(int Op, int From, int To, string Text,
-		string Font = null, double[] Move = null);
+		string Font = null, double[] Move = null, string Overlay = null);
 }

@@ -20,16 +20,16 @@ public sealed partial class PdfEngine
         /// <returns><c>/L</c>.</returns>
         public unsafe List<Pt> Line()
         {
-            Pdfium.FS_POINTF a, b;
-            Pdfium.FPDFAnnot_GetLine(bhs, &a, &b);
+            Pdfium.FS_POINTF p, q;
+            Pdfium.FPDFAnnot_GetLine(a, &p, &q);
             const int len = 2;
             var points = new List<Pt>(len);
             // The count is set up front so both points are written through the span; the list
             // always holds exactly two.
             CollectionsMarshal.SetCount(points, len);
             var span = CollectionsMarshal.AsSpan(points);
-            span[0] = new Pt(a.X, a.Y);
-            span[1] = new Pt(b.X, b.Y);
+            span[0] = new Pt(p.X, p.Y);
+            span[1] = new Pt(q.X, q.Y);
             return points;
         }
 
@@ -37,7 +37,7 @@ public sealed partial class PdfEngine
         /// <returns><c>/LE</c>.</returns>
         public (Zalvidor.Markups.Ending Start, Zalvidor.Markups.Ending End) LineEndings()
         {
-            var (start, end) = PdfEngine.LineEndingsOf(bhs);
+            var (start, end) = PdfEngine.LineEndingsOf(a);
             return (PdfEngine.EndingOf(start), PdfEngine.EndingOf(end));
         }
 
@@ -46,13 +46,13 @@ public sealed partial class PdfEngine
         public unsafe List<Pt> Vertices()
         {
             // The first call, with no buffer, only reports how many corners there are.
-            var length = Pdfium.FPDFAnnot_GetVertices(bhs, null, 0);
+            var length = Pdfium.FPDFAnnot_GetVertices(a, null, 0);
             if (length < 1) return [];
 
             // The array is pinned so the native call fills the managed array in place.
             fixed (Pdfium.FS_POINTF* vertices = new Pdfium.FS_POINTF[(int)length])
             {
-                Pdfium.FPDFAnnot_GetVertices(bhs, vertices, length);
+                Pdfium.FPDFAnnot_GetVertices(a, vertices, length);
                 return PdfEngine.ReadPoints(vertices, (int)length);
             }
         }
@@ -62,17 +62,17 @@ public sealed partial class PdfEngine
         public unsafe List<List<Pt>> InkStrokes()
         {
             List<List<Pt>> strokes = [];
-            var count = Pdfium.FPDFAnnot_GetInkListCount(bhs);
+            var count = Pdfium.FPDFAnnot_GetInkListCount(a);
             for (uint i = 0; i < count; i++)
             {
-                var length = Pdfium.FPDFAnnot_GetInkListPath(bhs, i, null, 0);
+                var length = Pdfium.FPDFAnnot_GetInkListPath(a, i, null, 0);
                 // Empty strokes are skipped, so the result can hold fewer strokes than the count,
                 // and its indices need not match the native ones.
                 if (length == 0) continue;
 
                 fixed (Pdfium.FS_POINTF* path = new Pdfium.FS_POINTF[(int)length])
                 {
-                    Pdfium.FPDFAnnot_GetInkListPath(bhs, i, path, length);
+                    Pdfium.FPDFAnnot_GetInkListPath(a, i, path, length);
                     strokes.Add(PdfEngine.ReadPoints(path, (int)length));
                 }
             }
@@ -81,7 +81,7 @@ public sealed partial class PdfEngine
 
         /// <summary>Highlight strips.</summary>
         /// <returns><c>/QuadPoints</c>.</returns>
-        public List<List<Pt>> Quads() => PdfEngine.ReadQuads(bhs);
+        public List<List<Pt>> Quads() => PdfEngine.ReadQuads(a);
     }
 
     /// <summary>Work deferred until its annot exists.</summary>

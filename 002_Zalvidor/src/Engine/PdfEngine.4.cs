@@ -284,16 +284,16 @@ public sealed partial class PdfEngine
 	public LineWork Geometry(int docId, int pageIndex, double[] within = null)
 	{
 		var d = Get(docId);
-		var segs = new List<float>(); var flags = new List<byte>(); bool truncated = false;
+		var sink = new SegmentSink { within = within, segs = new List<float>(), flags = new List<byte>() };
 		var page = FPDF_LoadPage(d.Ptr, pageIndex);
 		try
 		{
-			// Reading stops as soon as CollectLines reports truncation.
-			for (int i = 0, n = FPDFPage_CountObjects(page); i < n && !truncated; i++)
-				CollectLines(FPDFPage_GetObject(page, i), Mat.Identity, 0, within, segs, flags, ref truncated);
+			// Reading stops as soon as Walk reports truncation.
+			for (int i = 0, n = FPDFPage_CountObjects(page); i < n && !sink.truncated; i++)
+				Walk(FPDFPage_GetObject(page, i), Mat.Identity, 0, ref sink);
 		}
 		finally { FPDF_ClosePage(page); }
-		return new LineWork(segs.ToArray(), flags.ToArray(), truncated);
+		return new LineWork(sink.segs.ToArray(), sink.flags.ToArray(), sink.truncated);
 	}
 
 	// lays our OCR text as real text, hidden, so it searches, reads and selects

@@ -102,6 +102,14 @@ public sealed partial class PdfEngine
         return sb.ToString();
     }
 
+    // The glyph box's extent along the writing direction: its corners projected on dir.
+    private static (double Min, double Max) Along(Glyph g, (double X, double Y) dir)
+    {
+        double[] p = [g.Box[0] * dir.X + g.Box[1] * dir.Y, g.Box[2] * dir.X + g.Box[1] * dir.Y,
+            g.Box[0] * dir.X + g.Box[3] * dir.Y, g.Box[2] * dir.X + g.Box[3] * dir.Y];
+        return (p.Min(), p.Max());
+    }
+
     // Unit writing direction of a character, from the angle PDFium reports for it.
     private static (double X, double Y) Writing(nint tp, int i)
     {

@@ -42,9 +42,9 @@ public sealed partial class PdfEngine
                     var ea = editOf(a); var eb = editOf(b);
                     if (ea != null && (ea.Font != eb?.Font || ea.Move != eb.Move)) return false;
                     if (eb != null && (eb.Font != ea?.Font || eb.Move != ea.Move)) return false;
-                    var ma = GraphicsOf(d, pageIndex, objs[a]); var mb = GraphicsOf(d, pageIndex, objs[b]);
+                    var ma = GraphicsOf(objs[a]); var mb = GraphicsOf(objs[b]);
                     if (ma.fill != mb.fill || ma.mode != mb.mode || ma.lineWidth != mb.lineWidth) return false;
-                    var ba = BasisOf(d, pageIndex, a, objs, edits); var bb = BasisOf(d, pageIndex, b, objs, edits);
+                    var ba = BasisOf(objs[a]); var bb = BasisOf(objs[b]);
                     return (ba is null) == (bb is null) && (ba is null || ba[1] == bb![1] && bb[2] == ba[2]);
                 }
                 double? gapOf(int a, int b) {
@@ -93,6 +93,36 @@ public sealed partial class PdfEngine
             string joined(Func<TextPiece, string> f) => string.Concat(rest.Select((p, i) => (i > 0 ? joints[i - 1] : "") + f(p)));
             return new TextLineInfo(firstOf, [.. rest.Skip(1)], joined(p => p.Text), joined(p => p.Original), box);
         }
+    // Fill colour, text render mode and line width of a text object.
+    private static unsafe (string fill, int mode, float lineWidth) GraphicsOf(nint o) {
+        float w;
+        return (FillColor(o), Pdfium.FPDFTextObj_GetTextRenderMode(o), Pdfium.FPDFPageObj_GetStrokeWidth(o, &w) != 0 ? w : 1);
+    }
+    // The object's matrix as a, b, c, d, e, f; null when it can't be read.
+    private static unsafe double[]? BasisOf(nint o) {
+        Pdfium.FS_MATRIX m;
+        return Pdfium.FPDFPageObj_GetMatrix(o, &m) != 0 ? [m.A, m.B, m.C, m.D, m.E, m.F] : null;
+    }
+    // Each font edit is drawn as a new text object, appended in list order, over its original,
+    // which is made invisible: the original's size, matrix and fill, shifted by the edit's move.
+    private static unsafe void ApplyFontEdits(nint doc, nint page, List<TextEdit> edits, Func<string, IntPtr> fontOf) {
+        var objs = TextObjs(page);
+        foreach (var e in edits) {
+            if (e.Op < 0 || e.Op >= objs.Count) throw new ContentEditError("the edited text is no longer where it was");
+            var o = objs[e.Op];
+            float size;
+            var t = Pdfium.FPDFPageObj_CreateTextObj(doc, fontOf(e.Font), Pdfium.FPDFTextObj_GetFontSize(o, &size) != 0 ? size : 12f);
+            if (t == 0) throw new ContentEditError($"the font \"{e.Font}\" cannot be used");
+            Pdfium.FPDFText_SetText(t, e.Text);
+            Pdfium.FS_MATRIX m;
+            if (Pdfium.FPDFPageObj_GetMatrix(o, &m) != 0) Pdfium.FPDFPageObj_SetMatrix(t, &m);
+            if (e.Move is { Length: >= 2 } mv) Pdfium.FPDFPageObj_Transform(t, 1, 0, 0, 1, mv[0], mv[1]);
+            uint r, g, b, a;
+            if (Pdfium.FPDFPageObj_GetFillColor(o, &r, &g, &b, &a) != 0) Pdfium.FPDFPageObj_SetFillColor(t, r, g, b, a);
+            Pdfium.FPDFTextObj_SetTextRenderMode(o, EngineTypes.TextInvisible);
+            Pdfium.FPDFPage_InsertObject(page, t);
+        }
+    }
     private int ShownCharOf(Doc d, int pageIndex, int op) {
         var doc = Shown(d, pageIndex);
         var pristine = PristineOf(d);
@@ -225,7 +255,7 @@ public sealed partial class PdfEngine
             CloseEdited(d);
             return;
         }
-        d.File ??= ContentEdit.PdfFile.Open(d.Bytes.ToArray());
+        d.File ??= ContentEdit.PdfFile.Open(d.Bytes.Span.ToArray());
         var pristine = PristineOf(d);
         var planned = new List<PagePlan>();
         foreach (var (pageIndex, pageEdits) in pages) {
@@ -314,10 +344,7 @@ public sealed partial class PdfEngine
                     // Each font is loaded once per document, keyed by its name, and reused across
                     // pages.
                     if (!loaded.TryGetValue(data, out var already)) {
-                        var bytes = fonts[data];
-                        var mem = (IntPtr)NativeMemory.Alloc((nuint)bytes.Length);
-                        Marshal.Copy(bytes, 0, mem, bytes.Length);
-                        already = (Pdfium.FPDFText_LoadFont(doc, mem, (uint)bytes.Length, (int)FontOf.All, 0), mem);
+                        already = LoadFontInto(doc, editFontFiles[data]);
                         loaded[data] = already;
                     }
                     return already.Item1;

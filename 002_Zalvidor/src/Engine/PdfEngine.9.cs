@@ -280,7 +280,7 @@ public sealed partial class PdfEngine
     }
 
     private sealed record ImportResult(List<Markup> Markups, PageScale Scale, List<ImportedSlot> Slots,
-        List<(uint Num, string Ref)> Aux);
+        List<(uint Obj, string Holder)> Aux);
 
     private sealed partial class Reader(nint a, List<Pt> box, MarkupStyle style, string intent, string contents,
         Func<MarkupType, List<Pt>, Action<Markup>?, Markup> mk, Func<MarkupType, List<Pt>, MarkupType, Markup> measured)

@@ -412,6 +412,40 @@ public sealed partial class RenderPool : IDisposable
     }
 
     /// <summary>
+    /// Renders the job's page, or its region, at its scale and quarter turns onto white, and hands
+    /// the BGRA pixels to the sink. Null when the source is gone or the job was stopped.
+    /// </summary>
+    private unsafe RenderResult? Draw(Job job)
+    {
+      var start = System.Diagnostics.Stopwatch.GetTimestamp();
+      var req = job.Req;
+      if (pool.SourceOf(req.DocId) is not { } s) return null;
+      var page = PageOf(s, req.Page);
+      s.Present?.Invoke(req.Page, page, req.Plain);
+      int rot = (req.Rotate % 4 + 4) % 4;
+      var info = s.Pages[req.Page];
+      double w = rot % 2 == 1 ? info.Height : info.Width, h = rot % 2 == 1 ? info.Width : info.Height;
+      int fw = (int)Math.Round(w * req.Scale), fh = (int)Math.Round(h * req.Scale);
+      var r = req.Region ?? new PixelRect(0, 0, fw, fh);
+      var bmp = Pdfium.FPDFBitmap_CreateEx(r.W, r.H, Pdfium.FPDFBitmap_BGRA, null, 0);
+      if (bmp == 0) return null;
+      try
+      {
+        Pdfium.FPDFBitmap_FillRect(bmp, 0, 0, r.W, r.H, 0xFFFFFFFF);
+        var pause = new Pdfium.IFSDK_PAUSE { version = 1, NeedToPauseNow = &NeedToPause };
+        pausing = job;
+        var status = Pdfium.FPDF_RenderPageBitmap_Start(bmp, page, -r.X, -r.Y, fw, fh, rot, Pdfium.FPDF_ANNOT, &pause);
+        while (status == Pdfium.FPDF_RENDER_TOBECONTINUED && job.Stop == None) status = Pdfium.FPDF_RenderPage_Continue(page, &pause);
+        Pdfium.FPDF_RenderPage_Close(page);
+        if (job.Stop != None) return null;
+        var image = pool.sink(req, (nint)Pdfium.FPDFBitmap_GetBuffer(bmp), r.W, r.H, Pdfium.FPDFBitmap_GetStride(bmp));
+        Interlocked.Increment(ref pool.drawn);
+        return new RenderResult(r.W, r.H, image, System.Diagnostics.Stopwatch.GetElapsedTime(start).TotalMilliseconds);
+      }
+      finally { pausing = null; Pdfium.FPDFBitmap_Destroy(bmp); }
+    }
+
+    /// <summary>
     /// Returns 1 once the current job is Cancelled or Back, so PDFium stops a progressive render
     /// early.
     /// </summary>
