@@ -279,7 +279,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
         {
             Pages = [.. t.Pages.Select((x, k) => (copies[k].Doc, copies[k].Page,
                 t.Pages[k].Rotate, x.Label, x.Uid))],
-            TextEdits = [.. t.TextEdits.Select(e => t.Pages.Select((p, k) => (p, k)).FirstOrDefault(x => x.p.Src == e.Src && x.p.Index == e.Page, (default, -1)) is var (_, eo) && eo >= 0 ? e with { Src = copies[eo].Doc, Page = copies[eo].Page } : (Model.TextEditRef?)null).OfType<Model.TextEditRef>()],
+            TextEdits = [.. t.TextEdits.Select(e => t.Pages.Select((p, k) => (p, k)).FirstOrDefault(x => x.p.Src == e.Src && x.p.Index == e.Index, (default, -1)) is var (_, eo) && eo >= 0 ? e with { Src = copies[eo].Doc, Index = copies[eo].Page } : (Model.TextEditRef?)null).OfType<Model.TextEditRef>()],
             Ocr = ocr,
         };
     }

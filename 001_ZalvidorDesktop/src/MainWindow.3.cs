@@ -298,7 +298,7 @@ public partial class MainWindow : Window, IInteractionHost
                 Path = full,
                 Result = res,
                 // The memo is built when the file first arrives.
-                Pages = [.. res.Pages.Select(p => new ViewPage(p, res.DocId, p.Index))],
+                Pages = [.. res.Pages.Select(p => new ViewPage(p, res.DocId, p.Index, 0))],
                 Stamp = stamp,
                 Spot = WhereLeft(full)
             };

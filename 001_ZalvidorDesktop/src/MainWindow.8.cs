@@ -221,13 +221,13 @@ public partial class MainWindow : Window, IInteractionHost
 
         var src = store.Pages[page].Src;
         if (l.Page == null) return Describe(l.Url, null);
-        int dest = store.Pages.FindIndex(q => q.Was != null && q.Was.Doc == src.Doc && q.Was.Index == l.Page);
+        int dest = store.Pages.FindIndex(q => q.Was != null && q.Was.Src == src && q.Was.Index == l.Page);
         if (dest >= 0) return Describe(null, dest, l.AtX, l.AtY);
 
 
         // Fall back to a page from another document with the same original index. If none exists,
         // outerDest is -1 and Describe returns null.
-        int outerDest = store.Pages.FindIndex(q => q.Was != null && q.Was.Doc != src.Doc && q.Was.Index == l.Page);
+        int outerDest = store.Pages.FindIndex(q => q.Was != null && q.Was.Src != src && q.Was.Index == l.Page);
         var through = outerDest >= 0 ? store.Pages[outerDest].Was!.Map : null;
         double? at = l.AtX, aty = l.AtY;
         // Map holds a scale and x/y offsets: with Map [0.5, 10, 20], a link target at (100, 40)

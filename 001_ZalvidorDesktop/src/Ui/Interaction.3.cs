@@ -280,7 +280,7 @@ public sealed partial class Interaction
                     }
                     // Each move rotates the clone taken at press by the total angle, so rounding
                     // does not build up.
-                    store.Update(h.Id, mk => Zalvidor.Model.Markups.Rotate(mk, before, centre, deg), false);
+                    store.Update(h.Id, mk => Zalvidor.Model.Markups.RotateMarkup(mk, before, centre, deg), false);
                     break;
                 }
                 var parts = h.Key.Split(':');
