@@ -137,7 +137,7 @@ public partial class MainWindow : IInteractionHost
         if (Math.Abs(to.Zoom / z - 1) > 1e-3) to.SetZoom(z);
         // Continuous shows a page per single, Spread a page per spread: keep the right one in view first,
         // or every follow of either changes the layout out from under the page being followed.
-        if (to.Mode is ViewMode.Continuous or ViewMode.Spread && to.Pages[to.CurrentPage()].Spread != q.Spread)
+        if (to.Mode is ViewMode.Continuous or ViewMode.Facing && to.Pages[to.CurrentPage()].Spread != q.Spread)
             to.GoToPage(link.Page);
         to.UpdateLayout();
         double vy = to.Viewport.ViewportHeight;
@@ -267,6 +267,27 @@ public partial class MainWindow : IInteractionHost
         return DataUrl(PngOf(src));
     }
 
+    /// <summary>A picture file chosen by the user: its name and its bytes (null when none was chosen).</summary>
+    static async Task<(string Name, byte[]? Bytes)> PickFileAsync(Window owner, string title)
+    {
+        var pick = new Ui.OpenFileDialog { Title = title, Filter = "Pictures|*.png;*.jpg;*.jpeg;*.webp;*.gif;*.bmp" };
+        if (pick.ShowDialog(owner) != true) return ("", null);
+        var name = Path.GetFileNameWithoutExtension(pick.FileName);
+        return (name.Length > 60 ? name[..60] : name, await File.ReadAllBytesAsync(pick.FileName));
+    }
+
+    /// <summary>A picture file kept among the saved signatures and pictures.</summary>
+    async Task AddPictureFromUrl(string path)
+    {
+        try
+        {
+            var sigs = LoadSignatures();
+            sigs.Add(new SavedPicture(M.NewId(), Path.GetFileNameWithoutExtension(path), PictureUrl(await File.ReadAllBytesAsync(path))));
+            SaveSignatures(sigs);
+        }
+        catch (Exception ex) { Notice("Could not read that picture: " + ex.Message); }
+    }
+
     public void SignatureDialog()
     {
         if (shown is null) { Notice("Open a PDF first"); return; }
@@ -289,6 +310,7 @@ public partial class MainWindow : IInteractionHost
                     if (chosen == s.Id) { chosen = "new"; var me = list.Children.OfType<RadioButton>().FirstOrDefault(r => r.Name == "new"); if (me is not null) me.IsChecked = true; return; }   // clicked again: deselect
                     chosen = s.Id;
                 });
+                list.Children.Add(row);
                 row.Name = s.Id;
                 row.Tag = s;
                 var del = new Button

@@ -48,8 +48,8 @@ public partial class MainWindow : Window, IInteractionHost
         var boxes = new List<List<TextBox>>();
         // Resizes only when both fields parse and one of them differs from the table, so a field
         // cleared mid-typing leaves the table and grid unchanged.
-        rowsIn.TextChanged += (_, _) => { if (rowsIn.Number is { } rr && colsIn.Number is { } cc) { var rn = (int)rr; var cn = (int)cc; if (rn != t.Rows || cn != t.Cols) { t.Resize(rn, cn); Build(); } } };
-        colsIn.TextChanged += (_, _) => { if (rowsIn.Number is { } rr && colsIn.Number is { } cc) { var rn = (int)rr; var cn = (int)cc; if (rn != t.Rows || cn != t.Cols) { t.Resize(rn, cn); Build(); } } };
+        rowsIn.TextChanged += (_, _) => { if (rowsIn.Number is { } rr && colsIn.Number is { } cc) { var rn = (int)rr; var cn = (int)cc; if (rn != t.Rows || cn != t.Cols) { Resize(rn, cn); Build(); } } };
+        colsIn.TextChanged += (_, _) => { if (rowsIn.Number is { } rr && colsIn.Number is { } cc) { var rn = (int)rr; var cn = (int)cc; if (rn != t.Rows || cn != t.Cols) { Resize(rn, cn); Build(); } } };
         hdr.Click += (_, _) => { t.Header = hdr.IsChecked == true; Build(); };
         Build();
         var cells = d.Named("cells", new TextBox { IsVisible = false });
@@ -107,7 +107,7 @@ public partial class MainWindow : Window, IInteractionHost
                 viewer.Dispatcher.Post(() =>
                 {
                     if (IsClosed) return;
-                    viewer.Invalidate();   // highlights and search hits get coordinates
+                    DrawToolLayers(null);   // highlights and search hits get coordinates
                     ResolvePendingSel();   // a drag or search started before the load
                 });
             });

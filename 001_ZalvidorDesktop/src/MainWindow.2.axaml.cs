@@ -93,22 +93,22 @@ public partial class MainWindow : Window
         var (all, keys, groups) = Grouped(by, shownOnly);
         var blocks = new List<Control>
         {
-            Label("Markup summary", 20, true, null, new Thickness(0, 0, 0, 2)),
-            Label($"{shown?.Name} · {all.Count} markup{(all.Count == 1 ? "" : "s")} · {DateTime.Now.ToString("g", System.Globalization.CultureInfo.CurrentCulture)}",
+            Para("Markup summary", 20, true, null, new Thickness(0, 0, 0, 2)),
+            Para($"{shown?.Name} · {all.Count} markup{(all.Count == 1 ? "" : "s")} · {DateTime.Now.ToString("g", System.Globalization.CultureInfo.CurrentCulture)}",
                 10, false, Brushes.Gray)
         };
         // These are relative widths for the 7 columns.
         double[] colWidths = [0.5, 1.6, 1.2, 3, 1.2, 0.9, 0.9];
         foreach (var k in keys)
         {
-            blocks.Add(Label($"{k} ({groups[k].Count})", 13, true, null, new Thickness(0, 14, 0, 4)));
+            blocks.Add(Para($"{k} ({groups[k].Count})", 13, true, null, new Thickness(0, 14, 0, 4)));
             blocks.AddRange(SummaryBodies(groups[k]));
         }
         // a second block under the subjects: two loose "All" tables, one under each other with nothing
         // between, would read as one table and the subject in each row would be mistaken for its group
         if (keys.Count > 1)
         {
-            blocks.Add(Label("All markups", 13, true, null, new Thickness(0, 14, 0, 4)));
+            blocks.Add(Para("All markups", 13, true, null, new Thickness(0, 14, 0, 4)));
             double[] allWidths = [1, 1, 1, 1, 1, 1, 1];
             var totals = SummaryTotals(allWidths, all).ToList();
             // With nothing measured, a placeholder row spanning all 7 columns stands in for the
@@ -118,6 +118,48 @@ public partial class MainWindow : Window
             blocks.AddRange(totals);
         }
         return blocks;
+
+        /// <summary>
+        /// Only totals that have a value get a row. The spans 2 + 1 + 4 cover the seven header
+        /// columns.
+        /// </summary>
+        IEnumerable<Grid> SummaryTotals(double[] cols, List<Markup> l) =>
+            TotalsOf(l).Where(t => t.Item3.HasValue).Select(t => Table(cols, null, new[]
+            {
+                Cell($"Total {t.Item1} ({t.Item2})", false, true, 2),
+                Cell(FmtQty(t.Item3!.Value, t.Item4) + " " + t.Item4, true, true, 1),
+                Cell("", false, false, 4)
+            }));
+
+        IEnumerable<Control> SummaryBodies(List<Markup> l)
+        {
+            yield return Table(colWidths, new SolidColorBrush(Color.FromRgb(238, 241, 245), 1), new[]
+            {
+                Cell("Page", false, true, 1), Cell("Subject", false, true, 1), Cell("Measurement", true, true, 1),
+                Cell("Comment / text", false, true, 1), Cell("Author", false, true, 1), Cell("Status", false, true, 1),
+                Cell("Layer", false, true, 1)
+            });
+            foreach (var c in l)
+            {
+                // Text, comment and replies are joined with blank parts left out, and each reply
+                // is marked with ↳ and its author.
+                string text = string.Join("\n", new[] { c.Text, c.Comment }
+                    .Concat((c.Replies ?? new List<Reply>()).Select(r => "↳ " + r.Author + ": " + r.Text))
+                    .Where(x => x.Trim().Length > 0));
+                yield return Table(colWidths, null, new[]
+                {
+                    Cell((c.Page + 1).ToString(Inv), false, false, 1),
+                    Cell(c.Subject, false, false, 1),
+                    Cell(Zalvidor.Model.Measure.MeasurementOf(c, store.ScaleOf(c)), true, false, 1),
+                    Cell(text, false, false, 1),
+                    Cell(c.Author, false, false, 1),
+                    Cell(c.Status?.ToString() ?? "", false, false, 1),
+                    Cell(c.Layer ?? "", false, false, 1)
+                });
+            }
+            foreach (var total in SummaryTotals(colWidths, l))
+                yield return total;
+        }
     }
 
     // the report's paper: A4 where the region is metric, Letter otherwise, at 96 pixels an inch

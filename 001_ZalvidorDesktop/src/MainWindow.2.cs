@@ -301,6 +301,9 @@ public partial class MainWindow : Window, IInteractionHost
     /// nothing is compared with. One page falls back to the earlier page at its own position; a whole
     /// set matches by sheet number, and the match can be changed before the comparison runs.
     /// </summary>
+    /// <summary>The shown document's pages, as the comparison refers to them.</summary>
+    List<EarlierRef>? SourceList => shown is null ? null : [.. store.Pages.Select(p => new EarlierRef(p.Src, p.Index, p.Rotate, p.Label ?? ""))];
+
     private async Task<(List<SheetPlan> Plans, List<EarlierPage> Extras)?> PlanSheets(
         List<EarlierRef> earlier, string earlierName, List<int> pages)
     {
@@ -333,7 +336,7 @@ public partial class MainWindow : Window, IInteractionHost
                     Items = { new ComboBoxItem { Content = "New sheet", Tag = "" } },
                 });
                 for (var j = 0; j < theirs.Count; j++)
-                    drop.Items.Add(new ComboBoxItem { Content = SheetName(earlier[j], j), Tag = j.ToString() });
+                    drop.Items.Add(new ComboBoxItem { Content = SheetName(theirs[j], j), Tag = j.ToString() });
                 // Item 0 is "New sheet", so earlier page j sits at item j + 1.
                 drop.SelectedIndex = pairs[i] is { } at ? at + 1 : 0;
                 Grid.SetRow(label, i);
@@ -352,9 +355,9 @@ public partial class MainWindow : Window, IInteractionHost
 
         // An earlier page that no sheet chose becomes an extra. A page chosen twice counts once.
         var used = pairs.OfType<int>().ToHashSet();
-        var plans = pages.Select((_, i) => new SheetPlan(pairs[i], pairs[i] is { } j ? SheetName(earlier[j], j) : "")).ToList();
+        var plans = pages.Select((p, i) => new SheetPlan(p, SheetName(mine[i], p), pairs[i] is { } j ? new EarlierPage(earlier[j].Src, earlier[j].Index, SheetName(theirs[j], j)) : null)).ToList();
         var brought = Enumerable.Range(0, theirs.Count).Where(j => !used.Contains(j))
-            .Select(j => new EarlierPage(earlier[j].Src, earlier[j].Index, earlier[j].Rotate, theirs[j])).ToList();
+            .Select(j => new EarlierPage(earlier[j].Src, earlier[j].Index, SheetName(theirs[j], j))).ToList();
         return (plans, brought);
     }
 

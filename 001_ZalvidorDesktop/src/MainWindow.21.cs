@@ -74,6 +74,8 @@ public partial class MainWindow : Window, IInteractionHost
 
     // Open document windows, oldest first.
     static readonly List<MainWindow> windows = new();
+    /// <summary>True once the window has closed (it leaves the window list then).</summary>
+    bool IsClosed => !windows.Contains(this);
 
     System.ValueTuple<string, int, int> ImageFrom(byte[] file)
     {

@@ -5,6 +5,7 @@ using Zalvidor.Engine;
 using Zalvidor.Model;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -118,6 +119,26 @@ public partial class MainWindow : Window, IInteractionHost {
             }
         }
         public T Named<T>(string name, T el) where T : Control { named[name] = el; return el; }
+        /// <summary>A labelled drop-down row; the caller fills its items.</summary>
+        public ComboBox Bod(string label, string name) {
+            var row = Row();
+            row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, MinWidth = 120, Margin = new Thickness(0, 0, 8, 0) });
+            var box = Named(name, new ComboBox { MinWidth = 200 });
+            row.Children.Add(box);
+            return box;
+        }
+        /// <summary>A named number box; whole numbers when the step is 1.</summary>
+        public NumberBox Num(string name, double v, double min, double max, double step, string? unit) =>
+            Named(name, new NumberBox(min, max, step, null, step == 1) { Number = v, Width = 90, Margin = new Thickness(6, 0, unit == null ? 14 : 4, 0) });
+        /// <summary>A choice row: a radio of the group with a picture and a caption; choosing it runs the action.</summary>
+        public StackPanel Option(bool on, Control picture, Inline[] caption, string group, string? tip, Action chosen) {
+            var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            text.Inlines!.AddRange(caption);
+            var rb = new RadioButton { GroupName = group, IsChecked = on, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 2, 0, 2),
+                Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { picture, text } } }.Tip(tip);
+            rb.Click += (_, _) => chosen();
+            return new StackPanel { Orientation = Orientation.Horizontal, Children = { rb } };
+        }
         /// <summary>Choosing one radio means not choosing its siblings — IsChecked assignment doesn't do that.</summary>
         private void Pick(RadioButton rb) {
             rb.IsChecked = true;

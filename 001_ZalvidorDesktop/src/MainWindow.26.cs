@@ -422,54 +422,6 @@ public partial class MainWindow : Window, IInteractionHost
         internal (string, int, double?, string) Get(string k) => t[k];
     }
 
-    private sealed class MarkupTable
-    {
-        public MainWindow owner;
-        public double[] tableCols;
-
-        /// <summary>
-        /// Only totals that have a value get a row. The spans 2 + 1 + 4 cover the seven header
-        /// columns.
-        /// </summary>
-        internal IEnumerable<Grid> Totals(double[] cols, List<Markup> l) =>
-            owner.TotalsOf(l).Where(t => t.Item3.HasValue).Select(t => Table(cols, null, new[]
-            {
-                Cell($"Total {t.Item1} ({t.Item2})", false, true, 2),
-                Cell(FmtQty(t.Item3!.Value, t.Item4) + " " + t.Item4, true, true, 1),
-                Cell("", false, false, 4)
-            }));
-
-        internal IEnumerable<Control> Rows(List<Markup> l)
-        {
-            yield return Table(tableCols, new SolidColorBrush(Color.FromRgb(238, 241, 245), 1), new[]
-            {
-                Cell("Page", false, true, 1), Cell("Subject", false, true, 1), Cell("Measurement", true, true, 1),
-                Cell("Comment / text", false, true, 1), Cell("Author", false, true, 1), Cell("Status", false, true, 1),
-                Cell("Layer", false, true, 1)
-            });
-            foreach (var c in l)
-            {
-                // Text, comment and replies are joined with blank parts left out, and each reply
-                // is marked with ↳ and its author.
-                string text = string.Join("\n", new[] { c.Text, c.Comment }
-                    .Concat((c.Replies ?? new List<Reply>()).Select(r => "↳ " + r.Author + ": " + r.Text))
-                    .Where(x => x.Trim().Length > 0));
-                yield return Table(tableCols, null, new[]
-                {
-                    Cell((c.Page + 1).ToString(Inv), false, false, 1),
-                    Cell(c.Subject, false, false, 1),
-                    Cell(Zalvidor.Model.Measure.MeasurementOf(c, owner.store.ScaleOf(c)), true, false, 1),
-                    Cell(text, false, false, 1),
-                    Cell(c.Author, false, false, 1),
-                    Cell(c.Status?.ToString() ?? "", false, false, 1),
-                    Cell(c.Layer ?? "", false, false, 1)
-                });
-            }
-            foreach (var total in Totals(tableCols, l))
-                yield return total;
-        }
-    }
-
     private sealed class TotalRows
     {
         public double[] cols;

@@ -25,20 +25,6 @@ namespace Zalvidor.Desktop;
 
 public partial class MainWindow : Window, IInteractionHost
 {
-    private sealed partial class UnitPicker
-    {
-        internal bool HasScaleUnit(ValueTuple<LengthUnit, string> x) { return x.Item1 == s.Unit; }
-        /// <summary>
-        /// A new length unit resets precision to that unit's default decimals and picks the
-        /// matching area unit. Units without a match get square metres.
-        /// </summary>
-        internal void OnLengthUnitChanged(object a, SelectionChangedEventArgs b) { var u = boe(); bof(u, Model.Measure.Decimals(u)); areaSel.SelectedIndex = boh(u switch { LengthUnit.Mm => AreaUnit.Mm, LengthUnit.Cm => AreaUnit.Cm, LengthUnit.In => AreaUnit.In, LengthUnit.Ft => AreaUnit.Ft, _ => AreaUnit.M }); boj(); }
-        internal void OnPrecisionChanged(object a, SelectionChangedEventArgs b) { boj(); }
-        internal void OnAreaUnitChanged(object a, SelectionChangedEventArgs b) { boj(); }
-        internal PageScale WithUnits(PageScale x) { return Model.Measure.WithUnits(x, unit, prec, area); }
-        internal bool HasUnit(ValueTuple<LengthUnit, string> x) { return x.Item1 == unit; }
-    }
-
     private sealed class SideTabSwitch
     {
         public string id; public RadioButton button; public MainWindow owner;
@@ -174,55 +160,5 @@ public partial class MainWindow : Window, IInteractionHost
     {
         public RadioButton rb; public MainWindow.PictureEntry entry;
         internal void OnChecked(object a, Avalonia.Interactivity.RoutedEventArgs b) { if (rb.IsChecked == true) entry.choice.owner.chosen = entry.picture.Id; }
-    }
-
-    private sealed partial class CombineSheet
-    {
-        public Dictionary<CombineItem, CombineCard> cards; public List<CombineItem> list; public WrapPanel box; public TextBlock empty; public bool dragging; public Options dialog; public Control? ghost; public Canvas ghostLayer; public Avalonia.Point lastAt; public Avalonia.Point grab; public CombineItem? dragItem; public Grid area; public ScrollViewer scroller; public int edgeDir; public DispatcherTimer edgeTimer; public Avalonia.Point pressAt; public Task officeQueue; public SemaphoreSlim gate; public bool cancelled; public MainWindow owner; public bool open;
-
-        /// <summary>
-        /// Items that never got a card are skipped. Otherwise only the thumbnail and kind text are
-        /// redone.
-        /// </summary>
-        internal void RefreshCard(CombineItem it) { if (!cards.TryGetValue(it, out var c)) return; c.Pic.Child = Thumb(it); c.Kind.Text = Group(it); }
-        /// <summary>
-        /// Cards slide from their old place to the new one. When slide is set, each card's position
-        /// is recorded first. Existing cards are moved within box rather than removed and re-added.
-        /// After UpdateLayout, each card gets a translate equal to old minus new, which then eases
-        /// back to zero. Moves under half a pixel are skipped. An empty list shows only the
-        /// placeholder. Earlier is disabled on the first card and Later on the last.
-        /// </summary>
-        internal void Layout(bool slide = false) { if (list.Count == 0) { box.Children.Clear(); box.Children.Add(empty); return; } box.Children.Remove(empty); var before = slide ? box.Children.OfType<Border>().ToDictionary(x => x, x => x.TranslatePoint(default, box) ?? default) : null; var cardsNow = list.Select(CardOf).ToList(); foreach (var x in box.Children.ToList().Except(cardsNow.Select(x => (Control)x.Root)).ToList()) box.Children.Remove(x); for (var k = 0; k < cardsNow.Count; k++) { var cd = cardsNow[k]; var at = box.Children.IndexOf(cd.Root); if (at < 0) box.Children.Insert(k, cd.Root); else if (at != k) box.Children.Move(at, k); cd.Earlier.IsEnabled = k > 0; cd.Later.IsEnabled = k < cardsNow.Count - 1; } if (before == null) return; box.UpdateLayout(); foreach (var cd in cardsNow) { if (!before.TryGetValue(cd.Root, out var p0)) continue; var now = cd.Root.Bounds.Position; var delta = p0 - now; if (Math.Abs(delta.X) < 0.5 && Math.Abs(delta.Y) < 0.5) continue; var tr = new TranslateTransform(delta.X, delta.Y); cd.Root.RenderTransform = tr; tr.Transitions = [new DoubleTransition { Property = TranslateTransform.XProperty, Duration = CardSlide, Easing = new CubicEaseOut() }, new DoubleTransition { Property = TranslateTransform.YProperty, Duration = CardSlide, Easing = new CubicEaseOut() }]; tr.X = 0; tr.Y = 0; } }
-        /// <summary>
-        /// Each item's card is built once and cached, so Layout can move the same control.
-        /// </summary>
-        internal CombineCard CardOf(CombineItem it) => cards.TryGetValue(it, out var c) ? c : cards[it] = Build(it);
-        /// <summary>
-        /// Swaps the item with its neighbour by the given step. An unknown item or a move past
-        /// either end is ignored.
-        /// </summary>
-        internal void Nudge(CombineItem it, int by) { var i = list.IndexOf(it); var k = i + by; if (i < 0 || k < 0 || k >= list.Count) return; (list[i], list[k]) = (list[k], list[i]); Layout(true); }
-
-        // The dragged card turns into a floating copy that follows the pointer,
-        // and the stack scrolls at its own edge.
-        internal void BeginDrag(Border root) { dragging = true; var sc = dialog.RenderScaling; var sz = root.Bounds.Size; var img = new RenderTargetBitmap(new PixelSize(Math.Max(1, (int)Math.Ceiling(sz.Width * sc)), Math.Max(1, (int)Math.Ceiling(sz.Height * sc))), new Vector(96 * sc, 96 * sc)); var tr = root.RenderTransform; root.RenderTransform = null; img.Render(root); root.RenderTransform = tr; ghost = new Border { Width = sz.Width, Height = sz.Height, CornerRadius = new CornerRadius(6), Opacity = 0.9, BoxShadow = BoxShadows.Parse("0 6 18 0 #55000000"), Child = new Image { Source = img, Width = sz.Width, Height = sz.Height } }; ghostLayer.Children.Add(ghost); root.Opacity = 0.35; ToolTip.SetIsOpen(root, false); ToolTip.SetServiceEnabled(box, false); }
-        /// <summary>
-        /// The ghost keeps the offset where the card was grabbed. Hovering over another card puts
-        /// the dragged item at that card's index. The index is taken before removal, so dragging A
-        /// over C in A,B,C gives B,C,A, and dragging C over A gives C,A,B. Within 32 px of the
-        /// scroller's top or bottom, edge scrolling starts.
-        /// </summary>
-        internal void Track(Avalonia.Point at) { lastAt = at; if (ghost != null) { Canvas.SetLeft(ghost, at.X - grab.X); Canvas.SetTop(ghost, at.Y - grab.Y); } if (dragItem != null && area.TranslatePoint(at, box) is Avalonia.Point inBox && list.FirstOrDefault(x => !ReferenceEquals(x, dragItem) && cards.TryGetValue(x, out var c) && c.Root.Bounds.Contains(inBox)) is CombineItem other) { var k = list.IndexOf(other); list.Remove(dragItem); list.Insert(k, dragItem); Layout(true); } var h = scroller.Bounds.Height; edgeDir = at.Y < 32 ? -1 : at.Y > h - 32 ? 1 : 0; if (edgeDir != 0 && !edgeTimer.IsEnabled) edgeTimer.Start(); }
-        /// <summary>
-        /// Timer tick: scrolls 12 px toward the edge, clamped to 0..extent minus viewport. It stops
-        /// once the drag ends, the pointer leaves the edge zone, or the limit is reached. Track
-        /// runs again because the cards moved under a pointer that stayed still.
-        /// </summary>
-        internal void Scroll(object? a, EventArgs b) { if (!dragging || edgeDir == 0) { edgeTimer.Stop(); return; } var max = Math.Max(0.0, scroller.Extent.Height - scroller.Viewport.Height); var to = Math.Clamp(scroller.Offset.Y + edgeDir * 12, 0.0, max); if (to == scroller.Offset.Y) { edgeTimer.Stop(); return; } scroller.Offset = new Vector(scroller.Offset.X, to); Track(lastAt); }
-        /// <summary>
-        /// Does nothing unless a drag is in progress. The ghost's rendered bitmap is disposed here.
-        /// Card opacity and the tooltips turned off in BeginDrag are restored.
-        /// </summary>
-        internal void EndDrag() { if (dragItem == null) return; var dropped = dragItem; dragItem = null; edgeTimer.Stop(); edgeDir = 0; if (ghost != null) { ghostLayer.Children.Remove(ghost); if (ghost is Border gb && gb.Child is Image gi && gi.Source is IDisposable g) g.Dispose(); ghost = null; } if (cards.TryGetValue(dropped, out var dc)) dc.Root.Opacity = 1; ToolTip.SetServiceEnabled(box, true); dragging = false; }
     }
 }

@@ -64,7 +64,7 @@ public partial class MainWindow
         fileR = d.Named("src=file", d.Radio("A PDF on this computer", "src", src == "file"));
         StackPanel to = d.Row(); TextBox fileBox = d.Named("file", new TextBox { Width = 330, Margin = new Thickness(20, 0, 6, 0) });
         Button find = UiExt.Cls(new Button { Content = "Browse…", Padding = new Thickness(8, 2) }, "secondary");
-        find.Click += async (_, _) => { string? f = await PickPdf(); if (f != null) { fileBox.Text = f; fileR!.IsChecked = true; } };
+        find.Click += async (_, _) => { string? f = PickPdf(); if (f != null) { fileBox.Text = f; fileR!.IsChecked = true; } };
         to.Children.Add(fileBox); to.Children.Add(find);
         d.Body.Children.Add(new TextBlock { Text = "Compare", FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 8, 0, 4) });
         // pageNow is zero-based, so the label adds one; page 0 shows as "This page (1)".
@@ -97,8 +97,8 @@ public partial class MainWindow
                 // Recorded at once, so the finally block closes the opened document if any later
                 // step returns early or throws.
                 keep = o.DocId;
-                earlier = o.Pages.Select((p, i) => new EarlierRef($"file:{path}", i, (int)p.Orientation,
-                    PageLabel(i + 1, p.Size.Width, p.Size.Height))).ToList();
+                earlier = o.Pages.Select((p, i) => new EarlierRef(o.DocId, i, p.Rotation,
+                    PageLabel(i + 1, p.Width, p.Height))).ToList();
             }
             (List<SheetPlan> Plans, List<EarlierPage> Earlier)? planned = await PlanSheets(earlier, nameBefore,
                 all ? Enumerable.Range(0, allPages).ToList() : new List<int> { pageNow });
@@ -119,4 +119,7 @@ public partial class MainWindow
         catch (Exception ex) { Notice($"Compare failed: {ex.Message}"); }
         finally { Hint(Hints.GetValueOrDefault(tools.Tool, "")); if (keep is int kv) engine.Close(kv); }
     }
+
+    /// <summary>A page's name when the file gives none: its number and, where it has one, its standard sheet size.</summary>
+    static string PageLabel(int n, double w, double h) => PageDialogs.SheetOf(w, h) is { Length: > 0 } sheet ? $"Page {n} ({sheet})" : $"Page {n}";
 }

@@ -175,6 +175,7 @@ public partial class MainWindow : Avalonia.Controls.Window, IInteractionHost
             row.Children.Add(new TextBlock { Text = lbl, VerticalAlignment = VerticalAlignment.Center });
             var box = d.Num(name, v, a, b0, step, o);
             row.Children.Add(box);
+            if (o != null) row.Children.Add(new TextBlock { Text = o, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) });
             return box;
         }
     }

@@ -255,8 +255,10 @@ public partial class MainWindow
         unitSel.SelectionChanged += (_, _) =>
         {
             var lu = SelectedUnit();
-            // A new unit resets precision to that unit's default.
-            Prec(lu, Measure.Decimals(lu));
+            // A new unit resets precision to that unit's default and picks the matching area unit.
+            // Units without a match get square metres.
+            Prec(lu, Model.Measure.Decimals(lu));
+            areaSel.SelectedIndex = Array.IndexOf(areaRow, lu switch { LengthUnit.Mm => Zalvidor.Model.AreaUnit.Mm, LengthUnit.Cm => Zalvidor.Model.AreaUnit.Cm, LengthUnit.In => Zalvidor.Model.AreaUnit.In, LengthUnit.Ft => Zalvidor.Model.AreaUnit.Ft, _ => Zalvidor.Model.AreaUnit.M });
             Preview();
         };
         precSel.SelectionChanged += (_, _) => Preview();

@@ -1,15 +1,21 @@
 using System.IO.Pipes;
 using System.Text.Json;
 using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Engine;
 using Zalvidor.Model;
+using OpenFileDialog = Zalvidor.Desktop.Ui.OpenFileDialog;
 
 namespace Zalvidor.Desktop;
 
@@ -519,8 +525,18 @@ public partial class MainWindow : Window, IInteractionHost
             box.Children.Clear();
             empty.IsVisible = list.Count == 0;
             if (empty.IsVisible) box.Children.Add(empty);
-            foreach (var it in list) box.Children.Add(cards[it]);
+            foreach (var it in list) box.Children.Add(cards[it].Root);
             NoteTotal();
+        }
+        // The total number of pages so far, in the dialog's title.
+        void NoteTotal() => d.Title = list.Count == 0 ? "Combine files" : $"Combine files: {list.Count} files, {list.Sum(x => x.Pages)} pages";
+        // The card's opacity eases from one value to the other.
+        void Animate(CombineCard c, double to, double from, int ms = 120)
+        {
+            c.Root.Transitions = null;
+            c.Root.Opacity = from;
+            c.Root.Transitions = [new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(ms) }];
+            c.Root.Opacity = to;
         }
         void CardPress(CombineItem item, PointerPressedEventArgs e)
         {
@@ -550,10 +566,10 @@ public partial class MainWindow : Window, IInteractionHost
             {
                 ghost = new Border
                 {
-                    Width = CombineCard.CardW, Height = CombineCard.CardH,
-                    Background = (IBrush?)active.FindResource("Surface") ?? Brushes.White,
-                    BorderBrush = (IBrush?)active.FindResource("Accent") ?? Brushes.Gray,
-                    BorderThickness = new(2), CornerRadius = new(4), Opacity = .9, Child = active.CloneLooks(),
+                    Width = active.Root.Bounds.Width, Height = active.Root.Bounds.Height,
+                    Background = (IBrush?)active.Root.FindResource("Surface") ?? Brushes.White,
+                    BorderBrush = (IBrush?)active.Root.FindResource("Accent") ?? Brushes.Gray,
+                    BorderThickness = new(2), CornerRadius = new(4), Opacity = .9, Child = new Avalonia.Controls.Shapes.Rectangle { Fill = new VisualBrush(active.Root) },
                 };
                 ghostLayer.Children.Add(ghost);
                 Animate(active, 1, .45);
@@ -565,11 +581,11 @@ public partial class MainWindow : Window, IInteractionHost
             for (int i = 0; i < list.Count; i++)
             {
                 if (!cards.TryGetValue(list[i], out var c)) continue;
-                var center = c.Bounds.Center;
+                var center = c.Root.Bounds.Center;
                 // This follows reading order: the item goes before the first card whose centre is
                 // below the pointer, or before a card in the pointer's row whose centre is to its
                 // right.
-                if (lastAt.Y < center.Y || (lastAt.Y < c.Bounds.Bottom && lastAt.X < center.X)) { slot = i; break; }
+                if (lastAt.Y < center.Y || (lastAt.Y < c.Root.Bounds.Bottom && lastAt.X < center.X)) { slot = i; break; }
             }
             // A pointer within 36 pixels of the top or bottom edge starts the edge scroll.
             edgeDir = lastAt.Y < 36 ? -1 : lastAt.Y > box.Bounds.Height - 36 ? 1 : 0;
@@ -580,6 +596,221 @@ public partial class MainWindow : Window, IInteractionHost
             // gives B, C, A.
             if (slot != from) { list.RemoveAt(from); list.Insert(slot, dragItem); Refresh(); }
         }
+        CombineCard Card(CombineItem it)
+        {
+            var pic = new Border { Height = CmbThumbH, Background = Brushes.White, Child = CardPreview(it) };
+            var kind = new TextBlock { Text = CardCaption(it), Foreground = Brushes.Gray };
+            var earlier = SmallButton("←", "Move earlier", () => Nudge(it, -1));
+            var later = SmallButton("→", "Move later", () => Nudge(it, 1));
+            var remove = SmallButton("✕", "Remove", () =>
+            {
+                // Taking the item out of list also makes a conversion that hasn't started cancel
+                // itself.
+                list.Remove(it);
+                cards.Remove(it);
+                Relayout(true);
+            });
+            var root = new Border
+            {
+                Width = 160, Margin = new Thickness(4), Padding = new Thickness(6),
+                BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
+                BorderBrush = Res.Line, Background = Res.Panel,
+                Cursor = new Cursor(StandardCursorType.SizeAll),
+                Child = new StackPanel
+                {
+                    Children =
+                    {
+                        pic,
+                        new TextBlock
+                        {
+                            Text = it.Name, TextTrimming = TextTrimming.CharacterEllipsis,
+                            FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 4, 0, 0)
+                        },
+                        kind,
+                        new StackPanel
+                        {
+                            Orientation = Orientation.Horizontal,
+                            HorizontalAlignment = HorizontalAlignment.Right,
+                            Children = { earlier, later, remove }
+                        }
+                    }
+                }
+            }.Tip(it.Path);
+
+            root.PointerPressed += (_, e) =>
+            {
+                // Only a left press on the card body starts a drag. Presses on the card's own
+                // buttons are left to those buttons.
+                if (!e.GetCurrentPoint(root).Properties.IsLeftButtonPressed
+                    || (e.Source as Visual)?.FindAncestorOfType<Button>(true) != null) return;
+                // Ends any drag still in progress before this one starts.
+                EndDrag();
+                dragItem = it;
+                dragging = false;
+                pressAt = e.GetPosition(area);
+                grab = e.GetPosition(root);
+                // Capture keeps moves and the release coming to this card after the pointer leaves
+                // it.
+                e.Pointer.Capture(root);
+                e.Handled = true;
+            };
+            root.PointerMoved += (_, e) =>
+            {
+                if (dragItem != it) return;
+                var p = e.GetPosition(area);
+                if (!dragging)
+                {
+                    // tiny jitter on a click doesn't start a reorder
+                    if (Math.Abs(p.X - pressAt.X) + Math.Abs(p.Y - pressAt.Y) < 6) return;
+                    BeginDrag(root);
+                }
+                Track(p);
+            };
+            root.PointerReleased += (_, e) =>
+            {
+                if (dragItem != it) return;
+                EndDrag();
+                e.Pointer.Capture(null);
+            };
+            // If capture is taken away, such as when the window loses focus, the drag ends so
+            // dragItem isn't left set.
+            root.PointerCaptureLost += (_, _) =>
+            {
+                if (dragItem == it) EndDrag();
+            };
+            return new CombineCard { Root = root, Pic = pic, Kind = kind, Earlier = earlier, Later = later };
+        }
+
+        void AddCards(IEnumerable<CombineItem> added)
+        {
+            foreach (var it in added)
+            {
+                // RunContinuationsAsynchronously keeps code awaiting it.Pdf from running inline
+                // inside TrySetResult while the gate is still held. The task is assigned before
+                // any work starts, so every added item can be awaited right away, including Office
+                // files still waiting their turn.
+                var made = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+                it.Pdf = made.Task;
+                if (OfficeBridge.OfficeExt.ContainsKey(ExtOf(it.Name)))
+                {
+                    // Office files convert one after another; the rest wait in line.
+                    officeQueue = officeQueue.ContinueWith(_ => Convert(it, made),
+                        TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
+                }
+                else _ = Convert(it, made);
+            }
+        }
+
+        async Task Convert(CombineItem it, TaskCompletionSource<byte[]> made)
+        {
+            await gate.WaitAsync();
+            try
+            {
+                // An item removed or cancelled before its turn is cancelled rather than left
+                // pending, so nothing awaiting its Pdf hangs.
+                if (cancelled || !list.Contains(it))
+                {
+                    made.TrySetCanceled(); return;
+                }
+                try
+                {
+                    var pdf = await SourcePdf(it.Path);
+                    // The PDF result is set before the preview is made, so combining needn't wait
+                    // for the thumbnail. If the preview then throws, TrySetException does nothing
+                    // and only Error records it.
+                    made.TrySetResult(pdf);
+                    (it.Thumb, it.Pages) = await PdfPreview(pdf);
+                }
+                catch (Exception ex) { made.TrySetException(ex); it.Error = ex.Message; }
+            }
+            finally { gate.Release(); it.Done = true; }
+            // Runs after the gate is released and Done is set, whether the item succeeded, failed
+            // or was cancelled.
+            if (open) RefreshCard(it);
+        }
+
+        void HandleNewFiles(IEnumerable<string> paths)
+        {
+            // Unsupported files are dropped silently when at least one file is usable. The notice
+            // appears only when none are.
+            var added = paths.Where(p => KindOf(p) != null)
+                             .Select(p => new CombineItem { Path = p }).ToList();
+            if (added.Count == 0)
+            {
+                Notice("Those files can't be combined (PDFs, pictures and Office files can)"); return;
+            }
+            list.AddRange(added);
+            AddCards(added);
+            Relayout(false);
+        }
+
+        void OnNewFiles(object? sender, DragEventArgs e)
+        {
+            var files = e.DataTransfer.TryGetFiles();
+            if (files != null && files.Length > 0)
+            {
+                e.Handled = true;
+                // Dropped items without a local path are skipped.
+                HandleNewFiles(files.Select(f => f.TryGetLocalPath()).OfType<string>());
+            }
+        }
+
+        void OnAdd(object? sender, RoutedEventArgs e)
+        {
+            var dlg = new OpenFileDialog
+            {
+                Multiselect = true,
+                Filter = "PDF, pictures, Office files|" + string.Join(";",
+                    new[] { "pdf" }.Concat(PictureExt).Concat(OfficeBridge.OfficeExt.Keys).Select(x => "*." + x))
+            };
+            if (dlg.ShowDialog(d).GetValueOrDefault()) HandleNewFiles(dlg.FileNames);
+        }
+
+        /// <summary>
+        /// Items that never got a card are skipped. Otherwise only the thumbnail and kind text are
+        /// redone.
+        /// </summary>
+        void RefreshCard(CombineItem it) { if (!cards.TryGetValue(it, out var c)) return; c.Pic.Child = CardPreview(it); c.Kind.Text = CardCaption(it); }
+        /// <summary>
+        /// Cards slide from their old place to the new one. When slide is set, each card's position
+        /// is recorded first. Existing cards are moved within box rather than removed and re-added.
+        /// After UpdateLayout, each card gets a translate equal to old minus new, which then eases
+        /// back to zero. Moves under half a pixel are skipped. An empty list shows only the
+        /// placeholder. Earlier is disabled on the first card and Later on the last.
+        /// </summary>
+        void Relayout(bool slide = false) { if (list.Count == 0) { box.Children.Clear(); box.Children.Add(empty); return; } box.Children.Remove(empty); var before = slide ? box.Children.OfType<Border>().ToDictionary(x => x, x => x.TranslatePoint(default, box) ?? default) : null; var cardsNow = list.Select(CardOf).ToList(); foreach (var x in box.Children.ToList().Except(cardsNow.Select(x => (Control)x.Root)).ToList()) box.Children.Remove(x); for (var k = 0; k < cardsNow.Count; k++) { var cd = cardsNow[k]; var at = box.Children.IndexOf(cd.Root); if (at < 0) box.Children.Insert(k, cd.Root); else if (at != k) box.Children.Move(at, k); cd.Earlier.IsEnabled = k > 0; cd.Later.IsEnabled = k < cardsNow.Count - 1; } if (before == null) return; box.UpdateLayout(); foreach (var cd in cardsNow) { if (!before.TryGetValue(cd.Root, out var p0)) continue; var now = cd.Root.Bounds.Position; var delta = p0 - now; if (Math.Abs(delta.X) < 0.5 && Math.Abs(delta.Y) < 0.5) continue; var tr = new TranslateTransform(delta.X, delta.Y); cd.Root.RenderTransform = tr; tr.Transitions = [new DoubleTransition { Property = TranslateTransform.XProperty, Duration = CardSlide, Easing = new CubicEaseOut() }, new DoubleTransition { Property = TranslateTransform.YProperty, Duration = CardSlide, Easing = new CubicEaseOut() }]; tr.X = 0; tr.Y = 0; } }
+        /// <summary>
+        /// Each item's card is built once and cached, so Layout can move the same control.
+        /// </summary>
+        CombineCard CardOf(CombineItem it) => cards.TryGetValue(it, out var c) ? c : cards[it] = Card(it);
+        /// <summary>
+        /// Swaps the item with its neighbour by the given step. An unknown item or a move past
+        /// either end is ignored.
+        /// </summary>
+        void Nudge(CombineItem it, int by) { var i = list.IndexOf(it); var k = i + by; if (i < 0 || k < 0 || k >= list.Count) return; (list[i], list[k]) = (list[k], list[i]); Relayout(true); }
+
+        // The dragged card turns into a floating copy that follows the pointer,
+        // and the stack scrolls at its own edge.
+        void BeginDrag(Border root) { dragging = true; var sc = d.RenderScaling; var sz = root.Bounds.Size; var img = new RenderTargetBitmap(new PixelSize(Math.Max(1, (int)Math.Ceiling(sz.Width * sc)), Math.Max(1, (int)Math.Ceiling(sz.Height * sc))), new Vector(96 * sc, 96 * sc)); var tr = root.RenderTransform; root.RenderTransform = null; img.Render(root); root.RenderTransform = tr; ghost = new Border { Width = sz.Width, Height = sz.Height, CornerRadius = new CornerRadius(6), Opacity = 0.9, BoxShadow = BoxShadows.Parse("0 6 18 0 #55000000"), Child = new Image { Source = img, Width = sz.Width, Height = sz.Height } }; ghostLayer.Children.Add(ghost); root.Opacity = 0.35; ToolTip.SetIsOpen(root, false); ToolTip.SetServiceEnabled(box, false); }
+        /// <summary>
+        /// The ghost keeps the offset where the card was grabbed. Hovering over another card puts
+        /// the dragged item at that card's index. The index is taken before removal, so dragging A
+        /// over C in A,B,C gives B,C,A, and dragging C over A gives C,A,B. Within 32 px of the
+        /// scroller's top or bottom, edge scrolling starts.
+        /// </summary>
+        void Track(Avalonia.Point at) { lastAt = at; if (ghost != null) { Canvas.SetLeft(ghost, at.X - grab.X); Canvas.SetTop(ghost, at.Y - grab.Y); } if (dragItem != null && area.TranslatePoint(at, box) is Avalonia.Point inBox && list.FirstOrDefault(x => !ReferenceEquals(x, dragItem) && cards.TryGetValue(x, out var c) && c.Root.Bounds.Contains(inBox)) is CombineItem other) { var k = list.IndexOf(other); list.Remove(dragItem); list.Insert(k, dragItem); Relayout(true); } var h = scroller.Bounds.Height; edgeDir = at.Y < 32 ? -1 : at.Y > h - 32 ? 1 : 0; if (edgeDir != 0 && !edgeTimer.IsEnabled) edgeTimer.Start(); }
+        /// <summary>
+        /// Timer tick: scrolls 12 px toward the edge, clamped to 0..extent minus viewport. It stops
+        /// once the drag ends, the pointer leaves the edge zone, or the limit is reached. Track
+        /// runs again because the cards moved under a pointer that stayed still.
+        /// </summary>
+        void Scroll(object? a, EventArgs b) { if (!dragging || edgeDir == 0) { edgeTimer.Stop(); return; } var max = Math.Max(0.0, scroller.Extent.Height - scroller.Viewport.Height); var to = Math.Clamp(scroller.Offset.Y + edgeDir * 12, 0.0, max); if (to == scroller.Offset.Y) { edgeTimer.Stop(); return; } scroller.Offset = new Vector(scroller.Offset.X, to); Track(lastAt); }
+        /// <summary>
+        /// Does nothing unless a drag is in progress. The ghost's rendered bitmap is disposed here.
+        /// Card opacity and the tooltips turned off in BeginDrag are restored.
+        /// </summary>
+        void EndDrag() { if (dragItem == null) return; var dropped = dragItem; dragItem = null; edgeTimer.Stop(); edgeDir = 0; if (ghost != null) { ghostLayer.Children.Remove(ghost); if (ghost is Border gb && gb.Child is Image gi && gi.Source is IDisposable g) g.Dispose(); ghost = null; } if (cards.TryGetValue(dropped, out var dc)) dc.Root.Opacity = 1; ToolTip.SetServiceEnabled(box, true); dragging = false; }
+
         AddCards(list);
         Relayout(false);
         var panel = new StackPanel { Margin = new(16, 0) };
