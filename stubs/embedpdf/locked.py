@@ -9,7 +9,7 @@ import glob, os, re, sys
 headers, out, stub, *cs = sys.argv[1:]
 text = re.sub(r'\s+', ' ', open(headers).read())
 protos = {m[2]: (m[1], m[3]) for m in re.finditer(r'(?<=[;}])\s*([^;{}()#]+?)\s*\b(FPDF\w+)\s*\(([^()]*)\)\s*;', text)}
-bound = sorted({n for f in cs for n in re.findall(r'partial\s+[\w.*]+\s+(FPDF\w+)\s*\(', open(f).read())})
+bound = sorted({n for f in cs for n in re.findall(r'(?:partial|extern)\s+[\w.*]+\s+(FPDF\w+)\s*\(', open(f).read())})
 own = {n for f in glob.glob(os.path.join(stub, '*.c'))
        for n in re.findall(r'^[A-Za-z_][\w *]*\b(FPDF\w+)\([^;]*$', open(f).read(), re.M)}
 
