@@ -96,6 +96,8 @@ static unsigned long get_stroke(FPDF_ANNOTATION a, FS_POINTF *buf, unsigned long
   return n;
 }
 
+/* These five of PDFium's own functions are wrapped here rather than by locked.py: besides taking the
+   lock, they make and read the Ink stand-ins and keep `made`. */
 FPDF_ANNOTATION FPDFPage_CreateAnnot(FPDF_PAGE page, FPDF_ANNOTATION_SUBTYPE subtype) {
   epdf_lock();
   EPDF_REAL(FPDFPage_CreateAnnot);
