@@ -34,6 +34,8 @@ public sealed partial class PdfEngine {
             }
             FPDFPage_CloseAnnot(a);
         }
+        // A reply to a reply belongs to the thread's first annotation that is no reply itself.
+        int Closest(int i) { var seen = new HashSet<int>(); while (parentOf.TryGetValue(i, out int p) && seen.Add(i)) i = p; return i; }
         foreach (var g in gathered) {
             int owner = Closest(g.i);
             if (g.isState) {
@@ -132,7 +134,7 @@ public sealed partial class PdfEngine {
         string before = Json.Write(mk);
         double tol = legacy ? 1.0 : 0.05;   // a legacy font renders at its own metrics; round-trip exactly
         bool rectMoved = !now.R.Select((v, i) => Math.Abs(v - w.R[i]) <= tol).All(x => x);
-        bool fringeMoved = w.G != null && now.G != null && !FlatsEqual(w.G, now.G);
+        bool fringeMoved = w.G != null && now.G != null && !Same(w.G, now.G);
         // Channels at offsets 1, 3 and 5 of "#rrggbb" may each differ by 1 and still count as
         // unchanged.
         bool colorMoved = now.K != w.K
@@ -163,7 +165,7 @@ public sealed partial class PdfEngine {
             var plan = read == null ? null : Sanitize.Markup(JsonDocument.Parse(Json.Write(read)).RootElement, pageIndex);
             // Reread points are taken as-is only when the shape is unrotated (zero or NaN angle)
             // and the stored fringe still equals the markup's own points.
-            bool scaled = plan != null && w.G != null && mk.Angle is not (> 0 or < 0) && FlatsEqual(w.G, EngineTypes.FlatPoints(mk.AllPoints()));
+            bool scaled = plan != null && w.G != null && mk.Angle is not (> 0 or < 0) && Same(w.G, EngineTypes.FlatPoints(mk.AllPoints()));
             var bb = mk.AllPoints().Bbox();
             // Indices follow WrittenOf's order: left, top, right, bottom. The bbox keeps its inset
             // from each edge of the rect, so only the inner box stretches.
@@ -176,6 +178,7 @@ public sealed partial class PdfEngine {
             // A frame-local point's PDF-space offset from the box: the scale is the box ratio
             double sx = bb.Width != 0 ? (ix1 - ix0) / bb.Width : 1;
             double sy = bb.Height != 0 ? (iy1 - iy0) / bb.Height : 1;
+            List<Pt> Inverse(List<Pt> pts) => pts.Select(p => new Pt(ix0 + (p.X - bb.X0) * sx, iy0 + (p.Y - bb.Y0) * sy)).ToList();
             if (scaled) {
                 // The walk scaled the stored coordinates and nothing else, so the field's
                 // own value scaled is exact where the inverse walk loses a nudged point
@@ -252,7 +255,7 @@ public sealed partial class PdfEngine {
         int n = FPDFAnnot_GetObjectCount(a);
         for (int i = 0; i < n; i++) {
             nint obj = FPDFAnnot_GetObject(a, i);
-            if (obj == 0 || FPDFPageObj_GetType(obj) != FPDF_PAGEOBJ_IMAGE) continue;
+            if (obj == 0 || FPDFPageObj_GetType(obj) != EngineTypes.ObjImage) continue;
             nint bmp = FPDFImageObj_GetBitmap(obj);
             if (bmp == 0) continue;
             var raw = BitmapToRgba(bmp);

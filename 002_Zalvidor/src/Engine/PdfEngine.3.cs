@@ -26,7 +26,7 @@ public sealed partial class PdfEngine
         double width = borderWidth is { } bwv && bwv != 0 ? bwv : 1.0;
         var (dash, dashArray) = Markups.ImportedDash(dd, width);
         double op = OpacityOf(ann);
-        bool locked = (Pdfium.FPDFAnnot_GetFlags(ann) & (int)Pdfium.FPDF_ANNOT_FLAG_LOCKED) != 0;
+        bool locked = (Pdfium.FPDFAnnot_GetFlags(ann) & EngineTypes.FlagLocked) != 0;
         string stroke = ReadColor(ann, 0) ?? "#ff0000";
         string? fill = ReadColor(ann, 1);
         string? contents = GetString(ann, "Contents");
@@ -66,12 +66,8 @@ public sealed partial class PdfEngine
             return markup;
         }
 
-        // Geometry copies never keep a fill. GeomOnly marks a copy whose type differs from the
-        // source type.
-        Markup CreateGeometry(MarkupType type, List<Pt> points, MarkupType originalType) => Create(type, points, static mk => mk.Style.Fill = null) with
-        {
-            GeomOnly = type != originalType
-        };
+        // Geometry copies never keep a fill.
+        Markup CreateGeometry(MarkupType type, List<Pt> points, MarkupType originalType) => Create(type, points, static mk => mk.Style.Fill = null);
 
         var reader = new Reader(a, rect, baseStyle, intent, contents, Create, CreateGeometry);
         PdfSubtype? sub = EngineTypes.PdfSubtypeOf(st);
@@ -109,11 +105,18 @@ public sealed partial class PdfEngine
         // failed load they are freed at once, and nothing is cached.
         byte* buf = (byte*)NativeMemory.Alloc((nuint)bytes.Length);
         bytes.CopyTo(new Span<byte>(buf, bytes.Length));
-        nint font = Pdfium.FPDFText_LoadFont(curDoc, buf, (uint)bytes.Length, Pdfium.FPDF_FONT_TRUETYPE,
+        nint font = Pdfium.FPDFText_LoadFont(curDoc, buf, (uint)bytes.Length, FontTrueType,
             1); // 1 = Type0 composite
         if (font == 0) { NativeMemory.Free(buf); return 0; }
         fontHandles[ps] = (font, (nint)buf);
         return font;
+    }
+    // The font that ships beside the program, in its fonts folder; 0 when it is not there.
+    private nint BundledFont()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "fonts", "IBMPlexSansArabic-Regular.ttf");
+        if (!fonts.ContainsKey(path) && File.Exists(path)) { fonts[path] = File.ReadAllBytes(path); }
+        return FontFor(path);
     }
     private unsafe void CloseFonts()
     {
@@ -199,7 +202,7 @@ public sealed partial class PdfEngine
         float asc, desc;
         Pdfium.FPDFFont_GetAscent(font, (float)size, &asc);
         Pdfium.FPDFFont_GetDescent(font, (float)size, &desc);
-        nint an = Pdfium.FPDFPage_CreateAnnot(page, Pdfium.FPDF_ANNOT_STAMP);
+        nint an = Pdfium.FPDFPage_CreateAnnot(page, EngineTypes.ST.Stamp);
         if (an == 0) { return; }
         SetRect(an, bb.X0, bb.Y0, bb.X1, bb.Y1);
         Pdfium.FPDFAnnot_SetFlags(an, EngineTypes.FlagsOf(mk));
@@ -233,7 +236,7 @@ public sealed partial class PdfEngine
                 // The rotation is applied after the line's own placement, so lines are laid out
                 // unturned and then the whole block turns.
                 Mat m = tm is not { } r ? local : Mat.Mul(r, local);
-                _ = Pdfium.FPDFPageObj_Transform(o, m.A, m.B, m.C, m.D, m.E, m.F);
+                Pdfium.FPDFPageObj_Transform(o, m.A, m.B, m.C, m.D, m.E, m.F);
                 _ = Pdfium.FPDFAnnot_AppendObject(an, o);
             }
             y -= lead;
@@ -267,7 +270,7 @@ public sealed partial class PdfEngine
     private static unsafe void SetApMatrix(nint a, Mat m)
     {
         Pdfium.FS_MATRIX x = new() { A = (float)m.A, B = (float)m.B, C = (float)m.C, D = (float)m.D, E = (float)m.E, F = (float)m.F };
-        _ = Pdfium.EPDFAnnot_SetAPMatrix(a, Pdfium.FPDF_ANNOT_APPEARANCEMODE_NORMAL, &x);
+        _ = Pdfium.EPDFAnnot_SetAPMatrix(a, EngineTypes.ApNormal, &x);
     }
     private void WriteLinkAction(nint a, string? url, int? pageIndex)
     {
@@ -288,7 +291,7 @@ public sealed partial class PdfEngine
         }
         if (action != 0) { Pdfium.EPDFAnnot_SetAction(a, action); }
     }
-    private void WriteTextBox(nint page, nint a, Markup m, (Pt Anchor, Pt Knee)? callout, string owner,
+    private unsafe void WriteTextBox(nint page, nint a, Markup m, (Pt Anchor, Pt Knee)? callout, string owner,
         AfterSteps after)
     {
         var s = m.Style;
@@ -324,7 +327,7 @@ public sealed partial class PdfEngine
             _ = calloutsWritten.Add(owner);
             WithPoints([kz.Anchor, kz.Knee], ptsA =>
             {
-                _ = Pdfium.EPDFAnnot_SetVertices(a, ptsA, 2);
+                _ = Pdfium.EPDFAnnot_SetVertices(a, (Pdfium.FS_POINTF*)ptsA, 2);
             });
             _ = Pdfium.EPDFAnnot_SetIntent(a, "FreeTextCallout");
             _ = Pdfium.EPDFAnnot_SetLineEndings(a, 0, 4); // none, open arrow
@@ -350,14 +353,14 @@ public sealed partial class PdfEngine
         double[] dash = Markups.LineDash(s, drawn);
         _ = Pdfium.EPDFAnnot_SetBorderStyle(
             a, dash.Length == 0 ? 1 : 2, (float)drawn); // solid or dashed
-        if (dash.Length != 0) { WithFloats(dash, ptr => _ = Pdfium.EPDFAnnot_SetBorderDashArray(a, ptr, (uint)dash.Length)); }
+        if (dash.Length != 0) { WithFloats(dash, ptr => _ = Pdfium.EPDFAnnot_SetBorderDashPattern(a, (float*)ptr, (uint)dash.Length)); }
         // Deferred so the dash rewrite runs on the appearance stream that was just generated.
         after.Appearance.Add(() =>
         {
             GenerateAppearance(a);
             DashAppearance(a, dash, solidHeads: true);
         });
-        if (embed != 0) { after.Closed.Add(() => ApplyTurnedForm(page, a)); }
+        if (embed != 0) { after.Closed.Add(() => WriteFontText(page, m, embed, owner, turn)); }
     }
     private static unsafe string DefaultStyle(nint font, MarkupStyle s)
     {
@@ -378,8 +381,8 @@ public sealed partial class PdfEngine
                $"color:{Markups.TextColorOf(s).ToUpperInvariant()};";
     }
 
-    private static unsafe string GetAP(nint a) => Pdfium.ReadUtf16((p, n) => Pdfium.FPDFAnnot_GetAP(a, Pdfium.FPDF_ANNOT_APPEARANCEMODE_NORMAL, (void*)p, n));
-    private static void SetAP(nint a, string content) => _ = Pdfium.FPDFAnnot_SetAP(a, Pdfium.FPDF_ANNOT_APPEARANCEMODE_NORMAL, content);
+    private static unsafe string GetAP(nint a) => Pdfium.ReadUtf16((p, n) => Pdfium.FPDFAnnot_GetAP(a, EngineTypes.ApNormal, (void*)p, n));
+    private static void SetAP(nint a, string content) => _ = Pdfium.FPDFAnnot_SetAP(a, EngineTypes.ApNormal, content);
     private static void GenerateAppearance(nint a)
     {
         _ = Pdfium.EPDFAnnot_GenerateAppearance(a);
@@ -408,7 +411,7 @@ public sealed partial class PdfEngine
             : Pdfium.FPDFPage_CreateAnnot(page, st);
     private static nint StartStamp(nint page, Markup mk, Box b)
     {
-        nint a = CreateAnnot(page, Pdfium.FPDF_ANNOT_STAMP, mk);
+        nint a = CreateAnnot(page, EngineTypes.ST.Stamp, mk);
         if (a == 0) { return 0; }
         SetRect(a, b.X0, b.Y0, b.X1, b.Y1);
         _ = Pdfium.FPDFAnnot_SetFlags(a, EngineTypes.FlagsOf(mk));
@@ -434,14 +437,14 @@ public sealed partial class PdfEngine
         Box b = Markups.Bbox(Markups.AllPoints(mk));
         if (mk.Status is { } st)
         {
-            nint s = Pdfium.FPDFPage_CreateAnnot(page, Pdfium.FPDF_ANNOT_TEXT);
+            nint s = Pdfium.FPDFPage_CreateAnnot(page, EngineTypes.ST.Text);
             if (s != 0)
             {
                 // The hidden status note is a 20×20 box at the top-left corner of the markup's
                 // bounds.
                 SetRect(s, b.X0, b.Y1 - 20, b.X0 + 20, b.Y1);
-                _ = Pdfium.FPDFAnnot_SetFlags(s, Pdfium.FPDF_ANNOT_FLAG_HIDDEN | Pdfium.FPDF_ANNOT_FLAG_PRINT
-                    | Pdfium.FPDF_ANNOT_FLAG_NOZOOM | Pdfium.FPDF_ANNOT_FLAG_NOROTATE);
+                _ = Pdfium.FPDFAnnot_SetFlags(s, EngineTypes.FlagHidden | EngineTypes.FlagPrint
+                    | EngineTypes.FlagNoZoom | EngineTypes.FlagNoRotate);
                 _ = Pdfium.EPDFAnnot_SetLinkedAnnot(s, "IRT", parent);
                 SetString(s, "State", st.ToString());
                 SetString(s, "StateModel", "Review");
@@ -456,12 +459,12 @@ public sealed partial class PdfEngine
 
         foreach (Reply rp in mk.Replies ?? [])
         {
-            nint rn = Pdfium.FPDFPage_CreateAnnot(page, Pdfium.FPDF_ANNOT_TEXT);
+            nint rn = Pdfium.FPDFPage_CreateAnnot(page, EngineTypes.ST.Text);
             if (rn == 0) { continue; }
             // Replies get a zero-size rect at the same top-left corner.
             SetRect(rn, b.X0, b.Y1, b.X0, b.Y1);
-            _ = Pdfium.FPDFAnnot_SetFlags(rn, Pdfium.FPDF_ANNOT_FLAG_PRINT | Pdfium.FPDF_ANNOT_FLAG_NOZOOM
-                | Pdfium.FPDF_ANNOT_FLAG_NOROTATE);
+            _ = Pdfium.FPDFAnnot_SetFlags(rn, EngineTypes.FlagPrint | EngineTypes.FlagNoZoom
+                | EngineTypes.FlagNoRotate);
             _ = Pdfium.EPDFAnnot_SetLinkedAnnot(rn, "IRT", parent);
             SetString(rn, "T", rp.Author);
             SetString(rn, "Contents", rp.Text);

@@ -68,8 +68,8 @@ public sealed partial class PdfEngine
             if (d.OcrHelv == 0) d.OcrHelv = Pdfium.FPDFText_LoadStandardFont(d.Ptr, "Helvetica");
             // A custom font is loaded only the first time bytes are given, and later bytes are
             // ignored while it stays loaded. Without one, the handle passed on is zero.
-            if (d.OcrFont.Image == 0 && font is not null) d.OcrFont = LoadFontInto(d.Ptr, font);
-            WriteOcr(d.Ptr, pg, lines, d.OcrHelv, d.OcrFont.Image);
+            if (d.OcrFont.Name == 0 && font is not null) d.OcrFont = LoadFontInto(d.Ptr, font);
+            WriteOcr(d.Ptr, pg, lines, d.OcrHelv, d.OcrFont.Name);
         }
         finally { Pdfium.FPDF_ClosePage(pg); }
     }
@@ -118,10 +118,10 @@ public sealed partial class PdfEngine
             foreach (var o in list) Pdfium.FPDFPageObj_Destroy(o);
         d.OcrOrig.Clear();
         if (d.OcrHelv != 0) { Pdfium.FPDFFont_Close(d.OcrHelv); d.OcrHelv = 0; }
-        if (d.OcrFont.Image != 0)
+        if (d.OcrFont.Name != 0)
         {
-            Pdfium.FPDFFont_Close(d.OcrFont.Image);
-            NativeMemory.Free((void*)d.OcrFont.Font);
+            Pdfium.FPDFFont_Close(d.OcrFont.Name);
+            NativeMemory.Free((void*)d.OcrFont.Res);
             // Resetting the handles makes a second call do nothing.
             d.OcrFont = default;
         }
@@ -131,12 +131,12 @@ public sealed partial class PdfEngine
     // and reused after
     private IntPtr OcrFontFor(byte[] bytes)
     {
-        if (fontHandles.TryGetValue(" ocr", out var f)) return f.Image;
+        if (fontHandles.TryGetValue(" ocr", out var f)) return f.Font;
         var l = LoadFontInto(curDoc, bytes);
         // Only a successful load is cached, so a failed one is tried again on the next call. Once
         // cached, later bytes are ignored.
-        if (l.Image != 0) fontHandles[" ocr"] = l;
-        return l.Image;
+        if (l.Font != 0) fontHandles[" ocr"] = l;
+        return l.Font;
     }
 
     public OpenResult Blank(double width, double height)
@@ -575,6 +575,7 @@ public sealed partial class PdfEngine
         // A singular page matrix has no inverse, so nothing is drawn.
         if (det == 0) return;
         double ia = m.D / det, ib = -m.B / det, ic = -m.C / det, id = m.A / det, e = m.E, f = m.F;
+        var frame = new PaintFrame { ia = ia, ib = ib, ic = ic, id = id, e = e, f = f, hf = hf };
 
         for (int i = 0; i < hf.Text.Length; i++)
         {
@@ -601,11 +602,11 @@ public sealed partial class PdfEngine
             double y = hf.Baseline(top, page_info.Height);
 
             // Into the page's own frame, the text kept upright on screen
-            var (nx, ny) = ToPage(x, y);
+            var (nx, ny) = LateralToZalvidor(x, y, ref frame);
             Pdfium.FPDFPageObj_Transform(text_object, ia, ib, -ic, -id, nx, ny);
 
             Pdfium.FPDFPageObj_SetFillColor(text_object,
-                HfInk(1), HfInk(3), HfInk(5), 0xFF);
+                Pal(1, ref frame), Pal(3, ref frame), Pal(5, ref frame), 0xFF);
             // The Artifact mark with PMKP_HF set is what lets this text be found and taken off
             // again.
             var item = Pdfium.FPDFPageObj_AddMark(text_object, "Artifact");

@@ -55,7 +55,7 @@ public sealed partial class PdfEngine
                 if (Native.Pdfium.FPDFLink_GetAnnotRect(annot, &ar) == 0) continue;
                 // The rectangle is put in left, bottom, right, top order, whichever corners the
                 // annotation stores.
-                var rect = new[] { Math.Min(ar.Left, ar.Right), Math.Min(ar.Bottom, ar.Top), Math.Max(ar.Left, ar.Right), Math.Max(ar.Bottom, ar.Top) };
+                var rect = new double[] { Math.Min(ar.Left, ar.Right), Math.Min(ar.Bottom, ar.Top), Math.Max(ar.Left, ar.Right), Math.Max(ar.Bottom, ar.Top) };
                 var action = Native.Pdfium.FPDFLink_GetAction(annot);
                 if (action != 0 && Native.Pdfium.FPDFAction_GetType(action) == Native.Pdfium.PDFACTION_URI)
                 {

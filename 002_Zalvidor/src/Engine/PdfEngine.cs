@@ -163,6 +163,14 @@ public sealed partial class PdfEngine
         catch { /* the coarse geometry stands */ }
     }
 
+    /// <summary>The numbers of an array value, direct or referenced, each element resolved; an
+    /// element that is not a number reads as NaN, and a value that is not an array gives none.</summary>
+    private static List<double> NumbersOf(PdfObjects file, string? value) =>
+        file.Resolve(value)?.Trim() is { } a && a.StartsWith('[')
+            ? [.. PdfSyntax.ElementsOf(a).Select(e => double.TryParse(file.Resolve(e)?.Trim(), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : double.NaN)]
+            : [];
+
     /// <summary>Does the annotation reference the document itself — a GoTo destination or a
     /// local-jump action?</summary>
     private static bool LinksToPage(nint doc, nint a)
@@ -192,7 +200,7 @@ public sealed partial class PdfEngine
                 return true;
             var sub = Pdfium.FPDFAnnot_GetSubtype(a);
             // Link annots count only when this editor tagged them with PMKP_Data.
-            var ok = EditableSubtypes.Contains(sub) && (sub != Pdfium.ANNOT_LINK || GetString(a, "PMKP_Data").Length > 0);
+            var ok = EditableSubtypes.Contains(sub) && (sub != ST.Link || GetString(a, "PMKP_Data").Length > 0);
             Pdfium.FPDFPage_CloseAnnot(a);
             if (ok)
                 return true;
@@ -227,11 +235,11 @@ public sealed partial class PdfEngine
             try
             {
                 var sub = Pdfium.FPDFAnnot_GetSubtype(a);
-                var leader = sub is >= Pdfium.ANNOT_FREETEXT and <= Pdfium.ANNOT_POLYLINE or Pdfium.ANNOT_STAMP
+                var leader = sub is >= ST.FreeText and <= ST.PolyLine or ST.Stamp
                     ? GetString(a, "PMKP_Leader") : "";
                 // Group replies are recorded before the leader and subtype filters, so any grouped
                 // annot can pair up later.
-                if ((sub == Pdfium.ANNOT_FREETEXT || sub == Pdfium.ANNOT_POLYGON)
+                if ((sub == ST.FreeText || sub == ST.Polygon)
                     && GetString(a, "RT") == "Group" && Pdfium.FPDFAnnot_HasKey(a, "IRT") != 0)
                 {
                     var parent = Pdfium.FPDFAnnot_GetLinkedAnnot(a, "IRT");
@@ -265,7 +273,7 @@ public sealed partial class PdfEngine
                         fileScale = j.RootElement.TryGetProperty("scale", out var sj) ? Sanitize.Scale(sj) : null;
                         if (m is not null)
                         {
-                            if (m.Type == MarkupType.Image && m.ImageId is not null && sub == Pdfium.ANNOT_STAMP
+                            if (m.Type == MarkupType.Image && m.ImageId is not null && sub == ST.Stamp
                                 && !imgs.ContainsKey(m.ImageId))
                             {
                                 if (ReadStampImage(doc, page, a) is { } stampImg)
@@ -293,9 +301,9 @@ public sealed partial class PdfEngine
                     {
                         // Example: a non-Text FreeText with /Rotate 1 gets saved 1 and wanted 0.
                         // If tagged, it keeps Rot 1.
-                        var saved = sub == Pdfium.ANNOT_FREETEXT ? RotateOf(a) : 0;
+                        var saved = sub == ST.FreeText ? RotateOf(a) : 0;
                         var wanted = m.Type == MarkupType.Text ? rot : 0;
-                        if (readOnly && sub == Pdfium.ANNOT_FREETEXT && saved != wanted)
+                        if (readOnly && sub == ST.FreeText && saved != wanted)
                             m.Rot = saved;
                         else
                         {
@@ -303,10 +311,10 @@ public sealed partial class PdfEngine
                             // annot's own. A tagged FreeText whose /Rotate differs from the page's
                             // is flagged for rewrite.
                             m.Rot = readOnly ? rot : saved;
-                            repaired = readOnly && sub == Pdfium.ANNOT_FREETEXT && saved != rot;
+                            repaired = readOnly && sub == ST.FreeText && saved != rot;
                         }
                     }
-                    else if (readOnly && sub == Pdfium.ANNOT_FREETEXT && m.Type.HasTextBox() && RotateOf(a) != m.Rot)
+                    else if (readOnly && sub == ST.FreeText && m.Type.HasTextBox() && RotateOf(a) != m.Rot)
                         m.Rot = RotateOf(a);
                 }
                 if (m is not null && states.TryGetValue(i, out var state))
@@ -324,8 +332,8 @@ public sealed partial class PdfEngine
                 }
                 // A stamp must resolve to an image, except tagged table markups. Table and lorem
                 // ipsum types from any other subtype are dropped.
-                if (m is not null && sub == Pdfium.ANNOT_STAMP &&
-                    !(readOnly && m.Type is MarkupType.TableRow or MarkupType.TableCells or MarkupType.Table))
+                if (m is not null && sub == ST.Stamp &&
+                    !(readOnly && m.Type is MarkupType.Table))
                 {
                     var img = m.Type == MarkupType.Image && m.ImageId is not null
                         ? imgs.GetValueOrDefault(m.ImageId) ?? ReadStampImage(doc, page, a) : null;
@@ -334,8 +342,8 @@ public sealed partial class PdfEngine
                     else
                         m = null;
                 }
-                else if (m is not null && sub != Pdfium.ANNOT_STAMP &&
-                         m.Type is MarkupType.TableRow or MarkupType.TableCells or MarkupType.LoremIpsum or MarkupType.Table)
+                else if (m is not null && sub != ST.Stamp &&
+                         m.Type is MarkupType.Table)
                     m = null;
                 if (m is not null)
                 {
@@ -346,7 +354,7 @@ public sealed partial class PdfEngine
                     if (usedIds.Contains(m.Id))
                         m.Id = Model.Markups.NewId();
                     // Only heuristic callouts are queued for extra leader lines from BsiCLAux.
-                    if (!readOnly && sub == Pdfium.ANNOT_FREETEXT && m.Type == MarkupType.Callout && Pdfium.FPDFAnnot_HasKey(a, "BsiCLAux") != 0)
+                    if (!readOnly && sub == ST.FreeText && m.Type == MarkupType.Callout && Pdfium.FPDFAnnot_HasKey(a, "BsiCLAux") != 0)
                     {
                         var objNum = Pdfium.EPDFAnnot_GetObjectNumber(a);
                         if (objNum > 0)
@@ -355,13 +363,13 @@ public sealed partial class PdfEngine
                     var sourceChanged = readOnly && m.Type.HasTextBox() && m.Style.Fill is null && m.Style.Opacity < 1 && OpacityOf(a) < 1;
                     var hasBlendMode = readOnly && PdfSyntax.HasExponent(GetAP(a));
                     var drawsOpenLine = readOnly && Model.Markups.LineEndTypes.Contains(m.Type)
-                        && Model.Markups.LineEnds(m.Type, m.Style).Any(Model.Markups.ClosedEnds.Contains) && sub == Pdfium.ANNOT_LINE
+                        && Model.Markups.LineEnds(m.Type, m.Style).Any(Model.Markups.ClosedEnds.Contains) && sub == ST.Line
                         && ReadColor(a, 1) is null;
                     var slot = new ImportedSlot
                     {
                         Index = i, Id = m.Id, Snap = Model.Markups.SnapOf(m),
                         Rewrite = writeOnly || repaired || sourceChanged || hasBlendMode ||
-                                  (readOnly && m.Type is MarkupType.Stamp or MarkupType.Ruler or MarkupType.Scalebar or MarkupType.Scalebar3D or MarkupType.Equation3D) ||
+                                  (readOnly && m.Type is MarkupType.Stamp) ||
                                   drawsOpenLine,
                         Native = !readOnly && HasAppearance(a),
                     };

@@ -133,7 +133,7 @@ public sealed partial class PdfEngine
             var x1 = pad / 2;
             double y1 = 1;
             var pdfBox = Model.Markups.Bbox(new Pt[] { Dev(x0, y0), Dev(x1, y0), Dev(x1, y1), Dev(x0, y1) });
-            var ann = Pdfium.FPDFPage_CreateAnnot(page, (int)FPDF_ANNOT.FPDF_ANNOT_STAMP);
+            var ann = Pdfium.FPDFPage_CreateAnnot(page, EngineTypes.ST.Stamp);
             if (ann == 0) continue;
             // One unit of slack beyond the rotated box's bounds keeps the 0.5-wide outline inside
             // the rect.
@@ -168,7 +168,7 @@ public sealed partial class PdfEngine
             Pdfium.FPDFPageObj_SetFillColor(bgPath, 255, 255, 255, 217);
             Pdfium.FPDFPageObj_SetStrokeColor(bgPath, lr, lg, lb, 255);
             Pdfium.FPDFPageObj_SetStrokeWidth(bgPath, 0.5f);
-            Pdfium.FPDFPath_SetDrawMode(bgPath, (int)FPDF_FILLMODE.FPDF_FILLMODE_ALTERNATE, 1);
+            Pdfium.FPDFPath_SetDrawMode(bgPath, EngineTypes.FillAlternate, 1);
             var bgO = Dev(0, 0);
             // Dev is affine, so the images of the local unit vectors plus the origin form the
             // local-to-PDF matrix.
@@ -234,7 +234,7 @@ public sealed partial class PdfEngine
             tmp[i * 4] = im.Data[i * 4 + 2]; tmp[i * 4 + 1] = im.Data[i * 4 + 1];
             tmp[i * 4 + 2] = im.Data[i * 4]; tmp[i * 4 + 3] = im.Data[i * 4 + 3];
         }
-        var bmp = Pdfium.FPDFBitmap_CreateEx(im.W, im.H, (int)FPDFBitmap_Format.FPDFBitmap_BGRA, tmp, stride);
+        var bmp = Pdfium.FPDFBitmap_CreateEx(im.W, im.H, Pdfium.FPDFBitmap_BGRA, tmp, stride);
         var imgObj = Pdfium.FPDFPageObj_NewImageObj(curDoc);
         Pdfium.FPDFImageObj_SetBitmap(null, 0, imgObj, bmp);
         // Maps the image's unit square onto the bounding box.
@@ -339,7 +339,7 @@ public sealed partial class PdfEngine
 
     private unsafe void WriteLeader(nint page, Markup mk, Pt tip, Pt knee, int k)
     {
-        var ap = Pdfium.FPDFPage_CreateAnnot(page, (int)FPDF_ANNOT.FPDF_ANNOT_LINE);
+        var ap = Pdfium.FPDFPage_CreateAnnot(page, EngineTypes.ST.Line);
         if (ap == 0) return;
         var s = mk.Style;
         var everything = Model.Markups.Bbox(new[] { knee, tip });
@@ -355,7 +355,7 @@ public sealed partial class PdfEngine
             Pdfium.EPDFAnnot_SetLine(ap, (Pdfium.FS_POINTF*)raw, (Pdfium.FS_POINTF*)((byte*)raw + sizeof(Pdfium.FS_POINTF))));
         SetColor(ap, 0, s.Stroke);
         Pdfium.EPDFAnnot_SetBorderStyle(ap, 1, (float)s.Width);
-        Pdfium.EPDFAnnot_SetLineEndings(ap, 0, (int)FPDF_ANNOT_LINE_ENDING.FPDF_ANNOT_LINE_ENDING_OPENARROW);
+        Pdfium.EPDFAnnot_SetLineEndings(ap, 0, (int)LineEnd.OpenArrow);
         SetString(ap, "T", mk.Author);
         SetString(ap, "Subj", mk.Subject);
         // k keeps several leaders of one markup distinct.

@@ -22,7 +22,7 @@ public sealed class ImportedSlot
 
 public sealed class NativePage
 {
-    public required Dictionary<uint, (string, int)> Objs;
+    public required Dictionary<uint, (string Id, int Flags)> Objs;
     public required HashSet<int> Indices;
     public HashSet<string>? Shown;
 }

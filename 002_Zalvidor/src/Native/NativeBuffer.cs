@@ -20,6 +20,7 @@ public sealed class NativeBuffer {
     public int Length { get; }
     public unsafe byte* Pointer => ptr;
     public unsafe ReadOnlySpan<byte> Span => new(ptr, Length);
+    public byte[] ToArray() => Span.ToArray();
 
     public NativeBuffer AddRef() { Interlocked.Increment(ref refs); return this; }
 
