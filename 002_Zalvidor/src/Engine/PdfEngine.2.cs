@@ -166,7 +166,7 @@ public sealed partial class PdfEngine {
             // Reread points are taken as-is only when the shape is unrotated (zero or NaN angle)
             // and the stored fringe still equals the markup's own points.
             bool scaled = plan != null && w.G != null && mk.Angle is not (> 0 or < 0) && Same(w.G, EngineTypes.FlatPoints(mk.AllPoints()));
-            var bb = mk.AllPoints().Bbox();
+            var bb = Model.Markups.Bbox(mk.AllPoints());
             // Indices follow WrittenOf's order: left, top, right, bottom. The bbox keeps its inset
             // from each edge of the rect, so only the inner box stretches.
             double l0 = w.R[0], b0 = w.R[1], r0 = w.R[2], t0 = w.R[3];   // last written, PDF user space

@@ -508,6 +508,129 @@ public sealed partial class PdfEngine
         finally { buf.CloseDocument(native); }
     }
 
+    // The document with everything a save carries: the pages in their order and turns, from
+    // whichever document each comes, the markups written as annotations, redactions, OCR text,
+    // header and footer, bookmarks and the stored settings. The caller writes it out and closes
+    // it through buf. Owned tells that a page of the document's own was left out, so form fields
+    // may have lost their widgets; moves point the pages that stand in for pages of its own at
+    // them.
+    private unsafe (nint Native, NativeBuffer Buf, bool Owned, List<PageMove> Moves) BuildDoc(int docId, SaveRequest req)
+    {
+        var d = Get(docId);
+        // An edited copy holds the whole file with the text edits in it.
+        var buf = d.Edited?.Buf ?? d.Bytes;
+        var native = buf.OpenDocument(out var error);
+        if (native == 0) throw new InvalidOperationException($"PDFium could not open the file (error {error})");
+        CloseFonts();
+        (curDoc, images, fonts) = (native, req.Images, new(req.Fonts));
+        calloutsWritten.Clear();
+        try
+        {
+            int own = Pdfium.FPDF_GetPageCount(native), count = req.Pages.Count;
+            var order = new int[count];
+            var kept = new HashSet<int>();
+            for (int k = 0; k < count; k++)
+            {
+                var p = req.Pages[k];
+                // A page of the document's own is used in place the first time; any other page, or
+                // a repeat, is copied in at the end.
+                if (p.DocId == docId && p.Index < own && kept.Add(p.Index)) { order[k] = p.Index; continue; }
+                int ix = p.Index, at = Pdfium.FPDF_GetPageCount(native);
+                if (Pdfium.FPDF_ImportPagesByIndex(native, Shown(Get(p.DocId), ix), &ix, 1, at) == 0)
+                    throw new InvalidOperationException($"Page {k + 1} could not be copied");
+                order[k] = at;
+            }
+            // The pages that stand-ins take the place of, read before anything moves.
+            var was = req.Pages.Select(p => p.Was is { } w && w.Src == docId && w.Index < own
+                ? Pdfium.EPDFDoc_GetPageObjectNumberByIndex(native, w.Index) : 0u).ToArray();
+            fixed (int* o = order)
+                if (count > 0 && Pdfium.FPDF_MovePages(native, o, (uint)count, 0) == 0)
+                    throw new InvalidOperationException("The pages could not be put in order");
+            for (int i = Pdfium.FPDF_GetPageCount(native) - 1; i >= count; i--) Pdfium.FPDFPage_Delete(native, i);
+            var moves = new List<PageMove>();
+            for (int k = 0; k < count; k++)
+            {
+                var p = req.Pages[k];
+                var src = Get(p.DocId);
+                uint to = Pdfium.EPDFDoc_GetPageObjectNumberByIndex(native, k);
+                if (was[k] != 0 && to != 0 && to != was[k]) moves.Add(new PageMove((int)was[k], (int)to, p.Was!.Map));
+                var page = Pdfium.FPDF_LoadPage(native, k);
+                if (page == 0) throw new InvalidOperationException($"Page {k + 1} could not be read");
+                try
+                {
+                    var onPage = req.Markups.Where(m => m.Page == k).ToList();
+                    var unchanged = new HashSet<string>();
+                    if (order[k] < own)
+                    {
+                        // An annotation read in as a markup stays as it is while the markup is
+                        // unchanged and needs no rewrite; a measurement is rewritten, since the
+                        // scale may have changed under it. Every other one gives way to its markup.
+                        var slots = d.Imported.ElementAtOrDefault(p.Index) ?? [];
+                        foreach (var g in slots.GroupBy(s => s.Id))
+                            if (!g.Any(s => s.Rewrite) && onPage.Find(m => m.Id == g.Key) is { } m
+                                && Model.Markups.SnapOf(m) == g.First().Snap && Measure.MeasurementOf(m, EngineTypes.NoScale).Length == 0)
+                                unchanged.Add(g.Key);
+                        RemoveAnnots(page, slots.Where(s => !unchanged.Contains(s.Id)).Select(s => s.Index).ToList());
+                    }
+                    else RemoveAnnots(page, LeftBehind(src, page, p.Index).Keep);
+                    if (src.HfOff) StripHeaderFooter(page);
+                    if (p.Rotate % 4 != 0) Pdfium.FPDFPage_SetRotation(page, ((Pdfium.FPDFPage_GetRotation(page) + p.Rotate) % 4 + 4) % 4);
+                    foreach (var r in req.Redactions ?? []) if (r.Page == k && r.Redact is { Count: > 0 } rd) RedactText(page, Model.Markups.Bbox(rd));
+                    if (req.Ocr?.FirstOrDefault(o => o.DocId == p.DocId && o.Index == p.Index) is { } ocr)
+                    {
+                        StripMarked(page, "PMKP_OCR");
+                        WriteOcr(native, page, ocr.Lines, StandardFont("Helvetica"), req.OcrFont is { } of ? OcrFontFor(of) : 0);
+                    }
+                    // From and To count pages from 1, and a To of 0 runs to the last page.
+                    if (req.HeaderFooter is { } hf && k + 1 >= hf.From && (hf.To == 0 || k + 1 <= hf.To))
+                        WriteHeaderFooter(native, page, k, count, hf, req.FileName);
+                    var pageScale = req.Scales.GetValueOrDefault(k) ?? req.DefaultScale;
+                    foreach (var m in onPage.Where(m => !unchanged.Contains(m.Id)))
+                    {
+                        // A viewport's scale measures what lies in it, and is not stored as the page's.
+                        var vp = Measure.ViewportAt(req.Viewports ?? [], k, m.Points.Count > 0 ? m.Points[0] : null)?.Scale;
+                        WriteAnnot(page, m, vp ?? pageScale, null, null, vp is null);
+                        WriteMeasureLabels(page, m, vp ?? pageScale);
+                    }
+                }
+                finally { Pdfium.FPDF_ClosePage(page); }
+            }
+            if (req.Bookmarks is not null) WriteOutline(native, req.Bookmarks);
+            // Written even when empty, so settings the file had before do not come back.
+            SetMeta(native, "PMKP_Scales", Json.Write(req.Scales.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value)));
+            SetMeta(native, "PMKP_Layers", Json.Write(req.Layers));
+            SetMeta(native, "PMKP_HeaderFooter", req.HeaderFooter is { } h ? Json.Write(h) : "");
+            // The fonts are closed while their document is still open.
+            CloseFonts();
+            return (native, buf, kept.Count < own, moves);
+        }
+        catch { CloseFonts(); buf.CloseDocument(native); throw; }
+    }
+
+    // The file being written by WriteDoc on this thread.
+    [ThreadStatic] private static MemoryStream? writing;
+
+    [UnmanagedCallersOnly]
+    private static unsafe int WriteBlock(Pdfium.FPDF_FILEWRITE* self, void* data, CULong size)
+    {
+        writing!.Write(new ReadOnlySpan<byte>(data, (int)size.Value));
+        return 1;
+    }
+
+    // The whole document as a file.
+    private static unsafe byte[] WriteDoc(nint doc)
+    {
+        var sink = new Pdfium.FPDF_FILEWRITE { version = 1, WriteBlock = &WriteBlock };
+        writing = new MemoryStream();
+        try
+        {
+            if (Pdfium.FPDF_SaveAsCopy(doc, &sink, Pdfium.FPDF_NO_INCREMENTAL) == 0)
+                throw new InvalidOperationException("The PDF could not be written");
+            return writing.ToArray();
+        }
+        finally { writing = null; }
+    }
+
     // Page labels, where the document has any given; the bytes unchanged where it
     // does not, so a document with none written comes out as it always has
     private static byte[] Labelled(byte[] bytes, IReadOnlyList<string?>? labels)
