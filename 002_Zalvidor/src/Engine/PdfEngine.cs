@@ -167,8 +167,8 @@ public sealed partial class PdfEngine
     /// element that is not a number reads as NaN, and a value that is not an array gives none.</summary>
     private static List<double> NumbersOf(PdfObjects file, string? value) =>
         file.Resolve(value)?.Trim() is { } a && a.StartsWith('[')
-            ? [.. PdfSyntax.ElementsOf(a).Select(e => double.TryParse(file.Resolve(e)?.Trim(), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : double.NaN)]
+            ? [.. PdfSyntax.ElementsOf(a).Select(e => double.TryParse(file.Resolve(e)?.Trim(), System.Globalization.NumberStyles.Float, Inv, out var n)
+                ? n : double.NaN)]
             : [];
 
     /// <summary>Does the annotation reference the document itself — a GoTo destination or a
@@ -330,8 +330,8 @@ public sealed partial class PdfEngine
                     var thread = replies.TryGetValue(i, out var rs) ? rs.OrderBy(r => r.Date, StringComparer.Ordinal).ToList() : [];
                     m.Replies = thread.Count > 0 ? thread : null;
                 }
-                // A stamp must resolve to an image, except tagged table markups. Table and lorem
-                // ipsum types from any other subtype are dropped.
+                // A stamp must resolve to an image, except tagged table markups. Tables from any
+                // other subtype are dropped.
                 if (m is not null && sub == ST.Stamp &&
                     !(readOnly && m.Type is MarkupType.Table))
                 {
