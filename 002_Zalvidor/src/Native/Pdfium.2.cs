@@ -111,4 +111,8 @@ public static partial class Pdfium
     public static partial int EPDFOutline_SetColor(IntPtr doc, uint item, uint rgb);
     [LibraryImport(Lib, SetLastError = false)]
     public static partial int EPDFOutline_SetFlags(IntPtr doc, uint item, int flags);
+    [LibraryImport(Lib, SetLastError = false)]
+    public static partial int FPDFTextObj_GetTextRenderMode(IntPtr text);
+    [LibraryImport(Lib, SetLastError = false)]
+    public static unsafe partial int FPDFPageObj_GetStrokeWidth(IntPtr obj, float* width);
 }
