@@ -98,63 +98,27 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     // Drag a box on the view and see it select over the page as you go.
-    public Task<(int src, double[] rect)?> PickRegion(string hint = "Drag a box around the sheet number (or the name) on a page")
+    public Task<(int Page, double[] Rect)?> PickRegion(string hint = "Drag a box around the sheet number (or the name) on a page")
     {
         // A region queued by a script is used once, and no overlay is shown.
         if (ScriptedRegion is { } s) { ScriptedRegion = null; return Task.FromResult<(int, double[])?>(s); }
-        var tcs = new TaskCompletionSource<(int, double[])?>();
+        var r = new RegionPicker { owner = this, tcs = new(), before = HintText };
         // A near-transparent fill is what makes it get pointer events.
-        var pick = new Canvas { Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)) };
+        var pick = r.pick = new Canvas { Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)) };
         pick.Cursor = new Cursor(StandardCursorType.Cross); pick.Focusable = true;
-        var box = new Rectangle { Stroke = Res.Accent, StrokeThickness = 1.5, StrokeDashArray = [4, 3],
+        var box = r.box = new Rectangle { Stroke = Res.Accent, StrokeThickness = 1.5, StrokeDashArray = [4, 3],
             Fill = new SolidColorBrush(Color.FromArgb(32, 31, 111, 235)), IsVisible = false };
         pick.Children.Add(box);
         ViewHost.Children.Add(pick); pick.ZIndex = 55;
-        string before = HintText;
         Hint(hint + " · Ctrl+wheel zooms · Esc cancels");
-        (Point a, int src)? start = null;
-        // Finishing removes the overlay and its highlight and puts back the hint that was showing
-        // before.
-        void Done((int, double[])? r) { tcs.TrySetResult(r); ViewHost.Children.Remove(pick); HideSheetHl(); fit.Content = ZoomText(); Hint(before); }
-        // Every key is marked handled while picking, so none reaches the window behind.
-        pick.KeyDown += (_, k) => { if (k.Key == Key.Escape) Done(null); k.Handled = true; };
-        // A wheel zoom while picking, or the drag would not match the picture.
-        pick.PointerWheelChanged += (_, w) => { if (w.KeyModifiers.HasFlag(KeyModifiers.Control)) { viewer.ZoomAt(w.GetPosition(pick), viewer.Zoom * Math.Pow(1.0015, w.Delta.Y)); drawV++; w.Handled = true; } };
-        pick.PointerPressed += (_, e) => {
-            var p = e.GetPosition(viewer);
-            viewer.PageAt(p, out int src, out _, out _, out _);
-            start = (p, src); box.IsVisible = true; box.Width = box.Height = 0; Canvas.SetLeft(box, p.X); Canvas.SetTop(box, p.Y);
-            e.Pointer.Capture(pick); e.Handled = true; };
-        pick.PointerMoved += (_, e) => {
-            var p = e.GetPosition(viewer);
-            if (start != null)
-            {
-                // Moves over another page are ignored, so the box stays on the page where it
-                // began.
-                if (start.Value.src != viewer.PageAt(p, out _, out _, out _, out _)) return;   // keep it on one page
-                var (x0, y0) = start.Value.a;
-                Canvas.SetLeft(box, Math.Min(x0, p.X)); Canvas.SetTop(box, Math.Min(y0, p.Y));
-                box.Width = Math.Abs(p.X - x0); box.Height = Math.Abs(p.Y - y0);
-                ShowSheetHl(start.Value.src, new Rect(new Point(Math.Min(x0, p.X), Math.Min(y0, p.Y)), new Point(Math.Max(x0, p.X), Math.Max(y0, p.Y))));
-            }
-            else ShowSheetHl(viewer.PageAt(p, out _, out _, out _, out _) is var s && s >= 0 ? s : -1, Rect.Empty);
-        };
-        pick.PointerReleased += (_, e) => {
-            if (start is not ({ } s0, var src)) return;
-            viewer.PageAt(e.GetPosition(viewer), out _, out _, out Point a, out Point b);
-            // The drag is padded by 3 view pixels on each side, then turned into fractions of the
-            // page from its corners a and b. With a from 100 to b at 600 and a drag from 200 to
-            // 300, x runs from 0.194 to 0.406.
-            double[] r = [(Math.Min(s0.X, e.GetPosition(viewer).X) - 3 - a.X) / (b.X - a.X), (Math.Min(s0.Y, e.GetPosition(viewer).Y) - 3 - a.Y) / (b.Y - a.Y),
-                (Math.Max(s0.X, e.GetPosition(viewer).X) + 3 - a.X) / (b.X - a.X), (Math.Max(s0.Y, e.GetPosition(viewer).Y) + 3 - a.Y) / (b.Y - a.Y)];
-            // Under half a percent of the page either way is taken as a click, so picking goes on
-            // without finishing.
-            if ((r[2] - r[0]) < 0.005 || (r[3] - r[1]) < 0.005) return;   // a click, not a box
-            Done((src, r));
-        };
+        pick.KeyDown += r.OnKey;
+        pick.PointerWheelChanged += r.OnWheel;
+        pick.PointerPressed += r.OnPressed;
+        pick.PointerMoved += r.OnMoved;
+        pick.PointerReleased += r.OnReleased;
         // The overlay takes focus so that Esc reaches its KeyDown.
-        pick.Loaded += (_, _) => pick.Focus();
-        return tcs.Task;
+        pick.Loaded += r.OnLoaded;
+        return r.tcs.Task;
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -20,44 +21,6 @@ namespace Zalvidor.Desktop;
 public partial class MainWindow : Window, IInteractionHost
 {
     // ============ Read text (OCR) ============
-    // Lines read off a rendered page, carried back into page points and tied to the picture they sit on.
-    private sealed partial class OcrPlacement
-    {
-        // From rendered pixels back to displayed-page points, then into the page.
-        internal Pt ToPage((double X, double Y) p)
-        {
-            // Pixels divided by R give displayed-page points. Removing the E/F shift and applying
-            // the inverse of the A–D part undoes m, so det must be nonzero. With R = 2 and m the
-            // identity, pixel (200, 100) becomes (100, 50).
-            double x = p.X / R - m.E, y = p.Y / R - m.F;
-            return new Pt((m.D * x - m.C * y) / det, (-m.B * x + m.A * y) / det);
-        }
-
-        // Topmost on a stack, as the text beneath is hidden.
-        internal string? PictureAt(Pt[] q)
-        {
-            // A line belongs to the picture that holds its centre, with the picture's edges
-            // counting as inside.
-            double cx = q.Average(p => p.X), cy = q.Average(p => p.Y);
-            // Later pictures are drawn over earlier ones, so the search runs from the end and the
-            // first hit wins.
-            for (int c = pics.Count - 1; c >= 0; c--)
-            {
-                var pic = pics[c];
-                // Only pictures whose third value is positive can claim a line.
-                if (pic.Item3 > 0 && cx >= pic.Item1.X0 && cx <= pic.Item1.X1 && cy >= pic.Item1.Y0 && cy <= pic.Item1.Y1)
-                    return pic.Item4;
-            }
-            return null;
-        }
-
-        internal OcrText ToText(OcrLine l)
-        {
-            var pts = l.Quad.Select(ToPage).ToArray();
-            return new OcrText(l.Text, pts, PictureAt(pts));
-        }
-    }
-
     private sealed class OcrPass
     {
         public MainWindow owner;

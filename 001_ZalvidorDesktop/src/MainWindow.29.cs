@@ -143,13 +143,11 @@ public partial class MainWindow : Window, IInteractionHost
                 // The id is never copied from the request, so the markup keeps its identity.
                 store.Update(id, x =>
                 {
-                    x.Page = taken.Page; x.Points = taken.Points; x.Subject = taken.Subject; x.Contents = taken.Contents;
-                    x.Author = taken.Author; x.Date = taken.Date; x.InReplyTo = taken.InReplyTo; x.Layer = taken.Layer;
-                    x.Style = taken.Style; x.Strokes = taken.Strokes; x.Bbox = taken.Bbox;
+                    var had = x.Replies;
+                    Markups.Assign(x, taken);
                     // An update that carries no replies keeps the markup's existing replies, so
                     // replies can be replaced through this request but never cleared.
-                    x.Replies = taken.Replies.Count > 0 ? taken.Replies : x.Replies;
-                    x.Property = taken.Property;
+                    x.Replies = taken.Replies?.Count > 0 ? taken.Replies : had;
                 }, true);
                 Notice("Assistant: a markup changed · Ctrl+Z undoes it");
                 return new JsonObject { ["updated"] = id };

@@ -98,7 +98,7 @@ public partial class MainWindow : Window, IInteractionHost
             // read here too.
             var res = await engine.Open(
                 bytes,
-                embedded: true,
+                editAnnots: true,
                 native: !Environment.GetCommandLineArgs().Contains("--no-native"));
             return (bytes, res, stamp);
         });
@@ -121,7 +121,7 @@ public partial class MainWindow : Window, IInteractionHost
         var eng = engine;
         predrawn[full] = bytes.ContinueWith(t =>
         {
-            if (t.IsCompletedSuccessfully && t.Result.Res is { Pages.Count: > 0 } o)
+            if (t.IsCompletedSuccessfully && t.Result.Result is { Pages.Count: > 0 } o)
             {
                 // The saved spot is used only when its page exists in this file and its zoom is
                 // positive; otherwise the first page is drawn at fit-width.
@@ -243,9 +243,9 @@ public partial class MainWindow : Window, IInteractionHost
         var full = System.IO.Path.GetFullPath(path);
         // Already open in some window? Go to it there: the engine has it, the
         // file is not read twice, the memo and the markups are where they were.
-        if (OpenIn(full) is (var win, var tab))
+        if (OpenIn(full) is (var win, var had))
         {
-            win.Show(tab);
+            win.Show(had);
             if (!ReferenceEquals(win, this))
             {
                 win.Activate();
@@ -288,7 +288,7 @@ public partial class MainWindow : Window, IInteractionHost
                 readMs = sw.Elapsed.TotalMilliseconds;
                 res = await engine.Open(
                     bytes,
-                    embedded: true,
+                    editAnnots: true,
                     native: !Environment.GetCommandLineArgs().Contains("--no-native"));
             }
             App.Mark("engine opened");
@@ -384,7 +384,7 @@ public partial class MainWindow : Window, IInteractionHost
                 var pr = store.Pages[m.Page];
                 if (pr.Src == tab.Result.DocId && pr.Index == nat.Page
                     && perPage.GetValueOrDefault((pr.Src, pr.Index)) == 1
-                    && Model.Markups.SnapOf(m) == nat.Snap)
+                    && Model.Markups.SnapOf(m) == nat.Name)
                 {
                     want.Add(m.Id);
                 }
@@ -515,7 +515,7 @@ public partial class MainWindow : Window, IInteractionHost
         viewer.IsVisible = true;
         // The memo is not built here: it was built for every view when its file
         // arrived.
-        viewer.SetPages(t.Pages, restore: false, select: t.View is null ? t.Spot is { } spot ? v => GoToSpot(v, spot) : null : null);
+        viewer.SetPages(t.Pages, keepView: false, place: t.View is null ? t.Spot is { } spot ? v => GoToSpot(v, spot) : null : null);
         shownStructure = StructureKey(t);
         if (LeftOpen)
         {

@@ -132,6 +132,8 @@ public partial class MainWindow : Window, IInteractionHost
 		// This gives Untitled.pdf, then Untitled 2.pdf, Untitled 3.pdf and so on, so no two open
 		// tabs share a name.
 		while (used.Contains(name)) { name = $"Untitled {n}.pdf"; n++; }
+		// A blank document's pages are its own, unturned.
+		ViewPage BuildViewPage(PageInfo p) => new(p, res.DocId, p.Index, 0);
 		var tab = new DocTab { Name = name, Path = null, Result = res, Pages = res.Pages.Select(BuildViewPage).ToList() };
 		tabs.Add(tab);
 		Show(tab);

@@ -177,9 +177,9 @@ public partial class MainWindow
         // Precision and area unit carry over only when the shown unit stays the same; otherwise
         // WithUnits picks them.
         var applied = show == cur.Unit ? Model.Measure.WithUnits(calibrated, show, cur.Precision, cur.AreaUnit)
-            : Model.Measure.WithUnits(calibrated, show);
+            : Model.Measure.WithUnits(calibrated, show, null, null);
         // A viewport keeps its scale on its markup, so page scales are untouched.
-        if (vp != null) store.Update(vp.Id, m => m.Scale = applied, moved: true);
+        if (vp != null) store.Update(vp.Id, m => m.Scale = applied, checkpoint: true);
         else store.SetScale(page, applied, pages);
         Notice($"{(vp != null ? "Viewport" : "Scale")} calibrated{(vp != null ? "" : " " + ScopeText(pages, page))}: 1 pt = {calibrated.UnitsPerPoint.ToString("G4", CultureInfo.InvariantCulture)} {Model.Measure.UnitName(type)}");
         SyncScaleSelect();
@@ -245,7 +245,7 @@ public partial class MainWindow
         void Preview()
         {
             var l = SelectedUnit();
-            example.Text = Model.Measure.IsLinear(l) ? "12.5 = " + Model.Measure.Format(12.5 / s.UnitsPerPoint, l) : Model.Measure.UnitName(l);
+            example.Text = Model.Measure.IsLinear(l) ? "12.5 = " + Model.Measure.FmtLength(12.5 / s.UnitsPerPoint, Model.Measure.WithUnits(s, l, Math.Max(0, precSel.SelectedIndex), null)) : Model.Measure.UnitName(l);
         }
         // If the unit is not listed, nothing is selected and SelectedUnit falls back to the first
         // entry.
@@ -310,7 +310,7 @@ public partial class MainWindow
         var scale = ratio.Number is ({ } r and > 0)
             ? Model.Measure.RatioScale(r, cur.Unit, cur, UserUnitAt(m.Page)) : cur;
         // Editing an existing viewport is passed as moved; a new one is not.
-        store.Update(m.Id, x => { x.Text = nm; x.Scale = scale; }, moved: !isNew);
+        store.Update(m.Id, x => { x.Text = nm; x.Scale = scale; }, checkpoint: !isNew);
     }
 
     void InitScale()

@@ -117,7 +117,7 @@ public partial class MainWindow
     private static Rgba RgbaOf(Bitmap b)
     {
         int w = b.PixelSize.Width, h = b.PixelSize.Height;
-        byte[] bgra = BitmapBytes.Bgra(b).Data; // straight alpha, from the picture's own rows
+        byte[] bgra = BitmapBytes.Bgra(b).Pixels; // straight alpha, from the picture's own rows
         // Swaps bytes 0 and 2 of every pixel, turning BGRA into RGBA. Alpha stays where it is.
         for (int x = 0; x < bgra.Length; x += 4) (bgra[x], bgra[x + 2]) = (bgra[x + 2], bgra[x]);
         return new Rgba(w, h, bgra);
@@ -222,7 +222,7 @@ public partial class MainWindow
         {
             // The whole page is rendered, so the pixel origin is 0, 0.
             DrawPictures(rgba, pics, info.Matrix, R, 0, 0);              // the images first, the words read over them
-            return reader.Recognize(rgba, lang, progress, ct);
+            return reader.Read(rgba, lang, Math.Max(1, (int)Math.Floor(R / 1.8)), progress, ct);
         }, ct);
         var m = info.Matrix; double det = m.A * m.D - m.B * m.C;
         // a point of the rendered page, back in the PDF's own coordinates
@@ -232,8 +232,31 @@ public partial class MainWindow
             double px = q.X / R - m.E, py = q.Y / R - m.F;
             return new Pt((m.D * px - m.C * py) / det, (-m.B * px + m.A * py) / det);
         }
-        // At holds positions along the line, not coordinates, so it is carried over unchanged.
-        return lines.Select(l => new OcrT { Text = l.Text, Quad = l.Quad.Select(ToPdf).ToArray(), At = l.At }).ToList();
+        return lines.Select(ToText).ToList();
+
+        // Topmost on a stack, as the text beneath is hidden.
+        string? PictureAt(Pt[] q)
+        {
+            // A line belongs to the picture that holds its centre, with the picture's edges
+            // counting as inside.
+            double cx = q.Average(p => p.X), cy = q.Average(p => p.Y);
+            // Later pictures are drawn over earlier ones, so the search runs from the end and the
+            // first hit wins.
+            for (int c = pics.Count - 1; c >= 0; c--)
+            {
+                var pic = pics[c];
+                // Only pictures whose third value is positive can claim a line.
+                if (pic.Item3 > 0 && cx >= pic.Item1.X0 && cx <= pic.Item1.X1 && cy >= pic.Item1.Y0 && cy <= pic.Item1.Y1)
+                    return pic.Item4;
+            }
+            return null;
+        }
+
+        OcrText ToText(OcrLine l)
+        {
+            var pts = l.Quad.Select(ToPdf).ToArray();
+            return new OcrText(l.Text, pts, PictureAt(pts));
+        }
     }
 
     /// <summary>The OCR lines a file brought with it, by page key - a page whose words need the missing font is left out.</summary>
@@ -324,7 +347,7 @@ public partial class MainWindow
         {
             // x0, y0 shift the picture placement onto the cut-out's own pixel grid.
             DrawPictures(rgba, pics ?? Array.Empty<(Box Box, ImageAsset Image, double Opacity, string Id)>(), m, R, x0, y0);
-            return reader.Recognize(rgba, lang, null, ct);
+            return reader.Read(rgba, lang, Math.Max(1, (int)Math.Floor(R / 1.8)), null, ct);
         }, ct);
 
         // A word cut by the box is left out - it belongs to whatever surrounds the box, and reading it again by itself is what split words when a drag did not land exactly on the original box.

@@ -301,6 +301,9 @@ public static partial class Measure
         return new Pt(x / pts.Count, y / pts.Count);
     }
 
+    /// <summary>Every unit but feet-and-inches is shown as one decimal number.</summary>
+    public static bool IsLinear(LengthUnit u) => u != LengthUnit.FtIn;
+
     public static int Decimals(LengthUnit u) => u switch
     {
         LengthUnit.Mm => 0, LengthUnit.Cm => 1, LengthUnit.M => 2, LengthUnit.In => 1, LengthUnit.Ft => 2, _ => 3
