@@ -318,4 +318,14 @@ public partial class MainWindow : Window, IInteractionHost
         // Empty error output gives a generic message instead.
         return code == 0 ? $"Sent to {(string)printer.SelectedItem!}" : "Print failed: " + (err.Length > 0 ? err : "lp could not print it");
     }
+
+    /// <summary>Waits for a started command, at most ms milliseconds: its exit code (0 while it still runs) and its error output.</summary>
+    static (int Code, string Error) Run(Process process, int ms)
+    {
+        using (process)
+        {
+            process.WaitForExit(ms);
+            return (process.HasExited ? process.ExitCode : 0, process.StandardError.ReadToEnd().Trim());
+        }
+    }
 }

@@ -290,7 +290,7 @@ public partial class MainWindow : Window, IInteractionHost
             Item("Paste in Place", () => tools.Paste(true), "Ctrl+Shift+V");
             Item("Select all on this page", () =>
             {
-                store.Select(onPage.Select(x => x.Id));
+                store.SetSelection(onPage.Select(x => x.Id).ToList());
                 Notice($"{onPage.Count} markup{(onPage.Count == 1 ? "" : "s")} selected");
             }, null, onPage.Count == 0);
             Sep();

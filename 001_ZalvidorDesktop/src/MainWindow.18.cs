@@ -347,7 +347,7 @@ public partial class MainWindow : Window, IInteractionHost
             var known = first.Whole && first.Font.Length > 0
                 ? Fonts.InstalledFonts.ForPdfFont(first.Font) : null;
             if (known is { Bytes: { } b } && PdfEngine.EditingAllowed(PdfEngine.FsTypeOf(b)))
-                inlay = (known.Value.Psname, b);
+                inlay = (known.Value.Name, b);
             if (inlay == null)
                 return $"The font {(Regex6(first.Font) is { Length: > 0 } fn ? fn : "of this text")} is {PdfEngine.EditingRestriction(first.FsType)}: "
                      + "its text can't be edited in place. Select it and use Replace to cover it";

@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Zalvidor.Desktop.Ui;
+using Zalvidor.Desktop.Viewer;
 using Zalvidor.Engine;
 using Zalvidor.Model;
 using Zalvidor.Ocr;

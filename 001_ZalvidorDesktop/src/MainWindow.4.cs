@@ -193,7 +193,7 @@ public partial class MainWindow : Window, IInteractionHost
             if (tabs.Count > 1)
             {
                 foreach (Control c in DocTabs.Children) c.Opacity = 1;
-                TearOut(d.Tab, PointToScreen(p) - new PixelPoint(60, 12));
+                TearOut(d.Tab, this.PointToScreen(p) - new PixelPoint(60, 12));
                 return true;
             }
         }

@@ -137,7 +137,7 @@ public partial class MainWindow : Window, IInteractionHost
         // laid out, not to the empty viewer.
         if (t.View is { } v) Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            paneViewer.SetZoom(v.Zoom);
+            paneViewer.SetZoom(v.Z);
             paneViewer.Viewport.ScrollTo(v.X, v.Y);
         }, Avalonia.Threading.DispatcherPriority.Background);
         DrawOtherMarkups();
@@ -237,7 +237,7 @@ public partial class MainWindow : Window, IInteractionHost
         if (split == SplitWay.None) return false;
         // TranslatePoint gives null when the bar is not in this window's tree, and then the point
         // counts as outside.
-        var at = OtherTabsBar.TranslatePoint(new Avalonia.Point(), this);
+        var at = Avalonia.VisualExtensions.TranslatePoint(OtherTabsBar, new Avalonia.Point(), this);
         return at != null && new Avalonia.Rect(at.Value, OtherTabsBar.Bounds.Size).Contains(inWindow);
     }
 
@@ -264,14 +264,14 @@ public partial class MainWindow : Window, IInteractionHost
     {
         if (split == SplitWay.None)
         {
-            yield return adp("New vertical tab group", () => MoveToGroup(t, SplitWay.Vertical), tabs.Count > 1);
-            yield return adp("New horizontal tab group", () => MoveToGroup(t, SplitWay.Horizontal), tabs.Count > 1);
+            yield return Item("New vertical tab group", () => MoveToGroup(t, SplitWay.Vertical), tabs.Count > 1);
+            yield return Item("New horizontal tab group", () => MoveToGroup(t, SplitWay.Horizontal), tabs.Count > 1);
         }
         else
         {
             // The move keeps the current split direction.
-            yield return adp("Move to other tab group", () => MoveToGroup(t, split), true);
-            yield return adp("All documents in one tab group", () => MergeGroups(), true);
+            yield return Item("Move to other tab group", () => MoveToGroup(t, split), true);
+            yield return Item("All documents in one tab group", () => MergeGroups(), true);
         }
     }
 

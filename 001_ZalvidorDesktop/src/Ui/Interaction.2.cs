@@ -69,10 +69,10 @@ public sealed partial class Interaction
                     return NewMarkup(type, page, [dr.Start, dr.Cur], m => m.Style.Stroke = "#9333ea");
                 return type switch
                 {
-                    MarkupType.Highlight => NewMarkup(type, page, [dr.Start, dr.Cur], m => PrepareHighlight(m, dr)),
-                    MarkupType.Length => NewMarkup(type, page, [dr.Start, dr.Cur], m => PrepareMeasure(m, dr)),
+                    MarkupType.Highlight => NewMarkup(type, page, [dr.Start, dr.Cur], null),
+                    MarkupType.Length => NewMarkup(type, page, [dr.Start, dr.Cur], null),
                     MarkupType.Image => pendingImage is { } img
-                        ? NewMarkup(type, page, ImagePts(dr.Pv, dr.Start, dr.Cur), m => PrepareImage(m, dr, img))
+                        ? NewMarkup(type, page, ImagePts(dr.Pv, dr.Start, dr.Cur), m => { m.ImageId = img.Key; Fit(m, img.W, img.H); })
                         : null,
                     MarkupType.Callout => CalloutDragged(dr.Start, dr.Cur)
                         ? NewMarkup(type, page, CalloutPts(dr.Pv, dr.Start, dr.Cur), null)

@@ -161,7 +161,7 @@ public sealed partial class Interaction
         {
             if (s is Poly pl && pl.Pv == pv)
             {
-                var next = Spt(pv, at, pl.Pts[^1]);
+                var next = Spt(pv, at, [pl.Pts[^1]]);
                 // Closed shapes finish when the click lands within SnapPx screen pixels of the
                 // first point, given at least three points.
                 if (pl.Pts.Count >= 3 && !OpenPoly.Contains(Tool) && (D(pv, next) - D(pv, pl.Pts[0])).Length * Zoom < SnapPx)
@@ -212,7 +212,7 @@ public sealed partial class Interaction
     /// an angle has been set, that length along the way the mouse points by.</summary>
     Pt LineEnd(Draw d, Point at)
     {
-        if (d.Len == null && d.Ang == null) return Spt(d.Pv, at, d.Start);
+        if (d.Len == null && d.Ang == null) return Spt(d.Pv, at, [d.Start]);
         // A constrained end ignores snapping, so the snap mark is dropped.
         mark = null; return Constrained(d);
     }
@@ -258,7 +258,7 @@ public sealed partial class Interaction
                 host.Redraw(d.Pv.Info.Index);
                 break;
             case Poly pl:
-                pl.Cur = Spt(pl.Pv, at, pl.Pts[^1]); host.Redraw(pl.Pv.Info.Index); break;
+                pl.Cur = Spt(pl.Pv, at, [pl.Pts[^1]]); host.Redraw(pl.Pv.Info.Index); break;
             case Handle h:
                 if (h.Rot is { } rot)
                 {
@@ -288,7 +288,7 @@ public sealed partial class Interaction
                 var target = parts[0] == "k" ? PtOf(h.Pv, at) : Spt(h.Pv, at, LockFrom(store.Get(h.Id), parts), h.Id);
                 if (!h.Moved) { store.Checkpoint(); h.Moved = true; }
                 bool shift = Mods!().HasFlag(KeyModifiers.Shift);
-                store.Update(h.Id, mk => MoveHandle(mk, parts, target, shift), false);
+                store.Update(h.Id, mk => DragHandle(mk, parts, target, shift), false);
                 break;
             case CloudText ct when ct.Pv == pv && !ct.Clicked:
                 ct.Cur = PtOf(ct.Pv, at); host.Redraw(ct.Pv.Info.Index); break;
@@ -319,7 +319,7 @@ public sealed partial class Interaction
                 var orig = m.Orig.ToDictionary(o => o.Id);
                 store.UpdateMany(orig.Keys, mk =>
                 {
-                    if (orig.TryGetValue(mk.Id, out var o)) { mk.Page = o.Page; mk.Points = CloneList.DeepCopy(o.Points); MoveThings.Translate(mk, dx, dy); }
+                    if (orig.TryGetValue(mk.Id, out var o)) { mk.Page = o.Page; ShiftFrom(mk, o, dx, dy); }
                 }, false);
                 break;
             case TextSel ts: host.TextDrag(ts.Pv.Info.Index, viewer.ToPage(ts.Pv, at), TextPhase.Move, 0); break;

@@ -210,7 +210,7 @@ public sealed partial class Interaction
         else if (type == MarkupType.Image && pendingImage is { } pi)
         {
             // The tool that picked the asset places it, aspect kept.
-            AddNew(NewMarkup(type, pg, ImagePts(d.Pv, d.Start, d.Cur), mk => { mk.ImageId = pi.File; mk.Points = PlaceAspect(d.Pv, d.Start, d.Cur, pi.W, pi.H); Fit(mk, pi.W, pi.H); }));
+            AddNew(NewMarkup(type, pg, ImagePts(d.Pv, d.Start, d.Cur), mk => { mk.ImageId = pi.Key; mk.Points = ImagePts(d.Pv, d.Start, d.Cur); Fit(mk, pi.W, pi.H); }));
             // The picked asset is placed once; the next drag with this tool needs a new pick.
             pendingImage = null; SetTool("select");
         }
@@ -235,7 +235,7 @@ public sealed partial class Interaction
         }
         else if (type == MarkupType.Cloud)
         {
-            AddNew(NewMarkup(type, pg, [d.Start, d.Cur], mk => mk.StyleIdx = store.Props(MarkupType.Cloud).StyleIdx));
+            AddNew(NewMarkup(type, pg, [d.Start, d.Cur]));
         }
         else
         {

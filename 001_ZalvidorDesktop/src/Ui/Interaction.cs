@@ -309,6 +309,17 @@ public sealed partial class Interaction
         return m;
     }
 
+    /// <summary>A new table markup's grid, reading the page's way.</summary>
+    private static void AddTable(Markup m) => m.Table = TableKind.NewTable(m.Rot ?? 0);
+
+    /// <summary>A box with no width or no height (a bare click) is given w by h from its first corner.</summary>
+    private static void Fit(Markup m, double w, double h)
+    {
+        if (m.Points.Count < 2) return;
+        var (a, b) = (m.Points[0], m.Points[1]);
+        if (Math.Abs(b.X - a.X) < 1e-9 || Math.Abs(b.Y - a.Y) < 1e-9) m.Points[1] = new Pt(a.X + w, a.Y - h);
+    }
+
     /// <summary>Assign the next sequence number from the host - overlay tools apply only. The store stays agnostic:
     /// only callers with an overlay know those semantics, and a second assignment path would double-count.</summary>
     private void AddNew(Markup m)

@@ -686,7 +686,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
     /// <summary>Sets the title (and a preset's colour) of the given unlocked stamps.</summary>
     public void ApplyStampTo(string title, IReadOnlyCollection<string> ids)
     {
-        // Stamps holds values, so a title that matches no preset gives the default, whose Title is
+        // Stamps holds values, so a title that matches no preset gives the default, whose Label is
         // null. Custom titles then keep their colour.
         var preset = Markups.StampKind.Stamps.FirstOrDefault(x => x.Label == title);
         var targets = ids.Where(id =>
@@ -697,7 +697,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         Store.UpdateMany(targets.ToList(), m =>
         {
             m.Text = title;
-            if (preset.Title != null)
+            if (preset.Label != null)
             {
                 m.Style.Stroke = preset.Color;
             }
@@ -714,7 +714,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
             Store.UpdateMany(stamps, m =>
             {
                 m.Text = title;
-                if (preset.Title != null)
+                if (preset.Label != null)
                 {
                     m.Style.Stroke = preset.Color;
                 }
@@ -723,7 +723,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         else if (Tools.Preset is { Type: MarkupType.Stamp } t)
         {
             t.Text = title;
-            if (preset.Title != null)
+            if (preset.Label != null)
             {
                 t.Style.Stroke = preset.Color;
             }
@@ -733,7 +733,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
         else
         {
             StampTitle = title;
-            if (preset.Title != null)
+            if (preset.Label != null)
             {
                 Tools.Styles[MarkupType.Stamp].Stroke = preset.Color;
                 SaveToolStyles();
