@@ -147,11 +147,13 @@ async Task<TextOutcome> WritePdfText(int page,PdfTextRun run,string value,bool c
  if(problem!=null)return Bad("It could not be changed in the PDF: "+problem+".");
  if(!quiet)Notice("Changed in the PDF (only this text's bytes were replaced; Ctrl+Z undoes it)");
  return TextOutcome.Edited;
+ // The name of the installed font a PostScript name stands for.
+ static string File(string ps)=>InstalledFonts.NameOf(ps);
  TextOutcome Bad(string why){
   return CoverText(page,info,value,why,quiet)?TextOutcome.Covered:TextOutcome.Failed;
  }
  async Task<string?> Apply(string? font,Dictionary<string,byte[]>? fonts){
-  return await ApplyTextEdit(new TextEditRef{Src=pr.Src,Index=pr.Index,From=info.Start,To=info.End,Text=value,Font=font},info.Text,fonts);
+  return await ApplyTextEdit(new TextEditRef(pr.Src,pr.Index,info.Op,info.From,info.To,value,font),info.Text,fonts);
  }
 }
 static IEnumerable<string> Chars(string s){
@@ -181,19 +183,19 @@ public void ReplaceArea(int page,IReadOnlyList<Pt> area,string text,double fontS
 }
 
 void ReplaceSelection(){
- var sel=Selection();if(sel==null||sel.Value.quads.Count==0)return;
+ var sel=Selection();if(sel==null||sel.Value.Lines.Count==0)return;
  var dialog=new Options(this,"Replace text","Replace");
  dialog.Note("Covers the selected text with a text box.");
- var input=new TextBox{Text=sel.Value.text,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=60};dialog.Body.Children.Add(input);
+ var input=new TextBox{Text=sel.Value.Text,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=60};dialog.Body.Children.Add(input);
  var remove=new CheckBox{Content="Remove the original text from the saved PDF",IsChecked=true,Margin=new Thickness(0,8,0,0)};dialog.Body.Children.Add(remove);
  if(PageDialogs.Scripted.Count>0)input.Text=PageDialogs.Scripted.Dequeue();else if(dialog.ShowDialog()!=true)return;
  var text=(input.Text??"").Replace("\r\n","\n").Trim();if(text.Length==0)return;
- var first=sel.Value.quads[0];
+ var first=sel.Value.Lines[0];
  // 0.75 of the first quad's smaller side, rounded to half units, at least 4. A zero width falls
  // back to the height, so height 12 gives 9.
  var size=Math.Max(4,Math.Round(Math.Min(first.Y1-first.Y0,first.X1-first.X0>0?first.X1-first.X0:double.PositiveInfinity)*.75*2)/2);
- var box=Model.Markups.Bbox(sel.Value.quads.SelectMany(TextGeom.QuadOf));
- ReplaceArea(sel.Value.page,[new Pt(box.X0-.5,box.Y0-.5),new Pt(box.X1+.5,box.Y1+.5)],text,size,remove.IsChecked==true);
+ var box=Model.Markups.Bbox(sel.Value.Lines.SelectMany(TextGeom.QuadOf));
+ ReplaceArea(sel.Value.Page,[new Pt(box.X0-.5,box.Y0-.5),new Pt(box.X1+.5,box.Y1+.5)],text,size,remove.IsChecked==true);
  SetTextSel(null);
 }
 

@@ -32,7 +32,7 @@ public partial class MainWindow : Window, IInteractionHost
                 await PagePictures(pages, withMarkups, dpi, png, "Exporting", async (page, picture) =>
                 {
                     var file = Path.Combine(to, $"{nameOf[page]}.{(png ? "png" : "jpg")}");
-                    await File.WriteAllBytesAsync(file, picture.Bytes);
+                    await File.WriteAllBytesAsync(file, picture.Data);
                     names.Add(Path.GetFileName(file));
                 });
                 Notice($"{names.Count} picture(s) saved in {to}");
@@ -46,7 +46,7 @@ public partial class MainWindow : Window, IInteractionHost
                 // Without markups the list is emptied, so none reach Word.
                 req.Markups = withMarkups ? req.Markups.Where(m => store.IsVisible(m)).ToList() : [];
                 byte[] bytes = withMarkups
-                    ? await engine.Flatten(shown!.Result!.DocId, req, pages, loadMemory: true)
+                    ? await engine.Flatten(shown!.Result!.DocId, req, pages, only: true)
                     : await engine.Extract(shown!.Result!.DocId, req, pages);
                 var editable = await OfficeBridge.PdfToWord(bytes);
                 await WriteFile(to, editable);
@@ -63,7 +63,7 @@ public partial class MainWindow : Window, IInteractionHost
                 Notice($"{(fmt == "word" ? "Word document" : "Presentation")} saved: {slides.Count} page(s)");
                 return;
             }
-            var opened = await SavedCopy(loadMemory: false);
+            var opened = await SavedCopy(withMarkups: false);
             var sheets = new List<Zalvidor.Office.Sheet>();
             // The saved copy is closed in the finally below, even when reading text fails.
             try
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, IInteractionHost
                 req.Markups = req.Markups.Where(m => store.IsVisible(m)).ToList();
             if (FreeToWrite(to, "flattened copy"))
             {
-                var bytes = await engine.Flatten(shown!.Result!.DocId, req, pages, loadMemory: false);
+                var bytes = await engine.Flatten(shown!.Result!.DocId, req, pages, only: false);
                 // The target is checked again after the awaited flatten, so the write happens only
                 // if it is still free then.
                 if (FreeToWrite(to, "flattened copy"))
