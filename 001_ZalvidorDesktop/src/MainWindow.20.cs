@@ -22,7 +22,7 @@ public partial class MainWindow
         var keyed = store.TextEdits
             .GroupBy(edit => $"{edit.Src}:{edit.Index}")
             .ToDictionary(g => g.Key, g => g.Select(EngineEdit).ToList());
-        var selected = new Dictionary<int, Dictionary<int, List<TextEdit>>>();
+        var selected = new Dictionary<int, Dictionary<int, List<Zalvidor.Engine.TextEdit>>>();
         // The union includes keys that are only in shownTextEdits, whose edits have all been
         // removed. These get an empty list, so the engine clears that page. ToList takes a
         // snapshot because shownTextEdits changes inside the loop.
@@ -175,6 +175,9 @@ public partial class MainWindow
     }
 
     // The move as one edit: the line's runs keep their places relative to each other.
+    /// <summary>An earlier move of a run (none when null) plus the drag.</summary>
+    static double[] Moved(double[]? move, Pt d) => [(move?.ElementAtOrDefault(0) ?? 0) + d.X, (move?.ElementAtOrDefault(1) ?? 0) + d.Y];
+
     private async System.Threading.Tasks.Task FinishTextMove(TextMoving m)
     {
         try
@@ -207,11 +210,11 @@ public partial class MainWindow
             var pr = store.Pages[m.Page];
             // The new offset adds the drag to any earlier move of the run. Move (5,0) plus a drag
             // of (3,-2) gives (8,-2).
-            var lines = new List<(TextEditRef, string?)> { (new TextEditRef(pr.Src, pr.Index, lead.Op, lead.From, lead.To, lead.Text, lead.EditFont, lead.Move + m.D), lead.Original) };
+            var lines = new List<(TextEditRef, string?)> { (new TextEditRef(pr.Src, pr.Index, lead.Op, lead.From, lead.To, lead.Text, lead.EditFont, Moved(lead.Move, m.D)), lead.Original) };
 
             // The line's other runs follow the lead: one undo step, all or nothing.
             lines.AddRange(line.Rest.Where(p => p.Text.Length > 0).Select(p =>
-                (new TextEditRef(pr.Src, pr.Index, p.Op, p.From, p.To, p.Text, p.EditFont, p.Move + m.D), p.Original)));
+                (new TextEditRef(pr.Src, pr.Index, p.Op, 0, p.Count, p.Text, p.Font, Moved(p.Move, m.D)), p.Original)));
             // The replacement fonts the moved runs use.
             var fonts = lines.Select(x => x.Item1.Font).OfType<string>()
                 .Distinct()
@@ -613,6 +616,14 @@ public partial class MainWindow
         }
 
         return Zalvidor.Markups.Snapping.Find(p, tol, near, null);
+    }
+
+    /// <summary>Reads the page's own line work once and keeps it indexed for content snapping; a failed
+    /// read leaves the page without content snapping.</summary>
+    private async System.Threading.Tasks.Task ReadGeometry(int page, PageRef pr, string key)
+    {
+        try { geometry[key] = new Zalvidor.Markups.Snapping.SegmentIndex(await engine.Geometry(pr.Src, pr.Index)); }
+        catch { }
     }
 
     private Zalvidor.Markups.Snapping.SegmentIndex? ContentIndex(int page)

@@ -56,8 +56,7 @@ public partial class MainWindow : Window, IInteractionHost
         // Several pages can show the same source page. Each source page is read once, at the last
         // place it appears in the chosen order.
         var todo = order.GroupBy(p => store.Pages[p].Src + ":" + store.Pages[p].Index).Select(g => g.Last()).ToList();
-        var drawn = todo.Select(p => (p, store.Pages[p].Pdf,
-            (from i in pagesPanel?.ImagesOn(p) ?? [] select (i.Bounds, i.Asset, ((TileMark)i.Tag!).Angle, ((TileMark)i.Tag!).Path)).ToList())).ToList();
+        var drawn = todo.Select(p => (p, Pdf: store.Pages[p], PicturesOn(p))).ToList();
         var edited = store.TextEdits.Select(e => (e.Src, e.Index)).ToHashSet();
         ocrCancel = new CancellationTokenSource();
         var cancel = ocrCancel.Token;
@@ -84,7 +83,7 @@ public partial class MainWindow : Window, IInteractionHost
                 try
                 {
                     var found = await ReadPage(read, pdf.Src, pdf.Index, images, lang,
-                        new OcrReader.Progress((fraction, stage) => progress(fraction, stage)), cancel);
+                        new OcrReader.Progress((stage, done, all) => progress(all > 0 ? (double)done / all : 0, stage)), cancel);
                     // A page that finishes after cancel is asked for is dropped, so only whole
                     // pages are kept.
                     if (cancel.IsCancellationRequested) break;   // a little finished, never half a page
@@ -121,6 +120,9 @@ public partial class MainWindow : Window, IInteractionHost
                 "— page " + (placeOf[kv.Key] + 1) + " —\n" + TextOf(kv.Value))));
         }
     }
+
+    /// <summary>Lines read by OCR as plain text, one a line.</summary>
+    static string TextOf(IEnumerable<OcrText> lines) => string.Join("\n", lines.Select(l => l.Text));
 
     async Task Print()
     {
