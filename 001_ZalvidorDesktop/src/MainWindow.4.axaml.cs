@@ -134,26 +134,13 @@ public partial class MainWindow : Window, IInteractionHost
 
         nint              device = settings.hDC;
         int               copies = Math.Max(1, (int)settings.nCopies);
-        IProgress<string> feed   = new Progress<string>(Hint);
+        Progress<string>  feed   = new Progress<string>(Hint);
         try
         {
             // Continuations run asynchronously so awaiting code does not continue on the print
             // thread.
             TaskCompletionSource<int> done = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Thread printing = new Thread(() =>
-            {
-                try
-                {
-                    using PrintPipeline pipeline = new PrintPipeline(device, pdf, title);
-                    // The value is at least 1, so the message never reports zero pages.
-                    int loaded = Math.Max(pipeline.WaitLoaded(() => feed.Report("Preparing to print: rendering…")), 1);
-                    feed.Report($"Printing {copies} copies of {loaded} pages…");
-                    pipeline.Printer.PrinterSettings.Copies = (short)copies;
-                    pipeline.Printer.Print();
-                    done.SetResult(loaded);
-                }
-                catch (Exception e) { done.SetException(e); }
-            }) { IsBackground = true, Name = "print" };
+            Thread printing = new Thread(new PrintJob { dc = device, pdf = pdf, title = title, copies = copies, progress = feed, done = done }.Run) { IsBackground = true, Name = "print" };
             // The apartment state must be set before Start; setting it later throws.
             printing.SetApartmentState(ApartmentState.STA);
             printing.Start();
@@ -183,16 +170,7 @@ public partial class MainWindow : Window, IInteractionHost
         try
         {
             TaskCompletionSource<int> done = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Thread                    printing = new Thread(() =>
-            {
-                try
-                {
-                    using PrintPipeline pipeline = new PrintPipeline(device, pdf, output);
-                    done.SetResult(pipeline.WaitLoaded(null));
-                    pipeline.Printer.Print();
-                }
-                catch (Exception e) { done.SetException(e); }
-            })
+            Thread                    printing = new Thread(new PrintToFileJob { dc = device, pdf = pdf, owner = this, output = output, done = done }.Run)
             { IsBackground = true };
             printing.SetApartmentState(ApartmentState.STA);
             printing.Start();

@@ -356,7 +356,7 @@ public partial class MainWindow : Avalonia.Controls.Window, IInteractionHost
     public async Task ScriptPrintXps(IReadOnlyList<int> pages, bool withMarkups, string path, double wMm = 210, double hMm = 297)
     {
         // Millimetres become units of 1/96 inch: A4 is about 793.7×1122.5.
-        var bytes = await PrintDocument(pages, withMarkups, wMm / 25.4 * 96, hMm / 25.4 * 96);
+        var bytes = await BuildFlatPictures(withMarkups, pages, wMm / 25.4 * 96, hMm / 25.4 * 96);
         if (File.Exists(path)) File.Delete(path);
         await File.WriteAllBytesAsync(path, bytes);
     }

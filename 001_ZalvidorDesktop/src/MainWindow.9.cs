@@ -271,6 +271,27 @@ public partial class MainWindow : Window, IInteractionHost
 		EmptySample.Click += (_, _) => OpenSample();
 	}
 
+	/// <summary>The ⋯ menu: a copy of the document, the author name, the markups out and in, and the recent files.</summary>
+	private void OpenMoreMenu()
+	{
+		var d = new DocumentMenu { menu = new ContextMenu(), owner = this };
+		d.Add("Save a copy…", d.SaveCopy, shown != null, "Ctrl+Shift+S");
+		d.authorBox = new TextBox { Text = Author, Width = 180, Margin = new Thickness(8, 0, 0, 0) };
+		d.authorBox.LostFocus += d.OnAuthorLostFocus;
+		d.authorBox.KeyDown += d.OnAuthorKeyDown;
+		d.menu.Items.Add(new MenuItem { Header = new StackPanel { Orientation = Orientation.Horizontal,
+			Children = { new TextBlock { Text = "Author", VerticalAlignment = VerticalAlignment.Center }, d.authorBox } } });
+		d.menu.Items.Add(new Separator());
+		(d.exportHandler, d.importHandler, d.exportFlaggedHandler) = (d.ExportMarkups, d.ImportMarkups, d.ExportMarkupsFlagged);
+		d.Add("Export markups…", () => d.exportHandler(), shown != null);
+		d.Add("Export markups for a spreadsheet (CSV)…", () => d.exportFlaggedHandler(), shown != null);
+		d.Add("Import markups…", () => d.importHandler(), shown != null);
+		var recent = RecentFiles();
+		if (recent.Count > 0) d.menu.Items.Add(new Separator());
+		foreach (var p in recent) d.Add(Path.GetFileName(p), new RecentFile { p = p, parent = d }.Open).Tip(p);
+		d.menu.Open(BtnMore);
+	}
+
 	private void SetAuthor(string name)
 	{
 		// A blank or whitespace name becomes "Engineer".
