@@ -330,10 +330,10 @@ public sealed partial class PdfEngine
                     var thread = replies.TryGetValue(i, out var rs) ? rs.OrderBy(r => r.Date, StringComparer.Ordinal).ToList() : [];
                     m.Replies = thread.Count > 0 ? thread : null;
                 }
-                // A stamp must resolve to an image, except tagged table markups. Tables from any
-                // other subtype are dropped.
+                // A stamp must resolve to an image, except tagged markups of the other kinds a
+                // stamp carries (stamps, counts, tables). Tables from any other subtype are dropped.
                 if (m is not null && sub == ST.Stamp &&
-                    !(readOnly && m.Type is MarkupType.Table))
+                    !(readOnly && m.Type is not MarkupType.Image))
                 {
                     var img = m.Type == MarkupType.Image && m.ImageId is not null
                         ? imgs.GetValueOrDefault(m.ImageId) ?? ReadStampImage(doc, page, a) : null;
