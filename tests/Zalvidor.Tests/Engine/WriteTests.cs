@@ -65,4 +65,20 @@ public class WriteTests : IDisposable
         var part = await engine.Open(await engine.Extract(res.DocId, req, [1, 0]));
         Assert.Equal([(100.0, 50.0, 0), (200.0, 300.0, 1)], part.Pages.Select(p => (p.Width, p.Height, p.Rotation)));
     }
+
+    [Fact]
+    public async Task FlattenDrawsMarkupsIntoThePage()
+    {
+        var res = await engine.Blank(300, 200);
+        var store = StoreOf(res);
+        store.AddMany([M(Families[0]), M(Families[7])]);
+        var flat = await engine.Open(await engine.Flatten(res.DocId, SaveRequests.Of(store, "t.pdf", Json.Write(store.Bookmarks), []), null));
+        Assert.Empty(flat.Markups);
+        var px = (byte[])(await engine.Render("t:f", new RenderRequest(flat.DocId, 0, 1)))!.Image;
+        // Within 40 of a colour given as 0xBBGGRR, as PDFium smooths edges.
+        bool Is(int x, int y, int bgr) => Enumerable.Range(0, 3).All(c => Math.Abs(px[(y * 300 + x) * 4 + c] - (bgr >> (16 - 8 * c) & 255)) < 40);
+        Assert.Contains(Enumerable.Range(186, 8), y => Is(35, y, 0xff0000));   // the blue rectangle's edge near y = 10
+        Assert.Contains(Enumerable.Range(78, 4), y => Is(30, y, 0x0000ff));    // the red ink's peak at y = 120
+        Assert.True(Is(35, 175, 0xffffff));                                       // inside the rectangle
+    }
 }
