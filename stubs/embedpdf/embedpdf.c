@@ -3,7 +3,8 @@
    written from what its callers in the C# need, and runs every PDFium call under one process-wide
    recursive lock (the FPDF* ones through the wrappers that locked.py generates). Where the public
    API cannot do the work, a function returns what lets its caller go on; the README says what is
-   lost. This file: the lock, threads, documents and pages, outlines, pictures; annot.c: annotations. */
+   lost. This file: the lock, threads, documents and pages, outlines, pictures; annot.c: annotations;
+   info.c: the document information. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <png.h>
@@ -48,9 +49,6 @@ FPDF_EXPORT int EPDF_GetPageUserUnitByIndex(FPDF_DOCUMENT doc, int index, float 
 
 /* Object numbers are not public: 0 is "unknown" to every caller. */
 FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) { return 0; }
-
-/* The document information dictionary has no public setter. */
-FPDF_EXPORT int EPDF_SetMetaText(FPDF_DOCUMENT doc, const char *tag, FPDF_WIDESTRING value) { return 0; }
 
 /* Glyph-level redaction has no public call. */
 FPDF_EXPORT int EPDFText_RedactInRect(FPDF_PAGE page, const FS_RECTF *rect, int recurseForms, int drawBlackBoxes) { return 0; }

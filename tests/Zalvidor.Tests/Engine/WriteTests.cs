@@ -45,8 +45,10 @@ public class WriteTests : IDisposable
         var res = await engine.Blank(300, 200);
         var store = StoreOf(res);
         store.AddMany([.. Families.Select(M)]);
+        store.SetScale(0, Measure.RatioScale(50, LengthUnit.Mm));
         var again = await engine.Open(await Save(res, store));
         Assert.Equal(store.Markups.Select(Json.Write), again.Markups.Select(Json.Write));
+        Assert.Equal(Json.Write(store.Scales), Json.Write(again.Scales));   // kept in the document information
     }
 
     [Fact]
