@@ -19,7 +19,7 @@ namespace Zalvidor.Desktop;
 public partial class MainWindow
 {
     // Compare with an earlier revision: pick the earlier revision and the pages, find the changes, hand them to the Compare panel.
-    private async Task OfferCompareEarlier()
+    internal async Task OfferCompareEarlier()
     {
         var cur = shown;
         if (cur == null) { Notice("Open a PDF first"); return; }

@@ -15,7 +15,7 @@ namespace Zalvidor.Desktop;
 
 public partial class MainWindow : Window, IInteractionHost
 {
-    async Task RunOcr()
+    internal async Task RunOcr()
     {
         if (shown is not { } tab) { Notice("Open a PDF first"); return; }
         // The progress bar doubles as the running flag, and the finally below hides it so OCR can
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, IInteractionHost
     /// <summary>Lines read by OCR as plain text, one a line.</summary>
     static string TextOf(IEnumerable<OcrText> lines) => string.Join("\n", lines.Select(l => l.Text));
 
-    async Task Print()
+    internal async Task Print()
     {
         if (shown is null) return;
         var o = new Options(this, "Print", "Print…");

@@ -23,7 +23,7 @@ public partial class MainWindow : Window, IInteractionHost
 
     /// <summary>Splits the shown document into several PDFs - every n pages, at each
     /// top-level bookmark, or by page ranges - and saves them into a folder.</summary>
-    private async Task SplitIntoFiles(string? toFolder = null)
+    internal async Task SplitIntoFiles(string? toFolder = null)
     {
         // The shown tab is read once, so the split works on this document even if another tab is
         // chosen while the dialog is open.

@@ -114,6 +114,7 @@ public partial class MainWindow
         pdfTextWrites = Task.CompletedTask;
 
         InitializeComponent();
+        ribbon = new Ribbon(this, RibbonTabs, RibbonHost, QuickAccess);
         ViewHost.Children.Insert(0, viewer);
         viewer.IsVisible = false;
         if (App.Icon is { } icon) Icon = icon;

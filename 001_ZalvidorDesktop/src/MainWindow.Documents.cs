@@ -185,7 +185,7 @@ public partial class MainWindow
         SyncScaleSelect();
     }
 
-    void SetScaleDialog()
+    internal void SetScaleDialog()
     {
         if (viewer.Pages.Count == 0) return;
         var page = viewer.CurrentPage();

@@ -36,6 +36,89 @@ public sealed class Ribbon
     bool editMode;
     ToggleButton editModeBtn, liveBtn;
 
+    /// <summary>The ribbon of a window: the tab names in the title bar, the chosen tab's panel with
+    /// the page box and the zoom beside it in the ribbon row, and the Quick Access tools in their
+    /// column.</summary>
+    public Ribbon(MainWindow w, Panel tabs, ContentControl host, Panel quick)
+    {
+        this.w = w;
+        this.host = host;
+        pageInput = new TextBox { Width = 56, MinWidth = 0, VerticalAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center }
+            .Tip("Page: type its number or its name, then Enter");
+        pageCount = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 12, 0) };
+        zoomLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center, MinWidth = 44 };
+        // Enter goes to the page of that name, else of that number; anything else puts the shown
+        // page back in the box.
+        pageInput.KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Enter) return;
+            e.Handled = true;
+            var text = (pageInput.Text ?? "").Trim();
+            var i = w.ShownLabels.ToList().IndexOf(text);
+            if (i < 0 && int.TryParse(text, out var n)) i = n - 1;
+            if (i >= 0 && i < w.View.Pages.Count) w.View.GoToPage(i);
+            else SetPage(w.View.CurrentPage(), w.View.Pages.Count, null);
+        };
+        Panel T(params string[] ids) => Tools([.. ids.SelectMany(id => new[] { id, QuickAccess.NameOf(id) })]);
+        builders = new()
+        {
+            ["Home"] = () => Row([
+                Group("Select", T("select", "pan", "textselect"), EditModeBtn()),
+                Group("Markup", T("rect", "ellipse", "cloud", "polygon", "line", "arrow", "arrow2", "polyline", "ink", "highlight")),
+                Group("Text", T("text", "callout", "cloudcallout", "stamp", "image", "link", "table")),
+                Group("Measure", T("length", "perimeter", "area", "angle", "radius", "count", "calibrate", "viewport")),
+                Group("Symbols", T("span"), SymbolsMore()),
+                Group("Document", Big("combine", "Combine", "Combine files", () => _ = w.CombineDialog()),
+                    Big("export", "Export", "Export", () => _ = w.Export()),
+                    Big("flatten", "Flatten", "Flatten", () => _ = w.Flatten()),
+                    Big("print", "Print", "Print (Ctrl+P)", () => _ = w.Print()),
+                    Big("split", "Split", "Split into several PDFs", () => _ = w.SplitIntoFiles())),
+                Group("Review", Big("ocr", "OCR", "OCR: read the text of scanned pages", () => _ = w.RunOcr()),
+                    Big("compare", "Compare", "Compare with an earlier revision", () => _ = w.OfferCompareEarlier()),
+                    Big("summary", "Summary", "Markup summary", () => _ = w.Summary()),
+                    Big("signature", "Signature", "Signature or image stamp", w.SignatureDialog),
+                    Big("headerfooter", "Header & Footer", "Header & Footer", w.HeaderFooterDialog)),
+                .. Assistants()]),
+            ["View"] = () => Row(
+                Group("Pages", Mode(Zalvidor.Desktop.Viewer.ViewMode.Continuous, "Continuous", "M7 3h10v8H7zM7 13h10v8H7z"),
+                    Mode(Zalvidor.Desktop.Viewer.ViewMode.Single, "Single page", "M7 4h10v16H7z"),
+                    Mode(Zalvidor.Desktop.Viewer.ViewMode.Facing, "Two pages", "M3 5h8v14H3zM13 5h8v14h-8z"),
+                    Mode(Zalvidor.Desktop.Viewer.ViewMode.FacingContinuous, "Two pages, continuous", "M3 3h8v8H3zM13 3h8v8h-8zM3 13h8v8H3zM13 13h8v8h-8z"),
+                    CoverBtn()),
+                Group("Zoom", Small("Fit width", "Fit the page width (W)", w.View.FitWidth), Small("Fit page", "Fit the whole page (F)", w.View.FitPage)),
+                Group("Rotate", Small("⟲", "Turn the view left", () => w.RotateView(-1)), Small("⟳", "Turn the view right", () => w.RotateView(1))),
+                Group("Compare", Big("side", "Side by side", "Side by side", () => _ = w.SideBySideDialog())),
+                Group("Measure", Small("Set scale…", "Set scale", w.SetScaleDialog), Small("Units…", "Units and precision", w.UnitsDialog)),
+                Group("Look", ThemePicker(), Small("About", "About", w.AboutDialog))),
+            ["Selected text"] = () => Row(Group("Selected text",
+                TextAct("edit", "Edit", "Change the selected text in the PDF", "text"), TextAct("copy", "Copy", "Copy the selected text"),
+                TextAct("highlight", "Highlight", "Highlight the selected text"), TextAct("underline", "Underline", "Underline the selected text"),
+                TextAct("strikeout", "Strike out", "Strike out the selected text"), TextAct("link", "Link…", "Make the selected text a link"),
+                TextAct("replace", "Replace…", "Replace the selected text"))),
+        };
+        var body = new DockPanel();
+        body.Children.Add(Group("Page", pageInput, pageCount, zoomLabel).Dock(Dock.Left));
+        host.Content = body;
+        var heads = new List<ToggleButton>();
+        Control? shownPanel = null;
+        void Show(string name)
+        {
+            foreach (var h in heads) h.IsChecked = (string)h.Tag! == name;
+            if (shownPanel is not null) body.Children.Remove(shownPanel);
+            body.Children.Add(shownPanel = Panel(name));
+        }
+        foreach (var name in builders.Keys)
+        {
+            var head = new ToggleButton { Content = name, Tag = name, Foreground = Res.BarInk, Padding = new Thickness(12, 0), VerticalAlignment = VerticalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Center }
+                .Cls("ribbon", "small");
+            head.Click += (_, _) => Show(name);
+            heads.Add(head);
+            tabs.Children.Add(head);
+        }
+        QuickBar = new QuickAccess(w, quick, (id, name) => ToolBtn(id, name, true));
+        Show("Home");
+    }
+
     Control Panel(string n)
     {
         if (panels.TryGetValue(n, out var done)) return done;
