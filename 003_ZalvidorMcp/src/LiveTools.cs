@@ -56,7 +56,7 @@ public sealed class LiveTools(Workspace ws)
             var (d, _, selected) = await Live.Shown();
             // With selectedOnly the selected ids become the filter; null means no filter.
             JsonObject o = ZalvidorTools.ListOf(d, pages, type, author, contains, detail, offset, limit,
-                on: selectedOnly ? selected : null);
+                only: selectedOnly ? selected : null);
             o["doc"] = d.Name;
             o["selected"] = Ids(selected);
             return ZalvidorTools.J(o);
@@ -69,7 +69,7 @@ public sealed class LiveTools(Workspace ws)
         [Description("Default 20000, at most 200000.")] int maxChars = 20000) =>
         ws.Run(async () =>
         {
-            OpenDoc d = (await Live.Shown()).d;
+            OpenDoc d = (await Live.Shown()).Doc;
             // The budget is held between 100 and 200000, so maxChars 50 allows 100 characters.
             var budget = Math.Clamp(maxChars, 100, 200_000);
             var outPages = new JsonArray();
@@ -233,7 +233,7 @@ public sealed class LiveTools(Workspace ws)
             });
             // The local markup takes the new fields only after the app's update request returns,
             // so a request that throws leaves it unchanged.
-            Markups.Assign(m, taken);
+            Model.Markups.Assign(m, taken);
             return ZalvidorTools.J(new JsonObject { ["doc"] = d.Name, ["markup"] = MarkupJson.Brief(d, m) });
         });
 
@@ -265,7 +265,7 @@ public sealed class LiveTools(Workspace ws)
         [Description("Factor (1 = 100%); 0 with a region: fill the view; empty: unchanged.")] double? zoom = null) =>
         ws.Run(async () =>
         {
-            OpenDoc d = (await Live.Shown()).d;
+            OpenDoc d = (await Live.Shown()).Doc;
             // The app is sent the index from PageIndex, not the page number as given.
             var i = Workspace.PageIndex(d, page);
             var o = new JsonObject { ["page"] = i };
@@ -277,7 +277,7 @@ public sealed class LiveTools(Workspace ws)
                 // box is taken over both mapped corners, so corners swapped by the mapping still
                 // give one box.
                 Mat toPage = d.Info(i).Matrix.Invert();
-                Box pb = Markups.Bbox(new[] { new Pt(region[0], region[1]), new Pt(region[2], region[3]) }
+                Box pb = Model.Markups.Bbox(new[] { new Pt(region[0], region[1]), new Pt(region[2], region[3]) }
                     .Select(toPage.Apply));
                 o["box"] = new JsonArray(pb.X0, pb.Y0, pb.X1, pb.Y1);
             }

@@ -41,7 +41,7 @@ public sealed class MoreTools(Workspace ws)
             => engine.Geometry(docId, page, within);
         public Task<PageText> Text(int docId, int page) => engine.Text(docId, page);
         public Task<IReadOnlyList<PageInfo>> PageInfos(
-            IReadOnlyList<(int DocId, int Page, int Rotate)> reqs)
+            IReadOnlyList<(int docId, int from, int to)> reqs)
             => engine.PageInfos(reqs);
     }
 
@@ -227,8 +227,8 @@ public sealed class MoreTools(Workspace ws)
             // A null or empty language means English.
             OcrLang lang = language?.Trim().ToLowerInvariant() switch
             {
-                "en" or "" or null => OcrLang.English,
-                "ar" => OcrLang.Arabic,
+                "en" or "" or null => OcrLang.En,
+                "ar" => OcrLang.Ar,
                 _ => throw new McpException("language is en or ar"),
             };
 
@@ -334,7 +334,7 @@ public sealed class MoreTools(Workspace ws)
     {
         // One timestamp serves all markups of this change.
         string now = Iso.Now();
-        MarkupStyle style = Markups.Kinds.Of(MarkupType.Rectangle).DefaultStyle();
+        MarkupStyle style = Markups.Kinds.Of(MarkupType.Rect).DefaultStyle();
         Markup Base(MarkupType type, List<Pt> pts, string at) => new()
         {
             Id = Model.Markups.NewId(), Page = page, Type = type, Points = pts,
@@ -348,7 +348,7 @@ public sealed class MoreTools(Workspace ws)
         style.Fill = null;
 
         Markup cloud = c.Rect
-            ? Base(MarkupType.Rectangle, [c.Box.A, c.Box.B], comment)
+            ? Base(MarkupType.Rect, [c.Box.A, c.Box.B], comment)
             : Base(MarkupType.Polygon, [.. c.Outline], comment);
         // Only the polygon outline is drawn cloudy; a rectangle change stays a plain rectangle.
         if (!c.Rect) cloud.Cloudy = 1;
@@ -371,7 +371,7 @@ public sealed class MoreTools(Workspace ws)
             [At(x, y - S * 0.55), At(x + S * 0.6, y + S * 0.45), At(x - S * 0.6, y + S * 0.45)],
             "Revision " + tag);
 
-        MarkupStyle ts = Markups.Kinds.Of(MarkupType.TextBox).DefaultStyle();
+        MarkupStyle ts = Markups.Kinds.Of(MarkupType.Text).DefaultStyle();
         ts.Stroke = style.Stroke;
         ts.TextColor = style.Stroke;
         ts.Fill = null;
@@ -381,7 +381,7 @@ public sealed class MoreTools(Workspace ws)
         ts.Opacity = 1;
         ts.Tight = true;
         // The label box spans x ± 11 and runs from y − 5.5 to y + 9.9, inside the triangle.
-        Markup label = Base(MarkupType.TextBox,
+        Markup label = Base(MarkupType.Text,
             [At(x - S * 0.5, y - S * 0.25), At(x + S * 0.5, y + S * 0.45)], "");
         // Set after Base, which always starts a markup with empty text.
         label.Text = tag;
@@ -395,10 +395,10 @@ public sealed class MoreTools(Workspace ws)
     /// </summary>
     private static readonly Dictionary<ChangeKind, string> KindWords = new()
     {
-        [ChangeKind.LinesAdded] = "Line work added",
-        [ChangeKind.LinesRemoved] = "Line work removed",
-        [ChangeKind.LinesChanged] = "Line work changed",
-        [ChangeKind.TextChanged] = "Text changed",
+        [ChangeKind.Added] = "Line work added",
+        [ChangeKind.Removed] = "Line work removed",
+        [ChangeKind.Changed] = "Line work changed",
+        [ChangeKind.Text] = "Text changed",
         [ChangeKind.Moved] = "Line work moved",
     };
 
@@ -677,10 +677,10 @@ public sealed class MoreTools(Workspace ws)
                     }
                     so["linedUpBy"] = r.Alignment.Method switch
                     {
-                        AlignMethod.PageEdges => "as placed",
-                        AlignMethod.LineWork => "matching line work",
-                        AlignMethod.Drawing => "matching the drawn pages",
-                        AlignMethod.Chosen => "given",
+                        AlignMethod.Placed => "as placed",
+                        AlignMethod.Lines => "matching line work",
+                        AlignMethod.Image => "matching the drawn pages",
+                        AlignMethod.Given => "given",
                         _ => "not lined up (compared as placed)",
                     };
                     var list = r.Changes.Take(max).ToList();

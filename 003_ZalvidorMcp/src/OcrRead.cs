@@ -63,7 +63,7 @@ internal static class OcrRead
     public static List<(Box Box, ImageAsset Asset, double Opacity, string Id)> PicturesOn(MarkupStore store, int page) =>
         store.Markups.Where(m => m.Page == page && m.Type == MarkupType.Image && m.ImageId != null
             && store.IsVisible(m) && store.Images.ContainsKey(m.ImageId))
-            .Select(m => (Markups.Bbox(m.Points),
+            .Select(m => (Model.Markups.Bbox(m.Points),
                 store.Images[m.ImageId],
                 m.Style.Opacity,
                 m.Id)).ToList();
@@ -130,7 +130,7 @@ internal static class OcrRead
 
     /// <summary>One page, recognised, with each line's quad kept on the page and the topmost picture it sits on, so text written over a picture stays with it.</summary>
     public static async Task<List<OcrText>> ReadPage(EngineClient engine, OcrReader reader, int src, int index,
-        IReadOnlyList<(Box Box, ImageAsset Asset, double Opacity, string Id)> pics, OcrLang lang, CancellationToken ct)
+        IReadOnlyList<(Box Box, ImageAsset Asset, double Opacity, string Id)> pics, OcrLang lang, CancellationToken ct = default)
     {
         // The page is rendered, then its pictures are painted over it, so what is read is what the user sees.
         var info = (await engine.PageInfos(new[] { (src, index, 0) }))[0];

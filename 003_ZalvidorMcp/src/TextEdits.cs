@@ -194,7 +194,7 @@ internal static class TextEdits
         // 8 and deepens by 1.15 em per line plus 6. For example, 10 characters at 12 pt give 74
         // wide, and 2 lines at 12 pt give 33.6 high.
         double w = Math.Max(b.X1 - b.X0, lines.Max(l => l.Length) * fontSize * 0.55 + 8), h = Math.Max(b.Y1 - b.Y0, lines.Length * fontSize * 1.15 + 6);
-        MarkupStyle style = Markups.Kinds.Of(MarkupType.FreeText).DefaultStyle();
+        MarkupStyle style = Markups.Kinds.Of(MarkupType.Text).DefaultStyle();
         style.Fill = "#ffffff";
         style.Opacity = 1;  // the white fill must be opaque: the text and the region (which may be removed) are what it hides
         style.FontSize = fontSize;
@@ -203,7 +203,7 @@ internal static class TextEdits
         string now = Iso.Now();
         // The box hangs down and to the right from the region's top-left corner. Only the original
         // region is redacted, not the grown box.
-        Markup m = new() { Id = Model.Markups.NewId(), Page = page, Type = MarkupType.FreeText, Points = [new(b.X0, b.Y1 - h), new(b.X0 + w, b.Y1)], Style = style, Text = text, Comment = "", Subject = Model.Markups.DefaultSubject(MarkupType.FreeText), Author = author, Created = now, Modified = now, Redact = remove ? [new(b.X0, b.Y0), new(b.X1, b.Y1)] : null };
+        Markup m = new() { Id = Model.Markups.NewId(), Page = page, Type = MarkupType.Text, Points = [new(b.X0, b.Y1 - h), new(b.X0 + w, b.Y1)], Style = style, Text = text, Comment = "", Subject = Model.Markups.DefaultSubject(MarkupType.Text), Author = author, Created = now, Modified = now, Redact = remove ? [new(b.X0, b.Y0), new(b.X1, b.Y1)] : null };
         d.Store.Add(m);
         return m;
     }

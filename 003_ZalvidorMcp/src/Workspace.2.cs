@@ -85,7 +85,7 @@ public sealed partial class Workspace
         if (d.View is { } old) { d.View = null; await Engine.Close(old.View.DocId); }
         // Unchanged since open: the loaded bytes already are the clean copy, so no save runs.
         var bytes = snap == d.OpenedSnap ? d.Bytes : await Engine.Save(d.Result.DocId, RequestOf(d, out _));
-        var res = await Engine.Open(bytes, overlay: false);
+        var res = await Engine.Open(bytes, editAnnots: false);
         d.View = (snap, res);
         return res;
     }

@@ -164,7 +164,7 @@ public sealed partial class Workspace : IDisposable
         var stamp = StampOf(full);
         var bytes = await File.ReadAllBytesAsync(full);
         OpenResult res;
-        try { res = await Engine.Open(bytes, overlay: true); }
+        try { res = await Engine.Open(bytes, editAnnots: true); }
         catch (Exception ex) { throw new McpException(Path.GetFileName(full) + " could not be opened: " + ex.Message); }
         var store = StoreOf(res);
         var d = new OpenDoc
@@ -182,7 +182,7 @@ public sealed partial class Workspace : IDisposable
     /// extracted bookmarks.
     public static MarkupStore StoreOf(OpenResult res)
     {
-        var refs = res.Pages.Select(p => new PageRef(Markups.NewId(), res.DocId, p.Index, 0,
+        var refs = res.Pages.Select(p => new PageRef(Model.Markups.NewId(), res.DocId, p.Index, 0,
             res.Labels.ElementAtOrDefault(p.Index))).ToList();
         var store = new MarkupStore();
         // Read at call time, so it follows later page moves; a page from another source, or an
@@ -203,7 +203,7 @@ public sealed partial class Workspace : IDisposable
                 m.Link = new() { Page = i >= 0 && i < refs.Count ? refs[i].Uid : null };
     }
     private static List<Bookmark> BookmarksOf(IReadOnlyList<RawBookmark> raw, IReadOnlyList<PageRef> pages) =>
-        [.. raw.Select(b => new Bookmark(Markups.NewId(), b.Title,
+        [.. raw.Select(b => new Bookmark(Model.Markups.NewId(), b.Title,
             b.Page is { } p && p < pages.Count ? pages[p].Uid : null, BookmarksOf(b.Children, pages)))];
 
     public async Task CloseDoc(OpenDoc d)

@@ -375,7 +375,7 @@ public sealed class ZalvidorTools
                 new RenderRequest(res.DocId, i, scale, 0, rect, false, 0), 1)
                 ?? throw new McpException("The page could not be drawn");
 
-            var png = Png.Encode(r.Image, true);
+            var png = Png.Encode((Pixels)r.Image, true);
             // Where a point lies in the picture.
             var info2 = new JsonObject
             {
@@ -514,7 +514,7 @@ public sealed class ZalvidorTools
                     JsonArray Points(IEnumerable<Pt> pts) => Arr(pts.Select(P));
                     var quads = lines.Select(TextGeom.QuadOf).ToList();
                     // The box around all the quads.
-                    var whole = Markups.Bbox(quads.SelectMany(q => q));
+                    var whole = Model.Markups.Bbox(quads.SelectMany(q => q));
                     var node = new JsonObject
                     {
                         ["type"] = kind,
@@ -564,7 +564,7 @@ public sealed class ZalvidorTools
             var d = workspace.Doc(doc);
             var m = d.Store.Get(id) ?? throw new McpException($"No markup '{id}' in {d.Name}");
             var taken = Changed(d, m, changes);
-            d.Store.Update(id, x => Markups.Assign(x, taken), true);
+            d.Store.Update(id, x => Model.Markups.Assign(x, taken), true);
             return Task.FromResult(J(new JsonObject
             {
                 ["doc"] = d.Id,
