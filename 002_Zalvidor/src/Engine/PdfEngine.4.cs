@@ -72,11 +72,11 @@ public sealed partial class PdfEngine
 			foreach (var markup in r.Markups)
 				if (!seen.Add(markup.Id))
 				{ // a repeated id gets a fresh one
-					var old = markup.Id; var fresh = Markups.NewId();
+					var old = markup.Id; var fresh = Model.Markups.NewId();
 					markup.Id = fresh; seen.Add(fresh);
 					// The snap is derived from the markup, so it is recomputed after the id
 					// changes.
-					var freshSnap = Markups.SnapOf(markup);
+					var freshSnap = Model.Markups.SnapOf(markup);
 					foreach (var slot in r.Slots) if (slot.Id == old) { slot.Id = fresh; slot.Snap = freshSnap; }
 					for (int k = 0; k < r.Aux.Count; k++) if (r.Aux[k].Holder == old) r.Aux[k] = (r.Aux[k].Obj, fresh);
 					for (int k = 0; k < (one.Ocr?.Count ?? 0); k++) if (one.Ocr![k].From == old) one.Ocr[k] = one.Ocr[k] with { From = fresh };
@@ -284,16 +284,16 @@ public sealed partial class PdfEngine
 	public LineWork Geometry(int docId, int pageIndex, double[] within = null)
 	{
 		var d = Get(docId);
-		var segs = new List<float>(); var flags = new List<byte>(); bool truncated = false;
+		var sink = new SegmentSink { within = within, segs = new List<float>(), flags = new List<byte>() };
 		var page = FPDF_LoadPage(d.Ptr, pageIndex);
 		try
 		{
-			// Reading stops as soon as CollectLines reports truncation.
-			for (int i = 0, n = FPDFPage_CountObjects(page); i < n && !truncated; i++)
-				CollectLines(FPDFPage_GetObject(page, i), Mat.Identity, 0, within, segs, flags, ref truncated);
+			// Reading stops as soon as Walk reports truncation.
+			for (int i = 0, n = FPDFPage_CountObjects(page); i < n && !sink.truncated; i++)
+				Walk(FPDFPage_GetObject(page, i), Mat.Identity, 0, ref sink);
 		}
 		finally { FPDF_ClosePage(page); }
-		return new LineWork(segs.ToArray(), flags.ToArray(), truncated);
+		return new LineWork(sink.segs.ToArray(), sink.flags.ToArray(), sink.truncated);
 	}
 
 	// lays our OCR text as real text, hidden, so it searches, reads and selects
