@@ -7,9 +7,9 @@ namespace Zalvidor.Tests.Mcp;
 /// The jobs of zalvidor-mcp's document tools, each through a real MCP client.
 public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
 {
-    private static JsonNode Rect(int page, string text) => new JsonArray(new JsonObject
+    private static JsonNode Markup(string type, int page, string text) => new JsonArray(new JsonObject
     {
-        ["type"] = "rect", ["page"] = page, ["points"] = new JsonArray(new JsonArray(100, 100), new JsonArray(200, 150)), ["text"] = text,
+        ["type"] = type, ["page"] = page, ["points"] = new JsonArray(new JsonArray(100, 100), new JsonArray(200, 150)), ["text"] = text,
     });
 
     [Fact]
@@ -50,7 +50,7 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
     public async Task Markups_are_added_listed_updated_deleted_and_undone()
     {
         var doc = await s.Open(s.Text("markups.pdf"));
-        var id = (string)(await s.Call("zalvidor_add_markups", new { doc, markups = Rect(1, "first") }))["added"]![0]!;
+        var id = (string)(await s.Call("zalvidor_add_markups", new { doc, markups = Markup("rect", 1, "first") }))["added"]![0]!;
         var list = await s.Call("zalvidor_list_markups", new { doc });
         Assert.Equal("rect", (string)list["markups"]![0]!["type"]!);
         var up = await s.Call("zalvidor_update_markup", new { doc, id, changes = new JsonObject { ["text"] = "second" } });
@@ -81,7 +81,6 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
     {
         var doc = await s.Open(s.Text("render.pdf"));
         var r = await s.Raw("zalvidor_render_page", new { doc, page = 1, dpi = 72 });
-        Assert.False(r.IsError);
         var png = r.Content.OfType<ImageContentBlock>().Single();
         Assert.Equal("image/png", png.MimeType);
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, png.DecodedData.ToArray()[..4]);
@@ -92,21 +91,22 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
     public async Task Extract_pages_and_flatten_write_new_files()
     {
         var doc = await s.Open(s.Text("two.pdf"));
-        await s.Call("zalvidor_add_markups", new { doc, markups = Rect(1, "burnt") });
+        await s.Call("zalvidor_add_markups", new { doc, markups = Markup("text", 1, "burnt in") });
         await s.Call("zalvidor_extract_pages", new { doc, pages = "2", path = s.In("page2.pdf") });
         var p2 = await s.Open(s.In("page2.pdf"));
         Assert.Contains("lazy dog", (string)(await s.Call("zalvidor_get_text", new { doc = p2 }))["pages"]![0]!["text"]!);
         await s.Call("zalvidor_flatten", new { doc, path = s.In("flat.pdf") });
         var flat = await s.Call("zalvidor_open", new { path = s.In("flat.pdf") });
         Assert.Equal(0, (int)flat["markupCount"]!);
-        Assert.Equal(2, (int)flat["pageCount"]!);
+        var text = await s.Call("zalvidor_get_text", new { doc = (string)flat["doc"]!, pages = "1" });
+        Assert.Contains("burnt in", (string)text["pages"]![0]!["text"]!);
     }
 
     [Fact]
     public async Task Export_markups_as_json_and_csv()
     {
         var doc = await s.Open(s.Text("export.pdf"));
-        await s.Call("zalvidor_add_markups", new { doc, markups = Rect(2, "a, \"quoted\" note") });
+        await s.Call("zalvidor_add_markups", new { doc, markups = Markup("rect", 2, "a, \"quoted\" note") });
         await s.Call("zalvidor_export_markups", new { doc, path = s.In("export.json") });
         var j = JsonNode.Parse(File.ReadAllText(s.In("export.json")))!;
         Assert.Equal("pdf-markups", (string)j["format"]!);
@@ -160,7 +160,8 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
         Assert.True(live.IsError);
         Assert.Contains("ZALVIDOR is not open", ((TextContentBlock)live.Content[0]).Text);
         var doc = await s.Open(s.Pdf("blank.pdf", "0 0 m S"));
-        await s.Raw("zalvidor_ocr", new { doc });
+        var ocr = await s.Raw("zalvidor_ocr", new { doc });
+        Assert.True(ocr.IsError != true || ((TextContentBlock)ocr.Content[0]).Text.Contains("OCR is not available"));
         Assert.NotNull(await s.Call("zalvidor_version"));
     }
 }
