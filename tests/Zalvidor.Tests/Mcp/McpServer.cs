@@ -1,8 +1,8 @@
-using System.Text;
 using System.Text.Json.Nodes;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using Xunit;
+using Zalvidor.Tests.Engine;
 
 namespace Zalvidor.Tests.Mcp;
 
@@ -47,23 +47,12 @@ public sealed class McpServer : IAsyncLifetime
     /// A PDF of US-letter pages, each given as its content stream (Helvetica is /F1).
     public string Pdf(string name, params string[] pages)
     {
-        var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-        var kids = new List<string>();
+        var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>",
+            $"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{5 + 2 * i} 0 R"))}] /Count {pages.Length} >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
         foreach (var c in pages)
-        {
-            objs.Add($"<< /Length {c.Length} >>\nstream\n{c}\nendstream");
-            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count} 0 R >>");
-            kids.Add($"{objs.Count} 0 R");
-        }
-        objs[1] = $"<< /Type /Pages /Kids [{string.Join(" ", kids)}] /Count {pages.Length} >>";
-        var s = new StringBuilder("%PDF-1.4\n");
-        var at = new List<int>();
-        for (int i = 0; i < objs.Count; i++) { at.Add(s.Length); s.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
-        int xref = s.Length;
-        s.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n");
-        foreach (var a in at) s.Append($"{a:D10} 00000 n \n");
-        s.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        File.WriteAllText(In(name), s.ToString(), Encoding.ASCII);
+            objs.AddRange([TestPdf.Stream(c), $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count + 1} 0 R >>"]);
+        File.WriteAllBytes(In(name), TestPdf.Write([.. objs]));
         return In(name);
     }
 
