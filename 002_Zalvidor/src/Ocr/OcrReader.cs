@@ -73,6 +73,8 @@ public sealed class OcrReader : IDisposable {
     }
 
     private (string Text, double Conf, double[] Marks)[] Recognize(List<RBox> boxes, Rgba img, string name, int done, int total, Progress? progress, CancellationToken ct) {
+        // The model is loaded before its dictionary is read, so a missing model is reported as such.
+        Session(name);
         string[] alphabet = Dict(name);
         // Sorting by width keeps similar lines in one batch to limit padding. The original index i
         // puts each result back in box order.
@@ -106,7 +108,7 @@ public sealed class OcrReader : IDisposable {
         using var _ = gate.EnterScope(); // the sessions are not reentrant and the reader is shared
         List<OcrLine> lines = [];
         List<RBox> boxes = Orient(Detect(image, shrink, progress, ct), image, ct);
-        string[] recs = lang == OcrLang.Ar ? ["rec-en", "rec-ar"] : ["rec-en"];
+        string[] recs = lang == OcrLang.Arabic ? ["rec-en", "rec-ar"] : ["rec-en"];
         int total = boxes.Count * recs.Length;
         // ToList runs every pass now, while the gate is still held.
         var pass = recs.Select((name, k) => Recognize(boxes, image, name, k * boxes.Count, total, progress, ct)).ToList();

@@ -6,7 +6,7 @@ public unsafe sealed partial class Ort {
     public Ort(string path) {
         Path = path;
         lib = NativeLibrary.Load(path);
-        var baseApi = ((delegate* unmanaged<uint, OrtApiBase*>)NativeLibrary.GetExport(lib, "OrtGetApiBase"))(ApiVersion);
+        var baseApi = ((delegate* unmanaged<OrtApiBase*>)NativeLibrary.GetExport(lib, "OrtGetApiBase"))();
         api = baseApi->GetApi(ApiVersion);
         if (api == null) throw new InvalidOperationException("ONNX Runtime at " + path + " does not serve API version " + ApiVersion);
         Version = Marshal.PtrToStringUTF8((nint)baseApi->GetVersionString()) ?? "";
