@@ -227,8 +227,8 @@ public sealed class MoreTools(Workspace ws)
             // A null or empty language means English.
             OcrLang lang = language?.Trim().ToLowerInvariant() switch
             {
-                "en" or "" or null => OcrLang.En,
-                "ar" => OcrLang.Ar,
+                "en" or "" or null => OcrLang.English,
+                "ar" => OcrLang.Arabic,
                 _ => throw new McpException("language is en or ar"),
             };
 
