@@ -37,7 +37,7 @@ public partial class MainWindow : Window, IInteractionHost
 		o.Remember("namePages", ("ocr", ocr), ("lang", lang));
 		if (!o.Ask()) return;
 		var scope = which?.IsChecked == true ? ix.ToList() : Enumerable.Range(0, total).ToList();
-		var l = (string)((ComboBoxItem)lang.SelectedItem!).Tag! == "ar" ? OcrLang.Ar : OcrLang.En;
+		var l = (string)((ComboBoxItem)lang.SelectedItem!).Tag! == "ar" ? OcrLang.Arabic : OcrLang.English;
 		ocrCancel = new();
 		var token = ocrCancel.Token;
 		var todo = new Dictionary<int, string>();

@@ -44,7 +44,7 @@ public partial class MainWindow : Window, IInteractionHost
         o.Remember("ocr", ("lang", language), ("show", show));
         if (!o.Ask()) return;
         // Only the "ar" tag selects Arabic; any other tag reads English.
-        var lang = (string?)((ComboBoxItem)language.SelectedItem!).Tag == "ar" ? OcrLang.Ar : OcrLang.En;
+        var lang = (string?)((ComboBoxItem)language.SelectedItem!).Tag == "ar" ? OcrLang.Arabic : OcrLang.English;
 
         if (areaRadio.IsChecked == true) { await OcrArea(lang); return; }
         var (read, why) = Reader();
