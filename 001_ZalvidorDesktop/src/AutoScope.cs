@@ -11,7 +11,7 @@ public sealed class AutoScope
 {
     public AutoScope(IEnumerable<string>? folders) =>
         // Each folder ends in a separator, so /data/a admits /data/a/x.pdf but not /data/ab/x.pdf.
-        Folders = folders?.Select(f => Path.TrimEndingDirectorySeparator(Path.GetFullPath(f)) + Path.DirectorySeparatorChar).ToList();
+        Folders = folders?.Select(f => Path.GetFullPath(f).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).ToList();
 
     public IReadOnlyList<string>? Folders { get; }
 
@@ -20,7 +20,7 @@ public sealed class AutoScope
         if (Folders is null) return true;
         if (string.IsNullOrEmpty(path)) return false;
         var full = Path.GetFullPath(path);
-        var comparison = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        var comparison = OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         return Folders.Any(f => full.StartsWith(f, comparison));
     }
 

@@ -18,7 +18,7 @@ using Ui;
 public partial class MainWindow : Window, IInteractionHost
 {
     /// <summary>Carries out one assistant request on this window and returns its answer.</summary>
-    async Task<JsonNode?> Dispatch(string cmd, JsonObject args, AutoScope scope)
+    internal async Task<JsonNode?> Dispatch(string cmd, JsonObject args, AutoScope scope)
     {
         switch (cmd)
         {

@@ -8,10 +8,3 @@ static class Script
     public static bool Running => false;
     public static Task Run(MainWindow w, string[] args) => Task.CompletedTask;
 }
-
-static class Automation
-{
-    public static bool Allowed => false;
-    public static void Serve() { }
-    public static void SetAllowed(bool on) { }
-}

@@ -12,13 +12,15 @@ public sealed class McpServer : IAsyncLifetime
 {
     public readonly string Root = Directory.CreateTempSubdirectory("zalvidor-mcp-").FullName;
     public McpClient Client = null!;
+    /// More of zalvidor-mcp's options, e.g. --live-pid.
+    public string[] Extra = [];
 
     public async Task InitializeAsync() =>
         Client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
             Name = "zalvidor",
             Command = Path.Combine(AppContext.BaseDirectory, "zalvidor-mcp"),
-            Arguments = ["--root", Root],
+            Arguments = ["--root", Root, .. Extra],
         }));
 
     public async Task DisposeAsync()
