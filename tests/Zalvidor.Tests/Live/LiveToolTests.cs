@@ -66,6 +66,8 @@ namespace Zalvidor.Tests.Live
             foreach (var (x, pid) in runs)
             {
                 if (pid != 0) try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+                // A killed server leaves its socket behind.
+                File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_ZALVIDOR.Automation." + pid));
                 if (!x.WaitForExit(10_000)) x.Kill(true);
             }
             foreach (var m in new[] { On, Outside, Off }) if (m.Client is not null) await m.DisposeAsync();
@@ -73,6 +75,7 @@ namespace Zalvidor.Tests.Live
     }
 
     /// The jobs of the zalvidor_live_ tools, each in the running window.
+    [Collection("ZALVIDOR")]
     public sealed class LiveToolTests(LiveDesktop d) : IClassFixture<LiveDesktop>
     {
         McpServer s => d.On;
@@ -131,9 +134,8 @@ namespace Zalvidor.Tests.Live
             Assert.Contains((await s.Call("zalvidor_live_list_markups"))["markups"]!.AsArray(), m => (string)m!["id"]! == id);
             Assert.False((bool)(await s.Call("zalvidor_live_undo", new { redo = true }))["doc"]!["canRedo"]!);
             await s.Call("zalvidor_live_undo");
-            var saved = await s.Call("zalvidor_live_save", new { path = s.In("saved.pdf") });
-            Assert.True((bool)saved["saved"]!);
-            var doc = await s.Open(s.In("saved.pdf"));
+            Assert.True((bool)(await s.Call("zalvidor_live_save"))["saved"]!);
+            var doc = await s.Open(s.In("a.pdf"));
             Assert.Equal("second", (string)(await s.Call("zalvidor_list_markups", new { doc }))["markups"]![0]!["text"]!);
         }
 

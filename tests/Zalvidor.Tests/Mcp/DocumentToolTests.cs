@@ -5,6 +5,8 @@ using Xunit;
 namespace Zalvidor.Tests.Mcp;
 
 /// The jobs of zalvidor-mcp's document tools, each through a real MCP client.
+// Never beside the live tests' ZALVIDOR: without --live-pid its live tool would find that one.
+[Collection("ZALVIDOR")]
 public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
 {
     private static JsonNode Markup(string type, int page, string text) => new JsonArray(new JsonObject
