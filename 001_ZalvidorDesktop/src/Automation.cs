@@ -79,7 +79,7 @@ internal static class Automation
             // The scope was kept, folders or not: the client asks for that whenever it sent some.
             reply = new JsonObject { ["ok"] = true, ["scoped"] = true, ["result"] = result };
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { throw; }
         catch (Exception ex) { reply = new JsonObject { ["ok"] = false, ["error"] = ex.Message }; }
         await s.WriteAsync(utf8.GetBytes(reply.ToJsonString() + "\n"));
         await s.FlushAsync();

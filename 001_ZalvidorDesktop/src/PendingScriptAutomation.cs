@@ -1,6 +1,5 @@
-// TEMPORARY placeholder, to be replaced before landing: Script (the --shot runner) and Automation
-// (the pipe server for assistants) are written by other helpers. Until then no script runs and
-// automation is never allowed.
+// TEMPORARY placeholder, to be replaced before landing: Script (the --shot runner) is written by
+// another helper. Until then no script runs.
 namespace Zalvidor.Desktop;
 
 static class Script
