@@ -166,7 +166,7 @@ public partial class MainWindow : Window, IInteractionHost
     }
 
     // The command line and the script files work one step ahead of the display, so whatever they changed has to be shown before they go on.
-    void SyncStructure() { if (shown is { } t && StructureKey(t) != shownStructure) RebuildView(); }
+    internal void SyncStructure() { if (shown is { } t && StructureKey(t) != shownStructure) RebuildView(); }
 
     // Whether the tab a request began on is still the one shown; if not, it says so.
     bool StillShown(DocTab? t, string what)

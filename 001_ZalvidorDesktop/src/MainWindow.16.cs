@@ -239,7 +239,7 @@ public partial class MainWindow : IInteractionHost
         AppSettings.Set(SigKey, JsonSerializer.Serialize(list.Select(x => new { id = x.Id, name = x.Name, url = x.Url })));
     }
 
-    static byte[] PngOf(Bitmap b)
+    internal static byte[] PngOf(Bitmap b)
     {
         using var ms = new MemoryStream();
         b.Save(ms, new PngBitmapEncoderOptions());

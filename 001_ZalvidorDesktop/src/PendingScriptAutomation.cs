@@ -3,12 +3,6 @@
 // automation is never allowed.
 namespace Zalvidor.Desktop;
 
-static class Script
-{
-    public static bool Running => false;
-    public static Task Run(MainWindow w, string[] args) => Task.CompletedTask;
-}
-
 static class Automation
 {
     public static bool Allowed => false;

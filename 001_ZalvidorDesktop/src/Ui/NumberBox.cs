@@ -39,7 +39,9 @@ public sealed class NumberBox : NumericUpDown
     public double? Number
     {
         get => Parse(Text) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
-        set { Value = value is { } v ? Dec(v) : null; said = Number; }
+        // A box not yet shown keeps its text apart from its value, so the text is set too: a
+        // dialog answered by a script is never shown.
+        set { Value = value is { } v ? Dec(v) : null; if (!IsInitialized) Text = Value?.ToString(CultureInfo.InvariantCulture); said = Number; }
     }
 
     /// <summary>Shows a value without counting it as the user's, and leaves a box being typed in alone.</summary>
