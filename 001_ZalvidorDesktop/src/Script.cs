@@ -32,6 +32,9 @@ static class Script
         Running = true;
         try
         {
+            // The files the command line opened are sorted once the shell has been quiet for
+            // 400 ms (SortShellBurst), which shows their tab again.
+            await Task.Delay(450);
             await Settle(w);
             if (log != null) lock (App.Marks) File.WriteAllLines(log, App.Marks.Select(m => $"{m.what}: {m.ms.ToString("F0", Inv)} ms"));
             var lines = steps != null ? File.ReadAllLines(steps) : [];

@@ -12,7 +12,7 @@ public static class Headless
     static readonly Lazy<HeadlessUnitTestSession> session = new(() =>
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zalvidor-settings").FullName);
-        return HeadlessUnitTestSession.StartNew(typeof(Headless));
+        return HeadlessUnitTestSession.StartNew(typeof(Headless), AvaloniaTestIsolationLevel.PerAssembly);
     });
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()

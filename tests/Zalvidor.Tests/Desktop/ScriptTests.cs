@@ -17,9 +17,11 @@ public sealed class ScriptTests : IDisposable
     string In(string name) => Path.Combine(dir, name);
 
     /// Runs the program with the options after a.pdf; it has to exit by itself within a minute.
-    void Run(params string[] options)
+    void Run(params string[] options) => Run(TestPdf.Plan(), options);
+
+    void Run(byte[] pdf, params string[] options)
     {
-        File.WriteAllBytes(In("a.pdf"), TestPdf.Plan());
+        File.WriteAllBytes(In("a.pdf"), pdf);
         using var p = Process.Start(new ProcessStartInfo("xvfb-run",
             ["-a", "-s", "-screen 0 1280x800x24", Path.Combine(AppContext.BaseDirectory, "ZALVIDOR"),
              "a.pdf", "--viewport", "1280x800", "--settings", "settings.json", .. options]) { WorkingDirectory = dir })!;
@@ -37,11 +39,14 @@ public sealed class ScriptTests : IDisposable
     [Fact]
     public void ShotIsTheWindowWithItsPage()
     {
-        Run("--shot", "out.png", "--exit");
+        // One page, so the width the view is fitted to is always that page's.
+        Run(TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Contents 4 0 R >>", TestPdf.Stream("4 w 30 40 m 270 40 l S")),
+            "--shot", "out.png", "--exit");
         var (w, h, px) = Png(In("out.png"));
         Assert.Equal((1280, 800), (w, h));
         // The page's black line and text; the window around them has almost no pure black.
-        Assert.True(Enumerable.Range(0, w * h).Count(i => px[4 * i] < 8 && px[4 * i + 1] < 8 && px[4 * i + 2] < 8) > 2000);
+        Assert.InRange(Enumerable.Range(0, w * h).Count(i => px[4 * i] < 8 && px[4 * i + 1] < 8 && px[4 * i + 2] < 8), 2000, int.MaxValue);
     }
 
     [Fact]
