@@ -282,7 +282,7 @@ public partial class MainWindow : Avalonia.Controls.Window, IInteractionHost
                 using (var bmp = await DrawPage(res.DocId, i, scale))
                     pic = new PagePicture(await Task.Run(() => Encode(bmp, png)), png, info.Width * info.UserUnit, info.Height * info.UserUnit);
                 // When each is given, the returned list stays empty.
-                if (each != null) await each(j, pic);
+                if (each != null) await each(i, pic);
                 else pictures.Add(pic);
             }
         }

@@ -77,7 +77,8 @@ public partial class MainWindow : Window, IInteractionHost
                     var rows = Zalvidor.Office.OfficeFiles.TextGrid(text.Text, text.Boxes, opened.Pages[page].Matrix);
                     // With no rows there are no columns, which avoids Max on an empty sequence.
                     var cols = rows.Count > 0 ? rows.Max(r => r.Count) : 0;
-                    var widths = Enumerable.Range(0, cols).Select(c => 0.4).ToList();
+                    // Each column is as wide, in characters, as its longest text (Excel takes at most 255).
+                    var widths = Enumerable.Range(0, cols).Select(c => (double)Math.Min(255, rows.Max(r => c < r.Count ? r[c].ToString()!.Length : 0) + 1)).ToList();
                     var name = nameOf[page];
                     // The first row is a title. A page with no text still gets a sheet holding
                     // just a note.
