@@ -18,10 +18,11 @@ public static class Headless
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseSkia()
         .WithInterFont()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .With(RibbonTests.Picker.Factory);
 
-    /// <summary>Runs on the UI thread, where the window lives.</summary>
-    public static Task Run(Func<Task> f) => session.Value.Dispatch(f, CancellationToken.None);
+    /// <summary>Runs on the UI thread, where the window lives, to the end of the last await.</summary>
+    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()
