@@ -279,7 +279,7 @@ public partial class MainWindow : Window, IInteractionHost
 		d.authorBox = new TextBox { Text = Author, Width = 180, Margin = new Thickness(8, 0, 0, 0) };
 		d.authorBox.LostFocus += d.OnAuthorLostFocus;
 		d.authorBox.KeyDown += d.OnAuthorKeyDown;
-		d.menu.Items.Add(new MenuItem { Header = new StackPanel { Orientation = Orientation.Horizontal,
+		d.menu.Items.Add(new MenuItem { StaysOpenOnClick = true, Focusable = false, Header = new StackPanel { Orientation = Orientation.Horizontal,
 			Children = { new TextBlock { Text = "Author", VerticalAlignment = VerticalAlignment.Center }, d.authorBox } } });
 		d.menu.Items.Add(new Separator());
 		(d.exportHandler, d.importHandler, d.exportFlaggedHandler) = (d.ExportMarkups, d.ImportMarkups, d.ExportMarkupsFlagged);

@@ -64,8 +64,10 @@ public class RibbonTests
         await Until(() => w.View.Pages.Count == 2);
 
         var author = More(w).Items.OfType<MenuItem>().Select(i => i.Header).OfType<Panel>().Single().Children.OfType<TextBox>().Single();
-        author.Text = "Ada";
-        author.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Click(w, author);
+        w.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, null);
+        w.KeyTextInput("Ada");
+        w.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await w.ScriptFind("Hello");
         var (page, a, b) = w.ScriptHitEnds()!.Value;
         w.TextDrag(page, a, TextPhase.Start, 2);
@@ -117,9 +119,10 @@ public class RibbonTests
         b.Classes.Contains("ribbon") && !b.Classes.Contains("tool") &&
         (b.Content is Panel p ? p.Children.OfType<TextBlock>().Last().Text : b.Content as string ?? ToolTip.GetTip(b) as string) == caption);
 
-    static void Click(MainWindow w, string caption)
+    static void Click(MainWindow w, string caption) => Click(w, Button(w, caption));
+
+    static void Click(MainWindow w, Control b)
     {
-        var b = Button(w, caption);
         b.BringIntoView();
         w.UpdateLayout();
         var at = b.TranslatePoint(new Point(b.Bounds.Width / 2, b.Bounds.Height / 2), w)!.Value;
