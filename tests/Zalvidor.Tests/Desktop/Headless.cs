@@ -1,5 +1,8 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
+using Avalonia.Platform.Storage;
 using Zalvidor.Desktop;
 using Zalvidor.Engine;
 
@@ -19,7 +22,7 @@ public static class Headless
         .UseSkia()
         .WithInterFont()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-        .With(RibbonTests.Picker.Factory);
+        .With(Picker.Factory);
 
     /// <summary>Runs on the UI thread, where the window lives, to the end of the last await.</summary>
     public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
@@ -30,5 +33,33 @@ public static class Headless
         var w = new MainWindow(new EngineClient(Zalvidor.Desktop.Viewer.Pictures.Sink));
         w.Show();
         return w;
+    }
+
+    // The file pickers, answered with the paths queued in Next as a user picks them (the headless
+    // platform has none).
+    public class Picker : DispatchProxy
+    {
+        public static readonly Queue<string> Next = new();
+        string? path;
+
+        public static IStorageProviderFactory Factory => Make<IStorageProviderFactory>(null);
+
+        static T Make<T>(string? path) where T : class
+        {
+            var p = Create<T, Picker>();
+            ((Picker)(object)p).path = path;
+            return p;
+        }
+
+        protected override object? Invoke(MethodInfo? m, object?[]? args) => m!.Name switch
+        {
+            "CreateProvider" => Make<IStorageProvider>(null),
+            "get_CanOpen" or "get_CanSave" => true,
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Make<IStorageFile>(Next.Dequeue())]),
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Make<IStorageFile>(Next.Dequeue())),
+            "get_Path" => new Uri(path!),
+            "get_Name" => Path.GetFileName(path),
+            _ => Task.FromResult<IStorageFolder?>(null),
+        };
     }
 }

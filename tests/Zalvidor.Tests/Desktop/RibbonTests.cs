@@ -1,11 +1,8 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop;
@@ -80,14 +77,14 @@ public class RibbonTests
         string copy = Path.Combine(dir, "copy.pdf"), json = Path.Combine(dir, "m.json"), csv = Path.Combine(dir, "m.csv");
         foreach (var (item, to) in new[] { ("Save a copy…", copy), ("Export markups…", json), ("Export markups for a spreadsheet (CSV)…", csv) })
         {
-            Picker.Next.Enqueue(to);
+            Headless.Picker.Next.Enqueue(to);
             Pick(More(w), item);
             await Until(() => File.Exists(to));
         }
-        Assert.StartsWith("%PDF", File.ReadAllText(copy));
+        Assert.Contains("/Highlight", File.ReadAllText(copy));
         Assert.Contains("Ada", File.ReadAllText(csv));
         w.Store.Remove(w.Store.Markups[0].Id);
-        Picker.Next.Enqueue(json);
+        Headless.Picker.Next.Enqueue(json);
         Pick(More(w), "Import markups…");
         await Until(() => w.Store.Markups.Count == 1);
         Assert.Equal("Ada", w.Store.Markups[0].Author);
@@ -152,33 +149,5 @@ public class RibbonTests
     {
         menu.Items.OfType<MenuItem>().Single(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         menu.Close();
-    }
-
-    // The file pickers, answered with the paths queued in Next as a user picks them (the headless
-    // platform has none).
-    public class Picker : DispatchProxy
-    {
-        public static readonly Queue<string> Next = new();
-        string? path;
-
-        public static IStorageProviderFactory Factory => Make<IStorageProviderFactory>(null);
-
-        static T Make<T>(string? path) where T : class
-        {
-            var p = Create<T, Picker>();
-            ((Picker)(object)p).path = path;
-            return p;
-        }
-
-        protected override object? Invoke(MethodInfo? m, object?[]? args) => m!.Name switch
-        {
-            "CreateProvider" => Make<IStorageProvider>(null),
-            "get_CanOpen" or "get_CanSave" => true,
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Make<IStorageFile>(Next.Dequeue())]),
-            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Make<IStorageFile>(Next.Dequeue())),
-            "get_Path" => new Uri(path!),
-            "get_Name" => Path.GetFileName(path),
-            _ => Task.FromResult<IStorageFolder?>(null),
-        };
     }
 }
