@@ -141,7 +141,7 @@ public partial class MainWindow : Window, IInteractionHost
     const int PicW = 240;
     const int PicH = 160;
     const int PicColChars = 36;
-    Task? fileWork = Task.CompletedTask;
+    Task? fileWork;
     bool shownDirty;
     (string, string) scaleScope;
     readonly Dictionary<(int, int), double> userUnits;
