@@ -55,7 +55,7 @@ public partial class MainWindow : Window, IInteractionHost
             dec.Bind(Decorator.PaddingProperty, rb.GetObservable(TemplatedControl.PaddingProperty));
             void Upd(bool on)
             {
-                dec.BorderBrush = new SolidColorBrush(on ? Ui.Theme.Accent : (Color)rb.FindResource("Fg")!);
+                dec.BorderBrush = new SolidColorBrush(on ? Ui.Theme.Accent : (Color)rb.FindResource(rb.ActualThemeVariant, "Fg")!);
                 // A checked tab shows an accent bottom border with a 14% accent fill. Otherwise it
                 // shows the Fg border on a transparent background.
                 dec.Background = on ? new SolidColorBrush(Ui.Theme.Accent, 0.14) : Brushes.Transparent;

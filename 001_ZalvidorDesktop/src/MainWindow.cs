@@ -567,8 +567,8 @@ public partial class MainWindow : Window, IInteractionHost
                 ghost = new Border
                 {
                     Width = active.Root.Bounds.Width, Height = active.Root.Bounds.Height,
-                    Background = (IBrush?)active.Root.FindResource("Surface") ?? Brushes.White,
-                    BorderBrush = (IBrush?)active.Root.FindResource("Accent") ?? Brushes.Gray,
+                    Background = (IBrush?)active.Root.FindResource(active.Root.ActualThemeVariant, "Surface") ?? Brushes.White,
+                    BorderBrush = (IBrush?)active.Root.FindResource(active.Root.ActualThemeVariant, "Accent") ?? Brushes.Gray,
                     BorderThickness = new(2), CornerRadius = new(4), Opacity = .9, Child = new Avalonia.Controls.Shapes.Rectangle { Fill = new VisualBrush(active.Root) },
                 };
                 ghostLayer.Children.Add(ghost);
