@@ -1,19 +1,144 @@
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Platform;
+using Avalonia.VisualTree;
+using Zalvidor.Desktop;
+using Zalvidor.Desktop.Ui;
+using Zalvidor.Model;
 using Zalvidor.Tests.Engine;
 
 namespace Zalvidor.Tests.Desktop;
 
+// The window's jobs, each as a user starts it: a file given to it, the empty page's Open button,
+// a second file, the keys and the wheel of the view, closing.
 public class WindowTests
 {
-    [Fact]
-    public Task OpensAPdf() => Headless.Run(async () =>
+    // Pages of 200 x 300, each filled pure red but for a margin: a page drawn shows red pixels.
+    static string Pdf(string name, int pages = 1)
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.pdf");
-        await File.WriteAllBytesAsync(path, TestPdf.Plan());
+        var kids = string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{4 + i} 0 R"));
+        var page = "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 300] /Contents 3 0 R >>";
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+        File.WriteAllBytes(path, TestPdf.Write([
+            "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{kids}] /Count {pages} >>",
+            TestPdf.Stream("1 0 0 rg 20 20 160 260 re f"), .. Enumerable.Repeat(page, pages)]));
+        return path;
+    }
+
+    // The red pixels of the window's last frame inside the document view.
+    static int RedPixels(MainWindow w)
+    {
+        using var fb = w.CaptureRenderedFrame()!.Lock();
+        var px = new byte[fb.RowBytes * fb.Size.Height];
+        Marshal.Copy(fb.Address, px, 0, px.Length);
+        var at = w.View.TranslatePoint(default, w)!.Value;
+        int r = fb.Format == PixelFormat.Rgba8888 ? 0 : 2, n = 0, x0 = (int)at.X, y0 = (int)at.Y;
+        for (int y = y0; y < Math.Min(fb.Size.Height, y0 + (int)w.View.Bounds.Height); y++)
+            for (int x = x0, i = y * fb.RowBytes + x0 * 4; x < Math.Min(fb.Size.Width, x0 + (int)w.View.Bounds.Width); x++, i += 4)
+                if (px[i + r] > 240 && px[i + 1] < 16 && px[i + 2 - r] < 16) n++;
+        return n;
+    }
+
+    // The document tabs on show: each carries its file's path as its tip.
+    static List<string> Tabs(Window w) => [.. w.GetVisualDescendants().OfType<Border>()
+        .Select(ToolTip.GetTip).OfType<string>().Where(File.Exists)];
+
+    static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++) await Task.Delay(25);
+        Assert.True(done());
+    }
+
+    static async Task<MainWindow> Opened(params string[] paths)
+    {
         var w = Headless.Window();
-        await w.OpenFromShell(path);
-        var frame = w.CaptureRenderedFrame();
-        Assert.NotNull(frame);
+        foreach (var p in paths) await w.OpenFromShell(p);
+        await w.View.UntilDrawn();
+        return w;
+    }
+
+    [Fact]
+    public Task OpensTheFileItIsGivenWithItsFirstPageDrawn() => Headless.Run(async () =>
+    {
+        var a = Pdf("a.pdf");
+        var w = await Opened(a);
+        Assert.Equal([a], Tabs(w));
+        Assert.True(RedPixels(w) > 10_000);
         w.Close();
+    });
+
+    [Fact]
+    public Task EmptyPageOpensTheChosenPdf() => Headless.Run(async () =>
+    {
+        var chosen = Headless.Pick = Pdf("chosen.pdf");
+        var w = Headless.Window();
+        var open = w.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "open one");
+        Assert.True(open.IsEffectivelyVisible);
+        Assert.Equal(0, RedPixels(w));
+        var at = open.TranslatePoint(new Point(open.Bounds.Width / 2, open.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(at, MouseButton.Left);
+        w.MouseUp(at, MouseButton.Left);
+        await Until(() => Tabs(w).Count == 1);
+        Headless.Pick = null;
+        await w.View.UntilDrawn();
+        Assert.Equal([chosen], Tabs(w));
+        Assert.False(open.IsEffectivelyVisible);
+        Assert.True(RedPixels(w) > 10_000);
+        w.Close();
+    });
+
+    [Fact]
+    public Task ASecondPdfOpensInASecondTab() => Headless.Run(async () =>
+    {
+        string a = Pdf("a.pdf"), b = Pdf("b.pdf");
+        var w = await Opened(a, b);
+        Assert.Equal([a, b], Tabs(w));
+        Assert.StartsWith("b.pdf", w.Title);
+        w.Close();
+    });
+
+    [Fact]
+    public Task ScrollsZoomsAndFits() => Headless.Run(async () =>
+    {
+        var w = await Opened(Pdf("long.pdf", pages: 4));
+        var v = w.View;
+        double vw = v.Viewport.ViewportWidth, vh = v.Viewport.ViewportHeight;
+        w.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.None);
+        Assert.Equal(Math.Min((vw - 48) / 200, (vh - 48) / 300), v.Zoom, 6);
+        w.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.None);
+        Assert.Equal((vw - 48) / 200, v.Zoom, 6);
+        var fit = v.Zoom;
+        w.KeyPress(Key.Add, RawInputModifiers.None, PhysicalKey.NumPadAdd, "+");
+        Assert.Equal(fit * 1.25, v.Zoom, 6);
+        w.KeyPress(Key.Subtract, RawInputModifiers.None, PhysicalKey.NumPadSubtract, "-");
+        Assert.Equal(fit, v.Zoom, 6);
+        var top = v.Viewport.VerticalOffset;
+        var mid = v.TranslatePoint(new Point(v.Bounds.Width / 2, v.Bounds.Height / 2), w)!.Value;
+        w.MouseWheel(mid, new Vector(0, -1.5));
+        await Until(() => v.Viewport.VerticalOffset > top);
+        Assert.Equal(top + 150, v.Viewport.VerticalOffset, 1);
+        w.Close();
+    });
+
+    [Fact]
+    public Task ClosingAsksAboutUnsavedChanges() => Headless.Run(async () =>
+    {
+        var w = await Opened(Pdf("a.pdf"));
+        w.Store.Add(new Markup { Type = MarkupType.Rect, Points = [new Pt(40, 40), new Pt(120, 90)] });
+        var closed = false;
+        w.Closed += (_, _) => closed = true;
+        PageDialogs.Scripted.Enqueue("msg:Cancel");
+        w.Close();
+        await Until(() => PageDialogs.Scripted.Count == 0);
+        await Task.Delay(100);
+        Assert.False(closed);
+        Assert.True(w.IsVisible);
+        PageDialogs.Scripted.Enqueue("msg:No");
+        w.Close();
+        await Until(() => closed);
+        Assert.Empty(PageDialogs.Scripted);
     });
 }
