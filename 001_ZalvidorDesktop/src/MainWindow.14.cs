@@ -101,9 +101,9 @@ public partial class MainWindow : Window, IInteractionHost
         // Feet-and-inches scales give a single decimal number here, labelled "ft".
         return m.Type switch
         {
-            MarkupType.Line or MarkupType.Polyline => (Model.Measure.PolylineLength(m.Points) * s.UnitsPerPoint, u),
+            MarkupType.Length or MarkupType.Perimeter => (Model.Measure.PolylineLength(m.Points) * s.UnitsPerPoint, u),
             MarkupType.Area => (Model.Measure.AreaValue(Model.Measure.NetArea(m), s), Model.Measure.UnitName(Model.Measure.AreaUnitOf(s)) + "²"),
-            MarkupType.Callout => ((double)m.Points.Count, "items"),
+            MarkupType.Count => ((double)m.Points.Count, "items"),
             _ => null
         };
     }

@@ -359,6 +359,7 @@ public partial class MainWindow
     private void InitTools()
     {
         tools = new Zalvidor.Desktop.Ui.Interaction(viewer, store, this);
+        InitDynamicInput();
         PropertiesPanel.LoadToolStyles(tools);
         Avalonia.Controls.ScrollViewer.SetVerticalScrollBarVisibility(editor, Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden);
         foreach (var state in new[] { ":pointerover", ":focus" })
@@ -425,6 +426,58 @@ public partial class MainWindow
         }
         catch
         {
+        }
+    }
+
+    /// <summary>Dynamic input: once a line's first point is down, a box beside the pointer shows the
+    /// length (in the scale's units) and the angle it would have; typing a length, Tab, an angle, and
+    /// Enter places the end there.</summary>
+    private void InitDynamicInput()
+    {
+        Avalonia.Controls.TextBox Field(string tip) => new Avalonia.Controls.TextBox { Width = 90, MinWidth = 0, FontSize = 12 }.Tip(tip);
+        var len = Field("Length, in the scale's units (Tab: angle)");
+        var ang = Field("Angle in degrees, counterclockwise from the right");
+        var box = new Avalonia.Controls.Border
+        {
+            IsVisible = false, Background = Res.Panel, BorderBrush = Res.Line, BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(4), Padding = new Thickness(4),
+            Child = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 4, Children = { len, ang } }
+        };
+        editorLayer.Children.Add(box);
+        void Apply(bool finish) => tools.TypedLine(NumberBox.Parse(len.Text), NumberBox.Parse(ang.Text), finish);
+        tools.ShowDyn = (page, a, b, at) =>
+        {
+            // The live values stand as placeholders, so what is typed replaces them.
+            var m = viewer.Pages[page].Info.Matrix;
+            var d = m.Apply(b) - m.Apply(a);
+            len.PlaceholderText = Model.Measure.FmtLength((b - a).Length, store.ScaleAt(page, a));
+            ang.PlaceholderText = (Math.Atan2(-d.Y, d.X) * 180 / Math.PI).ToString("F1", Inv) + "°";
+            var p = viewer.Viewport.TranslatePoint(at, editorLayer) ?? at;
+            Avalonia.Controls.Canvas.SetLeft(box, p.X + 16);
+            Avalonia.Controls.Canvas.SetTop(box, p.Y + 16);
+            if (box.IsVisible) return;
+            len.Text = ang.Text = "";
+            box.IsVisible = true;
+            len.Focus();
+        };
+        tools.HideDyn = () =>
+        {
+            if (!box.IsVisible) return;
+            var typing = box.IsKeyboardFocusWithin;
+            box.IsVisible = false;
+            if (typing) viewer.Viewport.Focus();
+        };
+        foreach (var t in new[] { len, ang })
+        {
+            t.TextChanged += (_, _) => { if (box.IsVisible) Apply(false); };
+            t.AddHandler(KeyDownEvent, (_, e) =>
+            {
+                if (e.Key == Key.Enter) Apply(true);
+                else if (e.Key == Key.Escape) tools.Escape();
+                else if (e.Key == Key.Tab) (t == len ? ang : len).Focus();
+                else return;
+                e.Handled = true;
+            }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         }
     }
 

@@ -112,6 +112,7 @@ public partial class MainWindow
         shownTextEdits = [];
         geometry = [];
         pdfTextWrites = Task.CompletedTask;
+        fileWork = Task.CompletedTask;
 
         InitializeComponent();
         ribbon = new Ribbon(this, RibbonTabs, RibbonHost, QuickAccess);

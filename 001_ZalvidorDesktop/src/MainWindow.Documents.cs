@@ -319,24 +319,31 @@ public partial class MainWindow
         {
             // Ignores selection changes made while syncingScale is set.
             if (syncingScale || scaleSel.SelectedItem is not ComboBoxItem it || it.Tag is not string tag) return;
-            if (viewer.Pages.Count == 0) { SyncScaleSelect(); return; }  // nothing to act on
-            // Command entries resync the selector before acting.
-            if (tag == "cal")
-            {
-                SyncScaleSelect();
-                tools.SetTool("calibrate");
-                return;
-            }
-            if (tag == "units") { SyncScaleSelect(); UnitsDialog(); return; }
-            if (tag == "set") { SyncScaleSelect(); SetScaleDialog(); return; }
-            var p = viewer.CurrentPage();
-            var cur = store.ScaleFor(p);
-            // The remaining tags are ratio numbers in invariant format, applied to the current
-            // page only.
-            store.SetScale(p, Model.Measure.RatioScale(double.Parse(tag, CultureInfo.InvariantCulture), cur.Unit, cur, UserUnitAt(p)));
-            Notice($"Scale set to 1:{tag} on page {p + 1} (other pages: Set scale…)");
+            // What the choice does rebuilds the selector's items, which Avalonia refuses while it
+            // is still raising the change: it runs just after.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => ScalePicked(tag));
         };
         SyncScaleSelect();
+    }
+
+    void ScalePicked(string tag)
+    {
+        if (viewer.Pages.Count == 0) { SyncScaleSelect(); return; }  // nothing to act on
+        // Command entries resync the selector before acting.
+        if (tag == "cal")
+        {
+            SyncScaleSelect();
+            tools.SetTool("calibrate");
+            return;
+        }
+        if (tag == "units") { SyncScaleSelect(); UnitsDialog(); return; }
+        if (tag == "set") { SyncScaleSelect(); SetScaleDialog(); return; }
+        var p = viewer.CurrentPage();
+        var cur = store.ScaleFor(p);
+        // The remaining tags are ratio numbers in invariant format, applied to the current
+        // page only.
+        store.SetScale(p, Model.Measure.RatioScale(double.Parse(tag, CultureInfo.InvariantCulture), cur.Unit, cur, UserUnitAt(p)));
+        Notice($"Scale set to 1:{tag} on page {p + 1} (other pages: Set scale…)");
     }
     // The selector with its label, taken out of the panel it was in.
     public Control ScalePicker()

@@ -165,6 +165,7 @@ public sealed partial class Interaction
         var pv = PvOf(s);
         s = new Idle();
         mark = null;
+        HideDyn?.Invoke();
         ReleaseMouseCapture();
         if (pv is not null) host.Redraw(pv.Info.Index);
     }

@@ -35,10 +35,11 @@ public sealed class NumberBox : NumericUpDown
     /// <summary>A value the user has settled on: Enter, leaving the box, or a spin. Fires once per value.</summary>
     public event Action? Committed;
 
-    /// <summary>The number typed, kept within the box's range; null when the box holds none.</summary>
+    /// <summary>The number typed, kept within the box's range; null when the box holds none. A box
+    /// not yet shown (a scripted dialog) has no text yet: its value is the number.</summary>
     public double? Number
     {
-        get => Parse(Text) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
+        get => (IsInitialized ? Parse(Text) : (double?)Value) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
         set { Value = value is { } v ? Dec(v) : null; said = Number; }
     }
 

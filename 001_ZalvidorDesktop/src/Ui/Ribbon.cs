@@ -66,7 +66,7 @@ public sealed class Ribbon
                 Group("Select", T("select", "pan", "textselect"), EditModeBtn()),
                 Group("Markup", T("rect", "ellipse", "cloud", "polygon", "line", "arrow", "arrow2", "polyline", "ink", "highlight")),
                 Group("Text", T("text", "callout", "cloudcallout", "stamp", "image", "link", "table")),
-                Group("Measure", T("length", "perimeter", "area", "angle", "radius", "count", "calibrate", "viewport")),
+                Group("Measure", T("length", "perimeter", "area", "angle", "radius", "count", "calibrate", "viewport"), w.ScalePicker()),
                 Group("Symbols", T("span"), SymbolsMore()),
                 Group("Document", Big("combine", "Combine", "Combine files", () => _ = w.CombineDialog()),
                     Big("export", "Export", "Export", () => _ = w.Export()),
