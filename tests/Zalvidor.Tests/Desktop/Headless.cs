@@ -20,7 +20,8 @@ public static class Headless
         .WithInterFont()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    /// <summary>Runs on the UI thread, where the window lives.</summary>
+    /// <summary>Runs on the UI thread, where the window lives, and ends when the body ends (a plain
+    /// Func&lt;Task&gt; would bind Dispatch&lt;Task&gt;, which returns at the body's first await).</summary>
     public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
 
     /// <summary>A main window as App makes it, shown.</summary>
