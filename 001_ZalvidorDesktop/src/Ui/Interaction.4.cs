@@ -216,13 +216,21 @@ public sealed partial class Interaction
         }
         else if (type == MarkupType.Stamp)
         {
-            AddNew(NewMarkup(type, pg, StampPts(d.Pv, d.Start, d.Cur), mk => Fit(mk, 20, 12)));
+            AddNew(NewMarkup(type, pg, StampPts(d.Pv, d.Start, d.Cur), mk => { mk.Text = StampText ?? ""; Fit(mk, 20, 12); }));
         }
         else if (type == MarkupType.Text && widthPx < 6)      // a click: a note standing where it was clicked
         {
             Markup m = NewMarkup(type, pg, [d.Start, Offset(d.Pv, d.Start, 160, 36)]);
             AddNew(m);
             host.EditText(m, true);
+        }
+        else if (type == MarkupType.Ink)
+        {
+            // The stroke as drawn, thinned to a point a screen pixel; its bounds are the points,
+            // as for ink read from a file. A loop back to the start is kept too.
+            List<Pt> st = Simplify(d.Ink, 1 / Zoom);
+            Box b = Markups.Bbox(st);
+            if (st.Count > 1) AddNew(NewMarkup(type, pg, [new(b.X0, b.Y0), new(b.X1, b.Y1)], mk => mk.Strokes = [st]));
         }
         else if (widthPx < 4) return;             // too short a drag places nothing
         else if (type == MarkupType.CloudCallout)

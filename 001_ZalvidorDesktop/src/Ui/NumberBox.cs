@@ -39,7 +39,9 @@ public sealed class NumberBox : NumericUpDown
     public double? Number
     {
         get => Parse(Text) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
-        set { Value = value is { } v ? Dec(v) : null; said = Number; }
+        // Until the box is initialized (a form answered without being shown) the text does not
+        // follow the value by itself.
+        set { Value = value is { } v ? Dec(v) : null; if (!IsInitialized) Text = Value?.ToString(CultureInfo.InvariantCulture); said = Number; }
     }
 
     /// <summary>Shows a value without counting it as the user's, and leaves a box being typed in alone.</summary>

@@ -1,0 +1,211 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Zalvidor.Desktop;
+using Zalvidor.Desktop.Ui;
+using Zalvidor.Desktop.Viewer;
+using Zalvidor.Tests.Engine;
+using K = Avalonia.Input.Key;
+using M = Avalonia.Input.RawInputModifiers;
+
+namespace Zalvidor.Tests.Desktop;
+
+// Issue 12: drawing and editing markups, from the window, as a user would.
+public class MarkupTests
+{
+    // A 400 x 300 page with a red square from (20, 20) to (80, 80), opened in a new window whose
+    // file pickers answer with the paths queued in Picked.
+    static async Task<MainWindow> Open(string? path = null)
+    {
+        if (path is null)
+        {
+            path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.pdf");
+            await File.WriteAllBytesAsync(path, TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] /Contents 4 0 R >>", TestPdf.Stream("1 0 0 rg 20 20 60 60 re f")));
+        }
+        var w = Headless.Window();
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(w, DispatchProxy.Create<IStorageProvider, Picker>());
+        await w.OpenFromShell(path);
+        await View(w).UntilDrawn();
+        return w;
+    }
+
+    static readonly Queue<string> Picked = new();
+
+    // The file picker: each open or save takes the next queued path.
+    public class Picker : DispatchProxy
+    {
+        string path = "";
+        static IStorageFile File(string p) { var f = Create<IStorageFile, Picker>(); ((Picker)(object)f).path = p; return f; }
+        protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name switch
+        {
+            "get_Path" => new Uri(path),
+            "get_Name" => Path.GetFileName(path),
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([File(Picked.Dequeue())]),
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(File(Picked.Dequeue())),
+            _ => throw new NotSupportedException(m.Name),
+        };
+    }
+
+    static PageViewer View(MainWindow w) => w.GetVisualDescendants().OfType<PageViewer>().First();
+
+    // The window point over a page point (PDF units, y up).
+    static Point At(MainWindow w, double x, double y)
+    {
+        var v = View(w);
+        return v.Viewport.TranslatePoint(v.ToViewport(v.Pages[0], new(x, y)), w)!.Value;
+    }
+
+    // Presses at the first page point, moves through the others and lets go at the last.
+    static void Drag(MainWindow w, params double[] xy)
+    {
+        w.MouseDown(At(w, xy[0], xy[1]), MouseButton.Left);
+        for (int i = 2; i < xy.Length; i += 2) w.MouseMove(At(w, xy[i], xy[i + 1]));
+        w.MouseUp(At(w, xy[^2], xy[^1]), MouseButton.Left);
+    }
+
+    static void Press(MainWindow w, K k, M m = M.None)
+    {
+        w.KeyPress(k, m, PhysicalKey.None, null);
+        w.KeyRelease(k, m, PhysicalKey.None, null);
+    }
+
+    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static JsonArray Marks(MainWindow w) => JsonNode.Parse(w.MarkupsJson())!["markups"]!.AsArray();
+    static JsonNode Last(MainWindow w) => Marks(w)[^1]!;
+    static string State(MainWindow w) => Marks(w).ToJsonString();
+
+    // The row control of a side panel labelled so.
+    static T Row<T>(Control panel, string label) where T : Control
+    {
+        var c = panel.GetLogicalDescendants().OfType<Grid>()
+            .First(g => g.IsVisible && g.Children.Count == 2 && g.Children[0] is TextBlock t && t.Text == label).Children[1];
+        return c as T ?? c.GetLogicalDescendants().OfType<T>().First();
+    }
+
+    // The window's pixels, top row first, four bytes each.
+    static byte[] Frame(MainWindow w)
+    {
+        using var f = w.CaptureRenderedFrame()!;
+        using var l = f.Lock();
+        var b = new byte[l.RowBytes * l.Size.Height];
+        Marshal.Copy(l.Address, b, 0, b.Length);
+        return b;
+    }
+
+    // Whether the pixels between two page points changed since the frame before.
+    static bool Changed(MainWindow w, byte[] before, double x0, double y0, double x1, double y1)
+    {
+        var after = Frame(w);
+        var (a, b) = (At(w, x0, y0), At(w, x1, y1));
+        int width = (int)w.ClientSize.Width;
+        for (int y = (int)Math.Min(a.Y, b.Y); y <= (int)Math.Max(a.Y, b.Y); y++)
+            for (int x = (int)Math.Min(a.X, b.X); x <= (int)Math.Max(a.X, b.X); x++)
+                if (before[(y * width + x) * 4 + 1] != after[(y * width + x) * 4 + 1]) return true;
+        return false;
+    }
+
+    static string Png(int width, int height)
+    {
+        var p = Path.Combine(Directory.CreateTempSubdirectory().FullName, "p.png");
+        using var b = new RenderTargetBitmap(new PixelSize(width, height));
+        using (var dc = b.CreateDrawingContext()) dc.FillRectangle(Brushes.Green, new Rect(0, 0, width, height));
+        b.Save(p);
+        return p;
+    }
+
+    // Draws one markup with each tool, each in its own place on the page (apart, so that no
+    // point snaps to another markup); the tools that ask get their answers. Returns the markup
+    // types in the order they were drawn.
+    static async Task<List<string>> DrawEach(MainWindow w)
+    {
+        var drawn = new List<string>();
+        double x = -25, y = 290;
+        async Task Draw(string? tool, Func<Task> gesture)
+        {
+            var before = Frame(w);
+            if (tool is not null) w.Tools.SetTool(tool);
+            (x, y) = x < 330 ? (x + 35, y) : (10, y - 70);
+            await gesture();
+            await Task.Delay(20);
+            Press(w, K.Escape); Press(w, K.Escape);
+            Assert.True(Changed(w, before, x, y, x + 20, y - 40), (tool ?? "picture") + " is not seen");
+            drawn.Add(tool ?? "image");
+        }
+        foreach (var tool in new[] { "rect", "ellipse", "cloud", "line", "arrow", "arrow2", "span", "ink", "highlight", "stamp", "table" })
+            await Draw(tool, async () => { Drag(w, x, y, x + 8, y - 20, x + 15, y - 40); await Task.CompletedTask; });
+        foreach (var (tool, answer) in new[] { ("link", "url=example.com"), ("viewport", "name=Detail A&ratio=50") })
+            await Draw(tool, async () => { PageDialogs.Scripted.Enqueue(answer); Drag(w, x, y, x + 15, y - 40); await Task.CompletedTask; });
+        foreach (var tool in new[] { "polygon", "polyline", "count" })
+            await Draw(tool, async () =>
+            {
+                foreach (var (px, py) in new[] { (x, y), (x + 15, y - 10), (x + 5, y - 40) }) Drag(w, px, py);
+                Press(w, tool == "count" ? K.Escape : K.Enter);
+                await Task.CompletedTask;
+            });
+        foreach (var tool in new[] { "text", "callout", "cloudcallout" })
+            await Draw(tool, async () =>
+            {
+                Drag(w, x, y, x + 15, y - 20);
+                if (tool == "cloudcallout") Drag(w, x + 20, y - 40);
+                w.KeyTextInput("Note");
+                await Task.CompletedTask;
+            });
+        // a picture from a file, a signature, a picture pasted, in a row of their own
+        x = 400;
+        await Draw(null, async () => { Picked.Enqueue(Png(40, 20)); w.Tools.SetTool("image"); await Task.Delay(20); Drag(w, x, y, x + 25, y - 20); });
+        await Draw(null, async () =>
+        {
+            PageDialogs.Scripted.Enqueue("strokes=10,10 60,40 110,10");
+            w.SignatureDialog();
+            Drag(w, x, y, x + 30, y - 20);
+            await Task.CompletedTask;
+        });
+        await Draw(null, async () =>
+        {
+            await w.Clipboard!.SetBitmapAsync(new Bitmap(Png(100, 10)));
+            w.MouseMove(At(w, x + 110, y - 20));
+            Press(w, K.V, M.Control);
+            await Task.Delay(20);
+        });
+        return drawn;
+    }
+
+    [Fact]
+    public Task DrawsWithEachTool() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        var tools = await DrawEach(w);
+        var ms = Marks(w);
+        Assert.Equal(tools, ms.Select(m => (string)m!["type"]!));
+        JsonNode Of(string type) => ms.First(m => (string?)m!["type"] == type)!;
+        Assert.Equal("APPROVED", (string?)Of("stamp")["text"]);
+        Assert.Equal("https://example.com", (string?)Of("link")["link"]!["url"]);
+        Assert.Equal("1:50", (string?)Of("viewport")["scale"]!["label"]);
+        Assert.Equal(3, Of("count")["points"]!.AsArray().Count);
+        Assert.All(ms.Where(m => ((string)m!["type"]!).Contains("callout") || (string?)m!["type"] == "text"), m => Assert.Equal("Note", (string?)m!["text"]));
+        Assert.Equal(3, JsonNode.Parse(w.MarkupsJson())!["images"]!.AsObject().Count);
+        // a stamp is changed by double-clicking it
+        w.Tools.SetTool("select");
+        var stamp = Of("stamp")["points"]!.AsArray();
+        var (sx, sy) = (((double)stamp[0]![0]! + (double)stamp[1]![0]!) / 2, ((double)stamp[0]![1]! + (double)stamp[1]![1]!) / 2);
+        PageDialogs.Scripted.Enqueue("custom=HOLD");
+        w.MouseDown(At(w, sx, sy), MouseButton.Left); w.MouseUp(At(w, sx, sy), MouseButton.Left);
+        w.MouseDown(At(w, sx, sy), MouseButton.Left); w.MouseUp(At(w, sx, sy), MouseButton.Left);
+        Assert.Equal("HOLD", (string?)Marks(w).First(m => (string?)m!["type"] == "stamp")!["text"]);
+    });
+}
