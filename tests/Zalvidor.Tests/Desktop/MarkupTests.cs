@@ -83,7 +83,7 @@ public class MarkupTests
         w.KeyRelease(k, m, PhysicalKey.None, null);
     }
 
-    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     static JsonArray Marks(MainWindow w) => JsonNode.Parse(w.MarkupsJson())!["markups"]!.AsArray();
     static JsonNode Last(MainWindow w) => Marks(w)[^1]!;
@@ -207,5 +207,55 @@ public class MarkupTests
         w.MouseDown(At(w, sx, sy), MouseButton.Left); w.MouseUp(At(w, sx, sy), MouseButton.Left);
         w.MouseDown(At(w, sx, sy), MouseButton.Left); w.MouseUp(At(w, sx, sy), MouseButton.Left);
         Assert.Equal("HOLD", (string?)Marks(w).First(m => (string?)m!["type"] == "stamp")!["text"]);
+    });
+
+    // Runs an edit, then undoes and redoes it: each gives back the markups as they were.
+    static async Task Undoable(MainWindow w, Action edit, Func<JsonArray, bool> done, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+    {
+        var before = State(w);
+        edit();
+        await Task.Delay(20);
+        var after = State(w);
+        Assert.True(done(Marks(w)), $"line {line}: {after}");
+        Press(w, K.Z, M.Control);
+        Assert.Equal(before, State(w));
+        Press(w, K.Y, M.Control);
+        Assert.Equal(after, State(w));
+    }
+
+    static double X0(JsonNode m) => (double)m["points"]![0]![0]!;
+
+    [Fact]
+    public Task EditsTheSelection() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        w.Tools.SetTool("rect");
+        Drag(w, 100, 200, 160, 150);
+        w.Tools.SetTool("ellipse");
+        Drag(w, 110, 190, 170, 140);
+        Press(w, K.Escape); Press(w, K.Escape);
+        var r = (string)Marks(w)[0]!["id"]!;
+        Drag(w, 100, 175);                                   // click the rectangle's edge
+        Assert.Equal([r], w.Store.SelectedIds);
+        await Undoable(w, () => Drag(w, 130, 200, 140, 200, 150, 200), ms => X0(ms[0]!) == 120);       // move
+        await Undoable(w, () => Drag(w, 180, 150, 190, 140, 200, 130), ms => (double)ms[0]!["points"]![1]![0]! == 200);   // resize
+        await Undoable(w, () => Press(w, K.Right), ms => X0(ms[0]!) > 120);                           // nudge
+        Press(w, K.C, M.Control);
+        w.MouseMove(At(w, 300, 100));
+        await Undoable(w, () => Press(w, K.V, M.Control), ms => ms.Count == 3 && Math.Abs(X0(ms[2]!) + (double)ms[2]!["points"]![1]![0]! - 600) < 1);    // centred at the pointer
+        await Undoable(w, () => Press(w, K.V, M.Control | M.Shift), ms => ms.Count == 4 && X0(ms[3]!) == X0(ms[0]!));  // in place
+        Drag(w, 121, 180);
+        await Undoable(w, () => Press(w, K.X, M.Control), ms => ms.Count == 3);                    // cut
+        Drag(w, 260, 100);
+        await Undoable(w, () => Press(w, K.Delete), ms => ms.Count == 2);
+        Drag(w, 180, 200);
+        await Undoable(w, () => Press(w, K.OemCloseBrackets, M.Control), ms => (string?)ms[1]!["id"] == r);   // bring forward
+        await Undoable(w, () => Press(w, K.OemOpenBrackets, M.Control), ms => (string?)ms[0]!["id"] == r);    // send backward
+        // lock, from the menu the right button opens: a locked markup is not deleted
+        w.MouseDown(At(w, 140, 200), MouseButton.Right); w.MouseUp(At(w, 140, 200), MouseButton.Right);
+        await Undoable(w, () => { Click(w.LastMenu!.Items.OfType<MenuItem>().First(i => (string?)i.Header == "Lock")); w.LastMenu.Close(); },
+            ms => (bool?)ms[0]!["locked"] == true);
+        Press(w, K.Delete);
+        Assert.Equal(2, Marks(w).Count);
     });
 }
