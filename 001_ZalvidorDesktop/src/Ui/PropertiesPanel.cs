@@ -1476,13 +1476,15 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 if (string.IsNullOrEmpty(picked)) picked = null;
             }
 
+            // Both rebuild this list, which it can't take while it is telling of its own
+            // selection: they run once the change is done.
             if (picked != null)
             {
-                ApplyStamp(picked);
+                Dispatcher.UIThread.Post(() => ApplyStamp(picked));
             }
             else
             {
-                Sync();   // cancelled: back to the current title
+                Dispatcher.UIThread.Post(Sync);   // cancelled: back to the current title
             }
         };
         pSeqOn.Click += (_, _) => CommitSeq();
@@ -1561,6 +1563,10 @@ public sealed partial class PropertiesPanel : ScrollViewer
             // layer.
             var ids = Store.Selection.Where(x => Store.Layer(x.Layer)?.Locked != true)
                 .Select(x => x.Id).ToList();
+            // The change rebuilds this list, which it can't take while it is telling of its own
+            // selection: it runs once the change is done.
+            Dispatcher.UIThread.Post(() =>
+            {
             Store.UpdateMany(ids, x => x.Layer = layer.Length > 0 ? layer : null, checkpoint: true);
             var l = Store.Layer(layer);
             // Markups moved to a hidden layer can no longer be seen, so they are deselected.
@@ -1569,6 +1575,7 @@ public sealed partial class PropertiesPanel : ScrollViewer
                 w.Notice("Moved to hidden layer \"" + layer + "\"");
                 Store.SetSelection([]);
             }
+            });
         };
         pLocked.Click += (_, _) =>
         {

@@ -85,6 +85,19 @@ public class MarkupTests
 
     static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
+    // A click in the middle of a control, where the window shows it.
+    static void Tap(MainWindow w, Control c)
+    {
+        w.UpdateLayout();
+        var p = c.TranslatePoint(new(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+    }
+
+    // The side panel's tab so labelled.
+    static RadioButton SideTab(MainWindow w, string label) => w.GetLogicalDescendants().OfType<RadioButton>()
+        .First(r => r.GroupName == "side" && (r.Content as string ?? (r.Content as Panel)?.Children.OfType<TextBlock>().First().Text) == label);
+
     static JsonArray Marks(MainWindow w) => JsonNode.Parse(w.MarkupsJson())!["markups"]!.AsArray();
     static JsonNode Last(MainWindow w) => Marks(w)[^1]!;
     static string State(MainWindow w) => Marks(w).ToJsonString();
@@ -257,5 +270,119 @@ public class MarkupTests
             ms => (bool?)ms[0]!["locked"] == true);
         Press(w, K.Delete);
         Assert.Equal(2, Marks(w).Count);
+    });
+
+    [Fact]
+    public Task PropertiesChangeTheSelected() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        foreach (var (tool, y) in new[] { ("line", 250.0), ("arrow", 200.0) })
+        {
+            w.Tools.SetTool(tool);
+            Drag(w, 100, y, 200, y);
+        }
+        Press(w, K.Escape);
+        Press(w, K.A, M.Control);                            // both at once
+        var p = w.Props!;
+        Row<ColorField>(p, "Colour").Pick("#1f6feb");
+        Row<Slider>(p, "Line width").Value = 4;
+        Row<Slider>(p, "Opacity").Value = 0.5;
+        var end = Row<ComboBox>(p, "End");
+        end.SelectedItem = end.Items.OfType<ComboBoxItem>().First(i => (string?)i.Content == "Circle");
+        Assert.All(Marks(w), m =>
+        {
+            var s = m!["style"]!;
+            Assert.Equal(("#1f6feb", 4.0, 0.5, "Circle"), ((string?)s["stroke"], (double)s["width"]!, (double)s["opacity"]!, (string?)s["endings"]![1]));
+        });
+        // a text box: bold, its size and, where the machine has fonts, an installed one
+        w.Tools.SetTool("text");
+        Drag(w, 100, 120, 200, 90);
+        w.KeyTextInput("Note");
+        Press(w, K.Escape);
+        Drag(w, 150, 105);
+        Click(Row<ToggleButton>(p, "Text"));
+        var size = Row<NumberBox>(p, "Font size");
+        size.Focus();
+        size.Text = "14";
+        Press(w, K.Enter);
+        var face = Row<ComboBox>(p, "Font");
+        face.Focus();
+        var font = face.Items.Skip(1).FirstOrDefault() as string;
+        face.Text = font;
+        Press(w, K.Enter);
+        var t = Last(w)["style"]!;
+        Assert.Equal((true, 14.0, font is null), ((bool?)t["bold"], (double)t["fontSize"]!, t["font"] is null));
+    });
+
+    [Fact]
+    public Task MarkupsListFiltersShowsAndPicks() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        foreach (var (tool, y) in new[] { ("rect", 250.0), ("ellipse", 180.0), ("rect", 110.0) })
+        {
+            w.Tools.SetTool(tool);
+            Drag(w, 100, y, 200, y - 40);
+        }
+        Press(w, K.Escape); Press(w, K.Escape);
+        var list = w.List!;
+        Tap(w, SideTab(w, "Markups"));
+        var rows = list.GetLogicalDescendants().OfType<ListBox>().First();
+        var filter = list.GetLogicalDescendants().OfType<TextBox>().First();
+        filter.Focus();
+        w.KeyTextInput("ellip");
+        Assert.Equal(1, rows.ItemCount);
+        filter.Text = "";
+        var show = list.GetLogicalDescendants().OfType<Expander>().First();
+        show.IsExpanded = true;
+        Tap(w, show.GetLogicalDescendants().OfType<ToggleButton>().First(b => (string?)b.Content == "Rectangle"));
+        Assert.Equal(1, rows.ItemCount);
+        Assert.Equal("Show · 2 hidden", show.Header);
+        Tap(w, rows.ContainerFromIndex(0)!);
+        Assert.Equal([(string)Marks(w)[1]!["id"]!], w.Store.SelectedIds);
+    });
+
+    [Fact]
+    public Task LayersCarryTheirMarkups() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        w.Tools.SetTool("rect");
+        Drag(w, 100, 250, 200, 210);
+        Press(w, K.Escape);
+        Tap(w, SideTab(w, "Layers"));
+        var panel = w.LayersTab!;
+        var name = panel.GetLogicalDescendants().OfType<TextBox>().First();
+        name.Focus();
+        w.KeyTextInput("Walls");
+        Press(w, K.Enter);                                   // add: new markups go on it
+        w.Tools.SetTool("ellipse");
+        Drag(w, 100, 180, 200, 140);
+        Press(w, K.Escape); Press(w, K.Escape);
+        Assert.Equal("Walls", (string?)Last(w)["layer"]);
+        // the rectangle moves to the layer from its properties
+        Drag(w, 100, 230);
+        Tap(w, SideTab(w, "Properties"));
+        var layer = Row<ComboBox>(w.Props!, "Layer");
+        layer.SelectedItem = layer.Items.OfType<ComboBoxItem>().First(i => (string?)i.Tag == "Walls");
+        await Task.Delay(20);
+        Tap(w, SideTab(w, "Layers"));
+        Border RowOf(string n) => panel.GetLogicalDescendants().OfType<Border>().First(b => b.Child is TextBlock t && t.Text == n);
+        Button Btn(string n, string glyph) => RowOf(n).FindLogicalAncestorOfType<DockPanel>()!.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == glyph);
+        PageDialogs.Scripted.Enqueue("Doors");
+        var at = RowOf("Walls");
+        w.UpdateLayout();
+        var p = at.TranslatePoint(new(at.Bounds.Width / 2, at.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left); w.MouseUp(p, MouseButton.Left);
+        w.MouseDown(p, MouseButton.Left); w.MouseUp(p, MouseButton.Left);        // double-click renames
+        Assert.All(Marks(w), m => Assert.Equal("Doors", (string?)m!["layer"]));
+        var before = Frame(w);
+        Tap(w, Btn("Doors", "👁"));                         // hidden: neither is drawn
+        Assert.True(Changed(w, before, 100, 250, 200, 140));
+        Assert.False(w.Store.Markups.Any(w.Store.IsVisible));
+        Tap(w, Btn("Doors", "👁"));
+        Tap(w, Btn("Doors", "🔒"));                         // locked: neither can be deleted
+        Press(w, K.A, M.Control);
+        Press(w, K.Delete);
+        Assert.Equal(2, Marks(w).Count);
+        Assert.True(w.Store.IsLocked(w.Store.Markups[0]));
     });
 }
