@@ -39,8 +39,8 @@ public sealed class NumberBox : NumericUpDown
     public double? Number
     {
         get => Parse(Text) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
-        // Until the box is initialized (a form answered without being shown) the text does not
-        // follow the value by itself.
+        // A box not yet shown keeps its text apart from its value, so the text is set too: a
+        // dialog answered by a script is never shown.
         set { Value = value is { } v ? Dec(v) : null; if (!IsInitialized) Text = Value?.ToString(CultureInfo.InvariantCulture); said = Number; }
     }
 
