@@ -310,8 +310,9 @@ public partial class MainWindow : IInteractionHost
                     if (chosen == s.Id) { chosen = "new"; var me = list.Children.OfType<RadioButton>().FirstOrDefault(r => r.Name == "new"); if (me is not null) me.IsChecked = true; return; }   // clicked again: deselect
                     chosen = s.Id;
                 });
-                list.Children.Add(row);
+                // Named before it joins the form: a styled element keeps its name.
                 row.Name = s.Id;
+                list.Children.Add(row);
                 row.Tag = s;
                 var del = new Button
                 {

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -11,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop;
 using Zalvidor.Desktop.Ui;
@@ -25,39 +23,22 @@ namespace Zalvidor.Tests.Desktop;
 // Issue 12: drawing and editing markups, from the window, as a user would.
 public class MarkupTests
 {
-    // A 400 x 300 page with a red square from (20, 20) to (80, 80), opened in a new window whose
-    // file pickers answer with the paths queued in Picked.
+    // A 400 x 300 page with a red square from (20, 20) to (80, 80), opened in a new window.
     static async Task<MainWindow> Open(string? path = null)
     {
-        if (path is null)
-        {
-            path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.pdf");
-            await File.WriteAllBytesAsync(path, TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] /Contents 4 0 R >>", TestPdf.Stream("1 0 0 rg 20 20 60 60 re f")));
-        }
+        path ??= Pdf();
         var w = Headless.Window();
-        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(w, DispatchProxy.Create<IStorageProvider, Picker>());
         await w.OpenFromShell(path);
         await View(w).UntilDrawn();
         return w;
     }
 
-    static readonly Queue<string> Picked = new();
-
-    // The file picker: each open or save takes the next queued path.
-    public class Picker : DispatchProxy
+    static string Pdf()
     {
-        string path = "";
-        static IStorageFile File(string p) { var f = Create<IStorageFile, Picker>(); ((Picker)(object)f).path = p; return f; }
-        protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name switch
-        {
-            "get_Path" => new Uri(path),
-            "get_Name" => Path.GetFileName(path),
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([File(Picked.Dequeue())]),
-            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(File(Picked.Dequeue())),
-            _ => throw new NotSupportedException(m.Name),
-        };
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.pdf");
+        File.WriteAllBytes(path, TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] /Contents 4 0 R >>", TestPdf.Stream("1 0 0 rg 20 20 60 60 re f")));
+        return path;
     }
 
     static PageViewer View(MainWindow w) => w.GetVisualDescendants().OfType<PageViewer>().First();
@@ -180,7 +161,7 @@ public class MarkupTests
             });
         // a picture from a file, a signature, a picture pasted, in a row of their own
         x = 400;
-        await Draw(null, async () => { Picked.Enqueue(Png(40, 20)); w.Tools.SetTool("image"); await Task.Delay(20); Drag(w, x, y, x + 25, y - 20); });
+        await Draw(null, async () => { Headless.Picker.Next.Enqueue(Png(40, 20)); w.Tools.SetTool("image"); await Task.Delay(20); Drag(w, x, y, x + 25, y - 20); });
         await Draw(null, async () =>
         {
             PageDialogs.Scripted.Enqueue("strokes=10,10 60,40 110,10");
@@ -219,7 +200,14 @@ public class MarkupTests
         PageDialogs.Scripted.Enqueue("custom=HOLD");
         w.MouseDown(At(w, sx, sy), MouseButton.Left); w.MouseUp(At(w, sx, sy), MouseButton.Left);
         w.MouseDown(At(w, sx, sy), MouseButton.Left); w.MouseUp(At(w, sx, sy), MouseButton.Left);
-        Assert.Equal("HOLD", (string?)Marks(w).First(m => (string?)m!["type"] == "stamp")!["text"]);
+        JsonNode Stamp() => Marks(w).First(m => (string?)m!["type"] == "stamp")!;
+        Assert.Equal("HOLD", (string?)Stamp()["text"]);
+        // or from its properties
+        Tap(w, SideTab(w, "Properties"));
+        var stamps = Row<ComboBox>(w.Props!, "Stamp");
+        stamps.SelectedItem = stamps.Items.OfType<ComboBoxItem>().First(i => (string?)i.Tag == "REJECTED");
+        await Task.Delay(20);
+        Assert.Equal(("REJECTED", "#c62828"), ((string?)Stamp()["text"], (string?)Stamp()["style"]!["stroke"]));
     });
 
     // Runs an edit, then undoes and redoes it: each gives back the markups as they were.
@@ -283,6 +271,7 @@ public class MarkupTests
         }
         Press(w, K.Escape);
         Press(w, K.A, M.Control);                            // both at once
+        Tap(w, SideTab(w, "Properties"));
         var p = w.Props!;
         Row<ColorField>(p, "Colour").Pick("#1f6feb");
         Row<Slider>(p, "Line width").Value = 4;
@@ -368,11 +357,7 @@ public class MarkupTests
         Border RowOf(string n) => panel.GetLogicalDescendants().OfType<Border>().First(b => b.Child is TextBlock t && t.Text == n);
         Button Btn(string n, string glyph) => RowOf(n).FindLogicalAncestorOfType<DockPanel>()!.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == glyph);
         PageDialogs.Scripted.Enqueue("Doors");
-        var at = RowOf("Walls");
-        w.UpdateLayout();
-        var p = at.TranslatePoint(new(at.Bounds.Width / 2, at.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Left); w.MouseUp(p, MouseButton.Left);
-        w.MouseDown(p, MouseButton.Left); w.MouseUp(p, MouseButton.Left);        // double-click renames
+        Tap(w, RowOf("Walls")); Tap(w, RowOf("Walls"));    // a double-click renames
         Assert.All(Marks(w), m => Assert.Equal("Doors", (string?)m!["layer"]));
         var before = Frame(w);
         Tap(w, Btn("Doors", "👁"));                         // hidden: neither is drawn
@@ -384,5 +369,98 @@ public class MarkupTests
         Press(w, K.Delete);
         Assert.Equal(2, Marks(w).Count);
         Assert.True(w.Store.IsLocked(w.Store.Markups[0]));
+    });
+
+    [Fact]
+    public Task MyToolsKeepATool() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        w.Tools.SetTool("rect");
+        Drag(w, 100, 250, 200, 210);
+        Press(w, K.Escape);
+        Drag(w, 100, 230);
+        Row<ColorField>(w.Props!, "Colour").Pick("#12a150");
+        Tap(w, SideTab(w, "Tools"));
+        var chest = w.Chest!;
+        Button Btn(string text) => chest.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == text);
+        Tap(w, Btn("Add selected markups"));
+        var tool = ToolChest.Tools.Single(t => t.Style.Stroke == "#12a150");
+        Border RowOf() => chest.GetLogicalDescendants().OfType<Border>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == tool.Name));
+        Press(w, K.Escape);
+        Tap(w, RowOf());                                    // drawing with it again
+        Assert.Same(tool, w.Tools.Preset);
+        Drag(w, 100, 150, 200, 110);
+        Assert.Equal("#12a150", (string?)Last(w)["style"]!["stroke"]);
+        // out to a file, removed, and in again
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tools.json");
+        Headless.Picker.Next.Enqueue(file);
+        Tap(w, Btn("Export…"));
+        Tap(w, RowOf().GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == "✕"));
+        Assert.DoesNotContain(ToolChest.Tools, t => t.Style.Stroke == "#12a150");
+        Headless.Picker.Next.Enqueue(file);
+        Tap(w, Btn("Import…"));
+        Assert.Contains(ToolChest.Tools, t => t.Style.Stroke == "#12a150" && t.Type == tool.Type);
+    });
+
+    [Fact]
+    public Task TableEditorEditsCells() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        w.Tools.SetTool("table");
+        Drag(w, 100, 250, 300, 130);
+        w.KeyTextInput("A1");
+        Press(w, K.Tab);
+        w.KeyTextInput("B1");
+        Press(w, K.Escape);
+        var bar = w.GetVisualDescendants().OfType<Button>().Where(b => b.IsVisible);
+        Click(bar.First(b => (string?)ToolTip.GetTip(b) == "Insert a row below"));
+        Click(bar.First(b => (string?)ToolTip.GetTip(b) == "Insert a column on the right"));
+        Drag(w, 150, 200, 160, 200, 170, 200);               // the first column's right edge, moved
+        Press(w, K.Escape);
+        Assert.Equal("not editing", w.Tables!.Describe());
+        var t = Last(w)["table"]!;
+        Assert.Equal(("A1", "B1", 4, 4), ((string?)t["cells"]![0]![0], (string?)t["cells"]![0]![1], (int)t["rows"]!, (int)t["cols"]!));
+        Assert.Equal(0.35, (double)t["colW"]![0]!, 2);
+    });
+
+    [Fact]
+    public Task EyedropperPicksThePagesColour() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        w.Tools.SetTool("rect");
+        Drag(w, 100, 250, 200, 210);
+        Press(w, K.Escape);
+        Drag(w, 100, 230);
+        Tap(w, SideTab(w, "Properties"));
+        var colour = Row<ColorField>(w.Props!, "Colour");
+        var eye = ((Control)((Flyout)colour.Flyout!).Content!).GetLogicalDescendants().OfType<Button>()
+            .First(b => (string?)ToolTip.GetTip(b) == "Pick a colour from the drawing (Esc cancels)");
+        w.Activate();                                         // the eyedropper picks in the window in front
+        Click(eye);                                           // then a click on the red square
+        w.MouseMove(At(w, 50, 50));
+        w.MouseDown(At(w, 50, 50), MouseButton.Left); w.MouseUp(At(w, 50, 50), MouseButton.Left);
+        await Task.Delay(20);
+        Assert.Equal("#ff0000", (string?)Last(w)["style"]!["stroke"]);
+    });
+
+    [Fact]
+    public Task SavingKeepsEveryKind() => Headless.Run(async () =>
+    {
+        var path = Pdf();
+        var w = await Open(path);
+        await DrawEach(w);
+        // everything but the times (the file keeps them to the second) and a text box's "no
+        // border" (read back as none said); and the pictures' sizes
+        static string Kept(MainWindow w)
+        {
+            var doc = JsonNode.Parse(w.MarkupsJson())!;
+            foreach (var m in doc["markups"]!.AsArray()) { m!.AsObject().Remove("created"); m.AsObject().Remove("modified"); }
+            return doc["markups"]!.ToJsonString().Replace(",\"border\":false", "")
+                + string.Join(",", doc["images"]!.AsObject().Select(i => $"{i.Value!["w"]}x{i.Value["h"]}"));
+        }
+        var drawn = Kept(w);
+        Assert.True(await w.SavePdf());
+        w.Close();
+        Assert.Equal(drawn, Kept(await Open(path)));
     });
 }
