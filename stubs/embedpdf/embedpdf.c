@@ -4,7 +4,7 @@
    recursive lock (the FPDF* ones through the wrappers that locked.py generates). Where the public
    API cannot do the work, a function returns what lets its caller go on; the README says what is
    lost. This file: the lock, threads, documents and pages, outlines, pictures; annot.c: annotations;
-   info.c: the document information. */
+   info.c: the document information and page object numbers. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <png.h>
@@ -46,9 +46,6 @@ FPDF_EXPORT void EPDF_ShutdownThread(void) {}
 FPDF_EXPORT int EPDF_GetPageBoxByIndex(FPDF_DOCUMENT doc, int index, int boxType, FS_RECTF *box) { return 0; }
 FPDF_EXPORT int EPDF_GetPageRotateByIndex(FPDF_DOCUMENT doc, int index, int *rotate) { return 0; }
 FPDF_EXPORT int EPDF_GetPageUserUnitByIndex(FPDF_DOCUMENT doc, int index, float *userUnit) { return 0; }
-
-/* Object numbers are not public: 0 is "unknown" to every caller. */
-FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) { return 0; }
 
 /* Glyph-level redaction has no public call. */
 FPDF_EXPORT int EPDFText_RedactInRect(FPDF_PAGE page, const FS_RECTF *rect, int recurseForms, int drawBlackBoxes) { return 0; }

@@ -3,7 +3,8 @@
    here per document until it is saved: FPDF_SaveAsCopy's file then gets a new information
    dictionary, the old one's entries with these set, placed before its cross-reference table, which
    gains the new object's line. Only a file of one section (no /Prev, no /Encrypt), as PDFium writes
-   a whole document, is changed; any other is written as PDFium made it. */
+   a whole document, is changed; any other is written as PDFium made it. The same reading of
+   PDFium's output finds a page's object number. */
 #define _GNU_SOURCE
 #include <stdio.h>
 #include <stdlib.h>
@@ -112,6 +113,14 @@ static long offset_of(const char *x, const char *t, long num) {
   return -1;
 }
 
+/* The dictionary of the object that the reference at r names, in the file b whose one cross-reference
+   table is at xref and ends at trailer; NULL when it is not one. */
+static const char *dict_of(const char *b, const char *e, long xref, const char *trailer, const char *r) {
+  long off = offset_of(b + xref, trailer, strtol(r, NULL, 10));
+  const char *o = off > 0 && off < xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
+  return o + 1 < e && o[0] == '<' && o[1] == '<' ? o : NULL;
+}
+
 /* The file b with the document's entries, into f; 0 when it is not a file of one section. */
 static int with_info(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
   const char *e = b + len, *s = e - 9, *t, *v, *end, *root, *root_end, *id = NULL, *id_end = NULL, *info = NULL;
@@ -123,11 +132,7 @@ static int with_info(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
       !get(t, e, "Size", &v) || (size = strtol(v, NULL, 10)) <= 0 || !(root_end = get(t, e, "Root", &root)))
     return 0;
   if ((id_end = get(t, e, "ID", &v))) id = v;
-  if (get(t, e, "Info", &v)) {
-    long off = offset_of(b + xref, trailer, strtol(v, NULL, 10));
-    const char *o = off > 0 && off < xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
-    if (o + 1 < e && o[0] == '<' && o[1] == '<') info = o;
-  }
+  if (get(t, e, "Info", &v)) info = dict_of(b, e, xref, trailer, v);
   /* The objects, then the new dictionary where the table stood. */
   fwrite(b, 1, xref, f);
   fprintf(f, "%ld 0 obj\n<<", size);
@@ -179,4 +184,43 @@ FPDF_BOOL FPDF_SaveAsCopy(FPDF_DOCUMENT doc, FPDF_FILEWRITE *to, FPDF_DWORD flag
   }
   epdf_unlock();
   return ok;
+}
+
+/* The object number of page `index`. The public API names no object, but PDFium keeps the file's
+   numbers when it writes a whole document, so its own output is walked from /Root through /Pages
+   and /Kids, a node's /Count telling how many pages lie under it. 0 when it cannot be found. */
+FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) {
+  char *b = NULL;
+  size_t len = 0;
+  long num = 0, xref = 0;
+  epdf_lock();
+  EPDF_REAL(FPDF_SaveAsCopy);
+  struct out o = {{1, put}, open_memstream(&b, &len)};
+  int ok = o.file && real(doc, &o.sink, 0);
+  if (o.file) fclose(o.file);
+  epdf_unlock();
+  const char *e = b + len, *s = e - 9, *t, *v, *r = NULL, *node, *trailer = NULL;
+  while (ok && s > b && memcmp(s, "startxref", 9)) s--;
+  if (ok && s > b && (xref = strtol(s + 9, NULL, 10)) > 0 && (size_t)xref + 4 < len && !memcmp(b + xref, "xref", 4))
+    trailer = memmem(b + xref, e - (b + xref), "trailer", 7);
+  if (trailer && *(t = ws(trailer + 7, e)) == '<' && get(t, e, "Root", &v) && (node = dict_of(b, e, xref, trailer, v)))
+    if (get(node, e, "Pages", &v)) r = v;
+  /* Down the tree, into the kid whose pages hold the index; at most 64 levels, which also ends a
+     damaged tree that holds itself. */
+  for (int depth = 0; r && depth < 64 && (node = dict_of(b, e, xref, trailer, r)); depth++) {
+    if (!get(node, e, "Kids", &v)) {
+      if (index == 0) num = strtol(r, NULL, 10);
+      break;
+    }
+    const char *next = NULL, *c;
+    for (const char *p = ws(v + 1, e); p < e && *p != ']' && !next; p = ws(value_end(p, e), e)) {
+      const char *kid = dict_of(b, e, xref, trailer, p);
+      long count = kid && get(kid, e, "Kids", &c) && get(kid, e, "Count", &c) ? strtol(c, NULL, 10) : 1;
+      if (index < count) next = p;
+      else index -= count;
+    }
+    r = next;
+  }
+  free(b);
+  return num;
 }

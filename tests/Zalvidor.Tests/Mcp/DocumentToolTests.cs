@@ -126,7 +126,9 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
         var doc = await s.Open(s.Text("replace.pdf"));
         var r = await s.Call("zalvidor_replace_text", new { doc, find = "brown", replace = "red" });
         Assert.Equal(1, (int)r["found"]!);
-        Assert.Equal(1, (int)r["replacedInPdfText"]! + (int)r["coveredByTextBox"]!);
+        // Rewritten in the page's own text, not covered.
+        Assert.Equal((1, 0), ((int)r["replacedInPdfText"]!, (int)r["coveredByTextBox"]!));
+        Assert.Contains("quick red fox", (string)(await s.Call("zalvidor_get_text", new { doc }))["pages"]![0]!["text"]!);
         Assert.True((bool)r["unsaved"]!);
     }
 
