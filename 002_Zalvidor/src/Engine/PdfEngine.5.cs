@@ -552,7 +552,7 @@ public sealed partial class PdfEngine
             {
                 var p = req.Pages[k];
                 var src = Get(p.DocId);
-                uint to = Pdfium.EPDFDoc_GetPageObjectNumberByIndex(native, k);
+                uint to = was[k] != 0 ? Pdfium.EPDFDoc_GetPageObjectNumberByIndex(native, k) : 0u;
                 if (was[k] != 0 && to != 0 && to != was[k]) moves.Add(new PageMove((int)was[k], (int)to, p.Was!.Map));
                 var page = Pdfium.FPDF_LoadPage(native, k);
                 if (page == 0) throw new InvalidOperationException($"Page {k + 1} could not be read");
