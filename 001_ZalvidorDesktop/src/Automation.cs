@@ -41,23 +41,28 @@ internal static class Automation
         if (listening is not null) return;
         var stop = listening = new CancellationTokenSource();
         var name = "ZALVIDOR.Automation." + Environment.ProcessId;
+        NamedPipeServerStream Next() => new(name, PipeDirection.InOut, -1,
+            PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
         _ = Task.Run(async () =>
         {
+            // A new server stream for each connection, as Instance.Serve does; the next one
+            // listens before the last one closes, so a client arriving in between is not dropped.
+            var s = Next();
             while (!stop.IsCancellationRequested)
             {
                 try
                 {
-                    // A new server stream for each connection, as Instance.Serve does.
-                    await using var s = new NamedPipeServerStream(name, PipeDirection.InOut, -1,
-                        PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                     await s.WaitForConnectionAsync(stop.Token);
-                    await Answer(s, stop.Token);
+                    var current = s;
+                    s = Next();
+                    await using (current) await Answer(current, stop.Token);
                 }
                 catch (OperationCanceledException) { }
                 // A client that went away takes only its own request with it.
                 catch (IOException) { }
                 catch { await Task.Delay(1000); }
             }
+            await s.DisposeAsync();
         });
     }
 
