@@ -48,9 +48,9 @@ public sealed class App: Avalonia.Application
         // Under "system", this keeps the resources in step when the OS switches between light and
         // dark.
         ActualThemeVariantChanged += (_, _) => Res.Apply(ActualThemeVariant == ThemeVariant.Dark);
-        // keep: false avoids writing the stored choice straight back. Nothing stored means
-        // "system".
-        SetTheme(AppSettings.Get("jaltelix.theme") ?? "system", keep: false);
+        // keep: false avoids writing the stored choice straight back. A choice never made here
+        // is the one imported from the older app (pmk.theme); nothing stored means "system".
+        SetTheme(AppSettings.Get("jaltelix.theme") ?? AppSettings.Get("pmk.theme") ?? "system", keep: false);
     }
 
     /// The window's icon.

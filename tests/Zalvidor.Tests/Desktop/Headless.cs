@@ -20,8 +20,9 @@ public static class Headless
         .WithInterFont()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    /// <summary>Runs on the UI thread, where the window lives.</summary>
-    public static Task Run(Func<Task> f) => session.Value.Dispatch(f, CancellationToken.None);
+    /// <summary>Runs on the UI thread, where the window lives, until f's task ends (a plain
+    /// Func&lt;Task&gt; would take the overload that returns as soon as f hands its task back).</summary>
+    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()

@@ -1,0 +1,455 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Platform;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Zalvidor.Desktop;
+using Zalvidor.Desktop.Ui;
+using Zalvidor.Model;
+using Zalvidor.Tests.Engine;
+
+namespace Zalvidor.Tests.Desktop;
+
+/// The desktop's documents, tabs, views, links, search, save, print and settings, each tried in a
+/// headless window as a user does it: keys, clicks, drops, menus and the dialogs they open.
+public sealed class DocumentTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("zalvidor-doc-").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    string In(string name) => Path.Combine(dir, name);
+
+    string Pdf(string name)
+    {
+        File.WriteAllBytes(In(name), Doc);
+        return In(name);
+    }
+
+    /// Three pages; the first (300 x 200) has "Hello World" and "Hello again", a link to page 2
+    /// at (30..130, 20..60), a web link at (160..270, 20..60) and a text box saying "a note to fix".
+    static readonly byte[] Doc = TestPdf.Write(
+        "<< /Type /Catalog /Pages 2 0 R >>",
+        "<< /Type /Pages /Kids [3 0 R 5 0 R 6 0 R] /Count 3 >>",
+        "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /Font << /F1 7 0 R >> >> /Contents 4 0 R /Annots [8 0 R 9 0 R 10 0 R] >>",
+        TestPdf.Stream("BT /F1 20 Tf 30 150 Td (Hello World) Tj ET BT /F1 12 Tf 30 100 Td (Hello again) Tj ET"),
+        "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] >>",
+        "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] >>",
+        "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+        "<< /Type /Annot /Subtype /Link /Rect [30 20 130 60] /Border [0 0 0] /Dest [5 0 R /Fit] >>",
+        "<< /Type /Annot /Subtype /Link /Rect [160 20 270 60] /Border [0 0 0] /A << /S /URI /URI (https://example.com/) >> >>",
+        "<< /Type /Annot /Subtype /FreeText /Rect [160 120 290 190] /Contents (a note to fix) /DA (/Helv 12 Tf 0 g) >>");
+
+    /// A window showing the given PDFs, their first pages drawn.
+    static async Task<MainWindow> Showing(params string[] paths)
+    {
+        var w = Headless.Window();
+        foreach (var p in paths) await w.OpenPath(p);
+        await Ui.Until(() => w.View.Pages.Count > 0 && !w.View.Drawing);
+        return w;
+    }
+
+    /// The names on the window's document tabs.
+    static List<string?> Tabs(MainWindow w) => [.. Ui.All<Button>(w).Where(b => ToolTip.GetTip(b) as string == "Close (Ctrl+W)")
+        .Select(b => ((Panel)b.Parent!).Children.OfType<TextBlock>().First().Text)];
+
+    static Border Tab(MainWindow w, string name) => Ui.All<Button>(w)
+        .Where(b => ToolTip.GetTip(b) as string == "Close (Ctrl+W)")
+        .Select(b => b.FindAncestorOfType<Border>()!).First(p => Ui.Text(p).EndsWith(name));
+
+    /// A page point of the shown document, in the window.
+    static Point At(MainWindow w, int page, double x, double y) =>
+        w.View.Viewport.TranslatePoint(w.View.ToViewport(w.View.Pages[page], new Pt(x, y)), w)!.Value;
+
+    [Fact]
+    public Task OpensByTheDialogADropAndTheRecentFilesAndRefusesWhatIsNoPdf() => Headless.Run(async () =>
+    {
+        var w = Headless.Window();
+        Ui.Pick(Pdf("a.pdf"));
+        Ui.Key(w, Key.O, RawInputModifiers.Control);
+        await Ui.Until(() => Tabs(w).SequenceEqual(["a.pdf"]));
+        File.WriteAllText(In("notes.txt"), "not a PDF");
+        string? said = null;
+        Ui.OnDialog(d => { said = Ui.Text(d); d.Close(); });
+        Ui.Pick(In("notes.txt"));
+        Ui.Key(w, Key.O, RawInputModifiers.Control);
+        await Ui.Until(() => said != null);
+        Assert.Contains("notes.txt could not be opened.", said);
+        Assert.Contains("PDFium could not open the file", said);
+        // A drop opens the PDFs among the files and leaves the rest.
+        var files = new DataTransfer();
+        foreach (var f in new[] { Pdf("b.pdf"), In("notes.txt") }) files.Add(DataTransferItem.CreateFile(Picker.File(f)));
+        foreach (var e in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+            w.DragDrop(new Point(700, 500), e, files, DragDropEffects.Copy, RawInputModifiers.None);
+        await Ui.Until(() => Tabs(w).SequenceEqual(["a.pdf", "b.pdf"]));
+        // Closed, a.pdf is one of the recent files of the ⋯ menu.
+        Ui.Click(Ui.All<Button>(Tab(w, "a.pdf")).Single());
+        await Ui.Until(() => Tabs(w).SequenceEqual(["b.pdf"]));
+        Ui.OnMenu(m => Ui.Choose(m, "a.pdf"));
+        Ui.Click(Ui.Button(w, "⋯"));
+        await Ui.Until(() => Tabs(w).SequenceEqual(["b.pdf", "a.pdf"]));
+        w.Close();
+    });
+
+    [Fact]
+    public Task MakesABlankDocumentAndOpensTheSampleDrawing() => Headless.Run(async () =>
+    {
+        var w = Headless.Window();
+        Ui.Click(Ui.Button(w, "try the sample drawing"));
+        await Ui.Until(() => Tabs(w).SequenceEqual(["sample-slab-plan.pdf"]) && w.View.Pages.Count == 1);
+        Assert.Equal((842, 595), ((int)w.View.Pages[0].Info.Width, (int)w.View.Pages[0].Info.Height));
+        PageDialogs.Scripted.Enqueue("A3 landscape");
+        Ui.Click(Ui.Button(w, "+"));
+        await Ui.Until(() => Tabs(w).SequenceEqual(["sample-slab-plan.pdf", "Untitled.pdf"]) && w.View.Pages.Count == 1);
+        Assert.Equal(420, Math.Round(w.View.Pages[0].Info.Width * 25.4 / 72));
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task SwitchesClosesGroupsAndMovesTabsToWindows() => Headless.Run(async () =>
+    {
+        var w = await Showing(Pdf("a.pdf"), Pdf("b.pdf"), Pdf("c.pdf"));
+        string Windows() => MainWindow.DescribeWindows();
+        Assert.Contains("c.pdf (shown", Windows());
+        Ui.Key(w, Key.Tab, RawInputModifiers.Control);
+        Assert.Contains("a.pdf (shown", Windows());
+        Ui.OnMenu(m => Ui.Choose(m, "New vertical tab group"));
+        Ui.Click(Tab(w, "a.pdf"), MouseButton.Right);
+        await Ui.Until(() => w.DescribeGroups().StartsWith("Vertical"));
+        Ui.OnMenu(m => Ui.Choose(m, "All documents in one tab group"));
+        Ui.Click(Tab(w, "b.pdf"), MouseButton.Right);
+        await Ui.Until(() => w.DescribeGroups() == "one group: a.pdf, b.pdf, c.pdf");
+        Ui.OnMenu(m => Ui.Choose(m, "Move to new window"));
+        Ui.Click(Tab(w, "b.pdf"), MouseButton.Right);
+        await Ui.Until(() => Windows().Contains(": b.pdf (shown") && Tabs(w).SequenceEqual(["a.pdf", "c.pdf"]));
+        // A tab dragged out of the window gets a window of its own.
+        var from = Tab(w, "c.pdf").TranslatePoint(new Point(20, 10), w)!.Value;
+        w.MouseDown(from, MouseButton.Left);
+        w.MouseMove(from + new Point(30, 0));
+        w.MouseMove(new Point(-40, -40));
+        w.MouseUp(new Point(-40, -40), MouseButton.Left);
+        await Ui.Until(() => Windows().Contains(": c.pdf (shown") && Tabs(w).SequenceEqual(["a.pdf"]));
+        Ui.Key(w, Key.W, RawInputModifiers.Control);
+        await Ui.Until(() => Tabs(w).Count == 0);
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task ShowsPagesSingleFacingWithACoverTurnedAndSideBySide() => Headless.Run(async () =>
+    {
+        var w = await Showing(Pdf("b.pdf"), Pdf("a.pdf"));
+        Ui.Click(Ui.All<ToggleButton>(w).First(b => b.Content as string == "View"));
+        await Ui.Until(() => Ui.All<Control>(w).Any(c => ToolTip.GetTip(c) as string == "Single page"));
+        // The pages shown, by row: y of each visible page's place.
+        string Rows() => string.Join(" ", w.View.Pages.Where(p => p.IsVisible).GroupBy(p => p.Place.Y).Select(g => g.Count()));
+        Ui.Click(Ui.Tip(w, "Single page"));
+        Assert.Equal("1", Rows());
+        Ui.Click(Ui.Tip(w, "Two pages"));
+        Assert.Equal("2", Rows());
+        Ui.Click(Ui.Tip(w, "Two pages, continuous"));
+        Assert.Equal("2 1", Rows());
+        Ui.Click(Ui.Tip(w, "Two-page modes: first page on its own (cover)"));
+        Assert.Equal("1 2", Rows());
+        Ui.Click(Ui.Tip(w, "Continuous"));
+        Assert.Equal("1 1 1", Rows());
+        Ui.Click(Ui.Tip(w, "Turn the view right"));
+        await Ui.Until(() => w.View.Pages[0].Info.Rotation == 90);
+        Ui.Click(Ui.Tip(w, "Side by side"));
+        await Ui.Until(() => w.DescribeSide().StartsWith("open \"b.pdf\""));
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task PeeksAtAPageLinkGoesThereWithCtrlAndOffersAWebLink() => Headless.Run(async () =>
+    {
+        var w = await Showing(Pdf("a.pdf"));
+        await Ui.Until(() => { w.MouseMove(At(w, 0, 200, 40)); return w.HintText.StartsWith("Link: https://example.com/ · click to open"); });
+        var link = At(w, 0, 80, 40);
+        w.MouseMove(link);
+        w.MouseDown(link, MouseButton.Left);
+        w.MouseUp(link, MouseButton.Left);
+        await Ui.Until(() => w.DescribePeeks().StartsWith("1: page 2 "));
+        w.MouseDown(link, MouseButton.Left, RawInputModifiers.Control);
+        w.MouseUp(link, MouseButton.Left, RawInputModifiers.Control);
+        Assert.Equal("none", w.DescribePeeks());
+        await Ui.Until(() => w.View.CurrentPage() == 1);
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task FindsNextAndPreviousAndReplacesInAMarkup() => Headless.Run(async () =>
+    {
+        var w = await Showing(Pdf("a.pdf"));
+        Ui.Key(w, Key.F, RawInputModifiers.Control);
+        w.KeyTextInput("Hello");
+        await Ui.Until(() => w.DescribeSearch().StartsWith("1 / 2; hits 2 (0 in markups)"));
+        Ui.Key(w, Key.Enter);
+        Assert.StartsWith("2 / 2", w.DescribeSearch());
+        Ui.Key(w, Key.Enter, RawInputModifiers.Shift);
+        Assert.StartsWith("1 / 2", w.DescribeSearch());
+        Ui.Key(w, Key.Escape);
+        Ui.Key(w, Key.H, RawInputModifiers.Control);
+        Ui.Key(w, Key.A, RawInputModifiers.Control);
+        w.KeyTextInput("fix");
+        await Ui.Until(() => w.DescribeSearch().StartsWith("1 / 1; hits 1 (1 in markups)"));
+        Ui.Key(w, Key.Tab);
+        w.KeyTextInput("check");
+        Ui.Key(w, Key.Enter);
+        await Ui.Until(() => w.Store.Markups.Any(m => m.Text == "a note to check"));
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task SavesSavesAsAndACopyAndWaitsForTheLockOfAnotherSave() => Headless.Run(async () =>
+    {
+        var a = Pdf("a.pdf");
+        var w = await Showing(a);
+        var before = File.ReadAllBytes(a);
+        async Task Change()
+        {
+            w.Tools.SetTool("rect");
+            var (p, q) = (At(w, 0, 40, 40), At(w, 0, 120, 90));
+            w.MouseDown(p, MouseButton.Left);
+            w.MouseMove(q);
+            w.MouseUp(q, MouseButton.Left);
+            await Ui.Until(() => Tabs(w)[0]!.StartsWith("• "));
+        }
+        await Change();
+        Ui.Key(w, Key.S, RawInputModifiers.Control);
+        await Ui.Until(() => Tabs(w)[0] == "a.pdf");
+        Assert.NotEqual(before, File.ReadAllBytes(a));
+        Ui.Pick(In("b.pdf"));
+        Ui.Key(w, Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Ui.Until(() => Tabs(w)[0] == "b.pdf" && File.Exists(In("b.pdf")));
+        Ui.Pick(In("c.pdf"));
+        Ui.OnMenu(m => Ui.Choose(m, "Save a copy…"));
+        Ui.Click(Ui.Button(w, "⋯"));
+        await Ui.Until(() => Tabs(w)[0] == "c.pdf" && File.Exists(In("c.pdf")));
+        // Another copy of the program saving c.pdf holds its lock: this save waits for it.
+        await Change();
+        var written = File.GetLastWriteTimeUtc(In("c.pdf"));
+        using (new FileStream(In("c.pdf") + ".zalvidor-lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        {
+            Ui.Key(w, Key.S, RawInputModifiers.Control);
+            await Task.Delay(1000);
+            Assert.Equal(written, File.GetLastWriteTimeUtc(In("c.pdf")));
+        }
+        await Ui.Until(() => Tabs(w)[0] == "c.pdf");
+        Assert.NotEqual(written, File.GetLastWriteTimeUtc(In("c.pdf")));
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task PrintsToTheStandInPrinterWithTheCopiesAndPaperChosen() => Headless.Run(async () =>
+    {
+        var stubs = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs", "printer"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'))!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "printer") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("STUB_PRINTER_DIR", In("printed"));
+        var w = await Showing(Pdf("a.pdf"));
+        string? printers = null;
+        Ui.OnDialog(d => Ui.Click(Ui.Button(d, "Print…")));
+        Ui.OnDialog(d =>
+        {
+            var boxes = Ui.All<ComboBox>(d).ToList();
+            printers = string.Join(",", boxes[0].Items);
+            Ui.All<TextBox>(d).First().Text = "2";
+            boxes[1].SelectedItem = "A3";
+            Ui.Click(Ui.Button(d, "Print"));
+        });
+        Ui.Key(w, Key.P, RawInputModifiers.Control);
+        await Ui.Until(() => File.Exists(In("printed/job-1.txt")));
+        Assert.Equal("Stub_Printer", printers);
+        Assert.Equal("printer Stub_Printer\ncopies 2\ntitle a\noptions media=A3 fit-to-page\n", File.ReadAllText(In("printed/job-1.txt")));
+        Assert.StartsWith("%PDF", File.ReadAllText(In("printed/job-1.pdf")));
+        await Ui.Until(() => w.HintText == "Sent to Stub_Printer");
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task KeepsTheThemeAuthorQuickAccessAndPanelWidths() => Headless.Run(async () =>
+    {
+        var w = await Showing(Pdf("a.pdf"));
+        Ui.Click(Ui.All<ToggleButton>(w).First(b => b.Content as string == "View"));
+        await Ui.Until(() => Ui.All<ComboBox>(w).Any(b => b.ItemCount == 3));
+        Ui.All<ComboBox>(w).First(b => b.ItemCount == 3).SelectedIndex = 2;
+        Assert.Equal("dark", AppSettings.Get("jaltelix.theme"));
+        Ui.All<ComboBox>(w).First(b => b.ItemCount == 3).SelectedIndex = 0;
+        // The author, typed in the ⋯ menu.
+        Ui.OnMenu(m =>
+        {
+            var box = Ui.All<TextBox>(m).Single();
+            box.Text = "Ada Lovelace";
+            box.Focus();
+            Ui.Key(TopLevel.GetTopLevel(box)!, Key.Enter);
+        });
+        Ui.Click(Ui.Button(w, "⋯"));
+        await Ui.Until(() => AppSettings.Get("pmk.author") == "Ada Lovelace");
+        // Quick Access: a ribbon tool added, one moved and one removed, then all reset.
+        var quick = w.QuickBar!;
+        var start = quick.Describe();
+        Ui.OnMenu(m => Ui.Choose(m, "Add to Quick Access"));
+        Ui.Click(Ui.All<ToggleButton>(w).First(b => b.Tag as string == "ellipse" && b.FindAncestorOfType<ContentControl>() is not null), MouseButton.Right);
+        await Ui.Until(() => quick.Describe() == start + ", ellipse");
+        Ui.OnMenu(m => Ui.Choose(m, "Move up"));
+        Ui.Click(Ui.All<ToggleButton>(w).Last(b => b.Tag as string == "ellipse"), MouseButton.Right);
+        await Ui.Until(() => quick.Describe().EndsWith("ellipse, count"));
+        Ui.OnMenu(m => Ui.Choose(m, "Remove from Quick Access"));
+        Ui.Click(Ui.All<ToggleButton>(w).Last(b => b.Tag as string == "select"), MouseButton.Right);
+        await Ui.Until(() => !quick.Describe().StartsWith("select"));
+        Assert.Equal(quick.Describe(), Headless.Window().Do(x => x.Close()).QuickBar!.Describe());
+        Ui.OnMenu(m => Ui.Choose(m, "Reset Quick Access"));
+        Ui.Click(Ui.All<ToggleButton>(w).Last(b => b.Tag as string == "pan"), MouseButton.Right);
+        await Ui.Until(() => quick.Describe() == start);
+        // The side panel's width, dragged on its splitter, is the width it opens at next.
+        var splitter = Ui.All<GridSplitter>(w).First(s => s.IsVisible && s.Bounds.Height > 300);
+        var at = splitter.TranslatePoint(new Point(2, 200), w)!.Value;
+        w.MouseDown(at, MouseButton.Left);
+        w.MouseMove(at + new Point(-60, 0));
+        w.MouseUp(at + new Point(-60, 0), MouseButton.Left);
+        await Ui.Until(() => AppSettings.Get("pmk.sideWidth") is not null || AppSettings.Get("pmk.leftWidth") is not null);
+        w.CloseWithoutAsking();
+    });
+
+    [Fact]
+    public Task AboutShowsTheVersionAndTheLicences() => Headless.Run(async () =>
+    {
+        var w = Headless.Window();
+        Ui.Click(Ui.All<ToggleButton>(w).First(b => b.Content as string == "View"));
+        await Ui.Until(() => Ui.All<Button>(w).Any(b => b.Content as string == "About"));
+        string? said = null;
+        Ui.OnDialog(d => { said = Ui.Text(d); d.Close(); });
+        Ui.Click(Ui.Button(w, "About"));
+        await Ui.Until(() => said != null);
+        Assert.Matches(@"Version \d+\.\d+\.\d+", said);
+        Assert.Contains("Avalonia                                  12.1.6                   MIT", said);
+        Assert.Contains("bblanchon.PDFium.Linux                    158.0.8111", said);
+        w.Close();
+    });
+
+    [Fact]
+    public Task AssistantsAreWindowsOnlyAndTheirSettingsKeepOtherEntries() => Headless.Run(async () =>
+    {
+        var w = Headless.Window();
+        Assert.DoesNotContain(Ui.All<Control>(w), c => ToolTip.GetTip(c) is string t && t.StartsWith("Connect to Claude"));
+        w.ConnectToClaude();
+        Assert.Equal("The tools for AI assistants did not come with this copy of ZALVIDOR", w.HintText);
+        var claude = MainWindow.ClaudeConfigWith("""{"theme":"dark","mcpServers":{"other":{"command":"x"}}}""", "/opt/zalvidor-mcp", ["--root", "/d"]);
+        Assert.Equal(["--root", "/d"], MainWindow.ClaudeArgs(claude));
+        Assert.Contains("\"theme\": \"dark\"", claude);
+        Assert.Contains("\"other\": {", claude);
+        Assert.DoesNotContain("zalvidor", MainWindow.ClaudeConfigWith(claude, null, []));
+        var codex = MainWindow.CodexConfigWith("model = \"o3\"\n\n[mcp_servers.zalvidor]\ncommand = 'old'\n\n[mcp_servers.other]\ncommand = 'x'\n", "/opt/zalvidor-mcp", ["--root", "/d"]);
+        Assert.Equal("model = \"o3\"\n\n[mcp_servers.other]\ncommand = 'x'\n\n[mcp_servers.zalvidor]\ncommand = '/opt/zalvidor-mcp'\nargs = [\"--root\", '/d']\n", codex);
+        Assert.Equal(["--root", "/d"], MainWindow.CodexArgs(codex));
+        w.Close();
+        await Task.CompletedTask;
+    });
+}
+
+/// The window's parts as a user reaches them: found by what they show, clicked where they are
+/// drawn; dialogs and menus handled as they open; files picked as queued.
+static class Ui
+{
+    public static IEnumerable<T> All<T>(Visual root) => root.GetVisualDescendants().OfType<T>();
+
+    public static Button Button(Visual root, string text) => All<Button>(root).First(b => b.Content as string == text);
+
+    public static Control Tip(Visual root, string tip) => All<Control>(root).First(c => ToolTip.GetTip(c) as string == tip);
+
+    public static string Text(Visual root) => string.Join("\n", All<Control>(root)
+        .Select(c => c switch { TextBlock t => t.Text, TextBox b => b.Text, _ => null }).OfType<string>());
+
+    public static void Click(Control c, MouseButton button = MouseButton.Left)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var top = TopLevel.GetTopLevel(c)!;
+        var at = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(at, button);
+        top.MouseUp(at, button);
+    }
+
+    public static void Key(TopLevel top, Key key, RawInputModifiers mods = RawInputModifiers.None)
+    {
+        top.KeyPress(key, mods, PhysicalKey.None, null);
+        top.KeyRelease(key, mods, PhysicalKey.None, null);
+    }
+
+    public static void Choose(ContextMenu m, string item) =>
+        m.Items.OfType<MenuItem>().First(i => i.Header as string == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    /// The next dialog to open is handed to f once it is shown.
+    public static void OnDialog(Action<DialogWindow> f) => Next(Window.WindowOpenedEvent, f);
+
+    /// The next menu to open is handed to f once it is shown.
+    public static void OnMenu(Action<ContextMenu> f) => Next(MenuBase.OpenedEvent, f);
+
+    static void Next<T>(RoutedEvent e, Action<T> f) where T : Control
+    {
+        IDisposable? h = null;
+        h = e.AddClassHandler(typeof(T), (c, _) =>
+        {
+            h!.Dispose();
+            Dispatcher.UIThread.Post(() => f((T)c!), DispatcherPriority.Background);
+        });
+    }
+
+    public static async Task Until(Func<bool> ok, [CallerArgumentExpression(nameof(ok))] string what = "")
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(30); !ok(); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "never came: " + what);
+    }
+
+    /// The file the next file dialog picks.
+    public static void Pick(string path) => Picker.Next.Enqueue(path);
+}
+
+/// The system's file dialogs, as Avalonia's storage provider: they pick the files the test
+/// queued, one a dialog; a picked file is a storage item of that path.
+public class Picker : DispatchProxy
+{
+    public static readonly Queue<string> Next = new();
+    string? path;
+
+    sealed class Factory : IStorageProviderFactory
+    {
+        public IStorageProvider CreateProvider(TopLevel topLevel) => DispatchProxy.Create<IStorageProvider, Picker>();
+    }
+
+    // Bound as Avalonia binds a platform's own pickers, through its locator (hidden from the
+    // reference assemblies, so reached by reflection).
+    static Picker()
+    {
+        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
+        var bind = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
+        bind.GetType().GetMethods().First(m => m.Name == "ToConstant").MakeGenericMethod(typeof(Factory)).Invoke(bind, [new Factory()]);
+    }
+
+    public static IStorageFile File(string path)
+    {
+        var f = Create<IStorageFile, Picker>();
+        ((Picker)(object)f).path = path;
+        return f;
+    }
+
+    protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name switch
+    {
+        "get_Path" => new Uri(path!),
+        "get_Name" => Path.GetFileName(path),
+        "get_CanOpen" or "get_CanSave" or "get_CanPickFolder" or "get_CanBookmark" => true,
+        "OpenFilePickerAsync" => Done(m, Next.TryDequeue(out var p) ? new[] { File(p) } : Array.Empty<IStorageFile>()),
+        "SaveFilePickerAsync" => Done(m, Next.TryDequeue(out var s) ? File(s) : null),
+        _ => m.ReturnType == typeof(Task) ? Task.CompletedTask : m.ReturnType.IsGenericType ? Done(m, null) : null,
+    };
+
+    static object Done(MethodInfo m, object? value) => typeof(Task).GetMethod(nameof(Task.FromResult))!
+        .MakeGenericMethod(m.ReturnType.GetGenericArguments()[0]).Invoke(null, [value])!;
+}
