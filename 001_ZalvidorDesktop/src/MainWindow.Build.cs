@@ -150,6 +150,8 @@ public partial class MainWindow
         viewer.ZoomChanged += OnZoomChanged;
         viewer.Rendered += OnRendered;
         AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Bubble);
+        // Ctrl+Tab goes to the next document before the window's focus moves with Tab.
+        AddHandler(KeyDownEvent, (s, e) => { if (e.Key == Key.Tab && ModsOf(e).HasFlag(KeyModifiers.Control)) OnKey(s, e); }, RoutingStrategies.Tunnel);
         AddHandler(KeyUpEvent, AppKeyUp, RoutingStrategies.Bubble);
         AddHandler(DragDrop.DropEvent, OnDrop);
         base.Closing += Closing;

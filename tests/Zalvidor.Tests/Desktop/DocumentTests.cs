@@ -61,9 +61,9 @@ public sealed class DocumentTests : IDisposable
     static List<string?> Tabs(MainWindow w) => [.. Ui.All<Button>(w).Where(b => ToolTip.GetTip(b) as string == "Close (Ctrl+W)")
         .Select(b => ((Panel)b.Parent!).Children.OfType<TextBlock>().First().Text)];
 
-    static Border Tab(MainWindow w, string name) => Ui.All<Button>(w)
-        .Where(b => ToolTip.GetTip(b) as string == "Close (Ctrl+W)")
-        .Select(b => b.FindAncestorOfType<Border>()!).First(p => Ui.Text(p).EndsWith(name));
+    /// The tab of that name, in either tab group.
+    static Border Tab(MainWindow w, string name) => Ui.All<Button>(w).Where(b => b.Content as string == "×")
+        .Select(b => b.FindAncestorOfType<Border>()).OfType<Border>().First(p => Ui.Text(p).EndsWith(name));
 
     /// A page point of the shown document, in the window.
     static Point At(MainWindow w, int page, double x, double y) =>
@@ -108,7 +108,8 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal((842, 595), ((int)w.View.Pages[0].Info.Width, (int)w.View.Pages[0].Info.Height));
         PageDialogs.Scripted.Enqueue("A3 landscape");
         Ui.Click(Ui.Button(w, "+"));
-        await Ui.Until(() => Tabs(w).SequenceEqual(["sample-slab-plan.pdf", "Untitled.pdf"]) && w.View.Pages.Count == 1);
+        // Never saved, the new document has changes to keep.
+        await Ui.Until(() => Tabs(w).SequenceEqual(["sample-slab-plan.pdf", "• Untitled.pdf"]) && w.View.Pages.Count == 1);
         Assert.Equal(420, Math.Round(w.View.Pages[0].Info.Width * 25.4 / 72));
         w.CloseWithoutAsking();
     });
@@ -161,7 +162,7 @@ public sealed class DocumentTests : IDisposable
         Ui.Click(Ui.Tip(w, "Continuous"));
         Assert.Equal("1 1 1", Rows());
         Ui.Click(Ui.Tip(w, "Turn the view right"));
-        await Ui.Until(() => w.View.Pages[0].Info.Rotation == 90);
+        await Ui.Until(() => w.View.Pages[0].Info is { Rotation: 1, Width: 200 });
         Ui.Click(Ui.Tip(w, "Side by side"));
         await Ui.Until(() => w.DescribeSide().StartsWith("open \"b.pdf\""));
         w.CloseWithoutAsking();
@@ -196,11 +197,13 @@ public sealed class DocumentTests : IDisposable
         Ui.Key(w, Key.Enter, RawInputModifiers.Shift);
         Assert.StartsWith("1 / 2", w.DescribeSearch());
         Ui.Key(w, Key.Escape);
+        // Ctrl+H finds with the last query; a new one is typed over it.
         Ui.Key(w, Key.H, RawInputModifiers.Control);
+        Ui.Click(Ui.All<TextBox>(w).First(t => t.PlaceholderText == "Find"));
         Ui.Key(w, Key.A, RawInputModifiers.Control);
         w.KeyTextInput("fix");
         await Ui.Until(() => w.DescribeSearch().StartsWith("1 / 1; hits 1 (1 in markups)"));
-        Ui.Key(w, Key.Tab);
+        Ui.Click(Ui.All<TextBox>(w).First(t => t.PlaceholderText == "Replace with"));
         w.KeyTextInput("check");
         Ui.Key(w, Key.Enter);
         await Ui.Until(() => w.Store.Markups.Any(m => m.Text == "a note to check"));
