@@ -221,7 +221,9 @@ public partial class MainWindow : Window, IInteractionHost
 
         var src = store.Pages[page].Src;
         if (l.Page == null) return Describe(l.Url, null);
-        int dest = store.Pages.FindIndex(q => q.Was != null && q.Was.Src == src && q.Was.Index == l.Page);
+        // The target page itself, else the page whose earlier content it was.
+        int dest = store.Pages.FindIndex(q => q.Src == src && q.Index == l.Page);
+        if (dest < 0) dest = store.Pages.FindIndex(q => q.Was != null && q.Was.Src == src && q.Was.Index == l.Page);
         if (dest >= 0) return Describe(null, dest, l.AtX, l.AtY);
 
 

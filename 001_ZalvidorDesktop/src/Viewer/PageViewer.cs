@@ -184,7 +184,7 @@ public sealed class PageViewer : Panel
             // to Relayout, which runs on the first viewport change.
             if (Viewport.ViewportWidth > 0)
                 if (place != null) place(this);
-                else FitWidth();
+                else { FitWidth(); Viewport.ScrollToVerticalOffset(0); }
             else { fitDue = true; placeDue = place; }
         }
         LayoutChanged?.Invoke();

@@ -52,6 +52,8 @@ public sealed class DocumentTests : IDisposable
     static async Task<MainWindow> Showing(params string[] paths)
     {
         var w = Headless.Window();
+        // Laid out first, as a window is by the time someone opens a file in it.
+        await Task.Delay(100);
         foreach (var p in paths) await w.OpenPath(p);
         await Ui.Until(() => w.View.Pages.Count > 0 && !w.View.Drawing);
         return w;
@@ -172,12 +174,16 @@ public sealed class DocumentTests : IDisposable
     public Task PeeksAtAPageLinkGoesThereWithCtrlAndOffersAWebLink() => Headless.Run(async () =>
     {
         var w = await Showing(Pdf("a.pdf"));
+        // The document opens at its first page, and its web link is offered to open.
+        Assert.Equal(0, w.View.CurrentPage());
         await Ui.Until(() => { w.MouseMove(At(w, 0, 200, 40)); return w.HintText.StartsWith("Link: https://example.com/ · click to open"); });
         var link = At(w, 0, 80, 40);
         w.MouseMove(link);
         w.MouseDown(link, MouseButton.Left);
         w.MouseUp(link, MouseButton.Left);
         await Ui.Until(() => w.DescribePeeks().StartsWith("1: page 2 "));
+        // Elsewhere on the link (not under the peek), so it is not taken for a double click.
+        link = At(w, 0, 50, 55);
         w.MouseDown(link, MouseButton.Left, RawInputModifiers.Control);
         w.MouseUp(link, MouseButton.Left, RawInputModifiers.Control);
         Assert.Equal("none", w.DescribePeeks());
