@@ -270,7 +270,7 @@ public sealed class DocumentTests : IDisposable
         {
             var boxes = Ui.All<ComboBox>(d).ToList();
             printers = string.Join(",", boxes[0].Items);
-            Ui.All<TextBox>(d).First().Text = "2";
+            Ui.All<TextBox>(d).First(t => t.Text == "1").Text = "2";
             boxes[1].SelectedItem = "A3";
             Ui.Click(Ui.Button(d, "Print"));
         });
@@ -292,6 +292,7 @@ public sealed class DocumentTests : IDisposable
         Ui.All<ComboBox>(w).First(b => b.ItemCount == 3).SelectedIndex = 2;
         Assert.Equal("dark", AppSettings.Get("jaltelix.theme"));
         Ui.All<ComboBox>(w).First(b => b.ItemCount == 3).SelectedIndex = 0;
+        Ui.Click(Ui.All<ToggleButton>(w).First(b => b.Content as string == "Home"));
         // The author, typed in the ⋯ menu.
         Ui.OnMenu(m =>
         {
@@ -318,13 +319,17 @@ public sealed class DocumentTests : IDisposable
         Ui.OnMenu(m => Ui.Choose(m, "Reset Quick Access"));
         Ui.Click(Ui.All<ToggleButton>(w).Last(b => b.Tag as string == "pan"), MouseButton.Right);
         await Ui.Until(() => quick.Describe() == start);
-        // The side panel's width, dragged on its splitter, is the width it opens at next.
-        var splitter = Ui.All<GridSplitter>(w).First(s => s.IsVisible && s.Bounds.Height > 300);
-        var at = splitter.TranslatePoint(new Point(2, 200), w)!.Value;
+        // The side panel's width, dragged on its splitter, is the width a new window opens it at.
+        static GridSplitter SideSplit(Window w) => Ui.All<GridSplitter>(w).Where(s => s.IsVisible).MaxBy(s => s.TranslatePoint(default, w)!.Value.X)!;
+        var was = double.Parse(AppSettings.Get("pmk.sideWidth") ?? "300");
+        var at = SideSplit(w).TranslatePoint(new Point(2, 200), w)!.Value;
         w.MouseDown(at, MouseButton.Left);
         w.MouseMove(at + new Point(-60, 0));
         w.MouseUp(at + new Point(-60, 0), MouseButton.Left);
-        await Ui.Until(() => AppSettings.Get("pmk.sideWidth") is not null || AppSettings.Get("pmk.leftWidth") is not null);
+        await Ui.Until(() => AppSettings.Get("pmk.sideWidth") == $"{was + 60}");
+        var next = await Showing(Pdf("b.pdf"));
+        Assert.Equal(SideSplit(w).TranslatePoint(default, w), SideSplit(next).TranslatePoint(default, next));
+        next.Close();
         w.CloseWithoutAsking();
     });
 
@@ -401,14 +406,20 @@ static class Ui
     /// The next menu to open is handed to f once it is shown.
     public static void OnMenu(Action<ContextMenu> f) => Next(MenuBase.OpenedEvent, f);
 
+    static readonly Dictionary<RoutedEvent, Queue<Action<Control>>> waiting = [];
+
+    /// The ones that open next, in turn, are handed each to the next f queued.
     static void Next<T>(RoutedEvent e, Action<T> f) where T : Control
     {
-        IDisposable? h = null;
-        h = e.AddClassHandler(typeof(T), (c, _) =>
+        if (!waiting.TryGetValue(e, out var q))
         {
-            h!.Dispose();
-            Dispatcher.UIThread.Post(() => f((T)c!), DispatcherPriority.Background);
-        });
+            waiting[e] = q = new();
+            e.AddClassHandler(typeof(T), (c, _) =>
+            {
+                if (q.TryDequeue(out var g)) Dispatcher.UIThread.Post(() => g((Control)c!), DispatcherPriority.Background);
+            });
+        }
+        q.Enqueue(c => f((T)c));
     }
 
     public static async Task Until(Func<bool> ok, [CallerArgumentExpression(nameof(ok))] string what = "")
