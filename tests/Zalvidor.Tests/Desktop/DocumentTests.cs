@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Platform;
@@ -11,6 +14,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BitMiracle.LibTiff.Classic;
 using Zalvidor.Desktop;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Model;
@@ -369,6 +373,92 @@ public sealed class DocumentTests : IDisposable
     });
 }
 
+/// The built program as the shell starts it, in a folder of its own with its own settings folder.
+public sealed class DocumentRunTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("zalvidor-run-").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    string In(string name) => Path.Combine(dir, name);
+
+    /// Under Xvfb, or bare for a launch that only hands its files on.
+    Process Start(bool display, params string[] args)
+    {
+        var program = Path.Combine(AppContext.BaseDirectory, "ZALVIDOR");
+        var psi = display ? new ProcessStartInfo("xvfb-run", ["-a", "-s", "-screen 0 1280x800x24", program, .. args]) : new ProcessStartInfo(program, args);
+        psi.WorkingDirectory = dir;
+        psi.Environment["XDG_CONFIG_HOME"] = In("cfg");
+        return Process.Start(psi)!;
+    }
+
+    [Fact]
+    public void TheFirstRunTakesTheOlderAppsSettingsAndItsDarkTheme()
+    {
+        var old = Path.Combine(dir, "cfg", "Yet Another PDF");
+        Directory.CreateDirectory(Path.Combine(old, "Local Storage", "leveldb"));
+        // One LevelDB log record (checksum, length, full) of one write batch (sequence, count,
+        // then each value: key and value, each after its length), as Chromium's Local Storage keeps them.
+        var batch = new List<byte>(new byte[8]) { 2, 0, 0, 0 };
+        foreach (var (k, v) in new[] { ("pmk.theme", "dark"), ("pmk.author", "Old Name") })
+        {
+            batch.Add(1);
+            foreach (var s in new[] { "_app://pdf-markups\0\x01" + k, "\x01" + v }) batch.AddRange([(byte)s.Length, .. Encoding.Latin1.GetBytes(s)]);
+        }
+        File.WriteAllBytes(Path.Combine(old, "Local Storage", "leveldb", "000003.log"), [0, 0, 0, 0, (byte)batch.Count, 0, 1, .. batch]);
+        File.WriteAllText(Path.Combine(old, "recent.json"), """["/elsewhere/old.pdf"]""");
+        File.WriteAllBytes(In("a.pdf"), TestPdf.Plan());
+        using (var p = Start(true, "a.pdf", "--viewport", "1280x800", "--shot", "out.png", "--exit"))
+            Assert.True(p.WaitForExit(60_000));
+        var kept = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(In("cfg/ZALVIDOR Desktop/settings.json")))!;
+        Assert.Equal(("dark", "Old Name"), (kept["pmk.theme"], kept["pmk.author"]));
+        Assert.Contains("/elsewhere/old.pdf", kept["pmk.recent"]);
+        // The ribbon's right end is the dark theme's panel colour.
+        var (w, _, px) = ScriptTests.Png(In("out.png"));
+        Assert.Equal((0x1F, 0x24, 0x2C), (px[4 * (100 * w + 1270)], px[4 * (100 * w + 1270) + 1], px[4 * (100 * w + 1270) + 2]));
+    }
+
+    [Fact]
+    public async Task ASecondLaunchHandsItsFilesToTheRunningWindowAndBatchesToTheirJobs()
+    {
+        foreach (var f in new[] { "a.pdf", "b.pdf" }) File.WriteAllBytes(In(f), TestPdf.Plan());
+        File.WriteAllBytes(In("b.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        using (var t = Tiff.Open(In("pic.tif"), "w"))
+        {
+            foreach (var (tag, v) in new[] { (TiffTag.IMAGEWIDTH, 4), (TiffTag.IMAGELENGTH, 4), (TiffTag.BITSPERSAMPLE, 8), (TiffTag.SAMPLESPERPIXEL, 1), (TiffTag.ROWSPERSTRIP, 4), (TiffTag.PHOTOMETRIC, (int)Photometric.MINISBLACK) })
+                t.SetField(tag, v);
+            for (var r = 0; r < 4; r++) t.WriteScanline(new byte[4], r);
+        }
+        // The running window describes its windows again and again; the combine dialog's
+        // answer waits for it in the queue.
+        var key = Guid.NewGuid().ToString("N");
+        File.WriteAllLines(In("steps.txt"), ["answer bm=1", .. Enumerable.Repeat("describe windows", 1000)]);
+        using var x = Start(true, "a.pdf", "--instance", key, "--viewport", "1280x800", "--settings", "s.json", "--steps", "steps.txt", "--log", "log.txt");
+        try
+        {
+            string Now() => File.Exists(In("log.txt")) ? File.ReadAllLines(In("log.txt")).LastOrDefault() ?? "" : "";
+            await Ui.Until(() => Now().Contains(": window 1: a.pdf (shown"), 90);
+            foreach (var (args, shown) in new (string[], string)[] { (["b.pdf"], "b.pdf (shown"),
+                (["--combine", "a.pdf", "b.png"], "Combined.pdf (shown, "), (["--convert", "pic.tif"], "pic.pdf (shown") })
+            {
+                using var next = Start(false, [.. args, "--instance", key]);
+                Assert.True(next.WaitForExit(60_000));
+                Assert.Equal(0, next.ExitCode);
+                await Ui.Until(() => Now().Contains(shown), 60);
+            }
+            Assert.Contains("window 1: a.pdf, b.pdf, •Combined.pdf, pic.pdf (shown", Now());
+            Assert.True(File.Exists(In("pic.pdf")));
+        }
+        finally
+        {
+            // The program, so that xvfb-run ends its X server.
+            foreach (var c in File.ReadAllText($"/proc/{x.Id}/task/{x.Id}/children").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                if (Process.GetProcessById(int.Parse(c)) is { ProcessName: "ZALVIDOR" } z) z.Kill();
+            x.WaitForExit(10_000);
+        }
+    }
+}
+
 /// The window's parts as a user reaches them: found by what they show, clicked where they are
 /// drawn; dialogs and menus handled as they open; files picked as queued.
 static class Ui
@@ -422,9 +512,9 @@ static class Ui
         q.Enqueue(c => f((T)c));
     }
 
-    public static async Task Until(Func<bool> ok, [CallerArgumentExpression(nameof(ok))] string what = "")
+    public static async Task Until(Func<bool> ok, int seconds = 30, [CallerArgumentExpression(nameof(ok))] string what = "")
     {
-        for (var end = DateTime.UtcNow.AddSeconds(30); !ok(); await Task.Delay(50))
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !ok(); await Task.Delay(50))
             Assert.True(DateTime.UtcNow < end, "never came: " + what);
     }
 

@@ -70,7 +70,7 @@ public sealed class ScriptTests : IDisposable
     }
 
     /// An RGBA PNG's pixels: its IDAT chunks inflated, each row unfiltered.
-    static (int W, int H, byte[] Px) Png(string path)
+    internal static (int W, int H, byte[] Px) Png(string path)
     {
         var d = File.ReadAllBytes(path);
         int Be(int i) => d[i] << 24 | d[i + 1] << 16 | d[i + 2] << 8 | d[i + 3];
