@@ -99,7 +99,7 @@ public sealed class DocumentTests : IDisposable
         // Closed, a.pdf is one of the recent files of the ⋯ menu.
         Ui.Click(Ui.All<Button>(Tab(w, "a.pdf")).Single());
         await Ui.Until(() => Tabs(w).SequenceEqual(["b.pdf"]));
-        Ui.OnMenu(m => Ui.Choose(m, "a.pdf"));
+        Ui.OnMenu(m => Ui.Choose(m, In("a.pdf")));
         Ui.Click(Ui.Button(w, "⋯"));
         await Ui.Until(() => Tabs(w).SequenceEqual(["b.pdf", "a.pdf"]));
         w.Close();
@@ -125,9 +125,9 @@ public sealed class DocumentTests : IDisposable
     {
         var w = await Showing(Pdf("a.pdf"), Pdf("b.pdf"), Pdf("c.pdf"));
         string Windows() => MainWindow.DescribeWindows();
-        Assert.Contains("c.pdf (shown", Windows());
+        Assert.StartsWith("c.pdf", w.Title);
         Ui.Key(w, Key.Tab, RawInputModifiers.Control);
-        Assert.Contains("a.pdf (shown", Windows());
+        Assert.StartsWith("a.pdf", w.Title);
         Ui.OnMenu(m => Ui.Choose(m, "New vertical tab group"));
         Ui.Click(Tab(w, "a.pdf"), MouseButton.Right);
         await Ui.Until(() => w.DescribeGroups().StartsWith("Vertical"));
@@ -319,7 +319,10 @@ public sealed class DocumentTests : IDisposable
         Ui.OnMenu(m => Ui.Choose(m, "Remove from Quick Access"));
         Ui.Click(Ui.All<ToggleButton>(w).Last(b => b.Tag as string == "select"), MouseButton.Right);
         await Ui.Until(() => !quick.Describe().StartsWith("select"));
-        Assert.Equal(quick.Describe(), Headless.Window().Do(x => x.Close()).QuickBar!.Describe());
+        // A new window reads the author and the bar as they were left.
+        var again = Headless.Window();
+        Assert.Equal(("Ada Lovelace", quick.Describe()), (again.Author, again.QuickBar!.Describe()));
+        again.Close();
         Ui.OnMenu(m => Ui.Choose(m, "Reset Quick Access"));
         Ui.Click(Ui.All<ToggleButton>(w).Last(b => b.Tag as string == "pan"), MouseButton.Right);
         await Ui.Until(() => quick.Describe() == start);
@@ -487,8 +490,9 @@ static class Ui
         top.KeyRelease(key, mods, PhysicalKey.None, null);
     }
 
-    public static void Choose(ContextMenu m, string item) =>
-        m.Items.OfType<MenuItem>().First(i => i.Header as string == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    /// Clicks the menu's item of that name or tip.
+    public static void Choose(ContextMenu m, string item) => m.Items.OfType<MenuItem>()
+        .First(i => i.Header as string == item || ToolTip.GetTip(i) as string == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// The next dialog to open is handed to f once it is shown.
     public static void OnDialog(Action<DialogWindow> f) => Next(Window.WindowOpenedEvent, f);
