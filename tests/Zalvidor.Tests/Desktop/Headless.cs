@@ -20,8 +20,8 @@ public static class Headless
         .WithInterFont()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    /// <summary>Runs on the UI thread, where the window lives.</summary>
-    public static Task Run(Func<Task> f) => session.Value.Dispatch(f, CancellationToken.None);
+    /// <summary>Runs on the UI thread, where the window lives, to the end of f.</summary>
+    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return 0; }, CancellationToken.None);
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()
