@@ -251,10 +251,10 @@ public partial class MainWindow : Window, IInteractionHost
     {
         // Keys are swallowed while the window is disabled.
         if (!IsEnabled) { e.Handled = true; return; }
-        // Text boxes and the pages panel handle their own keys.
+        // Text boxes and the pages panel handle their own keys; the panel's rotate keys are here.
         if (e.Source is TextBox) return;
-        if (pagesPanel.IsKeyboardFocusWithin) return;
         if (ctrlShiftRotate(e)) { e.Handled = true; return; }
+        if (pagesPanel.IsKeyboardFocusWithin) return;
         if (shown != null && tools.Key(e)) { e.Handled = true; return; }
         var m = ModsOf(e) & ~KeyModifiers.Meta;
         var cmd = m.HasFlag(KeyModifiers.Control);

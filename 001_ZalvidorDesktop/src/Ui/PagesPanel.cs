@@ -199,6 +199,8 @@ public sealed class PagesPanel : DockPanel
         var count = Store.Pages.Count;
         // Indices past the new page count are dropped.
         var keep = SelectedIndices().Where(i => i < count).ToList();  // selection survives a re-render
+        // Cleared first: the list would keep the old rows that equal new ones selected beside them.
+        list.SelectedItems!.Clear();
         list.ItemsSource = Enumerable.Range(0, count).Select(i => new Row(i)).ToList();
         // Selection is restored against the freshly assigned rows.
         foreach (var i in keep) list.SelectedItems!.Add(((List<Row>)list.ItemsSource!)[i]);

@@ -1,5 +1,8 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
+using Avalonia.Platform.Storage;
 using Zalvidor.Desktop;
 using Zalvidor.Engine;
 
@@ -18,10 +21,11 @@ public static class Headless
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseSkia()
         .WithInterFont()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .With(Picker.Factory);
 
-    /// <summary>Runs on the UI thread, where the window lives.</summary>
-    public static Task Run(Func<Task> f) => session.Value.Dispatch(f, CancellationToken.None);
+    /// <summary>Runs on the UI thread, where the window lives, to the end of the last await.</summary>
+    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()
@@ -29,5 +33,34 @@ public static class Headless
         var w = new MainWindow(new EngineClient(Zalvidor.Desktop.Viewer.Pictures.Sink));
         w.Show();
         return w;
+    }
+
+    // The file pickers, answered with the paths queued in Next as a user picks them, several
+    // files at once separated by '|' (the headless platform has none).
+    public class Picker : DispatchProxy
+    {
+        public static readonly Queue<string> Next = new();
+        string? path;
+
+        public static IStorageProviderFactory Factory => Make<IStorageProviderFactory>(null);
+
+        static T Make<T>(string? path) where T : class
+        {
+            var p = Create<T, Picker>();
+            ((Picker)(object)p).path = path;
+            return p;
+        }
+
+        protected override object? Invoke(MethodInfo? m, object?[]? args) => m!.Name switch
+        {
+            "CreateProvider" => Make<IStorageProvider>(null),
+            "get_CanOpen" or "get_CanSave" or "get_CanPickFolder" => true,
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([.. Next.Dequeue().Split('|').Select(Make<IStorageFile>)]),
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Make<IStorageFile>(Next.Dequeue())),
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>([Make<IStorageFolder>(Next.Dequeue())]),
+            "get_Path" => new Uri(path!),
+            "get_Name" => Path.GetFileName(path),
+            _ => Task.FromResult<IStorageFolder?>(null),
+        };
     }
 }
