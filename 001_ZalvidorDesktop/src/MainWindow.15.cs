@@ -196,7 +196,7 @@ public partial class MainWindow : Window, IInteractionHost
         props.Sync();
         markupsList.Render();
         layersPanel.Render();
-        if (LeftOpen) pagesPanel.RenderOverlays();
+        if (LeftOpen) { pagesPanel.RenderOverlays(); pagesPanel.RenderBookmarks(); }
         listCount.Text = store.Markups.Count.ToString();
     }
 

@@ -53,16 +53,11 @@ FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, i
 /* Glyph-level redaction has no public call. */
 FPDF_EXPORT int EPDFText_RedactInRect(FPDF_PAGE page, const FS_RECTF *rect, int recurseForms, int drawBlackBoxes) { return 0; }
 
-/* Outline items are read-only in the public API (FPDFBookmark_*): none of these edits can be made. */
-FPDF_EXPORT unsigned int EPDFOutline_GetObjectNumber(FPDF_BOOKMARK bookmark) { return 0; }
-FPDF_EXPORT int EPDFOutline_DeleteItem(FPDF_DOCUMENT doc, unsigned int objnum) { return 0; }
+/* Outline items are read-only in the public API (FPDFBookmark_*): items are deleted and added in
+   info.c, which writes them at save; these two, which only unreached code calls, are not made. */
 FPDF_EXPORT int EPDFOutline_SetAction(FPDF_DOCUMENT doc, unsigned int objnum, FPDF_ACTION action) { return 0; }
 FPDF_EXPORT unsigned int EPDFOutline_CreateItem(FPDF_DOCUMENT doc, unsigned int objnum, unsigned int parent,
                                                 unsigned int after, FPDF_WIDESTRING title) { return 0; }
-FPDF_EXPORT unsigned int EPDFOutline_AddItem(FPDF_DOCUMENT doc, unsigned int parent, FPDF_WIDESTRING title) { return 0; }
-FPDF_EXPORT int EPDFOutline_SetDest(FPDF_DOCUMENT doc, unsigned int item, int page, double top, double left) { return 0; }
-FPDF_EXPORT int EPDFOutline_SetColor(FPDF_DOCUMENT doc, unsigned int item, unsigned int rgb) { return 0; }
-FPDF_EXPORT int EPDFOutline_SetFlags(FPDF_DOCUMENT doc, unsigned int item, int flags) { return 0; }
 
 static int read_block(void *data, unsigned long pos, unsigned char *buf, unsigned long size) {
   memcpy(buf, (const unsigned char *)data + pos, size);

@@ -1,9 +1,10 @@
 /* Stand-in for the "embedpdf" PDFium build (see embedpdf.c): the document information entries that
-   EPDF_SetMetaText sets. The public API writes no information dictionary, so the entries are kept
-   here per document until it is saved: FPDF_SaveAsCopy's file then gets a new information
-   dictionary, the old one's entries with these set, placed before its cross-reference table, which
-   gains the new object's line. Only a file of one section (no /Prev, no /Encrypt), as PDFium writes
-   a whole document, is changed; any other is written as PDFium made it. */
+   EPDF_SetMetaText sets, and the outline that the EPDFOutline_* calls edit. The public API writes
+   neither, so both are kept here per document until it is saved: FPDF_SaveAsCopy's file then gets a
+   new information dictionary, the old one's entries with these set, placed before its cross-reference
+   table, which gains the new object's line; and, as an update at its end, the items added, in a new
+   outline that the catalog points at in place of the old one. Only a file of one section (no /Prev,
+   no /Encrypt), as PDFium writes a whole document, is changed; any other is written as PDFium made it. */
 #define _GNU_SOURCE
 #include <stdio.h>
 #include <stdlib.h>
@@ -41,6 +42,8 @@ FPDF_EXPORT int EPDF_SetMetaText(FPDF_DOCUMENT doc, const char *tag, FPDF_WIDEST
   return e != NULL;
 }
 
+static void forget_outline(FPDF_DOCUMENT doc);
+
 void FPDF_CloseDocument(FPDF_DOCUMENT doc) {
   epdf_lock();
   EPDF_REAL(FPDF_CloseDocument);
@@ -50,6 +53,7 @@ void FPDF_CloseDocument(FPDF_DOCUMENT doc) {
       *p = e->next;
       free(e->value), free(e);
     } else p = &(*p)->next;
+  forget_outline(doc);
   real(doc);
   epdf_unlock();
 }
@@ -112,22 +116,40 @@ static long offset_of(const char *x, const char *t, long num) {
   return -1;
 }
 
+/* The end of a file of one section: its cross-reference table and trailer, and the trailer's entries. */
+struct tail {
+  long xref, size;
+  const char *trailer, *root, *root_end, *id, *id_end, *info, *info_end;
+};
+
+static int tail_of(const char *b, size_t len, struct tail *x) {
+  const char *e = b + len, *s = e - 9, *t, *v;
+  while (s > b && memcmp(s, "startxref", 9)) s--;
+  x->xref = s > b ? strtol(s + 9, NULL, 10) : 0;
+  if (x->xref <= 0 || (size_t)x->xref + 4 >= len || memcmp(b + x->xref, "xref", 4)) return 0;
+  x->trailer = memmem(b + x->xref, e - (b + x->xref), "trailer", 7);
+  if (!x->trailer || *(t = ws(x->trailer + 7, e)) != '<' || get(t, e, "Prev", &v) || get(t, e, "Encrypt", &v) ||
+      !get(t, e, "Size", &v) || (x->size = strtol(v, NULL, 10)) <= 0 || !(x->root_end = get(t, e, "Root", &x->root)))
+    return 0;
+  x->id_end = get(t, e, "ID", &x->id);
+  x->info_end = get(t, e, "Info", &x->info);
+  return 1;
+}
+
+/* The dictionary of object num, as the table at x gives it; NULL when it has none. */
+static const char *dict_of(const char *b, const char *e, const struct tail *x, long num) {
+  long off = offset_of(b + x->xref, x->trailer, num);
+  const char *o = off > 0 && off < x->xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
+  return o + 1 < e && o[0] == '<' && o[1] == '<' ? o : NULL;
+}
+
 /* The file b with the document's entries, into f; 0 when it is not a file of one section. */
 static int with_info(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
-  const char *e = b + len, *s = e - 9, *t, *v, *end, *root, *root_end, *id = NULL, *id_end = NULL, *info = NULL;
-  while (s > b && memcmp(s, "startxref", 9)) s--;
-  long xref = s > b ? strtol(s + 9, NULL, 10) : 0, size;
-  if (xref <= 0 || (size_t)xref + 4 >= len || memcmp(b + xref, "xref", 4)) return 0;
-  const char *trailer = memmem(b + xref, e - (b + xref), "trailer", 7);
-  if (!trailer || *(t = ws(trailer + 7, e)) != '<' || get(t, e, "Prev", &v) || get(t, e, "Encrypt", &v) ||
-      !get(t, e, "Size", &v) || (size = strtol(v, NULL, 10)) <= 0 || !(root_end = get(t, e, "Root", &root)))
-    return 0;
-  if ((id_end = get(t, e, "ID", &v))) id = v;
-  if (get(t, e, "Info", &v)) {
-    long off = offset_of(b + xref, trailer, strtol(v, NULL, 10));
-    const char *o = off > 0 && off < xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
-    if (o + 1 < e && o[0] == '<' && o[1] == '<') info = o;
-  }
+  const char *e = b + len, *end, *info = NULL;
+  struct tail x;
+  if (!tail_of(b, len, &x)) return 0;
+  long size = x.size, xref = x.xref;
+  if (x.info_end) info = dict_of(b, e, &x, strtol(x.info, NULL, 10));
   /* The objects, then the new dictionary where the table stood. */
   fwrite(b, 1, xref, f);
   fprintf(f, "%ld 0 obj\n<<", size);
@@ -140,12 +162,238 @@ static int with_info(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
   fprintf(f, " >>\nendobj\n");
   long at = ftell(f);
   /* The old table with a line for the new object, and a trailer that points at it. */
-  fwrite(b + xref, 1, trailer - (b + xref), f);
+  fwrite(b + xref, 1, x.trailer - (b + xref), f);
   fprintf(f, "%ld 1\r\n%010ld 00000 n\r\ntrailer\n<< /Size %ld /Root %.*s /Info %ld 0 R", size, xref, size + 1,
-          (int)(root_end - root), root, size);
-  if (id) fprintf(f, " /ID %.*s", (int)(id_end - id), id);
+          (int)(x.root_end - x.root), x.root, size);
+  if (x.id_end) fprintf(f, " /ID %.*s", (int)(x.id_end - x.id), x.id);
   fprintf(f, " >>\nstartxref\n%ld\n%%%%EOF\n", at);
   return 1;
+}
+
+/* The outline items added to documents, each numbered from 1 within its document (0 is the root). */
+struct item {
+  struct item *next;
+  FPDF_DOCUMENT doc;
+  unsigned id, parent;
+  char *title; /* a PDF hex string, UTF-16BE */
+  int page, rgb, flags; /* page -1: no destination; rgb -1: no colour */
+  double top, left;
+};
+static struct item *items, **items_end = &items;
+
+/* The numbers handed out for a document's own items; doc is set once the item is deleted. */
+struct mark {
+  struct mark *next;
+  FPDF_DOCUMENT doc;
+  FPDF_BOOKMARK bookmark;
+  unsigned num;
+};
+static struct mark *marks;
+static unsigned marked;
+
+static int deleted(FPDF_DOCUMENT doc, FPDF_BOOKMARK b) {
+  for (struct mark *m = marks; m; m = m->next)
+    if (m->doc == doc && m->bookmark == b) return 1;
+  return 0;
+}
+
+static struct item *item_of(FPDF_DOCUMENT doc, unsigned id) {
+  struct item *i = items;
+  while (i && !(i->doc == doc && i->id == id)) i = i->next;
+  return i;
+}
+
+static void forget_outline(FPDF_DOCUMENT doc) {
+  for (struct item **p = &items; *p;)
+    if ((*p)->doc == doc) {
+      struct item *i = *p;
+      *p = i->next;
+      free(i->title), free(i);
+    } else p = &(*p)->next;
+  for (items_end = &items; *items_end; items_end = &(*items_end)->next) {}
+  for (struct mark **p = &marks; *p;)
+    if ((*p)->doc == doc) {
+      struct mark *m = *p;
+      *p = m->next;
+      free(m);
+    } else p = &(*p)->next;
+}
+
+FPDF_EXPORT unsigned int EPDFOutline_GetObjectNumber(FPDF_BOOKMARK bookmark) {
+  epdf_lock();
+  struct mark *m = marks;
+  while (m && m->bookmark != bookmark) m = m->next;
+  if (!m && bookmark && (m = calloc(1, sizeof *m))) m->bookmark = bookmark, m->num = ++marked, m->next = marks, marks = m;
+  unsigned num = m ? m->num : 0;
+  epdf_unlock();
+  return num;
+}
+
+/* The item leaves the outline that the document shows and that its saved file gets. */
+FPDF_EXPORT int EPDFOutline_DeleteItem(FPDF_DOCUMENT doc, unsigned int objnum) {
+  epdf_lock();
+  struct mark *m = marks;
+  while (m && m->num != objnum) m = m->next;
+  if (m) m->doc = doc;
+  epdf_unlock();
+  return m != NULL;
+}
+
+/* The root's first item, deleted ones passed over. */
+FPDF_BOOKMARK FPDFBookmark_GetFirstChild(FPDF_DOCUMENT doc, FPDF_BOOKMARK bookmark) {
+  epdf_lock();
+  EPDF_REAL(FPDFBookmark_GetFirstChild);
+  FPDF_BOOKMARK b = real(doc, bookmark);
+  while (!bookmark && b && deleted(doc, b)) b = FPDFBookmark_GetNextSibling(doc, b);
+  epdf_unlock();
+  return b;
+}
+
+FPDF_EXPORT unsigned int EPDFOutline_AddItem(FPDF_DOCUMENT doc, unsigned int parent, FPDF_WIDESTRING title) {
+  size_t n = 0;
+  while (title[n]) n++;
+  struct item *i = calloc(1, sizeof *i);
+  char *hex = malloc(n * 4 + 7), *p = hex;
+  if (!i || !hex) return free(i), free(hex), 0;
+  p += sprintf(p, "<FEFF");
+  for (size_t k = 0; k < n; k++) p += sprintf(p, "%04X", title[k]);
+  strcpy(p, ">");
+  epdf_lock();
+  unsigned id = 0;
+  for (struct item *o = items; o; o = o->next)
+    if (o->doc == doc) id = o->id;
+  *i = (struct item){NULL, doc, id + 1, parent, hex, -1, -1, 0, 0, 0};
+  *items_end = i, items_end = &i->next;
+  epdf_unlock();
+  return i->id;
+}
+
+FPDF_EXPORT int EPDFOutline_SetDest(FPDF_DOCUMENT doc, unsigned int item, int page, double top, double left) {
+  epdf_lock();
+  struct item *i = item_of(doc, item);
+  if (i) i->page = page, i->top = top, i->left = left;
+  epdf_unlock();
+  return i != NULL;
+}
+
+FPDF_EXPORT int EPDFOutline_SetColor(FPDF_DOCUMENT doc, unsigned int item, unsigned int rgb) {
+  epdf_lock();
+  struct item *i = item_of(doc, item);
+  if (i) i->rgb = rgb & 0xFFFFFF;
+  epdf_unlock();
+  return i != NULL;
+}
+
+FPDF_EXPORT int EPDFOutline_SetFlags(FPDF_DOCUMENT doc, unsigned int item, int flags) {
+  epdf_lock();
+  struct item *i = item_of(doc, item);
+  if (i) i->flags = flags;
+  epdf_unlock();
+  return i != NULL;
+}
+
+static int outline_edited(FPDF_DOCUMENT doc) {
+  for (struct item *i = items; i; i = i->next)
+    if (i->doc == doc) return 1;
+  for (struct mark *m = marks; m; m = m->next)
+    if (m->doc == doc) return 1;
+  return 0;
+}
+
+/* The object numbers of the pages under the page tree node num, in order, into pages. */
+static void pages_of(const char *b, const char *e, const struct tail *x, long num, long *pages, int *n, int max, int depth) {
+  const char *d = dict_of(b, e, x, num), *v;
+  if (!d || depth > 30) return;
+  if (!get(d, e, "Kids", &v) || *v != '[') {
+    if (*n < max) pages[(*n)++] = num;
+    return;
+  }
+  for (const char *p = ws(v + 1, e); p < e && *p >= '0' && *p <= '9'; p = ws(value_end(p, e), e))
+    pages_of(b, e, x, strtol(p, NULL, 10), pages, n, max, depth + 1);
+}
+
+/* The file b, then an update: the document's items as its outline, the catalog pointing at it. */
+static int with_outline(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
+  const char *e = b + len, *v, *end, *catalog;
+  struct tail x;
+  if (!tail_of(b, len, &x) || !(catalog = dict_of(b, e, &x, strtol(x.root, NULL, 10)))) return 0;
+  int max = FPDF_GetPageCount(doc), npages = 0, count = 0;
+  unsigned ids = 0;
+  struct item *fi = NULL, *la = NULL;
+  for (struct item *i = items; i; i = i->next)
+    if (i->doc == doc) {
+      ids = i->id;
+      if (i->parent == 0) la = i, fi = fi ? fi : i, count++;
+    }
+  long first = x.size, *pages = malloc(sizeof(long) * (max > 0 ? max : 1)), *offsets = malloc(sizeof(long) * (ids + 1));
+  if (!pages || !offsets) return free(pages), free(offsets), 0;
+  if (get(catalog, e, "Pages", &v)) pages_of(b, e, &x, strtol(v, NULL, 10), pages, &npages, max, 0);
+  fwrite(b, 1, len, f);
+  if (len && b[len - 1] != '\n') fputc('\n', f);
+  /* The root, then each item with its links to its parent, siblings and children. */
+  if (count) {
+    offsets[0] = ftell(f);
+    fprintf(f, "%ld 0 obj\n<< /Type /Outlines /First %ld 0 R /Last %ld 0 R /Count %d >>\nendobj\n", first,
+            first + fi->id, first + la->id, count);
+  }
+  for (struct item *i = items; i; i = i->next) {
+    if (i->doc != doc) continue;
+    struct item *prev = NULL, *next = NULL, *fc = NULL, *lc = NULL;
+    int kids = 0;
+    for (struct item *o = items; o; o = o->next) {
+      if (o->doc != doc) continue;
+      if (o->parent == i->parent && o->id < i->id) prev = o;
+      if (o->parent == i->parent && o->id > i->id && !next) next = o;
+      if (o->parent == i->id) lc = o, fc = fc ? fc : o, kids++;
+    }
+    offsets[i->id] = ftell(f);
+    fprintf(f, "%ld 0 obj\n<< /Title %s /Parent %ld 0 R", first + i->id, i->title, first + i->parent);
+    if (prev) fprintf(f, " /Prev %ld 0 R", first + prev->id);
+    if (next) fprintf(f, " /Next %ld 0 R", first + next->id);
+    if (kids) fprintf(f, " /First %ld 0 R /Last %ld 0 R /Count %d", first + fc->id, first + lc->id, kids);
+    /* A coordinate not given is null: the view keeps it. */
+    if (i->page >= 0 && i->page < npages) {
+      fprintf(f, " /Dest [%ld 0 R /XYZ", pages[i->page]);
+      fprintf(f, i->left == i->left ? " %g" : " null", i->left);
+      fprintf(f, i->top == i->top ? " %g null]" : " null null]", i->top);
+    }
+    if (i->rgb >= 0) fprintf(f, " /C [%g %g %g]", (i->rgb >> 16) / 255.0, (i->rgb >> 8 & 255) / 255.0, (i->rgb & 255) / 255.0);
+    if (i->flags) fprintf(f, " /F %d", i->flags);
+    fprintf(f, " >>\nendobj\n");
+  }
+  /* The catalog again, its /Outlines the new one or none. */
+  long at = ftell(f), root = strtol(x.root, NULL, 10);
+  fprintf(f, "%ld 0 obj\n<<", root);
+  for (const char *p = ws(catalog + 2, e), *k; p < e && *p == '/'; p = ws(end, e)) {
+    end = value_end(ws(k = skip(p, e), e), e);
+    if (k - p - 1 != 8 || memcmp(p + 1, "Outlines", 8)) fputc(' ', f), fwrite(p, 1, end - p, f);
+  }
+  if (count) fprintf(f, " /Outlines %ld 0 R", first);
+  fprintf(f, " >>\nendobj\n");
+  long table = ftell(f);
+  fprintf(f, "xref\n%ld 1\r\n%010ld 00000 n\r\n", root, at);
+  if (count) {
+    fprintf(f, "%ld %u\r\n", first, ids + 1);
+    for (unsigned k = 0; k <= ids; k++) fprintf(f, "%010ld 00000 n\r\n", offsets[k]);
+  }
+  fprintf(f, "trailer\n<< /Size %ld /Root %.*s /Prev %ld", count ? first + ids + 1 : first,
+          (int)(x.root_end - x.root), x.root, x.xref);
+  if (x.info_end) fprintf(f, " /Info %.*s", (int)(x.info_end - x.info), x.info);
+  if (x.id_end) fprintf(f, " /ID %.*s", (int)(x.id_end - x.id), x.id);
+  fprintf(f, " >>\nstartxref\n%ld\n%%%%EOF\n", table);
+  free(pages), free(offsets);
+  return 1;
+}
+
+/* The file at *b made over by fn, in its place when fn could. */
+static void apply(int (*fn)(FPDF_DOCUMENT, const char *, size_t, FILE *), FPDF_DOCUMENT doc, char **b, size_t *len) {
+  char *out = NULL;
+  size_t out_len = 0;
+  FILE *f = open_memstream(&out, &out_len);
+  int changed = f && fn(doc, *b, *len, f);
+  if (f) fclose(f);
+  if (changed) free(*b), *b = out, *len = out_len;
+  else free(out);
 }
 
 struct out {
@@ -157,25 +405,26 @@ static int put(FPDF_FILEWRITE *w, const void *data, unsigned long size) {
   return fwrite(data, 1, size, ((struct out *)w)->file) == size;
 }
 
-/* Wrapped here rather than by locked.py: a document with entries is written to memory first. */
+/* Wrapped here rather than by locked.py: a document with entries or outline edits is written to
+   memory first. */
 FPDF_BOOL FPDF_SaveAsCopy(FPDF_DOCUMENT doc, FPDF_FILEWRITE *to, FPDF_DWORD flags) {
-  char *made = NULL, *out = NULL;
-  size_t made_len = 0, out_len = 0;
+  char *made = NULL;
+  size_t made_len = 0;
   FPDF_BOOL ok;
   epdf_lock();
   EPDF_REAL(FPDF_SaveAsCopy);
   struct entry *n = entries;
   while (n && n->doc != doc) n = n->next;
-  struct out o = {{1, put}, n ? open_memstream(&made, &made_len) : NULL};
+  int outline = outline_edited(doc);
+  struct out o = {{1, put}, n || outline ? open_memstream(&made, &made_len) : NULL};
   if (!o.file) ok = real(doc, to, flags);
   else {
     ok = real(doc, &o.sink, flags);
     fclose(o.file);
-    FILE *f = ok ? open_memstream(&out, &out_len) : NULL;
-    int changed = f && with_info(doc, made, made_len, f);
-    if (f) fclose(f);
-    ok = ok && (changed ? to->WriteBlock(to, out, out_len) : to->WriteBlock(to, made, made_len));
-    free(made), free(out);
+    if (ok && n) apply(with_info, doc, &made, &made_len);
+    if (ok && outline) apply(with_outline, doc, &made, &made_len);
+    ok = ok && to->WriteBlock(to, made, made_len);
+    free(made);
   }
   epdf_unlock();
   return ok;

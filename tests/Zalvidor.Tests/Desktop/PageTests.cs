@@ -9,6 +9,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop;
 using Zalvidor.Desktop.Ui;
+using Zalvidor.Engine;
+using Zalvidor.Model;
 using Zalvidor.Tests.Engine;
 
 namespace Zalvidor.Tests.Desktop;
@@ -82,6 +84,103 @@ public class PageTests
         Close(w);
     });
 
+    [Fact]
+    public Task PagesAreCopiedToAnotherDocumentAndNamed() => Headless.Run(async () =>
+    {
+        var w = await Opened();
+        Thumb(w, 0);
+        Menu(w, "⋯", "Copy page");
+        await Until(() => w.PagesCopied, w);
+        await w.OpenPath(await Written(TestPdf.Plan(), "b.pdf"));
+        await Until(() => w.ShownTab!.Name == "b.pdf" && w.View.Pages.Count == 2);
+        Thumb(w, 1);
+        Menu(w, "⋯", "Paste pages after");
+        await Until(() => w.View.Pages.Count == 3, w);
+        Assert.Equal(300, w.View.Pages[2].Data.Info.Width);
+
+        // One page named, two numbered in a row, the first cleared; bookmarks from the names.
+        Thumb(w, 0);
+        Menu(w, "⋯", "Rename page…", "S-101");
+        Thumb(w, 1);
+        Click(w, ThumbOf(w, 2), RawInputModifiers.Control);
+        Menu(w, "⋯", "Name 2 pages…", "S- 102 3");
+        Assert.Equal(["S-101", "S-102", "S-103"], w.Store.Pages.Select(p => p.Label));
+        Thumb(w, 0);
+        Menu(w, "⋯", "Clear name of page");
+        Menu(w, "⋯", "Bookmarks from page names");
+        Assert.Equal([null, "S-102", "S-103"], w.Store.Pages.Select(p => p.Label));
+        Assert.Equal(["Plan", "S-102", "S-103"], w.Store.Bookmarks.Select(b => b.Title));
+
+        // A scan named from the box around its title, read with OCR.
+        using var engine = new EngineClient(ReadTests.Sink, 1);
+        await w.OpenPath(await Written(await TestPdf.Scan(engine), "scan.pdf"));
+        await Until(() => w.ShownTab!.Name == "scan.pdf" && w.View.Pages.Count == 1);
+        Menu(w, "⋯", "Name pages from title block…", "ocr=1", "");
+        DragOnPage(w, 0, 10, 25, 240, 75);
+        await Until(() => w.Store.Pages[0].Label == "Quick brown fox", w);
+        Close(w);
+    });
+
+    [Fact]
+    public Task BookmarksAreAddedRenamedMovedDeletedAndSaved() => Headless.Run(async () =>
+    {
+        var w = await Opened();
+        var panel = w.PagesTab!;
+        Click(w, panel.GetVisualDescendants().OfType<RadioButton>().Single(r => r.Content as string == "Bookmarks"));
+        foreach (var title in new[] { "Intro", "Next" })
+        {
+            PageDialogs.Scripted.Enqueue(title);
+            Click(w, ButtonIn(panel, "＋ Add"));
+        }
+        Assert.Equal(["Plan", "Intro", "Next"], w.Store.Bookmarks.Select(b => b.Title));
+        Click(w, Bookmark(w, "Plan"));
+        PageDialogs.Scripted.Enqueue("Plan B");
+        w.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+        var (from, onto) = (Bookmark(w, "Next"), Bookmark(w, "Plan B"));
+        var at = from.TranslatePoint(new Point(20, from.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(at, MouseButton.Left);
+        w.MouseMove(at + new Point(0, 10), RawInputModifiers.LeftMouseButton);
+        var drag = new DataTransferItem();
+        drag.Set(DataFormat.CreateInProcessFormat<string>("zalvidor-bookmark"), w.Store.Bookmarks[2].Id);
+        var data = new DataTransfer();
+        data.Add(drag);
+        var top = onto.TranslatePoint(new Point(20, 2), w)!.Value;
+        w.DragDrop(top, RawDragEventType.DragEnter, data, DragDropEffects.Move);
+        w.DragDrop(top, RawDragEventType.Drop, data, DragDropEffects.Move);
+        w.MouseUp(top, MouseButton.Left);
+        Assert.Equal(["Next", "Plan B", "Intro"], w.Store.Bookmarks.Select(b => b.Title));
+        Click(w, Bookmark(w, "Intro"));
+        w.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        Assert.Equal(["Next", "Plan B"], w.Store.Bookmarks.Select(b => b.Title));
+
+        w.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
+        await Until(() => !w.Store.Dirty, w);
+        var path = w.ShownTab!.Path!;
+        Close(w);
+        var again = Headless.Window();
+        await again.OpenPath(path);
+        Assert.Equal(["Next", "Plan B"], again.Store.Bookmarks.Select(b => b.Title));
+        Assert.Equal(1, again.Store.PageIndexOf(again.Store.Bookmarks[1].Page!));
+        Close(again);
+    });
+
+    static ListBoxItem Bookmark(MainWindow w, string title)
+    {
+        w.UpdateLayout();
+        return w.PagesTab!.GetVisualDescendants().OfType<ListBoxItem>().Single(x => x.IsEffectivelyVisible &&
+            x.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == title));
+    }
+
+    // A drag on a page between two page points (PDF units, y up), with the left button.
+    internal static void DragOnPage(MainWindow w, int page, double x0, double y0, double x1, double y1)
+    {
+        var v = w.View;
+        Point At(double x, double y) => v.Viewport.TranslatePoint(v.ToViewport(v.Pages[page], new Pt(x, y)), w)!.Value;
+        w.MouseDown(At(x0, y0), MouseButton.Left);
+        w.MouseMove(At(x1, y1), RawInputModifiers.LeftMouseButton);
+        w.MouseUp(At(x1, y1), MouseButton.Left);
+    }
+
     internal static string Dir() => Directory.CreateTempSubdirectory("zalvidor-pages-").FullName;
 
     static PageTests()
@@ -129,13 +228,13 @@ public class PageTests
     internal static Button ButtonIn(Control root, string content) =>
         root.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == content);
 
-    internal static void Click(MainWindow w, Control c, MouseButton button = MouseButton.Left)
+    internal static void Click(MainWindow w, Control c, RawInputModifiers keys = RawInputModifiers.None)
     {
         c.BringIntoView();
         w.UpdateLayout();
         var at = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(at, button);
-        w.MouseUp(at, button);
+        w.MouseDown(at, MouseButton.Left, keys);
+        w.MouseUp(at, MouseButton.Left, keys);
     }
 
     // The pages panel's button, then the item of the menu it opens, with the dialogs' answers.

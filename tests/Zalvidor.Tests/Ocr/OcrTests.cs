@@ -1,4 +1,3 @@
-using System.Text;
 using Zalvidor.Engine;
 using Zalvidor.Model;
 using Zalvidor.Ocr;
@@ -17,21 +16,8 @@ public class OcrTests : IDisposable
     public async Task AScannedPageIsRead()
     {
         // A line of printed text, then a 400 x 100 page holding only a gray picture of it.
-        var text = await engine.Open(TestPdf.Write(
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 100] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-            TestPdf.Stream("BT /F1 24 Tf 20 40 Td (Quick brown fox) Tj ET")));
-        var px = (byte[])(await engine.Render("t:text", new RenderRequest(text.DocId, 0, 2)))!.Image;
-        var hex = new StringBuilder();
-        for (int i = 0; i < px.Length; i += 4) hex.Append(px[i + 1].ToString("x2"));
-        var scan = await engine.Open(TestPdf.Write(
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 100] /Resources << /XObject << /Im 4 0 R >> >> /Contents 5 0 R >>",
-            $"<< /Type /XObject /Subtype /Image /Width 800 /Height 200 /ColorSpace /DeviceGray /BitsPerComponent 8 /Filter /ASCIIHexDecode /Length {hex.Length + 1} >>\nstream\n{hex}>\nendstream",
-            TestPdf.Stream("q 400 0 0 100 0 0 cm /Im Do Q")));
+        var text = await engine.Open(TestPdf.Words());
+        var scan = await engine.Open(await TestPdf.Scan(engine));
         // The programs read only pages with at most 20 characters of their own.
         Assert.Equal(13, (await engine.TextKind(text.DocId, 0)).Own);
         Assert.Equal(new PageTextKind(0, false), await engine.TextKind(scan.DocId, 0));
