@@ -4,7 +4,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop;
@@ -14,6 +13,8 @@ using Zalvidor.Model;
 using Zalvidor.Tests.Engine;
 
 namespace Zalvidor.Tests.Desktop;
+
+using static Use;
 
 // The page and whole-document commands, tried from the window as a user tries them: the Pages
 // panel's buttons, menus and keys, the bookmarks pane, and the ribbon's Document buttons.
@@ -171,72 +172,6 @@ public class PageTests
             x.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == title));
     }
 
-    // A drag on a page between two page points (PDF units, y up), with the left button.
-    internal static void DragOnPage(MainWindow w, int page, double x0, double y0, double x1, double y1)
-    {
-        var v = w.View;
-        Point At(double x, double y) => v.Viewport.TranslatePoint(v.ToViewport(v.Pages[page], new Pt(x, y)), w)!.Value;
-        w.MouseDown(At(x0, y0), MouseButton.Left);
-        w.MouseMove(At(x1, y1), RawInputModifiers.LeftMouseButton);
-        w.MouseUp(At(x1, y1), MouseButton.Left);
-    }
-
-    internal static string Dir() => Directory.CreateTempSubdirectory("zalvidor-pages-").FullName;
-
-    static PageTests()
-    {
-        // A dialog nobody answered would wait for ever: it is closed, and its text kept.
-        Window.WindowOpenedEvent.AddClassHandler<DialogWindow>((d, _) =>
-        {
-            Unasked.Add(d.Title + ": " + string.Join(" ", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
-            Dispatcher.UIThread.Post(d.Close);
-        });
-    }
-
-    internal static readonly List<string> Unasked = [];
-
-    internal static async Task<string> Written(byte[] pdf, string name = "a.pdf")
-    {
-        var path = Path.Combine(Dir(), name);
-        await File.WriteAllBytesAsync(path, pdf);
-        return path;
-    }
-
-    internal static async Task<MainWindow> Opened(byte[]? pdf = null, string name = "a.pdf")
-    {
-        var w = Headless.Window();
-        await w.OpenPath(await Written(pdf ?? TestPdf.Plan(), name));
-        await Until(() => w.View.Pages.Count > 0);
-        return w;
-    }
-
-    /// Closes the window without saving.
-    internal static void Close(MainWindow w)
-    {
-        PageDialogs.Scripted.Enqueue("msg:No");
-        w.Close();
-        PageDialogs.Scripted.Clear();
-    }
-
-    // Waits up to 10 s; a failure tells the window's last notice.
-    internal static async Task Until(Func<bool> done, MainWindow? w = null)
-    {
-        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(20);
-        Assert.True(done(), w?.HintText + " " + string.Join("; ", Unasked));
-    }
-
-    internal static Button ButtonIn(Control root, string content) =>
-        root.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == content);
-
-    internal static void Click(MainWindow w, Control c, RawInputModifiers keys = RawInputModifiers.None)
-    {
-        c.BringIntoView();
-        w.UpdateLayout();
-        var at = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(at, MouseButton.Left, keys);
-        w.MouseUp(at, MouseButton.Left, keys);
-    }
-
     // The pages panel's button, then the item of the menu it opens, with the dialogs' answers.
     static void Menu(MainWindow w, string button, string item, params string[] answers)
     {
@@ -272,11 +207,5 @@ public class PageTests
         w.DragDrop(on, RawDragEventType.Drop, data, DragDropEffects.Move);
         w.MouseUp(on, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
-    }
-
-    internal static void Pick(ContextMenu menu, string header)
-    {
-        menu.Items.OfType<MenuItem>().Single(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        menu.Close();
     }
 }
