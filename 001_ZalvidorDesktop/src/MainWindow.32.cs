@@ -77,8 +77,12 @@ public partial class MainWindow : Window, IInteractionHost
                 {
                     skipped++; continue;   // keep its own words; what you have put on it is worth more
                 }
-                void progress(double fraction, string stage) =>
-                    ShowProgress("Page " + (i + 1) + ", " + (k + 1) + " of " + todo.Count + ": " + stage, (k + fraction) / todo.Count);
+                // Reports come from the reading thread, and can land after the bar has closed.
+                void progress(double fraction, string stage) => Dispatcher.UIThread.Post(() =>
+                {
+                    if (ocrProgress.IsVisible)
+                        ShowProgress("Page " + (i + 1) + ", " + (k + 1) + " of " + todo.Count + ": " + stage, (k + fraction) / todo.Count);
+                });
                 progress(0, "preparing…");
                 try
                 {

@@ -128,7 +128,7 @@ public class DocumentTests
     });
 
     [Fact]
-    public Task FlattensTheMarkupsShownIntoACopy() => Headless.Run(async () =>
+    public Task FlattensTheMarkupsShownOrAllIntoACopy() => Headless.Run(async () =>
     {
         var w = await Opened();
         Click(w, Ribbon(w, "Rectangle"));
@@ -137,22 +137,30 @@ public class DocumentTests
         DragOnPage(w, 0, 180, 60, 260, 130);
         Assert.Equal(2, w.Store.Markups.Count);
         w.Store.HiddenTypes.Add(MarkupType.Ellipse);
-        var to = Path.Combine(Dir(), "flat.pdf");
-        Headless.Picker.Next.Enqueue(to);
-        Answer = async d => { Assert.True(d.GetVisualDescendants().OfType<CheckBox>().Single(c => c.IsVisible).IsChecked); Click(d, ButtonIn(d, "Save copy…")); await Task.CompletedTask; };
-        Click(w, Ribbon(w, "Flatten"));
-        await Until(() => File.Exists(to), w);
-
         using var engine = new EngineClient(ReadTests.Sink, 1);
-        var flat = await engine.Open(await File.ReadAllBytesAsync(to), true);
-        Assert.Empty(flat.Markups);
-        var page = (await engine.Render("flat", new RenderRequest(flat.DocId, 0, 1)))!;
-        var px = (byte[])page.Image;
-        // Page points to pixels: y runs down from the top, 200 pt high.
-        bool Inked(double x, double y) => Enumerable.Range(-2, 5).Any(d => px[((200 - (int)y + d) * page.Width + (int)x) * 4 + 1] < 200
-            || px[((200 - (int)y) * page.Width + (int)x + d) * 4 + 1] < 200);
-        Assert.True(Inked(50, 90));
-        Assert.False(Inked(180, 95));
+        // The markups shown, then with "Leave hidden markups out" cleared, all of them.
+        foreach (var all in new[] { false, true })
+        {
+            var to = Path.Combine(Dir(), "flat.pdf");
+            Headless.Picker.Next.Enqueue(to);
+            Answer = async d =>
+            {
+                if (all) Click(d, d.GetVisualDescendants().OfType<CheckBox>().Single(c => c.IsVisible));
+                Click(d, ButtonIn(d, "Save copy…"));
+                await Task.CompletedTask;
+            };
+            Click(w, Ribbon(w, "Flatten"));
+            await Until(() => File.Exists(to), w);
+            var flat = await engine.Open(await File.ReadAllBytesAsync(to), true);
+            Assert.Empty(flat.Markups);
+            var page = (await engine.Render("flat", new RenderRequest(flat.DocId, 0, 1)))!;
+            var px = (byte[])page.Image;
+            // Page points to pixels: y runs down from the top, 200 pt high.
+            bool Inked(double x, double y) => Enumerable.Range(-2, 5).Any(d => px[((200 - (int)y + d) * page.Width + (int)x) * 4 + 1] < 200
+                || px[((200 - (int)y) * page.Width + (int)x + d) * 4 + 1] < 200);
+            Assert.True(Inked(50, 90));
+            Assert.Equal(all, Inked(180, 95));
+        }
         Close(w);
     });
 

@@ -71,10 +71,10 @@ static class Use
         PageDialogs.Scripted.Clear();
     }
 
-    // Waits up to 10 s; a failure tells the window's last notice.
-    internal static async Task Until(Func<bool> done, MainWindow? w = null)
+    // Waits up to 10 s (or as long as asked); a failure tells the window's last notice.
+    internal static async Task Until(Func<bool> done, MainWindow? w = null, int seconds = 10)
     {
-        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(20);
+        for (int i = 0; i < seconds * 50 && !done(); i++) await Task.Delay(20);
         Assert.True(done(), w?.HintText + " " + string.Join("; ", Unasked));
     }
 
