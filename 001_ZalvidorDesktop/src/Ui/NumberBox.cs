@@ -35,13 +35,12 @@ public sealed class NumberBox : NumericUpDown
     /// <summary>A value the user has settled on: Enter, leaving the box, or a spin. Fires once per value.</summary>
     public event Action? Committed;
 
-    /// <summary>The number typed, kept within the box's range; null when the box holds none.</summary>
+    /// <summary>The number typed, kept within the box's range; null when the box holds none. A box
+    /// not yet shown (a scripted dialog) has no text yet: its value is the number.</summary>
     public double? Number
     {
-        get => Parse(Text) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
-        // A box not yet shown keeps its text apart from its value, so the text is set too: a
-        // dialog answered by a script is never shown.
-        set { Value = value is { } v ? Dec(v) : null; if (!IsInitialized) Text = Value?.ToString(CultureInfo.InvariantCulture); said = Number; }
+        get => (IsInitialized ? Parse(Text) : (double?)Value) is { } v ? Math.Clamp(integer ? Math.Round(v) : v, min, max) : null;
+        set { Value = value is { } v ? Dec(v) : null; said = Number; }
     }
 
     /// <summary>Shows a value without counting it as the user's, and leaves a box being typed in alone.</summary>

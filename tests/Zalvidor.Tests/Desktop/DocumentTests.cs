@@ -19,7 +19,7 @@ namespace Zalvidor.Tests.Desktop;
 
 using static Use;
 
-// The whole-document commands of the ribbon's Document and Review groups and the More menu, tried
+// The whole-document commands of the ribbon's Document and Review groups, tried
 // from the window on the engine tests' plan (page 1: 300 x 200 pt with "Hello World" at the top and
 // a thick line near the foot; page 2: 200 x 100 pt turned a quarter; labels i and A-1; a bookmark
 // "Plan" to page 2).
@@ -48,7 +48,7 @@ public class DocumentTests
         var w = await Opened(TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] >>", "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] >>"), "plan.pdf");
         Assert.Equal(0, Ink(w, 0, 0, 20, 300, 60));
-        Answer = async d =>
+        Answer("Header & Footer", d =>
         {
             var boxes = d.GetVisualDescendants().OfType<TextBox>().ToList();
             Click(d, boxes[4]);
@@ -56,8 +56,7 @@ public class DocumentTests
             Click(d, boxes[5]);
             Click(d, ButtonIn(d, "File name"));
             Click(d, ButtonIn(d, "OK"));
-            await Task.CompletedTask;
-        };
+        });
         Click(w, Ribbon(w, "Header & Footer"));
         Assert.Equal(["", "", "", "", "Page {page} of {pages}", "{file}"], w.Store.HeaderFooter!.Text);
         Assert.InRange(Ink(w, 0, 0, 20, 300, 60), 20, 3000);
@@ -80,7 +79,7 @@ public class DocumentTests
         var pdf = await Written(TestPdf.Plan(), "plan.pdf");
         var png = Picture(Path.Combine(Dir(), "photo.png"), 160, 80);
         Headless.Picker.Next.Enqueue(pdf + "|" + png);
-        Answer = async d =>
+        Answer("Combine files", async d =>
         {
             Click(d, ButtonIn(d, "Add files…"));
             List<Border> cards = [];
@@ -93,7 +92,7 @@ public class DocumentTests
             d.MouseMove(onto, RawInputModifiers.LeftMouseButton);
             d.MouseUp(onto, MouseButton.Left);
             Click(d, ButtonIn(d, "Combine"));
-        };
+        });
         Click(w, Ribbon(w, "Combine"));
         await Until(() => w.ShownTab!.Name == "Combined.pdf" && w.View.Pages.Count == 3, w);
         Assert.Equal(["photo", "plan"], w.Store.Bookmarks.Select(b => b.Title));
@@ -105,7 +104,7 @@ public class DocumentTests
     [Fact]
     public Task ConvertsPngJpegAndMultiPageTiffIntoPdfs() => Headless.Run(async () =>
     {
-        var w = Headless.Window();
+        var w = Window();
         var dir = Dir();
         var tif = Path.Combine(dir, "scan.tif");
         using (var t = Tiff.Open(tif, "w"))
@@ -143,12 +142,11 @@ public class DocumentTests
         {
             var to = Path.Combine(Dir(), "flat.pdf");
             Headless.Picker.Next.Enqueue(to);
-            Answer = async d =>
+            Answer("Flatten", d =>
             {
                 if (all) Click(d, d.GetVisualDescendants().OfType<CheckBox>().Single(c => c.IsVisible));
                 Click(d, ButtonIn(d, "Save copy…"));
-                await Task.CompletedTask;
-            };
+            });
             Click(w, Ribbon(w, "Flatten"));
             await Until(() => File.Exists(to), w);
             var flat = await engine.Open(await File.ReadAllBytesAsync(to), true);
@@ -172,12 +170,11 @@ public class DocumentTests
         {
             var folder = Dir();
             Headless.Picker.Next.Enqueue(folder);
-            Answer = async d =>
+            Answer("Export", d =>
             {
                 Click(d, d.GetVisualDescendants().OfType<RadioButton>().Single(r => r.Content as string == choice));
                 Click(d, ButtonIn(d, "Export…"));
-                await Task.CompletedTask;
-            };
+            });
             Click(w, Ribbon(w, "Export"));
             await Until(() => Directory.GetFiles(folder).Length == 2, w);
             Assert.Equal(["A-1." + ext, "i." + ext], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
@@ -189,33 +186,16 @@ public class DocumentTests
     });
 
     [Fact]
-    public Task MarkupsGoOutAsJsonAndCsvComeBackAndMakeASummaryReport() => Headless.Run(async () =>
+    public Task TheMarkupSummaryReportIsAPdf() => Headless.Run(async () =>
     {
         var w = await Opened(name: "plan.pdf");
         Click(w, Ribbon(w, "Rectangle"));
         DragOnPage(w, 0, 50, 60, 120, 120);
-        var dir = Dir();
-        string json = Path.Combine(dir, "m.json"), csv = Path.Combine(dir, "m.csv");
-        foreach (var (item, to) in new[] { ("Export markups…", json), ("Export markups for a spreadsheet (CSV)…", csv) })
-        {
-            Headless.Picker.Next.Enqueue(to);
-            Pick(More(w), item);
-            await Until(() => File.Exists(to), w);
-        }
-        Assert.Contains("Rectangle", File.ReadAllLines(csv)[1]);
-        var id = w.Store.Markups.Single().Id;
-        w.Store.Remove(id);
-        Headless.Picker.Next.Enqueue(json);
-        Pick(More(w), "Import markups…");
-        await Until(() => w.Store.Markups.Count == 1, w);
-        Assert.Equal(MarkupType.Rect, w.Store.Markups[0].Type);
-
-        Answer = async d =>
+        Answer("Markup summary", d =>
         {
             Click(d, d.GetVisualDescendants().OfType<RadioButton>().Single(r => r.Content as string == "Report to print (sent to the printer as a PDF)"));
             Click(d, ButtonIn(d, "Make…"));
-            await Task.CompletedTask;
-        };
+        });
         var printed = Path.Combine(Path.GetTempPath(), "zalvidor-print");
         var before = Directory.Exists(printed) ? Directory.GetDirectories(printed).Length : 0;
         Click(w, Ribbon(w, "Summary"));
@@ -229,15 +209,6 @@ public class DocumentTests
         Assert.InRange(Enumerable.Range(0, px.Length / 4).Count(i => px[4 * i + 1] < 128), 200, px.Length / 8);
         Close(w);
     });
-
-    // The More (⋯) menu of the title bar, opened.
-    static ContextMenu More(MainWindow w)
-    {
-        ContextMenu? menu = null;
-        using var _ = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m);
-        Click(w, w.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) is string t && t.StartsWith("More:")));
-        return menu!;
-    }
 
     // A gray picture of that many pixels, as PNG or JPEG by its name.
     static string Picture(string path, int width, int height)

@@ -24,7 +24,7 @@ public static class Headless
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
         .With(Picker.Factory);
 
-    /// <summary>Runs on the UI thread, where the window lives, to the end of the last await.</summary>
+    /// <summary>Runs on the UI thread, where the window lives; done when f is done, failing when it fails.</summary>
     public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
 
     /// <summary>A main window as App makes it, shown.</summary>

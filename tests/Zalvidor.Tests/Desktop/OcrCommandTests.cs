@@ -16,7 +16,7 @@ public class OcrCommandTests
     {
         using var engine = new EngineClient(ReadTests.Sink, 1);
         var w = await Opened(await TestPdf.Scan(engine), "scan.pdf");
-        Answer = async d => { Click(d, ButtonIn(d, "Read")); await Task.CompletedTask; };
+        Answer("OCR: read the text of scanned pages", d => Click(d, ButtonIn(d, "Read")));
         Click(w, Ribbon(w, "OCR"));
         await Until(() => w.HintText.StartsWith("1 page(s) read"), w, 60);
         Assert.Equal("1 page(s) read: 1 line(s) of text", w.HintText);
@@ -35,7 +35,7 @@ public class OcrCommandTests
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
             TestPdf.Stream("BT /F1 18 Tf 20 40 Td (This page has text of its own) Tj ET")), "own.pdf"));
         await Until(() => w.ShownTab!.Name == "own.pdf" && w.View.Pages.Count == 1);
-        Answer = async d => { Click(d, ButtonIn(d, "Read")); await Task.CompletedTask; };
+        Answer("OCR: read the text of scanned pages", d => Click(d, ButtonIn(d, "Read")));
         Click(w, Ribbon(w, "OCR"));
         await Until(() => w.HintText.StartsWith("No page read"), w, 60);
         Assert.Equal("No page read · 1 with text of their own left out", w.HintText);

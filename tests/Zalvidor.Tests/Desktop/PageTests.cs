@@ -158,7 +158,7 @@ public class PageTests
         await Until(() => !w.Store.Dirty, w);
         var path = w.ShownTab!.Path!;
         Close(w);
-        var again = Headless.Window();
+        var again = Window();
         await again.OpenPath(path);
         Assert.Equal(["Next", "Plan B"], again.Store.Bookmarks.Select(b => b.Title));
         Assert.Equal(1, again.Store.PageIndexOf(again.Store.Bookmarks[1].Page!));

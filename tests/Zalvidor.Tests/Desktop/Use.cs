@@ -35,18 +35,35 @@ static class Use
 
     static Use()
     {
-        // The next dialog is answered by Answer, as a user answers it; one nobody answers would wait
+        // A dialog is answered by what Answer gave for its title, as a user answers it; the close
+        // prompt of a window being closed gets No; any other of these tests' windows would wait
         // for ever: it is closed, and its text kept.
         Window.WindowOpenedEvent.AddClassHandler<DialogWindow>((d, _) =>
         {
-            if (Answer is { } answer) { Answer = null; Dispatcher.UIThread.Post(async () => await answer(d)); return; }
+            if (answers.Remove(d.Title ?? "", out var answer)) { Dispatcher.UIThread.Post(async () => await answer(d)); return; }
+            if (d.OwnerWindow is not { } o || !mine.Contains(o)) return;
+            if (closing.Contains(o)) { Dispatcher.UIThread.Post(() => Click(d, ButtonIn(d, "No"))); return; }
             Unasked.Add(d.Title + ": " + string.Join(" ", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
             Dispatcher.UIThread.Post(d.Close);
         });
     }
 
-    internal static Func<DialogWindow, Task>? Answer;
+    static readonly Dictionary<string, Func<DialogWindow, Task>> answers = [];
+    static readonly HashSet<Window> mine = [], closing = [];
     internal static readonly List<string> Unasked = [];
+
+    // The next dialog of that title is answered so.
+    internal static void Answer(string title, Action<DialogWindow> answer) =>
+        answers[title] = d => { answer(d); return Task.CompletedTask; };
+
+    internal static void Answer(string title, Func<DialogWindow, Task> answer) => answers[title] = answer;
+
+    internal static MainWindow Window()
+    {
+        var w = Headless.Window();
+        mine.Add(w);
+        return w;
+    }
 
     internal static async Task<string> Written(byte[] pdf, string name = "a.pdf")
     {
@@ -57,18 +74,17 @@ static class Use
 
     internal static async Task<MainWindow> Opened(byte[]? pdf = null, string name = "a.pdf")
     {
-        var w = Headless.Window();
+        var w = Window();
         await w.OpenPath(await Written(pdf ?? TestPdf.Plan(), name));
         await Until(() => w.View.Pages.Count > 0);
         return w;
     }
 
-    /// Closes the window without saving.
+    /// Closes the window, answering No to saving.
     internal static void Close(MainWindow w)
     {
-        PageDialogs.Scripted.Enqueue("msg:No");
+        closing.Add(w);
         w.Close();
-        PageDialogs.Scripted.Clear();
     }
 
     // Waits up to 10 s (or as long as asked); a failure tells the window's last notice.
