@@ -24,8 +24,17 @@ public static class Headless
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
         .With(Picker.Factory);
 
-    /// <summary>Runs on the UI thread, where the window lives; done when f is done, failing when it fails.</summary>
-    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
+    /// <summary>Runs on the UI thread, where the window lives; done when f is done, failing when it fails.
+    /// One test at a time: their awaits would otherwise interleave on that thread, taking each
+    /// other's dialog answers.</summary>
+    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () =>
+    {
+        await one.WaitAsync();
+        try { await f(); } finally { one.Release(); }
+        return true;
+    }, CancellationToken.None);
+
+    static readonly SemaphoreSlim one = new(1);
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()

@@ -38,7 +38,7 @@ static class Use
         // A dialog is answered by what Answer gave for its title, as a user answers it; the close
         // prompt of a window being closed gets No; any other of these tests' windows would wait
         // for ever: it is closed, and its text kept.
-        Window.WindowOpenedEvent.AddClassHandler<DialogWindow>((d, _) =>
+        Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<DialogWindow>((d, _) =>
         {
             if (answers.Remove(d.Title ?? "", out var answer)) { Dispatcher.UIThread.Post(async () => await answer(d)); return; }
             if (d.OwnerWindow is not { } o || !mine.Contains(o)) return;
