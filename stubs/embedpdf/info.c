@@ -4,7 +4,8 @@
    new information dictionary, the old one's entries with these set, placed before its cross-reference
    table, which gains the new object's line; and, as an update at its end, the items added, in a new
    outline that the catalog points at in place of the old one. Only a file of one section (no /Prev,
-   no /Encrypt), as PDFium writes a whole document, is changed; any other is written as PDFium made it. */
+   no /Encrypt), as PDFium writes a whole document, is changed; any other is written as PDFium made it.
+   The same reading of PDFium's output finds a page's object number. */
 #define _GNU_SOURCE
 #include <stdio.h>
 #include <stdlib.h>
@@ -116,6 +117,46 @@ static long offset_of(const char *x, const char *t, long num) {
   return -1;
 }
 
+/* The dictionary of the object that the reference at r names, in the file b whose one cross-reference
+   table is at xref and ends at trailer; NULL when it is not one. */
+static const char *dict_of(const char *b, const char *e, long xref, const char *trailer, const char *r) {
+  long off = offset_of(b + xref, trailer, strtol(r, NULL, 10));
+  const char *o = off > 0 && off < xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
+  return o + 1 < e && o[0] == '<' && o[1] == '<' ? o : NULL;
+}
+
+/* The file b with the document's entries, into f; 0 when it is not a file of one section. */
+static int with_info(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
+  const char *e = b + len, *s = e - 9, *t, *v, *end, *root, *root_end, *id = NULL, *id_end = NULL, *info = NULL;
+  while (s > b && memcmp(s, "startxref", 9)) s--;
+  long xref = s > b ? strtol(s + 9, NULL, 10) : 0, size;
+  if (xref <= 0 || (size_t)xref + 4 >= len || memcmp(b + xref, "xref", 4)) return 0;
+  const char *trailer = memmem(b + xref, e - (b + xref), "trailer", 7);
+  if (!trailer || *(t = ws(trailer + 7, e)) != '<' || get(t, e, "Prev", &v) || get(t, e, "Encrypt", &v) ||
+      !get(t, e, "Size", &v) || (size = strtol(v, NULL, 10)) <= 0 || !(root_end = get(t, e, "Root", &root)))
+    return 0;
+  if ((id_end = get(t, e, "ID", &v))) id = v;
+  if (get(t, e, "Info", &v)) info = dict_of(b, e, xref, trailer, v);
+  /* The objects, then the new dictionary where the table stood. */
+  fwrite(b, 1, xref, f);
+  fprintf(f, "%ld 0 obj\n<<", size);
+  for (const char *p = info ? ws(info + 2, e) : e, *k; p < e && *p == '/'; p = ws(end, e)) {
+    end = value_end(ws(k = skip(p, e), e), e);
+    if (!entry_of(doc, p + 1, k - p - 1)) fputc(' ', f), fwrite(p, 1, end - p, f);
+  }
+  for (struct entry *n = entries; n; n = n->next)
+    if (n->doc == doc) fprintf(f, " /%s %s", n->key, n->value);
+  fprintf(f, " >>\nendobj\n");
+  long at = ftell(f);
+  /* The old table with a line for the new object, and a trailer that points at it. */
+  fwrite(b + xref, 1, trailer - (b + xref), f);
+  fprintf(f, "%ld 1\r\n%010ld 00000 n\r\ntrailer\n<< /Size %ld /Root %.*s /Info %ld 0 R", size, xref, size + 1,
+          (int)(root_end - root), root, size);
+  if (id) fprintf(f, " /ID %.*s", (int)(id_end - id), id);
+  fprintf(f, " >>\nstartxref\n%ld\n%%%%EOF\n", at);
+  return 1;
+}
+
 /* The end of a file of one section: its cross-reference table and trailer, and the trailer's entries. */
 struct tail {
   long xref, size;
@@ -133,40 +174,6 @@ static int tail_of(const char *b, size_t len, struct tail *x) {
     return 0;
   x->id_end = get(t, e, "ID", &x->id);
   x->info_end = get(t, e, "Info", &x->info);
-  return 1;
-}
-
-/* The dictionary of object num, as the table at x gives it; NULL when it has none. */
-static const char *dict_of(const char *b, const char *e, const struct tail *x, long num) {
-  long off = offset_of(b + x->xref, x->trailer, num);
-  const char *o = off > 0 && off < x->xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
-  return o + 1 < e && o[0] == '<' && o[1] == '<' ? o : NULL;
-}
-
-/* The file b with the document's entries, into f; 0 when it is not a file of one section. */
-static int with_info(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
-  const char *e = b + len, *end, *info = NULL;
-  struct tail x;
-  if (!tail_of(b, len, &x)) return 0;
-  long size = x.size, xref = x.xref;
-  if (x.info_end) info = dict_of(b, e, &x, strtol(x.info, NULL, 10));
-  /* The objects, then the new dictionary where the table stood. */
-  fwrite(b, 1, xref, f);
-  fprintf(f, "%ld 0 obj\n<<", size);
-  for (const char *p = info ? ws(info + 2, e) : e, *k; p < e && *p == '/'; p = ws(end, e)) {
-    end = value_end(ws(k = skip(p, e), e), e);
-    if (!entry_of(doc, p + 1, k - p - 1)) fputc(' ', f), fwrite(p, 1, end - p, f);
-  }
-  for (struct entry *n = entries; n; n = n->next)
-    if (n->doc == doc) fprintf(f, " /%s %s", n->key, n->value);
-  fprintf(f, " >>\nendobj\n");
-  long at = ftell(f);
-  /* The old table with a line for the new object, and a trailer that points at it. */
-  fwrite(b + xref, 1, x.trailer - (b + xref), f);
-  fprintf(f, "%ld 1\r\n%010ld 00000 n\r\ntrailer\n<< /Size %ld /Root %.*s /Info %ld 0 R", size, xref, size + 1,
-          (int)(x.root_end - x.root), x.root, size);
-  if (x.id_end) fprintf(f, " /ID %.*s", (int)(x.id_end - x.id), x.id);
-  fprintf(f, " >>\nstartxref\n%ld\n%%%%EOF\n", at);
   return 1;
 }
 
@@ -300,23 +307,23 @@ static int outline_edited(FPDF_DOCUMENT doc) {
   return 0;
 }
 
-/* The object numbers of the pages under the page tree node num, in order, into pages. */
-static void pages_of(const char *b, const char *e, const struct tail *x, long num, long *pages, int *n, int max, int depth) {
-  const char *d = dict_of(b, e, x, num), *v;
+/* The object numbers of the pages under the page tree node that r names, in order, into pages. */
+static void pages_of(const char *b, const char *e, const struct tail *x, const char *r, long *pages, int *n, int max, int depth) {
+  const char *d = dict_of(b, e, x->xref, x->trailer, r), *v;
   if (!d || depth > 30) return;
   if (!get(d, e, "Kids", &v) || *v != '[') {
-    if (*n < max) pages[(*n)++] = num;
+    if (*n < max) pages[(*n)++] = strtol(r, NULL, 10);
     return;
   }
   for (const char *p = ws(v + 1, e); p < e && *p >= '0' && *p <= '9'; p = ws(value_end(p, e), e))
-    pages_of(b, e, x, strtol(p, NULL, 10), pages, n, max, depth + 1);
+    pages_of(b, e, x, p, pages, n, max, depth + 1);
 }
 
 /* The file b, then an update: the document's items as its outline, the catalog pointing at it. */
 static int with_outline(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
   const char *e = b + len, *v, *end, *catalog;
   struct tail x;
-  if (!tail_of(b, len, &x) || !(catalog = dict_of(b, e, &x, strtol(x.root, NULL, 10)))) return 0;
+  if (!tail_of(b, len, &x) || !(catalog = dict_of(b, e, x.xref, x.trailer, x.root))) return 0;
   int max = FPDF_GetPageCount(doc), npages = 0, count = 0;
   unsigned ids = 0;
   struct item *fi = NULL, *la = NULL;
@@ -327,7 +334,7 @@ static int with_outline(FPDF_DOCUMENT doc, const char *b, size_t len, FILE *f) {
     }
   long first = x.size, *pages = malloc(sizeof(long) * (max > 0 ? max : 1)), *offsets = malloc(sizeof(long) * (ids + 1));
   if (!pages || !offsets) return free(pages), free(offsets), 0;
-  if (get(catalog, e, "Pages", &v)) pages_of(b, e, &x, strtol(v, NULL, 10), pages, &npages, max, 0);
+  if (get(catalog, e, "Pages", &v)) pages_of(b, e, &x, v, pages, &npages, max, 0);
   fwrite(b, 1, len, f);
   if (len && b[len - 1] != '\n') fputc('\n', f);
   /* The root, then each item with its links to its parent, siblings and children. */
@@ -428,4 +435,43 @@ FPDF_BOOL FPDF_SaveAsCopy(FPDF_DOCUMENT doc, FPDF_FILEWRITE *to, FPDF_DWORD flag
   }
   epdf_unlock();
   return ok;
+}
+
+/* The object number of page `index`. The public API names no object, but PDFium keeps the file's
+   numbers when it writes a whole document, so its own output is walked from /Root through /Pages
+   and /Kids, a node's /Count telling how many pages lie under it. 0 when it cannot be found. */
+FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) {
+  char *b = NULL;
+  size_t len = 0;
+  long num = 0, xref = 0;
+  epdf_lock();
+  EPDF_REAL(FPDF_SaveAsCopy);
+  struct out o = {{1, put}, open_memstream(&b, &len)};
+  int ok = o.file && real(doc, &o.sink, 0);
+  if (o.file) fclose(o.file);
+  epdf_unlock();
+  const char *e = b + len, *s = e - 9, *t, *v, *r = NULL, *node, *trailer = NULL;
+  while (ok && s > b && memcmp(s, "startxref", 9)) s--;
+  if (ok && s > b && (xref = strtol(s + 9, NULL, 10)) > 0 && (size_t)xref + 4 < len && !memcmp(b + xref, "xref", 4))
+    trailer = memmem(b + xref, e - (b + xref), "trailer", 7);
+  if (trailer && *(t = ws(trailer + 7, e)) == '<' && get(t, e, "Root", &v) && (node = dict_of(b, e, xref, trailer, v)))
+    if (get(node, e, "Pages", &v)) r = v;
+  /* Down the tree, into the kid whose pages hold the index; at most 64 levels, which also ends a
+     damaged tree that holds itself. */
+  for (int depth = 0; r && depth < 64 && (node = dict_of(b, e, xref, trailer, r)); depth++) {
+    if (!get(node, e, "Kids", &v)) {
+      if (index == 0) num = strtol(r, NULL, 10);
+      break;
+    }
+    const char *next = NULL, *c;
+    for (const char *p = ws(v + 1, e); p < e && *p != ']' && !next; p = ws(value_end(p, e), e)) {
+      const char *kid = dict_of(b, e, xref, trailer, p);
+      long count = kid && get(kid, e, "Kids", &c) && get(kid, e, "Count", &c) ? strtol(c, NULL, 10) : 1;
+      if (index < count) next = p;
+      else index -= count;
+    }
+    r = next;
+  }
+  free(b);
+  return num;
 }
