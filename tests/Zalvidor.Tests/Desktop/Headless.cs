@@ -24,8 +24,17 @@ public static class Headless
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
         .With(Picker.Factory);
 
-    /// <summary>Runs on the UI thread, where the window lives; done when f is done, failing when it fails.</summary>
-    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () => { await f(); return true; }, CancellationToken.None);
+    /// <summary>Runs on the UI thread, where the window lives; done when f is done, failing when it fails.
+    /// One test at a time: their awaits would otherwise interleave on that thread, taking each
+    /// other's dialog answers.</summary>
+    public static Task Run(Func<Task> f) => session.Value.Dispatch(async () =>
+    {
+        await one.WaitAsync();
+        try { await f(); } finally { one.Release(); }
+        return true;
+    }, CancellationToken.None);
+
+    static readonly SemaphoreSlim one = new(1);
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()
@@ -35,8 +44,8 @@ public static class Headless
         return w;
     }
 
-    // The file pickers, answered with the paths queued in Next as a user picks them (the headless
-    // platform has none).
+    // The file pickers, answered with the paths queued in Next as a user picks them, several
+    // files at once separated by '|' (the headless platform has none).
     public class Picker : DispatchProxy
     {
         public static readonly Queue<string> Next = new();
@@ -54,9 +63,10 @@ public static class Headless
         protected override object? Invoke(MethodInfo? m, object?[]? args) => m!.Name switch
         {
             "CreateProvider" => Make<IStorageProvider>(null),
-            "get_CanOpen" or "get_CanSave" => true,
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Make<IStorageFile>(Next.Dequeue())]),
+            "get_CanOpen" or "get_CanSave" or "get_CanPickFolder" => true,
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([.. Next.Dequeue().Split('|').Select(Make<IStorageFile>)]),
             "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Make<IStorageFile>(Next.Dequeue())),
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>([Make<IStorageFolder>(Next.Dequeue())]),
             "get_Path" => new Uri(path!),
             "get_Name" => Path.GetFileName(path),
             _ => Task.FromResult<IStorageFolder?>(null),
