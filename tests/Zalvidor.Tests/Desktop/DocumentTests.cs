@@ -265,7 +265,8 @@ public sealed class DocumentTests : IDisposable
     {
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs", "printer"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'))!;
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "printer") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "printer") + ":" + path);
         Environment.SetEnvironmentVariable("STUB_PRINTER_DIR", In("printed"));
         var w = await Showing(Pdf("a.pdf"));
         string? printers = null;
@@ -284,6 +285,8 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal("printer Stub_Printer\ncopies 2\ntitle a\noptions media=A3 fit-to-page\n", File.ReadAllText(In("printed/job-1.txt")));
         Assert.StartsWith("%PDF", File.ReadAllText(In("printed/job-1.pdf")));
         await Ui.Until(() => w.HintText == "Sent to Stub_Printer");
+        // The other tests have no printer.
+        Environment.SetEnvironmentVariable("PATH", path);
         w.CloseWithoutAsking();
     });
 
