@@ -526,7 +526,7 @@ static class Ui
     }
 
     /// The file the next file dialog picks.
-    public static void Pick(string path) => Picker.Next.Enqueue(path);
+    public static void Pick(string path) => Headless.Picker.Next.Enqueue(path);
 }
 
 /// The system's file dialogs, as Avalonia's storage provider: they pick the files the test
@@ -535,20 +535,6 @@ public class Picker : DispatchProxy
 {
     public static readonly Queue<string> Next = new();
     string? path;
-
-    sealed class Factory : IStorageProviderFactory
-    {
-        public IStorageProvider CreateProvider(TopLevel topLevel) => DispatchProxy.Create<IStorageProvider, Picker>();
-    }
-
-    // Bound as Avalonia binds a platform's own pickers, through its locator (hidden from the
-    // reference assemblies, so reached by reflection).
-    static Picker()
-    {
-        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
-        var bind = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-        bind.GetType().GetMethods().First(m => m.Name == "ToConstant").MakeGenericMethod(typeof(Factory)).Invoke(bind, [new Factory()]);
-    }
 
     public static IStorageFile File(string path)
     {
