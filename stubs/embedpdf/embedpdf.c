@@ -3,8 +3,8 @@
    written from what its callers in the C# need, and runs every PDFium call under one process-wide
    recursive lock (the FPDF* ones through the wrappers that locked.py generates). Where the public
    API cannot do the work, a function returns what lets its caller go on; the README says what is
-   lost. This file: the lock, threads, documents and pages, outlines, pictures; annot.c: annotations;
-   info.c: the document information and page object numbers. */
+   lost. This file: the lock, threads, documents and pages, text redaction, outlines, pictures;
+   annot.c: annotations; info.c: the document information and page object numbers. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <png.h>
@@ -47,8 +47,154 @@ FPDF_EXPORT int EPDF_GetPageBoxByIndex(FPDF_DOCUMENT doc, int index, int boxType
 FPDF_EXPORT int EPDF_GetPageRotateByIndex(FPDF_DOCUMENT doc, int index, int *rotate) { return 0; }
 FPDF_EXPORT int EPDF_GetPageUserUnitByIndex(FPDF_DOCUMENT doc, int index, float *userUnit) { return 0; }
 
-/* Glyph-level redaction has no public call. */
-FPDF_EXPORT int EPDFText_RedactInRect(FPDF_PAGE page, const FS_RECTF *rect, int recurseForms, int drawBlackBoxes) { return 0; }
+/* Loaded pages and their documents, since the public API gives no page's document and redaction
+   makes new text objects in it; the newest load of a handle comes first. */
+struct loaded {
+  struct loaded *next;
+  FPDF_PAGE page;
+  FPDF_DOCUMENT doc;
+};
+static struct loaded *loaded;
+
+FPDF_PAGE FPDF_LoadPage(FPDF_DOCUMENT document, int page_index) {
+  epdf_lock();
+  EPDF_REAL(FPDF_LoadPage);
+  FPDF_PAGE page = real(document, page_index);
+  struct loaded *l = page ? malloc(sizeof *l) : NULL;
+  if (l) *l = (struct loaded){loaded, page, document}, loaded = l;
+  epdf_unlock();
+  return page;
+}
+
+void FPDF_ClosePage(FPDF_PAGE page) {
+  epdf_lock();
+  EPDF_REAL(FPDF_ClosePage);
+  for (struct loaded **p = &loaded; *p; p = &(*p)->next)
+    if ((*p)->page == page) {
+      struct loaded *l = *p;
+      *p = l->next;
+      free(l);
+      break;
+    }
+  real(page);
+  epdf_unlock();
+}
+
+/* A stretch of letters kept: its text object and the letters (UTF-16, as FPDFText_SetText takes
+   them) that it must read as. */
+struct piece {
+  FPDF_PAGEOBJECT obj;
+  unsigned short *text;
+};
+
+/* The text page's letters at[from..to) as a text object whose first letter's origin is where that
+   letter was: `o` itself, or when `o` is NULL a new object in the font, size, matrix, colours and
+   render mode of `like`, put on the page. obj is NULL when none can be made. */
+static struct piece cut(FPDF_PAGE page, FPDF_PAGEOBJECT o, FPDF_PAGEOBJECT like, FPDF_TEXTPAGE tp, const int *at,
+                        int from, int to) {
+  unsigned short *w = malloc(sizeof *w * (2 * (to - from) + 1)), *p = w;
+  struct loaded *l = loaded;
+  while (l && l->page != page) l = l->next;
+  float size;
+  if (!o && l && FPDFTextObj_GetFontSize(like, &size))
+    o = FPDFPageObj_CreateTextObj(l->doc, FPDFTextObj_GetFont(like), size);
+  FS_MATRIX m;
+  double x, y;
+  if (!w || !o || !FPDFPageObj_GetMatrix(like, &m) || !FPDFText_GetCharOrigin(tp, at[from], &x, &y)) {
+    if (o && o != like) FPDFPageObj_Destroy(o);
+    free(w);
+    return (struct piece){NULL, NULL};
+  }
+  for (int k = from; k < to; k++) {
+    unsigned int u = FPDFText_GetUnicode(tp, at[k]);
+    if (u > 0xFFFF) *p++ = 0xD800 + ((u - 0x10000) >> 10), u = 0xDC00 + (u & 0x3FF);
+    *p++ = u;
+  }
+  *p = 0;
+  FPDFText_SetText(o, w);
+  m.e = (float)x, m.f = (float)y;
+  FPDFPageObj_SetMatrix(o, &m);
+  if (o != like) {
+    unsigned int r, g, b, a;
+    if (FPDFPageObj_GetFillColor(like, &r, &g, &b, &a)) FPDFPageObj_SetFillColor(o, r, g, b, a);
+    if (FPDFPageObj_GetStrokeColor(like, &r, &g, &b, &a)) FPDFPageObj_SetStrokeColor(o, r, g, b, a);
+    FPDFTextObj_SetTextRenderMode(o, FPDFTextObj_GetTextRenderMode(like));
+    FPDFPage_InsertObject(page, o);
+  }
+  return (struct piece){o, w};
+}
+
+/* The same letters, leaving out the spaces and line ends that text pages add between words. */
+static int same_letters(const unsigned short *a, const unsigned short *b) {
+  for (;; a++, b++) {
+    while (*a == ' ' || *a == '\r' || *a == '\n') a++;
+    while (*b == ' ' || *b == '\r' || *b == '\n') b++;
+    if (*a != *b) return 0;
+    if (!*a) return 1;
+  }
+}
+
+/* Takes the page's own text inside `rect` off the page: the letters whose boxes' centres lie in
+   it. A text object all inside goes; one partly inside is cut into the stretches of letters
+   outside, each starting where its first letter was. The public API writes no kerning or spacing
+   into a text object, so the later letters of a stretch may sit a little off their old places,
+   and a stretch that its font does not write back as the same letters goes too. Text inside forms
+   and black boxes are not done: the only caller asks for neither. Answers 1 when text was taken
+   off. */
+FPDF_EXPORT int EPDFText_RedactInRect(FPDF_PAGE page, const FS_RECTF *rect, int recurseForms, int drawBlackBoxes) {
+  epdf_lock();
+  FPDF_TEXTPAGE tp = FPDFText_LoadPage(page);
+  int n = tp ? FPDFText_CountChars(tp) : 0, count = FPDFPage_CountObjects(page), gone = 0, kept = 0, changed = 0;
+  int *at = malloc(sizeof *at * (n + 1)), *in = malloc(sizeof *in * (n + 1));
+  FPDF_PAGEOBJECT *removed = malloc(sizeof *removed * (count + n + 1));
+  struct piece *pieces = malloc(sizeof *pieces * (n + 1));
+  /* From the last object down, so that what is removed or added leaves the ones still to come. */
+  for (int j = count - 1; j >= 0 && at && in && removed && pieces; j--) {
+    FPDF_PAGEOBJECT o = FPDFPage_GetObject(page, j);
+    float l, b, r, t;
+    if (FPDFPageObj_GetType(o) != FPDF_PAGEOBJ_TEXT || !FPDFPageObj_GetBounds(o, &l, &b, &r, &t) ||
+        r < rect->left || l > rect->right || t < rect->bottom || b > rect->top)
+      continue;
+    int k = 0, inside = 0;
+    for (int i = 0; i < n; i++) {
+      FS_RECTF c;
+      if (FPDFText_IsGenerated(tp, i) || FPDFText_GetTextObject(tp, i) != o) continue;
+      float x = 0, y = 0;
+      if (FPDFText_GetLooseCharBox(tp, i, &c)) x = (c.left + c.right) / 2, y = (c.top + c.bottom) / 2;
+      in[k] = x >= rect->left && x <= rect->right && y >= rect->bottom && y <= rect->top;
+      inside += in[k];
+      at[k++] = i;
+    }
+    if (!inside) continue;
+    changed = 1;
+    /* The first stretch kept stays in the object itself, so its clip and graphics state stay too. */
+    int first = 0;
+    for (int s = 0, e; s < k; s = e) {
+      for (e = s; e < k && in[e] == in[s]; e++) {}
+      if (in[s]) continue;
+      struct piece p = cut(page, first ? NULL : o, o, tp, at, s, e);
+      if (p.obj) first |= p.obj == o, pieces[kept++] = p;
+    }
+    if (!first && FPDFPage_RemoveObject(page, o)) removed[gone++] = o;
+  }
+  if (tp) FPDFText_ClosePage(tp);
+  /* Each piece is read back from the changed page. */
+  tp = kept ? FPDFText_LoadPage(page) : NULL;
+  for (int i = 0; i < kept; i++) {
+    unsigned long len = tp ? FPDFTextObj_GetText(pieces[i].obj, tp, NULL, 0) : 0;
+    unsigned short *back = len >= 2 ? malloc(len) : NULL;
+    if ((!back || FPDFTextObj_GetText(pieces[i].obj, tp, back, len) != len || !same_letters(back, pieces[i].text)) &&
+        FPDFPage_RemoveObject(page, pieces[i].obj))
+      removed[gone++] = pieces[i].obj;
+    free(back), free(pieces[i].text);
+  }
+  if (tp) FPDFText_ClosePage(tp);
+  for (int i = 0; i < gone; i++) FPDFPageObj_Destroy(removed[i]);
+  free(at), free(in), free(removed), free(pieces);
+  if (changed) FPDFPage_GenerateContent(page);
+  epdf_unlock();
+  return changed;
+}
 
 /* Outline items are read-only in the public API (FPDFBookmark_*): items are deleted and added in
    info.c, which writes them at save; these two, which only unreached code calls, are not made. */

@@ -37,12 +37,12 @@ public sealed partial class PdfEngine
             var current = TextObjs(page);
             var idx = current.IndexOf(obj);
             var before1 = TextObjs(prev);
-            // With headers and footers hidden, the original's header and footer objects don't
-            // appear on the shown page, so they aren't counted.
-            var shownBefore = d.HfOff ? before1.Where(x => !Marked(x, "PMKP_HF")).ToList() : before1;
             var edits = d.TextEdits.GetValueOrDefault(pageIndex) ?? [];
             var changed = edits.Where(e => e.Font != null).ToList();
-            // The shown page must hold the original's text objects plus one appended object per
+            // Without the original's header and footer when they are hidden, and without the
+            // objects that font edits took the place of.
+            var shownBefore = ShownOriginals(d, before1, changed);
+            // The shown page must hold those text objects plus one appended object per
             // font-changing edit, or indices can't be mapped.
             if (current.Count != shownBefore.Count + changed.Count || idx < 0) return null;
             var size = DrawnSize(obj);

@@ -103,8 +103,9 @@ public sealed partial class PdfEngine
         Pdfium.FS_MATRIX m;
         return Pdfium.FPDFPageObj_GetMatrix(o, &m) != 0 ? [m.A, m.B, m.C, m.D, m.E, m.F] : null;
     }
-    // Each font edit is drawn as a new text object, appended in list order, over its original,
-    // which is made invisible: the original's size, matrix and fill, shifted by the edit's move.
+    // Each font edit is drawn as a new text object, appended in list order, in place of its
+    // original: the original's size, matrix and fill, shifted by the edit's move. The originals
+    // are taken off the page, so their old text is no longer in it.
     private static unsafe void ApplyFontEdits(nint doc, nint page, List<TextEdit> edits, Func<string, IntPtr> fontOf) {
         var objs = TextObjs(page);
         foreach (var e in edits) {
@@ -119,10 +120,16 @@ public sealed partial class PdfEngine
             if (e.Move is { Length: >= 2 } mv) Pdfium.FPDFPageObj_Transform(t, 1, 0, 0, 1, mv[0], mv[1]);
             uint r, g, b, a;
             if (Pdfium.FPDFPageObj_GetFillColor(o, &r, &g, &b, &a) != 0) Pdfium.FPDFPageObj_SetFillColor(t, r, g, b, a);
-            Pdfium.FPDFTextObj_SetTextRenderMode(o, EngineTypes.TextInvisible);
             Pdfium.FPDFPage_InsertObject(page, t);
         }
+        foreach (var o in edits.Select(e => objs[e.Op]).Distinct())
+            if (Pdfium.FPDFPage_RemoveObject(page, o) != 0) Pdfium.FPDFPageObj_Destroy(o);
     }
+    // The original's text objects as the shown page holds them, in order: without header and
+    // footer when they are stripped, and without those that font edits took the place of. The
+    // shown page has these, then one object per font edit in list order.
+    private static List<nint> ShownOriginals(Doc d, List<nint> pristineObjs, List<TextEdit> fontEdits) =>
+        [.. pristineObjs.Where((x, i) => !(d.HfOff && Marked(x, "PMKP_HF")) && !fontEdits.Any(e => e.Op == i))];
     private int ShownCharOf(Doc d, int pageIndex, int op) {
         var doc = Shown(d, pageIndex);
         var pristine = PristineOf(d);
@@ -135,10 +142,8 @@ public sealed partial class PdfEngine
             var objs = TextObjs(page);
             var pristineObjs = TextObjs(pp);
             if (op < 0 || op >= pristineObjs.Count) return -1;
-            // The shown page holds the real objects, without header and footer when they are
-            // stripped, followed by one object per font edit in list order.
-            var realObjs = d.HfOff ? pristineObjs.Where(x => !Marked(x, "PMKP_HF")).ToList() : pristineObjs;
             var invented = ((d.TextEdits.GetValueOrDefault(pageIndex)) ?? []).Where(e => e.Font != null).ToList();
+            var realObjs = ShownOriginals(d, pristineObjs, invented);
             // A count mismatch means the two lists cannot be lined up, so no index is given.
             if (objs.Count != realObjs.Count + invented.Count) return -1;
             int k = invented.FindIndex(e => e.Op == op);

@@ -7,6 +7,7 @@ using Avalonia.Input.Platform;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop;
 using Zalvidor.Desktop.Ui;
+using Zalvidor.Engine;
 using Zalvidor.Model;
 using Zalvidor.Tests.Engine;
 
@@ -72,6 +73,18 @@ public class TextEditTests
         return w.HintText;
     }
 
+    /// The page text of a copy of the document saved now, opened again.
+    static async Task<PageText> SavedCopy(MainWindow w)
+    {
+        var copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, "copy.pdf");
+        await w.ScriptSaveCopy(copy);
+        var back = Headless.Window();
+        await back.OpenFromShell(copy);
+        var text = (await back.TextAsync(0))!;
+        back.Close();
+        return text;
+    }
+
     /// Double-clicks the line, types value over it and presses Enter.
     static async Task Rewrite(MainWindow w, string value)
     {
@@ -133,6 +146,8 @@ public class TextEditTests
         var box = Assert.Single(w.Store.Markups);
         Assert.Equal((MarkupType.Text, "Hello Жук", true), (box.Type, box.Text, box.Redact != null));
         Assert.Equal("Hello World", await Text(w));
+        // The covered line is taken off the saved page.
+        Assert.Equal("", (await SavedCopy(w)).Text.Trim());
         EditMode(w, false);
         PageDialogs.Scripted.Enqueue("msg:No");
         w.Close();
@@ -159,6 +174,13 @@ public class TextEditTests
                 Click(Act(act));
             }
             Assert.Equal(word, await w.Clipboard!.TryGetTextAsync());
+            // Replace… takes the word off the saved page; the rest of the line stays where it was.
+            if (word == "Hello")
+            {
+                var (shown, saved) = ((await w.TextAsync(0))!, await SavedCopy(w));
+                Assert.Equal("World", saved.Text.Trim());
+                Assert.Equal(shown.Boxes[6 * 4], saved.Boxes[saved.Text.IndexOf('W') * 4], 0.5);
+            }
         }
         string What(Markup m) => m.Type switch
         {

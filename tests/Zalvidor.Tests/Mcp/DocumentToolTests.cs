@@ -130,6 +130,18 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
         Assert.Equal((1, 0), ((int)r["replacedInPdfText"]!, (int)r["coveredByTextBox"]!));
         Assert.Contains("quick red fox", (string)(await s.Call("zalvidor_get_text", new { doc }))["pages"]![0]!["text"]!);
         Assert.True((bool)r["unsaved"]!);
+        // A match across two pieces of the text is covered, and saving takes it off the page: the
+        // rest of the line stays where it was.
+        var two = await s.Open(s.Pdf("across.pdf", "BT /F1 18 Tf 72 700 Td (The quick ) Tj (brown fox) Tj ET"));
+        async Task<double[]> Fox(string d) => [.. (await s.Call("zalvidor_find", new { doc = d, query = "fox" }))["hits"]![0]!["boxes"]![0]!.AsArray().Select(x => Math.Round((double)x!, 1))];
+        var fox = await Fox(two);
+        r = await s.Call("zalvidor_replace_text", new { doc = two, find = "quick brown", replace = "slow", whenNotEditable = "cover" });
+        Assert.Equal(1, (int)r["coveredByTextBox"]!);
+        await s.Call("zalvidor_save_as", new { doc = two, path = s.In("across-saved.pdf") });
+        await s.Call("zalvidor_close", new { doc = two });
+        var saved = await s.Open(s.In("across-saved.pdf"));
+        Assert.Equal("The fox", string.Join(' ', ((string)(await s.Call("zalvidor_get_text", new { doc = saved }))["pages"]![0]!["text"]!).Split(' ', StringSplitOptions.RemoveEmptyEntries)));
+        Assert.Equal(fox, await Fox(saved));
     }
 
     [Fact]
