@@ -89,9 +89,10 @@ struct piece {
 
 /* The text page's letters at[from..to) as a text object whose first letter's origin is where that
    letter was: `o` itself, or when `o` is NULL a new object in the font, size, matrix, colours and
-   render mode of `like`, put on the page. obj is NULL when none can be made. */
-static struct piece cut(FPDF_PAGE page, FPDF_PAGEOBJECT o, FPDF_PAGEOBJECT like, FPDF_TEXTPAGE tp, const int *at,
-                        int from, int to) {
+   render mode of `like`, put on the page just after it (`like` stands at `index` among the page's
+   objects). obj is NULL when none can be made. */
+static struct piece cut(FPDF_PAGE page, FPDF_PAGEOBJECT o, FPDF_PAGEOBJECT like, int index, FPDF_TEXTPAGE tp,
+                        const int *at, int from, int to) {
   unsigned short *w = malloc(sizeof *w * (2 * (to - from) + 1)), *p = w;
   struct loaded *l = loaded;
   while (l && l->page != page) l = l->next;
@@ -119,7 +120,7 @@ static struct piece cut(FPDF_PAGE page, FPDF_PAGEOBJECT o, FPDF_PAGEOBJECT like,
     if (FPDFPageObj_GetFillColor(like, &r, &g, &b, &a)) FPDFPageObj_SetFillColor(o, r, g, b, a);
     if (FPDFPageObj_GetStrokeColor(like, &r, &g, &b, &a)) FPDFPageObj_SetStrokeColor(o, r, g, b, a);
     FPDFTextObj_SetTextRenderMode(o, FPDFTextObj_GetTextRenderMode(like));
-    FPDFPage_InsertObject(page, o);
+    FPDFPage_InsertObjectAtIndex(page, o, index + 1);
   }
   return (struct piece){o, w};
 }
@@ -172,7 +173,7 @@ FPDF_EXPORT int EPDFText_RedactInRect(FPDF_PAGE page, const FS_RECTF *rect, int 
     for (int s = 0, e; s < k; s = e) {
       for (e = s; e < k && in[e] == in[s]; e++) {}
       if (in[s]) continue;
-      struct piece p = cut(page, first ? NULL : o, o, tp, at, s, e);
+      struct piece p = cut(page, first ? NULL : o, o, j, tp, at, s, e);
       if (p.obj) first |= p.obj == o, pieces[kept++] = p;
     }
     if (!first && FPDFPage_RemoveObject(page, o)) removed[gone++] = o;
