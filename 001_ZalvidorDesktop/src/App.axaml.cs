@@ -119,8 +119,13 @@ public sealed class App: Avalonia.Application
 
     /// The first window opens with the files the command line asked for, then
     /// any --shot script runs.
-    static async Task Start(MainWindow w, string[] args)
+    public static async Task Start(MainWindow w, string[] args)
     {
+        // Once the window is shown: a file that can't be opened says so over it, and closing
+        // that message, were it the only window, would end the program.
+        var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        w.Opened += (_, _) => shown.TrySetResult();
+        await shown.Task;
         if (BatchOf(args) is var (mode, files)) await AddBatch(mode, files);
         else foreach (var f in FilesOf(args)) await w.OpenFromShell(f);
         await Script.Run(w, args);
@@ -185,7 +190,7 @@ public sealed class App: Avalonia.Application
 static class Errors
 {
     static readonly string LogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZALVIDOR Desktop", "errors.log");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ZALVIDOR Desktop", "errors.log");
     static DateTime lastSaid;
     static bool saying;
 

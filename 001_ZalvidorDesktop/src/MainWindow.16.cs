@@ -304,12 +304,8 @@ public partial class MainWindow : IInteractionHost
             {
                 var b = new Image { Width = 130, Height = 56, Source = FromDataUrl(s.Url), Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center };
                 RenderOptions.SetBitmapInterpolationMode(b, BitmapInterpolationMode.HighQuality);
-                var row = d.Option(false, b, [new Run(s.Name)], chosen, null, () =>
-                {
-                    // Clicking the selected picture again selects the new-signature row instead.
-                    if (chosen == s.Id) { chosen = "new"; var me = list.Children.OfType<RadioButton>().FirstOrDefault(r => r.Name == "new"); if (me is not null) me.IsChecked = true; return; }   // clicked again: deselect
-                    chosen = s.Id;
-                });
+                // The chosen picture's row shows ticked; a click on a row chooses its picture.
+                var row = d.Option(chosen == s.Id, b, [new Run(s.Name)], chosen, null, () => chosen = s.Id);
                 // Named before it joins the form: a styled element keeps its name.
                 row.Name = s.Id;
                 list.Children.Add(row);

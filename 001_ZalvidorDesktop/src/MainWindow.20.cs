@@ -359,6 +359,9 @@ public partial class MainWindow
     private void InitTools()
     {
         tools = new Zalvidor.Desktop.Ui.Interaction(viewer, store, this);
+        // After the tools: a tunnelling press meets the handlers added last first, so a Hand or
+        // Space drag pans the view and never reaches the tool.
+        Zalvidor.Desktop.Viewer.Pan.Attach(viewer);
         InitDynamicInput();
         PropertiesPanel.LoadToolStyles(tools);
         Avalonia.Controls.ScrollViewer.SetVerticalScrollBarVisibility(editor, Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden);

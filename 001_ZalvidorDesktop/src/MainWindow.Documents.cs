@@ -255,10 +255,10 @@ public partial class MainWindow
         unitSel.SelectionChanged += (_, _) =>
         {
             var lu = SelectedUnit();
-            // A new unit resets precision to that unit's default and picks the matching area unit.
-            // Units without a match get square metres.
+            // A new unit resets precision to that unit's default and picks its area unit, as the
+            // library does for a scale that names none (feet and inches: square feet).
             Prec(lu, Model.Measure.Decimals(lu));
-            areaSel.SelectedIndex = Array.IndexOf(areaRow, lu switch { LengthUnit.Mm => Zalvidor.Model.AreaUnit.Mm, LengthUnit.Cm => Zalvidor.Model.AreaUnit.Cm, LengthUnit.In => Zalvidor.Model.AreaUnit.In, LengthUnit.Ft => Zalvidor.Model.AreaUnit.Ft, _ => Zalvidor.Model.AreaUnit.M });
+            areaSel.SelectedIndex = Array.IndexOf(areaRow, Model.Measure.AreaUnitOf(new PageScale { Unit = lu }));
             Preview();
         };
         precSel.SelectionChanged += (_, _) => Preview();

@@ -13,7 +13,7 @@ public static class AppSettings
     /// A --settings path overrides the default location.
     /// </summary>
     private static readonly string? FilePath = SettingsArg()
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "ZALVIDOR Desktop", "settings.json");
 
     private static string? SettingsArg()

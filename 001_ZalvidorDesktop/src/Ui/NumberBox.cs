@@ -5,8 +5,8 @@ using Avalonia.Input;
 
 namespace Zalvidor.Desktop.Ui;
 
-/// <summary>A box for one number between a least and a greatest value, with a spinner.
-/// Numbers are written and read with '.' as the decimal point, as settings store them.</summary>
+/// <summary>A box for one number between a least and a greatest value, stepped by the arrow keys
+/// and the wheel. Numbers are written and read with '.' as the decimal point, as settings store them.</summary>
 public sealed class NumberBox : NumericUpDown
 {
     readonly double min, max;
@@ -22,6 +22,8 @@ public sealed class NumberBox : NumericUpDown
         PlaceholderText = placeholder;
         NumberFormat = CultureInfo.InvariantCulture.NumberFormat;
         FormatString = integer ? "0" : "";
+        // The theme's two up/down buttons take 68 px, which left the callers' widths no room for the number.
+        ShowButtonSpinner = false;
     }
 
     protected override Type StyleKeyOverride => typeof(NumericUpDown);
