@@ -210,6 +210,30 @@ public class MarkupTests
         Assert.Equal(("REJECTED", "#c62828"), ((string?)Stamp()["text"], (string?)Stamp()["style"]!["stroke"]));
     });
 
+    // Home › Signature with saved signatures: the first, chosen, shows ticked, and a click on it
+    // places it (it counted as a second click and asked for a drawn signature).
+    [Fact]
+    public Task TheChosenSavedSignatureIsTickedAndAClickPlacesIt() => Headless.Run(async () =>
+    {
+        var w = await Open();
+        PageDialogs.Scripted.Enqueue("strokes=10,10 60,40 110,10");   // drawn, placed and kept
+        w.SignatureDialog();
+        Drag(w, 100, 200, 130, 180);
+        bool? ticked = null;
+        Use.Answer("Signature or image stamp", d =>
+        {
+            var first = d.GetVisualDescendants().OfType<RadioButton>().First();
+            ticked = first.IsChecked;
+            Use.Click(d, first);
+            Use.Click(d, Use.ButtonIn(d, "Place"));
+        });
+        w.SignatureDialog();
+        Drag(w, 200, 200, 230, 180);
+        Assert.True(ticked);
+        Assert.Equal(["image", "image"], Marks(w).Select(m => (string)m!["type"]!));
+        await Task.CompletedTask;
+    });
+
     // Runs an edit, then undoes and redoes it: each gives back the markups as they were.
     static async Task Undoable(MainWindow w, Action edit, Func<JsonArray, bool> done, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {

@@ -128,6 +128,9 @@ public class MeasureTests
         Choose(w, "200");                                // a ratio from the list
         Assert.Equal("1:200", Shown(w));
         Assert.Equal(25.4 / 72 * 200, w.Store.ScaleFor(0).UnitsPerPoint, 9);
+
+        Choose(w, "units", "unit=ftin");                 // feet and inches: areas in ft², the library's rule
+        Assert.Equal(AreaUnit.Ft, Measure.AreaUnitOf(w.Store.ScaleFor(0)));
         await Close(w);
     });
 

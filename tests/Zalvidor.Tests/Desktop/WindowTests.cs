@@ -7,6 +7,7 @@ using Avalonia.Platform;
 using Avalonia.VisualTree;
 using Zalvidor.Desktop;
 using Zalvidor.Desktop.Ui;
+using Zalvidor.Engine;
 using Zalvidor.Model;
 using Zalvidor.Tests.Engine;
 
@@ -100,6 +101,27 @@ public class WindowTests
         w.Close();
     });
 
+    // App.Start opens the files once the window is shown: the missing file's message stands over
+    // the window (closing it alone would end the program), then the other file opens.
+    [Fact]
+    public Task AMissingFileIsSaidOverTheWindowAndTheOthersOpen() => Headless.Run(async () =>
+    {
+        string missing = Path.Combine(Path.GetTempPath(), "nothere.pdf"), a = Pdf("a.pdf");
+        var engine = new EngineClient(Zalvidor.Desktop.Viewer.Pictures.Sink);
+        // As App does: the read started before the window, and has failed by the time it is taken.
+        MainWindow.Prefetch(engine, missing);
+        await Task.Delay(300);
+        var w = new MainWindow(engine);
+        bool? overWindow = null;
+        Use.Answer("ZALVIDOR", d => { overWindow = d.OwnerWindow?.IsVisible; Use.Click(d, Use.ButtonIn(d, "OK")); });
+        var start = App.Start(w, [missing, a]);
+        w.Show();
+        await start;
+        Assert.True(overWindow);
+        Assert.Equal([a], Tabs(w));
+        w.Close();
+    });
+
     [Fact]
     public Task ScrollsZoomsAndFits() => Headless.Run(async () =>
     {
@@ -120,6 +142,33 @@ public class WindowTests
         w.MouseWheel(mid, new Vector(0, -1.5));
         await Until(() => v.Viewport.VerticalOffset > top);
         Assert.Equal(top + 150, v.Viewport.VerticalOffset, 1);
+        w.Close();
+    });
+
+    // The Hand (H) and Space with a drawing tool drag the page along: a drag up by 100 scrolls down
+    // by 100, and draws nothing.
+    [Fact]
+    public Task HandAndSpaceDragPanTheView() => Headless.Run(async () =>
+    {
+        var w = await Opened(Pdf("long.pdf", pages: 4));
+        var v = w.View.Viewport;
+        var mid = v.TranslatePoint(new Point(v.Bounds.Width / 2, v.Bounds.Height / 2), w)!.Value;
+        double Drag()
+        {
+            var top = v.VerticalOffset;
+            w.MouseMove(mid);
+            w.MouseDown(mid, MouseButton.Left);
+            w.MouseMove(mid - new Point(0, 100), RawInputModifiers.LeftMouseButton);
+            w.MouseUp(mid - new Point(0, 100), MouseButton.Left);
+            return v.VerticalOffset - top;
+        }
+        w.KeyPressQwerty(PhysicalKey.H, RawInputModifiers.None);
+        Assert.Equal(100, Drag(), 1);
+        w.KeyPressQwerty(PhysicalKey.R, RawInputModifiers.None);
+        w.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Assert.Equal(100, Drag(), 1);
+        w.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Assert.Empty(w.Store.Markups);
         w.Close();
     });
 
