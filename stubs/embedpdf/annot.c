@@ -336,7 +336,8 @@ FPDF_EXPORT int EPDFAnnot_SetOpacity(FPDF_ANNOTATION annot, float opacity) {
   struct made *m = made_of(annot);
   if (m) m->alpha = alpha;
   for (int type = 0; type < 2 && !ok; type++)
-    if (FPDFAnnot_GetColor(annot, type, &r, &g, &b, &a)) ok = FPDFAnnot_SetColor(annot, type, r, g, b, alpha);
+    if (FPDFAnnot_HasKey(annot, type ? "IC" : "C") && FPDFAnnot_GetColor(annot, type, &r, &g, &b, &a))
+      ok = FPDFAnnot_SetColor(annot, type, r, g, b, alpha);
   epdf_unlock();
   return ok || m;
 }
@@ -403,15 +404,40 @@ FPDF_EXPORT int EPDFAnnot_SetDefaultAppearance(FPDF_ANNOTATION annot, int font, 
 
 /* PDFium makes a missing appearance stream, into the document, for the annotations of a page that
    it draws with FPDF_ANNOT (Square, Circle, Ink, Highlight, Underline, StrikeOut, FreeText among
-   them): the page is drawn into one pixel, away from its content. */
+   them): the page is drawn into one pixel, away from its content. Its text boxes always get a
+   border 1 point wide in the text's colour (it reads the width from /BS alone, which the public
+   API cannot write), and their text needs the font resources that only PDFium's generator writes
+   (FPDFAnnot_SetAP writes none). So a text box is made at 1/w times its size, where that border
+   is as wide as /Border asks; one without a border is made 10000 times larger and 2^26 points
+   away, where a float can't tell a point and the border's inner edge is its outer one. Every
+   reader fits the appearance back into /Rect. */
 FPDF_EXPORT int EPDFAnnot_GenerateAppearance(FPDF_ANNOTATION annot) {
+  FS_RECTF r, big;
+  unsigned short da[256];
+  float h, v, w = 1, size;
+  int font;
+  unsigned int cr, cg, cb;
   epdf_lock();
   struct made *m = made_of(annot);
   if (m && !FPDFAnnot_HasKey(annot, "AP")) {
+    int text = FPDFAnnot_GetSubtype(annot) == FPDF_ANNOT_FREETEXT && FPDFAnnot_GetRect(annot, &r) &&
+               FPDFAnnot_GetStringValue(annot, "DA", da, sizeof da) <= sizeof da &&
+               EPDFAnnot_GetDefaultAppearance(annot, &font, &size, &cr, &cg, &cb) && font >= 0;
+    if (text) {
+      FPDFAnnot_GetBorder(annot, &h, &v, &w);
+      float k = w > 0 ? 1 / w : 10000, x = w > 0 ? r.left : 0x1p26f, y = w > 0 ? r.bottom : 0x1p26f;
+      big = (FS_RECTF){x, y + (r.top - r.bottom) * k, x + (r.right - r.left) * k, y};
+      EPDFAnnot_SetDefaultAppearance(annot, font, size * k, cr, cg, cb);
+      FPDFAnnot_SetRect(annot, &big);
+    }
     FPDF_BITMAP bitmap = FPDFBitmap_Create(1, 1, 0);
     if (bitmap) {
       FPDF_RenderPageBitmap(bitmap, m->page, -2, -2, 1, 1, 0, FPDF_ANNOT);
       FPDFBitmap_Destroy(bitmap);
+    }
+    if (text) {
+      FPDFAnnot_SetRect(annot, &r);
+      FPDFAnnot_SetStringValue(annot, "DA", da);
     }
   }
   int ok = FPDFAnnot_HasKey(annot, "AP");

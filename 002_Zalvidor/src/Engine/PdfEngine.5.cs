@@ -497,12 +497,12 @@ public sealed partial class PdfEngine
 
     public byte[] Save(int docId, SaveRequest req)
     {
-        var (native, buf, owned, moves) = BuildDoc(docId, req);
+        var (native, buf, _, moves) = BuildDoc(docId, req);
         try
         {
             var bytes = PdfPost.WithSpecRd(WriteDoc(native), calloutsWritten);
             return Labelled(
-                PdfPost.WithStandIns(owned ? PdfPost.WithoutLostFields(bytes) : bytes, moves),
+                PdfPost.WithStandIns(PdfPost.WithoutLostFields(bytes), moves),
                 req.Labels);
         }
         finally { buf.CloseDocument(native); }

@@ -813,7 +813,10 @@ public static partial class PdfPost
         if (o.Resolve(Get(ce, "AcroForm")) is not { } af || !af.StartsWith("<<")) return null;
         var ae = PdfSyntax.EntriesOf(af);
         var fieldsR = PdfSyntax.RefOf(Get(ae, "Fields"));
-        if (o.Resolve(Get(ae, "Fields")) is not { } fs || !fs.StartsWith('[')) return null;
+        // /Fields is required: a form without it (as PDFium starts one for a text box's font) gets
+        // an empty one.
+        bool noFields = !Has(ae, "Fields");
+        if ((noFields ? "[]" : o.Resolve(Get(ae, "Fields"))) is not { } fs || !fs.StartsWith('[')) return null;
         // who is in the file: every leaf page's /Annots
         var onPages = new HashSet<int>();
         void Pages(string? v, int depth)
@@ -901,7 +904,7 @@ public static partial class PdfPost
         // Evaluating each field fills gone, which the /CO filter below uses.
         var keep2 = fs2.Where(Keep).ToList();
         // Nothing was lost: the original is returned.
-        if (keep2.Count == fs2.Count && changed.Count == 0) return null;
+        if (keep2.Count == fs2.Count && changed.Count == 0 && !noFields) return null;
         string arr = "[" + string.Join(" ", keep2) + "]";
         // the calculation order loses the removed fields too
         string? co = Get(ae, "CO");
