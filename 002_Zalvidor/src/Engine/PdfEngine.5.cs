@@ -626,7 +626,7 @@ public sealed partial class PdfEngine
         {
             if (Pdfium.FPDF_SaveAsCopy(doc, &sink, Pdfium.FPDF_NO_INCREMENTAL) == 0)
                 throw new InvalidOperationException("The PDF could not be written");
-            return writing.ToArray();
+            return PdfPost.WithNamedFonts(writing.ToArray());
         }
         finally { writing = null; }
     }

@@ -924,4 +924,72 @@ public static partial class PdfPost
         }
         return o.WithObjects(changed);
     }
+    /// <summary>
+    /// Names again the fonts that PDFium drops from a page's resources when it writes the page's
+    /// objects anew (OCR text) though the page's own content still sets them with no text shown, as
+    /// reportlab's "BT /F1 12 Tf 14.4 TL ET": each points at a font the page kept, so that other
+    /// readers find every font the content names.
+    /// </summary>
+    public static byte[] WithNamedFonts(byte[] pdf)
+    {
+        try { return NameFonts(pdf) ?? pdf; }
+        catch { return pdf; }
+    }
+    [GeneratedRegex(@"/([^\s/\[\]()<>{}%]+)\s+[-+.0-9]+\s+Tf\b")] private static partial Regex FontSet();
+    private static byte[]? NameFonts(byte[] pdf)
+    {
+        // PDFium names the fonts it adds FXF1, FXF2...: only the pages it wrote can have lost one.
+        if (!PdfObjects.Has(pdf, "/FXF") || PdfObjects.Of(pdf) is not { } o) return null;
+        var f = ContentEdit.PdfFile.Open(pdf);
+        var changed = new Dictionary<int, string>();
+        foreach (int num in o.Objs.Keys)
+        {
+            if (o.Plain(num) is not { } pv || !pv.StartsWith("<<")) continue;
+            var pe = PdfSyntax.EntriesOf(pv);
+            if (Get(pe, "Type")?.Trim() != "/Page" || o.Resolve(Get(pe, "Resources")) is not { } rv || !rv.StartsWith("<<")) continue;
+            var re = PdfSyntax.EntriesOf(rv);
+            if (o.Resolve(Get(re, "Font")) is not { } fv || !fv.StartsWith("<<")) continue;
+            var fe = PdfSyntax.EntriesOf(fv);
+            if (!fe.Exists(kv => kv.Key.StartsWith("FXF", StringComparison.Ordinal))) continue;
+            var content = new StringBuilder();
+            foreach (var c in PdfSyntax.ElementsOf(o.Resolve(Get(pe, "Contents")) is { } cv && cv.StartsWith('[') ? cv : $"[{Get(pe, "Contents")}]"))
+                if (PdfSyntax.RefOf(c) is { } cr && f.Get(cr.Num) is { Val: ContentEdit.VDict d, Data: { } data })
+                {
+                    // reportlab's content is ASCII85 over Flate; ContentEdit reads the Flate alone.
+                    bool a85 = d.V.GetValueOrDefault("Filter") is ContentEdit.VArr { V: [ContentEdit.VName { V: "ASCII85Decode" }, ..] };
+                    var flate = new Dictionary<string, ContentEdit.Val> { ["Filter"] = new ContentEdit.VName("FlateDecode") };
+                    content.Append(PdfSyntax.Latin1(a85 ? f.Decode(flate, Ascii85(data)) : f.Decode(d.V, data))).Append('\n');
+                }
+            var lost = FontSet().Matches(content.ToString()).Select(m => m.Groups[1].Value).Distinct().Where(n => !Has(fe, n)).ToList();
+            if (lost.Count == 0) continue;
+            string kept = fe.First(kv => kv.Key.StartsWith("FXF", StringComparison.Ordinal)).Value;
+            foreach (var n in lost) Set(fe, n, kept);
+            // The innermost dictionary that is an object of its own takes the change.
+            if (PdfSyntax.RefOf(Get(re, "Font")) is { } fr) { changed[fr.Num] = PdfSyntax.DictText(fe); continue; }
+            Set(re, "Font", PdfSyntax.DictText(fe));
+            if (PdfSyntax.RefOf(Get(pe, "Resources")) is { } rr) changed[rr.Num] = PdfSyntax.DictText(re);
+            else { Set(pe, "Resources", PdfSyntax.DictText(re)); changed[num] = PdfSyntax.DictText(pe); }
+        }
+        return changed.Count == 0 ? null : o.WithObjects(changed);
+    }
+    // ASCII base-85 as PDF writes it: five characters a four-byte group, "z" for four zeros, "~>" at the end.
+    private static byte[] Ascii85(byte[] data)
+    {
+        var o = new List<byte>();
+        long v = 0; int n = 0;
+        foreach (byte b in data)
+        {
+            if (b == '~') break;
+            if (b == 'z' && n == 0) { o.AddRange([0, 0, 0, 0]); continue; }
+            if (b < '!' || b > 'u') continue;
+            v = v * 85 + (b - '!');
+            if (++n == 5) { for (int k = 3; k >= 0; k--) o.Add((byte)(v >> (8 * k))); v = 0; n = 0; }
+        }
+        if (n > 1)
+        {
+            for (int k = n; k < 5; k++) v = v * 85 + 84;
+            for (int k = 3; k > 4 - n; k--) o.Add((byte)(v >> (8 * k)));
+        }
+        return [.. o];
+    }
 }
