@@ -460,6 +460,10 @@ public class MarkupTests
         }
         var drawn = Kept(w);
         Assert.True(await w.SavePdf());
+        // The unfilled text box is not filled black, and the form made for its font has /Fields.
+        var saved = File.ReadAllText(path, System.Text.Encoding.Latin1);
+        Assert.All(saved.Split("endobj").Where(o => o.Contains("/FreeText")), o => Assert.DoesNotContain("/C[ 0 0 0]", o));
+        Assert.Contains("/Fields", saved);
         w.Close();
         Assert.Equal(drawn, Kept(await Open(path)));
     });

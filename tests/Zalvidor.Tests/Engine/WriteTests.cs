@@ -46,8 +46,12 @@ public class WriteTests : IDisposable
         var store = StoreOf(res);
         store.AddMany([.. Families.Select(M)]);
         store.SetScale(0, Measure.RatioScale(50, LengthUnit.Mm));
-        var again = await engine.Open(await Save(res, store));
+        var saved = await Save(res, store);
+        var again = await engine.Open(saved);
         Assert.Equal(store.Markups.Select(Json.Write), again.Markups.Select(Json.Write));
+        // The form PDFium starts for the text box's font has the /Fields other readers need.
+        var text = System.Text.Encoding.Latin1.GetString(saved);
+        Assert.True(!text.Contains("/AcroForm") || text.Contains("/Fields"));
         Assert.Equal(Json.Write(store.Scales), Json.Write(again.Scales));   // kept in the document information
     }
 
@@ -73,7 +77,7 @@ public class WriteTests : IDisposable
     {
         var res = await engine.Blank(300, 200);
         var store = StoreOf(res);
-        store.AddMany([M(Families[0]), M(Families[7])]);
+        store.AddMany([M(Families[0]), M(Families[7]), M(Families[9])]);
         var flat = await engine.Open(await engine.Flatten(res.DocId, SaveRequests.Of(store, "t.pdf", Json.Write(store.Bookmarks), []), null));
         Assert.Empty(flat.Markups);
         var px = (byte[])(await engine.Render("t:f", new RenderRequest(flat.DocId, 0, 1)))!.Image;
@@ -82,5 +86,8 @@ public class WriteTests : IDisposable
         Assert.Contains(Enumerable.Range(186, 8), y => Is(35, y, 0xff0000));   // the blue rectangle's edge near y = 10
         Assert.Contains(Enumerable.Range(78, 4), y => Is(30, y, 0x0000ff));    // the red ink's peak at y = 120
         Assert.True(Is(35, 175, 0xffffff));                                       // inside the rectangle
+        // The text box has no fill and no border, and its text keeps its red.
+        Assert.True(Is(220, 95, 0xffffff) && Is(130, 95, 0xffffff) && Is(180, 100, 0xffffff));
+        Assert.Contains(Enumerable.Range(130, 60), x => Enumerable.Range(78, 15).Any(y => px[(y * 300 + x) * 4 + 2] - px[(y * 300 + x) * 4 + 1] > 100));
     }
 }

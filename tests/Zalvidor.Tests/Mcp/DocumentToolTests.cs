@@ -94,6 +94,11 @@ public sealed class DocumentToolTests(McpServer s) : IClassFixture<McpServer>
     {
         var doc = await s.Open(s.Text("two.pdf"));
         await s.Call("zalvidor_add_markups", new { doc, markups = Markup("text", 1, "burnt in") });
+        // Saved, the box has no fill (/C) and the form PDFium starts for its font has /Fields.
+        await s.Call("zalvidor_save_as", new { doc, path = s.In("boxed.pdf") });
+        var saved = File.ReadAllText(s.In("boxed.pdf"), System.Text.Encoding.Latin1);
+        Assert.DoesNotContain("/C[", saved.Split("endobj").Single(o => o.Contains("/FreeText")));
+        Assert.Contains("/Fields", saved);
         await s.Call("zalvidor_extract_pages", new { doc, pages = "2", path = s.In("page2.pdf") });
         var p2 = await s.Open(s.In("page2.pdf"));
         Assert.Contains("lazy dog", (string)(await s.Call("zalvidor_get_text", new { doc = p2 }))["pages"]![0]!["text"]!);
