@@ -409,8 +409,9 @@ FPDF_EXPORT int EPDFAnnot_SetDefaultAppearance(FPDF_ANNOTATION annot, int font, 
    API cannot write), and their text needs the font resources that only PDFium's generator writes
    (FPDFAnnot_SetAP writes none). So a text box is made at 1/w times its size, where that border
    is as wide as /Border asks; one without a border is made 10000 times larger and 2^26 points
-   away, where a float can't tell a point and the border's inner edge is its outer one. Every
-   reader fits the appearance back into /Rect. */
+   away, where a float can't tell a point and the border's inner edge is its outer one. Its /Rect
+   runs right to left there, so that the two edges turn opposite ways and cancel out when edges
+   are smoothed. Every reader fits the appearance back into /Rect. */
 FPDF_EXPORT int EPDFAnnot_GenerateAppearance(FPDF_ANNOTATION annot) {
   FS_RECTF r, big;
   unsigned short da[256];
@@ -426,7 +427,7 @@ FPDF_EXPORT int EPDFAnnot_GenerateAppearance(FPDF_ANNOTATION annot) {
     if (text) {
       FPDFAnnot_GetBorder(annot, &h, &v, &w);
       float k = w > 0 ? 1 / w : 10000, x = w > 0 ? r.left : 0x1p26f, y = w > 0 ? r.bottom : 0x1p26f;
-      big = (FS_RECTF){x, y + (r.top - r.bottom) * k, x + (r.right - r.left) * k, y};
+      big = (FS_RECTF){x + (r.right - r.left) * k, y + (r.top - r.bottom) * k, x, y};
       EPDFAnnot_SetDefaultAppearance(annot, font, size * k, cr, cg, cb);
       FPDFAnnot_SetRect(annot, &big);
     }

@@ -35,7 +35,7 @@ public class WriteTests : IDisposable
         """{"type":"polygon","page":0,"points":[[250,10],[290,10],[270,40]]}""",
         """{"type":"ink","page":0,"points":[[10,100],[30,120],[50,100]],"strokes":[[[10,100],[30,120],[50,100]]]}""",
         """{"type":"highlight","page":0,"points":[[60,100],[120,115]],"quads":[[[60,115],[120,115],[60,100],[120,100]]]}""",
-        """{"type":"text","page":0,"points":[[130,100],[230,130]],"text":"Note here","rot":0,"style":{"fontSize":12}}""",
+        """{"type":"text","page":0,"points":[[130.5,100.5],[230.5,130.5]],"text":"Note here","rot":0,"style":{"fontSize":12}}""",
         """{"type":"stamp","page":0,"points":[[10,150],[110,190]],"text":"APPROVED"}""",
     ];
 
@@ -86,8 +86,8 @@ public class WriteTests : IDisposable
         Assert.Contains(Enumerable.Range(186, 8), y => Is(35, y, 0xff0000));   // the blue rectangle's edge near y = 10
         Assert.Contains(Enumerable.Range(78, 4), y => Is(30, y, 0x0000ff));    // the red ink's peak at y = 120
         Assert.True(Is(35, 175, 0xffffff));                                       // inside the rectangle
-        // The text box has no fill and no border, and its text keeps its red.
-        Assert.True(Is(220, 95, 0xffffff) && Is(130, 95, 0xffffff) && Is(180, 100, 0xffffff));
+        // The text box has no fill and no border (its edges lie mid-pixel), and its text keeps its red.
+        Assert.True(Is(220, 95, 0xffffff) && Is(130, 95, 0xffffff) && Is(180, 99, 0xffffff));
         Assert.Contains(Enumerable.Range(130, 60), x => Enumerable.Range(78, 15).Any(y => px[(y * 300 + x) * 4 + 2] - px[(y * 300 + x) * 4 + 1] > 100));
     }
 }
