@@ -516,6 +516,8 @@ public partial class MainWindow : Window, IInteractionHost
         // The memo is not built here: it was built for every view when its file
         // arrived.
         viewer.SetPages(t.Pages, keepView: false, place: t.View is null ? t.Spot is { } spot ? v => GoToSpot(v, spot) : null : null);
+        // The pages are new, and the store's change drew its markups before they were there.
+        DrawMarkups();
         shownStructure = StructureKey(t);
         if (LeftOpen)
         {

@@ -110,6 +110,7 @@ FPDF_ANNOTATION FPDFPage_CreateAnnot(FPDF_PAGE page, FPDF_ANNOTATION_SUBTYPE sub
   }
   struct made *m = a ? malloc(sizeof *m) : NULL;
   if (m) *m = (struct made){made, a, page, -1}, made = m;
+  if (a) epdf_annots_changed(page);
   epdf_unlock();
   return a;
 }
@@ -168,9 +169,6 @@ FPDF_EXPORT FPDF_ANNOTATION EPDFPage_CreateAnnot(FPDF_PAGE page, int subtype) {
    caller (HasImportable) to its full import, so no annotation is passed over. */
 FPDF_EXPORT int EPDFPage_GetAnnotCountRaw(FPDF_DOCUMENT doc, int pageIndex) { return 1; }
 FPDF_EXPORT FPDF_ANNOTATION EPDFPage_GetAnnotRaw(FPDF_DOCUMENT doc, int pageIndex, int index) { return NULL; }
-
-/* Object numbers are not public: 0 is "unknown" to every caller. */
-FPDF_EXPORT unsigned int EPDFAnnot_GetObjectNumber(FPDF_ANNOTATION annot) { return 0; }
 
 /* /C (type 0) or /IC (1); PDFium reads them only while the annotation has no appearance stream. */
 FPDF_EXPORT int EPDFAnnot_GetColor(FPDF_ANNOTATION annot, int type, unsigned int *r, unsigned int *g, unsigned int *b) {

@@ -4,7 +4,7 @@
    recursive lock (the FPDF* ones through the wrappers that locked.py generates). Where the public
    API cannot do the work, a function returns what lets its caller go on; the README says what is
    lost. This file: the lock, threads, documents and pages, outlines, pictures; annot.c: annotations;
-   info.c: the document information and page object numbers. */
+   info.c: the document information and the object numbers of pages and annotations. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <png.h>

@@ -26,6 +26,8 @@
 
 void epdf_lock(void);
 void epdf_unlock(void);
+/* The page's annotations changed: the object numbers that info.c read for them no longer hold. */
+void epdf_annots_changed(FPDF_PAGE page);
 /* PDFium's own definition of an exported function, not the wrapper of the same name here. */
 void *epdf_real(const char *name);
 

@@ -5,7 +5,7 @@
    table, which gains the new object's line; and, as an update at its end, the items added, in a new
    outline that the catalog points at in place of the old one. Only a file of one section (no /Prev,
    no /Encrypt), as PDFium writes a whole document, is changed; any other is written as PDFium made it.
-   The same reading of PDFium's output finds a page's object number. */
+   The same reading of PDFium's output finds the object numbers of pages and annotations. */
 #define _GNU_SOURCE
 #include <stdio.h>
 #include <stdlib.h>
@@ -44,6 +44,7 @@ FPDF_EXPORT int EPDF_SetMetaText(FPDF_DOCUMENT doc, const char *tag, FPDF_WIDEST
 }
 
 static void forget_outline(FPDF_DOCUMENT doc);
+static void forget_numbers(FPDF_DOCUMENT doc);
 
 void FPDF_CloseDocument(FPDF_DOCUMENT doc) {
   epdf_lock();
@@ -55,6 +56,7 @@ void FPDF_CloseDocument(FPDF_DOCUMENT doc) {
       free(e->value), free(e);
     } else p = &(*p)->next;
   forget_outline(doc);
+  forget_numbers(doc);
   real(doc);
   epdf_unlock();
 }
@@ -117,11 +119,15 @@ static long offset_of(const char *x, const char *t, long num) {
   return -1;
 }
 
-/* The dictionary of the object that the reference at r names, in the file b whose one cross-reference
-   table is at xref and ends at trailer; NULL when it is not one. */
-static const char *dict_of(const char *b, const char *e, long xref, const char *trailer, const char *r) {
+/* The object that the reference at r names, in the file b whose one cross-reference table is at xref
+   and ends at trailer (e when it has none), and its dictionary (NULL when it is not one). */
+static const char *object_of(const char *b, const char *e, long xref, const char *trailer, const char *r) {
   long off = offset_of(b + xref, trailer, strtol(r, NULL, 10));
-  const char *o = off > 0 && off < xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
+  return off > 0 && off < xref ? ws(skip(ws(skip(ws(skip(b + off, e), e), e), e), e), e) : e;
+}
+
+static const char *dict_of(const char *b, const char *e, long xref, const char *trailer, const char *r) {
+  const char *o = object_of(b, e, xref, trailer, r);
   return o + 1 < e && o[0] == '<' && o[1] == '<' ? o : NULL;
 }
 
@@ -437,41 +443,207 @@ FPDF_BOOL FPDF_SaveAsCopy(FPDF_DOCUMENT doc, FPDF_FILEWRITE *to, FPDF_DWORD flag
   return ok;
 }
 
-/* The object number of page `index`. The public API names no object, but PDFium keeps the file's
-   numbers when it writes a whole document, so its own output is walked from /Root through /Pages
-   and /Kids, a node's /Count telling how many pages lie under it. 0 when it cannot be found. */
-FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) {
-  char *b = NULL;
+/* Object numbers. The public API names no object, but PDFium keeps the file's numbers when it
+   writes a whole document, so its own output is walked from /Root through /Pages and /Kids to each
+   page, and through the page's /Annots to its annotations (0 for one written in place, which has no
+   number until PDFium draws the page). Each such reading costs a write of the whole document, so what
+   one found is kept per document: a page's annotations are read again once it gains or loses one,
+   and the whole document once its pages change. An answer of 0 is always looked up again. */
+struct numbers {
+  struct numbers *next;
+  FPDF_DOCUMENT doc;
+  int count;
+  long *pages;
+  struct annots {
+    int count; /* -1: to be read again */
+    long *nums;
+  } *annots;
+};
+static struct numbers *numbers;
+
+/* The pages loaded or made, each with its document and index (-1 once its pages moved). */
+struct loaded {
+  struct loaded *next;
+  FPDF_PAGE page;
+  FPDF_DOCUMENT doc;
+  int index;
+};
+static struct loaded *loaded;
+
+static void forget_numbers(FPDF_DOCUMENT doc) {
+  for (struct numbers **p = &numbers; *p;)
+    if ((*p)->doc == doc) {
+      struct numbers *n = *p;
+      *p = n->next;
+      for (int i = 0; i < n->count; i++) free(n->annots[i].nums);
+      free(n->pages), free(n->annots), free(n);
+    } else p = &(*p)->next;
+}
+
+/* What the document's pages, or one page's annotations, were read as no longer holds. */
+static void pages_changed(FPDF_DOCUMENT doc) {
+  forget_numbers(doc);
+  for (struct loaded *l = loaded; l; l = l->next)
+    if (l->doc == doc) l->index = -1;
+}
+
+void epdf_annots_changed(FPDF_PAGE page) {
+  struct loaded *l = loaded;
+  while (l && l->page != page) l = l->next;
+  for (struct numbers *n = numbers; l && n; n = n->next)
+    if (n->doc == l->doc && l->index >= 0 && l->index < n->count) n->annots[l->index].count = -1;
+}
+
+/* The document written to memory and walked, in place of what was kept for it; NULL if it can't be. */
+static struct numbers *read_numbers(FPDF_DOCUMENT doc) {
+  char *b = NULL, ref[24];
   size_t len = 0;
-  long num = 0, xref = 0;
-  epdf_lock();
+  struct tail x = {0};
+  struct numbers *n = NULL;
+  forget_numbers(doc);
   EPDF_REAL(FPDF_SaveAsCopy);
   struct out o = {{1, put}, open_memstream(&b, &len)};
-  int ok = o.file && real(doc, &o.sink, 0);
+  int ok = o.file && real(doc, &o.sink, 0), max = FPDF_GetPageCount(doc);
   if (o.file) fclose(o.file);
-  epdf_unlock();
-  const char *e = b + len, *s = e - 9, *t, *v, *r = NULL, *node, *trailer = NULL;
+  const char *e = b + len, *s = e - 9, *t, *v, *d;
   while (ok && s > b && memcmp(s, "startxref", 9)) s--;
-  if (ok && s > b && (xref = strtol(s + 9, NULL, 10)) > 0 && (size_t)xref + 4 < len && !memcmp(b + xref, "xref", 4))
-    trailer = memmem(b + xref, e - (b + xref), "trailer", 7);
-  if (trailer && *(t = ws(trailer + 7, e)) == '<' && get(t, e, "Root", &v) && (node = dict_of(b, e, xref, trailer, v)))
-    if (get(node, e, "Pages", &v)) r = v;
-  /* Down the tree, into the kid whose pages hold the index; at most 64 levels, which also ends a
-     damaged tree that holds itself. */
-  for (int depth = 0; r && depth < 64 && (node = dict_of(b, e, xref, trailer, r)); depth++) {
-    if (!get(node, e, "Kids", &v)) {
-      if (index == 0) num = strtol(r, NULL, 10);
-      break;
+  if (ok && s > b && (x.xref = strtol(s + 9, NULL, 10)) > 0 && (size_t)x.xref + 4 < len && !memcmp(b + x.xref, "xref", 4))
+    x.trailer = memmem(b + x.xref, e - (b + x.xref), "trailer", 7);
+  if (x.trailer && *(t = ws(x.trailer + 7, e)) == '<' && get(t, e, "Root", &v) && (d = dict_of(b, e, x.xref, x.trailer, v)) &&
+      get(d, e, "Pages", &v) && max > 0 && (n = calloc(1, sizeof *n))) {
+    *n = (struct numbers){numbers, doc, 0, calloc(max, sizeof *n->pages), calloc(max, sizeof *n->annots)};
+    numbers = n;
+    if (n->pages && n->annots) pages_of(b, e, &x, v, n->pages, &n->count, max, 0);
+    for (int i = 0; i < n->count; i++) {
+      snprintf(ref, sizeof ref, "%ld", n->pages[i]);
+      if (!(d = dict_of(b, e, x.xref, x.trailer, ref)) || !get(d, e, "Annots", &v)) continue;
+      if (*v != '[') v = object_of(b, e, x.xref, x.trailer, v);
+      /* An entry is a reference, "n g R", or the dictionary itself. */
+      for (const char *p = ws(v + 1, e), *end; v < e && *v == '[' && p < e && *p != ']'; p = ws(end, e)) {
+        long *nums = realloc(n->annots[i].nums, (n->annots[i].count + 1) * sizeof *nums);
+        if (!nums) break;
+        end = value_end(p, e);
+        nums[n->annots[i].count++] = end != skip(p, e) ? strtol(p, NULL, 10) : 0;
+        n->annots[i].nums = nums;
+      }
     }
-    const char *next = NULL, *c;
-    for (const char *p = ws(v + 1, e); p < e && *p != ']' && !next; p = ws(value_end(p, e), e)) {
-      const char *kid = dict_of(b, e, xref, trailer, p);
-      long count = kid && get(kid, e, "Kids", &c) && get(kid, e, "Count", &c) ? strtol(c, NULL, 10) : 1;
-      if (index < count) next = p;
-      else index -= count;
-    }
-    r = next;
   }
   free(b);
+  return n;
+}
+
+/* Page index's object number (annot < 0), or that of its annotation annot; 0 when not found. */
+static long number_of(FPDF_DOCUMENT doc, int index, int annot) {
+  long num = 0;
+  for (int pass = 0; pass < 2 && !num; pass++) {
+    struct numbers *n = numbers;
+    while (n && n->doc != doc) n = n->next;
+    if (pass) n = read_numbers(doc);
+    if (n && index >= 0 && index < n->count)
+      num = annot < 0 ? n->pages[index] : annot < n->annots[index].count ? n->annots[index].nums[annot] : 0;
+  }
   return num;
+}
+
+FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) {
+  epdf_lock();
+  long num = number_of(doc, index, -1);
+  epdf_unlock();
+  return num;
+}
+
+/* The annotation is found on the loaded page whose /Annots holds it. */
+FPDF_EXPORT unsigned int EPDFAnnot_GetObjectNumber(FPDF_ANNOTATION annot) {
+  long num = 0;
+  int i = -1;
+  epdf_lock();
+  struct loaded *l = loaded;
+  while (l && (l->index < 0 || (i = FPDFPage_GetAnnotIndex(l->page, annot)) < 0)) l = l->next;
+  if (l) num = number_of(l->doc, l->index, i);
+  epdf_unlock();
+  return num;
+}
+
+/* These PDFium functions are wrapped here rather than by locked.py: they keep `loaded`, and tell
+   what they change. */
+static FPDF_PAGE keep_loaded(FPDF_PAGE page, FPDF_DOCUMENT doc, int index) {
+  struct loaded *l = page ? malloc(sizeof *l) : NULL;
+  if (l) *l = (struct loaded){loaded, page, doc, index}, loaded = l;
+  return page;
+}
+
+FPDF_PAGE FPDF_LoadPage(FPDF_DOCUMENT doc, int index) {
+  epdf_lock();
+  EPDF_REAL(FPDF_LoadPage);
+  FPDF_PAGE page = keep_loaded(real(doc, index), doc, index);
+  epdf_unlock();
+  return page;
+}
+
+FPDF_PAGE FPDFPage_New(FPDF_DOCUMENT doc, int index, double width, double height) {
+  epdf_lock();
+  EPDF_REAL(FPDFPage_New);
+  pages_changed(doc);
+  FPDF_PAGE page = real(doc, index, width, height);
+  keep_loaded(page, doc, index);
+  epdf_unlock();
+  return page;
+}
+
+void FPDF_ClosePage(FPDF_PAGE page) {
+  epdf_lock();
+  EPDF_REAL(FPDF_ClosePage);
+  for (struct loaded **p = &loaded; *p; p = &(*p)->next)
+    if ((*p)->page == page) {
+      struct loaded *l = *p;
+      *p = l->next;
+      free(l);
+      break;
+    }
+  real(page);
+  epdf_unlock();
+}
+
+FPDF_BOOL FPDFPage_RemoveAnnot(FPDF_PAGE page, int index) {
+  epdf_lock();
+  EPDF_REAL(FPDFPage_RemoveAnnot);
+  epdf_annots_changed(page);
+  FPDF_BOOL ok = real(page, index);
+  epdf_unlock();
+  return ok;
+}
+
+int FPDFPage_Flatten(FPDF_PAGE page, int flag) {
+  epdf_lock();
+  EPDF_REAL(FPDFPage_Flatten);
+  epdf_annots_changed(page);
+  int r = real(page, flag);
+  epdf_unlock();
+  return r;
+}
+
+void FPDFPage_Delete(FPDF_DOCUMENT doc, int index) {
+  epdf_lock();
+  EPDF_REAL(FPDFPage_Delete);
+  pages_changed(doc);
+  real(doc, index);
+  epdf_unlock();
+}
+
+FPDF_BOOL FPDF_MovePages(FPDF_DOCUMENT doc, const int *indices, unsigned long length, int dest) {
+  epdf_lock();
+  EPDF_REAL(FPDF_MovePages);
+  pages_changed(doc);
+  FPDF_BOOL ok = real(doc, indices, length, dest);
+  epdf_unlock();
+  return ok;
+}
+
+FPDF_BOOL FPDF_ImportPagesByIndex(FPDF_DOCUMENT dest, FPDF_DOCUMENT src, const int *indices, unsigned long length, int index) {
+  epdf_lock();
+  EPDF_REAL(FPDF_ImportPagesByIndex);
+  pages_changed(dest);
+  FPDF_BOOL ok = real(dest, src, indices, length, index);
+  epdf_unlock();
+  return ok;
 }
