@@ -166,9 +166,10 @@ public partial class MainWindow : Window, IInteractionHost
         try
         {
             // Any failure discards every picture and gives null, never a partial set. The reopened
-            // document is always closed.
+            // document is always closed. It is opened as a saved copy to print is: its markups are
+            // not read back, so the file draws them all.
             var pdf = await engine.Save(shown.Result.DocId, req);
-            res = await engine.Open(pdf);
+            res = await engine.Open(pdf, false, false);
             for (var i = 0; i < ms.Count; i++)
             {
                 var m = ms[i];

@@ -446,9 +446,10 @@ FPDF_BOOL FPDF_SaveAsCopy(FPDF_DOCUMENT doc, FPDF_FILEWRITE *to, FPDF_DWORD flag
 /* Object numbers. The public API names no object, but PDFium keeps the file's numbers when it
    writes a whole document, so its own output is walked from /Root through /Pages and /Kids to each
    page, and through the page's /Annots to its annotations (0 for one written in place, which has no
-   number until PDFium draws the page). Each such reading costs a write of the whole document, so what
-   one found is kept per document: a page's annotations are read again once it gains or loses one,
-   and the whole document once its pages change. An answer of 0 is always looked up again. */
+   number; -1 kept for such an annotation that PDFium numbers once it draws the page with its
+   annotations, as it does all but popups). Each reading costs a write of the whole document, so what
+   one found is kept per document: a page's annotations are read again once it gains or loses one, or
+   once such a drawing numbered one, and the whole document once its pages change. */
 struct numbers {
   struct numbers *next;
   FPDF_DOCUMENT doc;
@@ -494,6 +495,15 @@ void epdf_annots_changed(FPDF_PAGE page) {
     if (n->doc == l->doc && l->index >= 0 && l->index < n->count) n->annots[l->index].count = -1;
 }
 
+/* The page drawn with flags: with its annotations, it numbers those written in place. */
+static void drawn(FPDF_PAGE page, int flags) {
+  struct loaded *l = loaded;
+  while (l && l->page != page) l = l->next;
+  for (struct numbers *n = numbers; l && n && (flags & FPDF_ANNOT); n = n->next)
+    for (int k = 0; n->doc == l->doc && l->index >= 0 && l->index < n->count && k < n->annots[l->index].count; k++)
+      if (n->annots[l->index].nums[k] < 0) n->annots[l->index].count = -1;
+}
+
 /* The document written to memory and walked, in place of what was kept for it; NULL if it can't be. */
 static struct numbers *read_numbers(FPDF_DOCUMENT doc) {
   char *b = NULL, ref[24];
@@ -505,7 +515,7 @@ static struct numbers *read_numbers(FPDF_DOCUMENT doc) {
   struct out o = {{1, put}, open_memstream(&b, &len)};
   int ok = o.file && real(doc, &o.sink, 0), max = FPDF_GetPageCount(doc);
   if (o.file) fclose(o.file);
-  const char *e = b + len, *s = e - 9, *t, *v, *d;
+  const char *e = b + len, *s = e - 9, *t, *v, *d, *st;
   while (ok && s > b && memcmp(s, "startxref", 9)) s--;
   if (ok && s > b && (x.xref = strtol(s + 9, NULL, 10)) > 0 && (size_t)x.xref + 4 < len && !memcmp(b + x.xref, "xref", 4))
     x.trailer = memmem(b + x.xref, e - (b + x.xref), "trailer", 7);
@@ -523,7 +533,8 @@ static struct numbers *read_numbers(FPDF_DOCUMENT doc) {
         long *nums = realloc(n->annots[i].nums, (n->annots[i].count + 1) * sizeof *nums);
         if (!nums) break;
         end = value_end(p, e);
-        nums[n->annots[i].count++] = end != skip(p, e) ? strtol(p, NULL, 10) : 0;
+        nums[n->annots[i].count++] = end != skip(p, e) ? strtol(p, NULL, 10)
+                                     : *p == '<' && !(get(p, e, "Subtype", &st) && !strncmp(st, "/Popup", 6)) ? -1 : 0;
         n->annots[i].nums = nums;
       }
     }
@@ -534,15 +545,12 @@ static struct numbers *read_numbers(FPDF_DOCUMENT doc) {
 
 /* Page index's object number (annot < 0), or that of its annotation annot; 0 when not found. */
 static long number_of(FPDF_DOCUMENT doc, int index, int annot) {
-  long num = 0;
-  for (int pass = 0; pass < 2 && !num; pass++) {
-    struct numbers *n = numbers;
-    while (n && n->doc != doc) n = n->next;
-    if (pass) n = read_numbers(doc);
-    if (n && index >= 0 && index < n->count)
-      num = annot < 0 ? n->pages[index] : annot < n->annots[index].count ? n->annots[index].nums[annot] : 0;
-  }
-  return num;
+  struct numbers *n = numbers;
+  while (n && n->doc != doc) n = n->next;
+  if (!n || (annot >= 0 && index >= 0 && index < n->count && n->annots[index].count < 0)) n = read_numbers(doc);
+  long num = !n || index < 0 || index >= n->count ? 0
+             : annot < 0 ? n->pages[index] : annot < n->annots[index].count ? n->annots[index].nums[annot] : 0;
+  return num > 0 ? num : 0;
 }
 
 FPDF_EXPORT unsigned int EPDFDoc_GetPageObjectNumberByIndex(FPDF_DOCUMENT doc, int index) {
@@ -646,4 +654,23 @@ FPDF_BOOL FPDF_ImportPagesByIndex(FPDF_DOCUMENT dest, FPDF_DOCUMENT src, const i
   FPDF_BOOL ok = real(dest, src, indices, length, index);
   epdf_unlock();
   return ok;
+}
+
+void FPDF_RenderPageBitmap(FPDF_BITMAP bitmap, FPDF_PAGE page, int start_x, int start_y, int size_x, int size_y,
+                           int rotate, int flags) {
+  epdf_lock();
+  EPDF_REAL(FPDF_RenderPageBitmap);
+  drawn(page, flags);
+  real(bitmap, page, start_x, start_y, size_x, size_y, rotate, flags);
+  epdf_unlock();
+}
+
+int FPDF_RenderPageBitmap_Start(FPDF_BITMAP bitmap, FPDF_PAGE page, int start_x, int start_y, int size_x,
+                                int size_y, int rotate, int flags, IFSDK_PAUSE *pause) {
+  epdf_lock();
+  EPDF_REAL(FPDF_RenderPageBitmap_Start);
+  drawn(page, flags);
+  int r = real(bitmap, page, start_x, start_y, size_x, size_y, rotate, flags, pause);
+  epdf_unlock();
+  return r;
 }

@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
+using SkiaSharp;
 using Zalvidor.Desktop;
 using Zalvidor.Desktop.Ui;
 using Zalvidor.Tests.Engine;
@@ -123,8 +124,14 @@ public class OfficeExportTests
         Assert.Equal(3, list.Count);
         Assert.StartsWith("1||Door|", list[1]);
         Assert.Contains("Check the swing", list[1]);
-        // A picture of each markup, at the end of its row.
-        Assert.Equal(2, Sheet(book, 1).DrawingsPart!.ImageParts.Count());
+        // A picture of each markup, at the end of its row, showing the markup: its red.
+        var pictures = Sheet(book, 1).DrawingsPart!.ImageParts.ToList();
+        Assert.Equal(2, pictures.Count);
+        Assert.All(pictures, p =>
+        {
+            using var picture = SKBitmap.Decode(p.GetStream());
+            Assert.Contains(picture.Pixels, c => c.Red > 200 && c.Green < 100 && c.Blue < 100);
+        });
     });
 
     [Fact]
