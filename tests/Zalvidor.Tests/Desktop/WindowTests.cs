@@ -17,28 +17,30 @@ namespace Zalvidor.Tests.Desktop;
 public class WindowTests
 {
     // Pages of 200 x 300, each filled pure red but for a margin: a page drawn shows red pixels.
-    static string Pdf(string name, int pages = 1)
+    static string Pdf(string name, int pages = 1, string content = "1 0 0 rg 20 20 160 260 re f")
     {
         var kids = string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{4 + i} 0 R"));
         var page = "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 300] /Contents 3 0 R >>";
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
         File.WriteAllBytes(path, TestPdf.Write([
             "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{kids}] /Count {pages} >>",
-            TestPdf.Stream("1 0 0 rg 20 20 160 260 re f"), .. Enumerable.Repeat(page, pages)]));
+            TestPdf.Stream(content), .. Enumerable.Repeat(page, pages)]));
         return path;
     }
 
-    // The red pixels of the window's last frame inside the document view.
-    static int RedPixels(MainWindow w)
+    // The red pixels (a red page's, or a markup's) of the window's last frame inside the document
+    // view, or another part.
+    static int RedPixels(MainWindow w, Control? part = null)
     {
+        part ??= w.View;
         using var fb = w.CaptureRenderedFrame()!.Lock();
         var px = new byte[fb.RowBytes * fb.Size.Height];
         Marshal.Copy(fb.Address, px, 0, px.Length);
-        var at = w.View.TranslatePoint(default, w)!.Value;
+        var at = part.TranslatePoint(default, w)!.Value;
         int r = fb.Format == PixelFormat.Rgba8888 ? 0 : 2, n = 0, x0 = (int)at.X, y0 = (int)at.Y;
-        for (int y = y0; y < Math.Min(fb.Size.Height, y0 + (int)w.View.Bounds.Height); y++)
-            for (int x = x0, i = y * fb.RowBytes + x0 * 4; x < Math.Min(fb.Size.Width, x0 + (int)w.View.Bounds.Width); x++, i += 4)
-                if (px[i + r] > 240 && px[i + 1] < 16 && px[i + 2 - r] < 16) n++;
+        for (int y = y0; y < Math.Min(fb.Size.Height, y0 + (int)part.Bounds.Height); y++)
+            for (int x = x0, i = y * fb.RowBytes + x0 * 4; x < Math.Min(fb.Size.Width, x0 + (int)part.Bounds.Width); x++, i += 4)
+                if (px[i + r] > 200 && px[i + 1] < 100 && px[i + 2 - r] < 100) n++;
         return n;
     }
 
@@ -97,6 +99,36 @@ public class WindowTests
         var w = await Opened(a, b);
         Assert.Equal([a, b], Tabs(w));
         Assert.StartsWith("b.pdf", w.Title);
+        w.Close();
+    });
+
+    [Fact]
+    public Task MarkupsAFileHoldsAreDrawnOnItsPageAndThumbnailWhateverShowsIt() => Headless.Run(async () =>
+    {
+        // A rectangle drawn on a white page and saved into a copy, which is then given with another file.
+        var a = Pdf("a.pdf", content: "");
+        var w = await Opened(a);
+        w.Tools.SetTool("rect");
+        Use.DragOnPage(w, 0, 40, 60, 160, 240);
+        string In(string name) => Path.Combine(Path.GetDirectoryName(a)!, name);
+        Assert.True(await w.SavePdf(to: In("a-marked.pdf")));
+        w.Close();
+        File.Copy(Pdf("b.pdf", content: ""), In("b.pdf"));
+        w = await Opened(In("a-marked.pdf"), In("b.pdf"));
+        async Task Drawn(string title)
+        {
+            await Until(() => w.Title.StartsWith(title) && RedPixels(w) > 300 && RedPixels(w, w.PagesTab!) > 100);
+        }
+        // The file given first is shown once both are open; then again after its tab was left.
+        await Drawn("a-marked.pdf");
+        w.KeyPress(Key.Tab, RawInputModifiers.Control, PhysicalKey.Tab, null);
+        await Until(() => w.Title.StartsWith("b.pdf") && RedPixels(w) == 0);
+        w.KeyPress(Key.Tab, RawInputModifiers.Control, PhysicalKey.Tab, null);
+        await Drawn("a-marked.pdf");
+        // Saved as another file, from the same tab.
+        Headless.Picker.Next.Enqueue(In("c.pdf"));
+        w.KeyPress(Key.S, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.S, null);
+        await Drawn("c.pdf");
         w.Close();
     });
 
