@@ -44,7 +44,7 @@ FPDF_EXPORT int EPDF_SetMetaText(FPDF_DOCUMENT doc, const char *tag, FPDF_WIDEST
 }
 
 static void forget_outline(FPDF_DOCUMENT doc);
-static void forget_numbers(FPDF_DOCUMENT doc);
+static void pages_changed(FPDF_DOCUMENT doc);
 
 void FPDF_CloseDocument(FPDF_DOCUMENT doc) {
   epdf_lock();
@@ -56,7 +56,7 @@ void FPDF_CloseDocument(FPDF_DOCUMENT doc) {
       free(e->value), free(e);
     } else p = &(*p)->next;
   forget_outline(doc);
-  forget_numbers(doc);
+  pages_changed(doc);
   real(doc);
   epdf_unlock();
 }
@@ -462,7 +462,7 @@ struct numbers {
 };
 static struct numbers *numbers;
 
-/* The pages loaded or made, each with its document and index (-1 once its pages moved). */
+/* The pages loaded or made, each with its document and index (-1 once its pages moved, or it closed). */
 struct loaded {
   struct loaded *next;
   FPDF_PAGE page;

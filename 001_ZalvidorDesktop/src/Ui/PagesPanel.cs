@@ -902,7 +902,8 @@ public sealed class PagesPanel : DockPanel
             // formula, scaled down by the width ratio.
             var f = w / vp.Info.Width;
             var mine = panel.Store.Markups.Where(Mine).ToList();
-            // Sized in page units as the viewer's layer is: a layer of no size is not drawn.
+            // Sized in page units as the viewer's layer is: a layer of no size is not repainted when its
+            // markups change.
             marks.Width = vp.Info.Width; marks.Height = vp.Info.Height;
             marks.Show(mine, vp.Info.Matrix, f, panel.Store.ScaleOf, panel.w.DrawnByPage,
                 TopLevel.GetTopLevel(this)?.RenderScaling ?? 1);
