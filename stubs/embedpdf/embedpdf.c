@@ -4,7 +4,8 @@
    recursive lock (the FPDF* ones through the wrappers that locked.py generates). Where the public
    API cannot do the work, a function returns what lets its caller go on; the README says what is
    lost. This file: the lock, threads, documents and pages, text redaction, outlines, pictures;
-   annot.c: annotations; info.c: the document information and page object numbers. */
+   annot.c: annotations; info.c: the document information, the pages loaded, and the object numbers
+   of pages and annotations. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <png.h>
@@ -47,39 +48,6 @@ FPDF_EXPORT int EPDF_GetPageBoxByIndex(FPDF_DOCUMENT doc, int index, int boxType
 FPDF_EXPORT int EPDF_GetPageRotateByIndex(FPDF_DOCUMENT doc, int index, int *rotate) { return 0; }
 FPDF_EXPORT int EPDF_GetPageUserUnitByIndex(FPDF_DOCUMENT doc, int index, float *userUnit) { return 0; }
 
-/* Loaded pages and their documents, since the public API gives no page's document and redaction
-   makes new text objects in it; the newest load of a handle comes first. */
-struct loaded {
-  struct loaded *next;
-  FPDF_PAGE page;
-  FPDF_DOCUMENT doc;
-};
-static struct loaded *loaded;
-
-FPDF_PAGE FPDF_LoadPage(FPDF_DOCUMENT document, int page_index) {
-  epdf_lock();
-  EPDF_REAL(FPDF_LoadPage);
-  FPDF_PAGE page = real(document, page_index);
-  struct loaded *l = page ? malloc(sizeof *l) : NULL;
-  if (l) *l = (struct loaded){loaded, page, document}, loaded = l;
-  epdf_unlock();
-  return page;
-}
-
-void FPDF_ClosePage(FPDF_PAGE page) {
-  epdf_lock();
-  EPDF_REAL(FPDF_ClosePage);
-  for (struct loaded **p = &loaded; *p; p = &(*p)->next)
-    if ((*p)->page == page) {
-      struct loaded *l = *p;
-      *p = l->next;
-      free(l);
-      break;
-    }
-  real(page);
-  epdf_unlock();
-}
-
 /* A stretch of letters kept: its text object and the letters (UTF-16, as FPDFText_SetText takes
    them) that it must read as. */
 struct piece {
@@ -94,11 +62,10 @@ struct piece {
 static struct piece cut(FPDF_PAGE page, FPDF_PAGEOBJECT o, FPDF_PAGEOBJECT like, int index, FPDF_TEXTPAGE tp,
                         const int *at, int from, int to) {
   unsigned short *w = malloc(sizeof *w * (2 * (to - from) + 1)), *p = w;
-  struct loaded *l = loaded;
-  while (l && l->page != page) l = l->next;
+  FPDF_DOCUMENT doc = epdf_doc_of(page);
   float size;
-  if (!o && l && FPDFTextObj_GetFontSize(like, &size))
-    o = FPDFPageObj_CreateTextObj(l->doc, FPDFTextObj_GetFont(like), size);
+  if (!o && doc && FPDFTextObj_GetFontSize(like, &size))
+    o = FPDFPageObj_CreateTextObj(doc, FPDFTextObj_GetFont(like), size);
   FS_MATRIX m;
   double x, y;
   if (!w || !o || !FPDFPageObj_GetMatrix(like, &m) || !FPDFText_GetCharOrigin(tp, at[from], &x, &y)) {
