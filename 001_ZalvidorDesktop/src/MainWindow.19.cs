@@ -220,6 +220,8 @@ async Task<string?> ApplyTextEdits(List<(TextEditRef e,string original)> es,Dict
 
 void SourceChanged(int src,int index){
  pageTexts.Remove($"{src}:{index}");
+ // Read again now rather than at its next use, so that a drag right after an edit finds the run.
+ for(int i=0;i<store.Pages.Count;i++)if(TextKey(i)==$"{src}:{index}"){TextOf(i);break;}
  viewer.RedrawSource(src,index);
  (pagesPanel as PagesPanel)?.RedrawSource(src,index);
 }

@@ -90,7 +90,7 @@ public partial class MainWindow
         replaceInput = new TextBox { Width = 220, PlaceholderText = "Replace with" };
         replaceRow = new StackPanel { Orientation = Orientation.Horizontal, IsVisible = false, Margin = new Thickness(0, 4, 0, 0) };
         search = new SearchState();
-        textbar = new Popup { Placement = PlacementMode.TopEdgeAlignedLeft, IsLightDismissEnabled = false };
+        textbar = new Popup { Placement = PlacementMode.AnchorAndGravity, PlacementAnchor = Avalonia.Controls.Primitives.PopupPositioning.PopupAnchor.TopLeft, PlacementGravity = Avalonia.Controls.Primitives.PopupPositioning.PopupGravity.BottomRight, IsLightDismissEnabled = false };
         editorLayer = new Canvas { ZIndex = 40 };
         editor = new TextBox { IsVisible = false, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Padding = new Thickness(2), MinWidth = 0, MinHeight = 0 };
         pdfTextInput = new TextBox { IsVisible = false, AcceptsReturn = true, Padding = new Thickness(2), MinWidth = 0, MinHeight = 0, BorderThickness = new Thickness(1.5) };

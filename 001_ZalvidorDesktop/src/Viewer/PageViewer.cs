@@ -560,8 +560,9 @@ public sealed class PageViewer : Panel
         // The trailing ':' matches every rotation of the page, but not page 23 when the page is 2.
         DropOffers(k => k.StartsWith(sk + ":", StringComparison.Ordinal));
         DropTiles(k => k.StartsWith(sk + ":", StringComparison.Ordinal));
+        // BaseDue too: a base asked for before the change would hold off the new one and show old pixels.
         foreach (var pv in Pages.Where(p => p.Data.Src == src && p.Data.SrcIndex == srcIndex))
-        { pv.BaseScale = 0; pv.DetailOk = false; }
+        { pv.BaseScale = 0; pv.BaseDue = 0; pv.DetailOk = false; }
         ScheduleRender(0);
     }
 

@@ -66,6 +66,8 @@ public sealed partial class RenderPool : IDisposable
       sources[s.DocId] = s;
       s.Bytes.AddRef(); s.Edited?.AddRef();
       if (previous is not null) Retire(previous);
+      // A render started on the previous source draws what it held: a repeated request must not join it.
+      NoteChange();
     }
     // A worker blocked in Monitor.Wait must wake to find the control work queued by Retire.
     foreach (var w in workers) w.Wake();
