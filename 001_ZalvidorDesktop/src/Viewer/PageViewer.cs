@@ -710,10 +710,13 @@ public sealed class PageViewer : Panel
         // fall.
         if (!upgrade) basesDrawing++;
         pv.BaseDue = scale;
+        string sk = $"{pv.Data.Src}:{pv.Data.SrcIndex}";
+        int gen = contentGen.GetValueOrDefault(sk);   // a redraw behind the page during the render leaves it the old picture
         RenderResult? r;
         try { r = await engine.Render($"{kp}b:{pv.Info.Index}{tag}",
             new RenderRequest(pv.Data.Src, pv.Data.SrcIndex, scale, pv.Data.Rotate), priority); }
         finally { if (!upgrade) basesDrawing--; if (pv.BaseDue == scale) pv.BaseDue = 0; }
+        if (contentGen.GetValueOrDefault(sk) != gen) { (r?.Image as IDisposable)?.Dispose(); r = null; }
         try { ShowBase(pv, scale, r); }
         finally { CheckDrawn(); }   // after the bitmap lands, so whoever is waiting finds it there
     }
@@ -1013,7 +1016,7 @@ public sealed class PageViewer : Panel
     const long TileBudget = 256 * 1024 * 1024;
     readonly Dictionary<string, LinkedListNode<(string K, Tile T)>> tiles = new();   // use order on the list – a hit moves in O(1)
     readonly LinkedList<(string K, Tile T)> tileOrder = new();
-    readonly Dictionary<string, int> contentGen = new();   // per source page: raised by RedrawSource, checked after each detail render
+    readonly Dictionary<string, int> contentGen = new();   // per source page: raised by RedrawSource, checked after each render
     long tileBytes;
 
     /// <summary>Tile memory in bytes.</summary>

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -16,13 +17,16 @@ namespace Zalvidor.Tests.Desktop;
 // one-page PDF whose line "Hello World" is Helvetica at 20 pt from (30, 150).
 public class TextEditTests
 {
-    static async Task<(MainWindow W, string Path)> Open()
+    static async Task<(MainWindow W, string Path)> Open(string text = "BT /F1 20 Tf 30 150 Td (Hello World) Tj ET")
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.pdf");
         await File.WriteAllBytesAsync(path, TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /Font << /F1 4 0 R >> /Shading << /Sh 6 0 R >> >> /Contents 5 0 R >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-            TestPdf.Stream("BT /F1 20 Tf 30 150 Td (Hello World) Tj ET")));
+            TestPdf.Stream(text),
+            // A grey worked out point by point (/Sh sh): slow to draw, so that an edit can land while the page draws.
+            "<< /ShadingType 1 /ColorSpace /DeviceGray /Matrix [100 0 0 50 0 0] /Function 7 0 R >>",
+            "<< /FunctionType 4 /Domain [0 1 0 1] /Range [0 1] /Length 13 >>\nstream\n{ add 2 div }\nendstream"));
         var w = Headless.Window();
         await w.OpenFromShell(path);
         await w.TextAsync(0);
@@ -52,6 +56,20 @@ public class TextEditTests
         w.MouseMove(new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2), RawInputModifiers.LeftMouseButton);
         w.MouseMove(b, RawInputModifiers.LeftMouseButton);
         w.MouseUp(b, MouseButton.Left);
+    }
+
+    /// The dark pixels of the window's last frame between two page points.
+    static int Ink(MainWindow w, double x0, double y0, double x1, double y1)
+    {
+        using var frame = w.CaptureRenderedFrame()!;
+        using var fb = frame.Lock();
+        var (a, b) = (At(w, x0, y1), At(w, x1, y0));
+        var px = new byte[fb.RowBytes * fb.Size.Height];
+        Marshal.Copy(fb.Address, px, 0, px.Length);
+        int n = 0;
+        for (int y = (int)a.Y; y < (int)b.Y; y++)
+            for (int x = (int)a.X, i = y * fb.RowBytes + x * 4; x < (int)b.X; x++, i += 4) if (px[i] + px[i + 1] + px[i + 2] < 300) n++;
+        return n;
     }
 
     static IEnumerable<T> Shown<T>(Visual v) where T : Visual => v.GetVisualDescendants().OfType<T>().Where(c => c.IsEffectivelyVisible);
@@ -116,6 +134,35 @@ public class TextEditTests
         // The first letter's box, 40 right and 40 down.
         Assert.Equal(before[0] + 40, after[0], 0.5);
         Assert.Equal(before[1] - 40, after[1], 0.5);
+        EditMode(w, false);
+        PageDialogs.Scripted.Enqueue("msg:No");
+        w.Close();
+    });
+
+    [Fact]
+    public Task TwoLinesRewrittenAreDrawnSoAtOnceAndTheFirstDragAfterMovesOne() => Headless.Run(async () =>
+    {
+        var (w, _) = await Open("q 0 0 100 50 re W n /Sh sh Q BT /F1 20 Tf 30 150 Td (Door width 900 mm) Tj ET BT /F1 20 Tf 30 120 Td (Height 2100 mm) Tj ET");
+        await Use.Until(() => !w.View.Drawing);
+        // The second figure of "Height 2100 mm": a 1, then a 0 with twice its ink.
+        var one = Ink(w, 105, 119, 115, 135);
+        w.KeyPressQwerty(PhysicalKey.X, RawInputModifiers.None);
+        Drag(w, At(w, 32, 157), At(w, 160, 127));
+        var edit = Shown<Button>(w).Single(b => b.Classes.Contains("secondary") && b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Edit"));
+        // The text bar lies beside the selected words, not on them.
+        Assert.True(edit.TranslatePoint(default, w)!.Value.Y > At(w, 30, 116).Y);
+        w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        await w.ScriptFind("Door");
+        Assert.StartsWith("Edited: 2 line(s)", await w.ScriptEditRange(30, "Door width 1000 mm\\nHeight 2100 mm"));
+        // The second line is changed at once, while the page is drawn again after the first: then it is drawn as changed.
+        await w.TextAsync(0);   // the hit's place, on the page's new text
+        Assert.StartsWith("Edited: 2 line(s)", await w.ScriptEditRange(30, "Door width 1000 mm\\nHeight 2000 mm"));
+        await Use.Until(() => !w.View.Drawing);
+        Assert.True(Ink(w, 105, 119, 115, 135) > 1.5 * one);
+        EditMode(w, true);
+        w.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.None);
+        Drag(w, At(w, 60, 127), At(w, 60, 87));
+        Assert.StartsWith("Moved in the PDF", await Notice(w, "Moved"));
         EditMode(w, false);
         PageDialogs.Scripted.Enqueue("msg:No");
         w.Close();
