@@ -15,6 +15,8 @@ public static class Headless
     static readonly Lazy<HeadlessUnitTestSession> session = new(() =>
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zalvidor-settings").FullName);
+        Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<MainWindow>((w, _) => open.Add(w));
+        Avalonia.Controls.Window.WindowClosedEvent.AddClassHandler<MainWindow>((w, _) => open.Remove(w));
         return HeadlessUnitTestSession.StartNew(typeof(Headless), AvaloniaTestIsolationLevel.PerAssembly);
     });
 
@@ -26,15 +28,17 @@ public static class Headless
 
     /// <summary>Runs on the UI thread, where the window lives; done when f is done, failing when it fails.
     /// One test at a time: their awaits would otherwise interleave on that thread, taking each
-    /// other's dialog answers.</summary>
+    /// other's dialog answers. A window a test leaves open is closed after it: it would keep the
+    /// keyboard, which is one for all windows here, and take the next test's keys.</summary>
     public static Task Run(Func<Task> f) => session.Value.Dispatch(async () =>
     {
         await one.WaitAsync();
-        try { await f(); } finally { one.Release(); }
+        try { await f(); } finally { foreach (var w in open.ToList()) Use.Close(w); one.Release(); }
         return true;
     }, CancellationToken.None);
 
     static readonly SemaphoreSlim one = new(1);
+    static readonly HashSet<MainWindow> open = [];
 
     /// <summary>A main window as App makes it, shown.</summary>
     public static MainWindow Window()

@@ -83,7 +83,7 @@ static class Use
     /// Closes the window, answering No to saving.
     internal static void Close(MainWindow w)
     {
-        closing.Add(w);
+        mine.Add(w); closing.Add(w);
         w.Close();
     }
 
