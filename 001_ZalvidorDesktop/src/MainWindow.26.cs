@@ -357,10 +357,10 @@ public partial class MainWindow : Window, IInteractionHost
         internal (int ExitCode, string Error) Run()
         {
             using var process = Process.Start(psi);
+            var error = process.StandardError.ReadToEndAsync();
             // The wait is capped at 30 s, and a command still running after that is reported with
-            // exit code 0.
-            process.WaitForExit(30000);
-            return (process.HasExited ? process.ExitCode : 0, process.StandardError.ReadToEnd().Trim());
+            // exit code 0 and goes on.
+            return process.WaitForExit(30000) ? (process.ExitCode, error.Result.Trim()) : (0, "");
         }
     }
 
