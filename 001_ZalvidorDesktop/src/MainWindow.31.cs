@@ -94,7 +94,7 @@ public partial class MainWindow : Window, IInteractionHost
 			g2.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			var lb = new TextBlock { Text = $"Page {i + 1}", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 10, 1) };
 			// A page with no text keeps its current label as the default.
-			var tb = check.Named("p" + i, new TextBox { Text = sugg.Length > 0 ? sugg : (store.Pages[i].Label ?? ""), Margin = new Thickness(0, 1, 0, 1) }.Tip("(no text found: its number)"));
+			var tb = check.Named("p" + i, new TextBox { Text = sugg.Length > 0 ? sugg : (store.Pages.FirstOrDefault(p => p.Uid == refs[scope.IndexOf(i)].Uid)?.Label ?? ""), Margin = new Thickness(0, 1, 0, 1) }.Tip("(no text found: its number)"));
 			Grid.SetRow(lb, r4);
 			Grid.SetRow(tb, r4);
 			Grid.SetColumn(tb, 1);
@@ -105,8 +105,8 @@ public partial class MainWindow : Window, IInteractionHost
 		}
 		check.Body.Children.Add(new ScrollViewer { Content = g2, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 		if (!check.Ask()) return;
-		store.SetLabels(show.ToDictionary(kv => store.Pages[kv.Key].Uid, kv => kv.Value.Text!));
-		Notice($"Named {show.Keys.Count(i => store.Pages[i].Label != null)} page(s)");
+		store.SetLabels(show.ToDictionary(kv => refs[scope.IndexOf(kv.Key)].Uid, kv => kv.Value.Text!));
+		Notice($"Named {show.Keys.Count(i => store.Pages.FirstOrDefault(p => p.Uid == refs[scope.IndexOf(i)].Uid)?.Label != null)} page(s)");
 	}
 
 
