@@ -98,7 +98,7 @@ public partial class MainWindow : Window, IInteractionHost
             if (single) split = way;
             // A tab moved into the inactive panel is shown there at once.
             if (P != activePane) { otherShown = t; ShowOther(); }
-            else if (otherShown == t) otherShown = null;     // the shown tab left its panel
+            else if (otherShown == t) NormalizePanes();      // the shown tab left its panel
         }
         LayOutPanes();
         RenderTabs();
