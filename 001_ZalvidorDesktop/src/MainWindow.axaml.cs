@@ -456,9 +456,10 @@ public partial class MainWindow : Window, IInteractionHost
             // GetFullPath would later resolve them against the working directory. Only the first
             // bad line is reported.
             string? wrong = only.IsChecked == true ? Listed().FirstOrDefault(l => !Path.IsPathFullyQualified(l) || !Directory.Exists(l)) : null;
-            problem.Text = wrong is null ? "" : "This is not a folder on this computer: " + wrong;
-            problem.IsVisible = wrong is not null;
-            return wrong is null;
+            bool none = only.IsChecked == true && !Listed().Any();
+            problem.Text = none ? "List at least one folder, or choose any PDF" : wrong is null ? "" : "This is not a folder on this computer: " + wrong;
+            problem.IsVisible = none || wrong is not null;
+            return !none && wrong is null;
         };
         // Cancelling writes nothing.
         if (!dialog.Ask()) return;
