@@ -588,7 +588,8 @@ public partial class MainWindow : Window, IInteractionHost
                 if (lastAt.Y < center.Y || (lastAt.Y < c.Root.Bounds.Bottom && lastAt.X < center.X)) { slot = i; break; }
             }
             // A pointer within 36 pixels of the top or bottom edge starts the edge scroll.
-            edgeDir = lastAt.Y < 36 ? -1 : lastAt.Y > box.Bounds.Height - 36 ? 1 : 0;
+            double viewY = e.GetPosition(scroller).Y;
+            edgeDir = viewY < 36 ? -1 : viewY > scroller.Bounds.Height - 36 ? 1 : 0;
             if (edgeDir != 0) { if (!edgeTimer.IsEnabled) edgeTimer.Start(); }
             else edgeTimer.Stop();
             int from = list.IndexOf(dragItem);
