@@ -117,10 +117,10 @@ public partial class MainWindow : Window, IInteractionHost
             // Picks the first free name: with Untitled.pdf and Untitled 2.pdf open this gives
             // Untitled 3.pdf.
             for (var k = 2; taken.Contains(name); name = $"Untitled {k++}.pdf") { }
-            tab = new DocTab { Name = name, Path = null, Result = res,
+            var made = new DocTab { Name = name, Path = null, Result = res,
                 Pages = res.Pages.Select(p => new ViewPage(p, res.DocId, p.Index, 0)).ToList() };
-            tabs.Add(tab);
-            Show(tab);
+            tabs.Add(made);
+            Show(made);
         }
         // Read again after Show; if nothing is shown, no document takes the sources, so they are
         // closed.

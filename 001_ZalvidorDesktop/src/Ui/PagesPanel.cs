@@ -513,8 +513,8 @@ public sealed class PagesPanel : DockPanel
     public void Run(string k)
     {
         var t = Targets();
-        // With no pages, no command runs.
-        if (Store.Pages.Count == 0) return;
+        // With no pages, only pasting at the end runs.
+        if (Store.Pages.Count == 0 && k != "paste-end") return;
         switch (k)
         {
             // Cut and delete clear the selection, so later commands fall back to the current page.

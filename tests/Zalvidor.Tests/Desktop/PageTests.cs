@@ -98,6 +98,17 @@ public class PageTests
         Menu(w, "⋯", "Paste pages after");
         await Until(() => w.View.Pages.Count == 3, w);
         Assert.Equal(300, w.View.Pages[2].Data.Info.Width);
+        // Into another window of the program with no document: a right-click on the empty list
+        // pastes them as a new one.
+        var empty = new MainWindow(w.Engine);
+        empty.Show();
+        var list = empty.PagesTab!.GetVisualDescendants().OfType<ListBox>().First();
+        var at = list.TranslatePoint(new Point(list.Bounds.Width / 2, list.Bounds.Height / 2), empty)!.Value;
+        empty.MouseDown(at, MouseButton.Right);
+        empty.MouseUp(at, MouseButton.Right);
+        Pick(empty.PagesTab!.LastMenu!, "Paste pages at the end");
+        await Until(() => empty.View.Pages.Count == 1 && empty.Store.Pages.Count == 1, empty);
+        Close(empty);
 
         // One page named, two numbered in a row, the first cleared; bookmarks from the names.
         Thumb(w, 0);
