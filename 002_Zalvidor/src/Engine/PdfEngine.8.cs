@@ -40,8 +40,8 @@ public sealed partial class PdfEngine
                     var vb = editOf(b)?.Text ?? sb;
                     if (va != vb) return false;
                     var ea = editOf(a); var eb = editOf(b);
-                    if (ea != null && (ea.Font != eb?.Font || ea.Move != eb.Move)) return false;
-                    if (eb != null && (eb.Font != ea?.Font || eb.Move != ea.Move)) return false;
+                    if (ea != null && (ea.Font != eb?.Font || ea.Move != eb?.Move)) return false;
+                    if (eb != null && (eb.Font != ea?.Font || eb.Move != ea?.Move)) return false;
                     var ma = GraphicsOf(objs[a]); var mb = GraphicsOf(objs[b]);
                     if (ma.fill != mb.fill || ma.mode != mb.mode || ma.lineWidth != mb.lineWidth) return false;
                     var ba = BasisOf(objs[a]); var bb = BasisOf(objs[b]);

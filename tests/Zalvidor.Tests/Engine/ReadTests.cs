@@ -74,4 +74,22 @@ public class ReadTests : IDisposable
         var png = (byte[])(await engine.Render("t:p", new RenderRequest(res.DocId, 1, 4)))!.Image;
         Assert.Equal([0, 0, 255, 255, 255, 255, 255, 255], png[((6 * 24 + 4) * 4)..((6 * 24 + 4) * 4 + 4)].Concat(png[((6 * 24 + 20) * 4)..((6 * 24 + 20) * 4 + 4)]));
     }
+
+    // A page with two like pieces of text side by side; more can give it object 6, another
+    // program's polyline.
+    static byte[] Page(string more) => TestPdf.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+        "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /Font << /F1 4 0 R >> >> " + more + " >>",
+        "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+        TestPdf.Stream("BT /F1 20 Tf 20 40 Td (ab) Tj ET BT /F1 20 Tf 50 40 Td (ab) Tj ET"),
+        "<< /Type /Annot /Subtype /PolyLine /Rect [10 10 110 60] /Vertices [10 10 60 60 110 10] /C [1 0 0] >>");
+
+    [Fact]
+    public async Task ALineBesideAPieceOnlyMovedIsFound()
+    {
+        var res = await engine.Open(Page("/Contents 5 0 R"));
+        await engine.SetTextEdits(res.DocId, 0, [new TextEdit(0, 0, 2, "ab", Move: [5, 0])]);
+        var line = await engine.TextLineAt(res.DocId, 0, 0);
+        Assert.Equal(("ab", 0), (line.Text, line.Rest.Count));   // the moved piece stands alone
+    }
+
 }
