@@ -145,7 +145,9 @@ namespace Zalvidor.Engine {
             }
             // Info and ID are carried over from the newest trailer.
             string extra = string.Join(" ", new[] { "Info", "ID" }.Where(Trailer.ContainsKey).Select(k => "/" + k + " " + Trailer[k]));
-            body.Append($"trailer\n<</Size {Trailer["Size"]} /Root {Trailer["Root"]} {extra} /Prev {At}>>\nstartxref\n{xref}\n%%EOF\n");
+            // Size covers every written object number.
+            string size = written.Count > 0 && int.TryParse(Trailer["Size"].Trim(), out int sz) ? Max(sz, written.Keys.Max() + 1).ToString() : Trailer["Size"];
+            body.Append($"trailer\n<</Size {size} /Root {Trailer["Root"]} {extra} /Prev {At}>>\nstartxref\n{xref}\n%%EOF\n");
             byte[] tail = PdfSyntax.BytesOf(body.ToString());
             byte[] result = new byte[pdf.Length + tail.Length];
             pdf.CopyTo(result, 0);
