@@ -25,7 +25,9 @@ public sealed class EllipseKind : Kind
             Pt mid = BoxCentre(m), nose = new(mid.X + Math.Cos(deg * Math.PI / 180), mid.Y + Math.Sin(deg * Math.PI / 180));
             Pt c = ctx.D(mid), e = ctx.D(nose);
             double roll = Math.Atan2(e.Y - c.Y, e.X - c.X) * 180 / Math.PI;
-            geo = new EllipseGeo(c, (box.X1 - box.X0) / 2, (box.Y1 - box.Y0) / 2, roll);
+            // The screen length of one page unit scales the semi-axes.
+            double k = Math.Sqrt((e.X - c.X) * (e.X - c.X) + (e.Y - c.Y) * (e.Y - c.Y));
+            geo = new EllipseGeo(c, (box.X1 - box.X0) / 2 * k, (box.Y1 - box.Y0) / 2 * k, roll);
         }
         else
         {

@@ -57,4 +57,14 @@ public class ModelTests
         Assert.Equal(780, hf.Baseline(false, 800));
         Assert.Null(HeaderFooter.Sanitize(El("""{"text":["","  ","","","",""]}""")));
     }
+
+    [Fact]
+    public void ATurnedEllipseIsDrawnAtTheZoom()
+    {
+        var m = new Markup { Type = MarkupType.Ellipse, Points = [new Pt(0, 0), new Pt(40, 20)], Angle = 30 };
+        var body = new List<Zalvidor.Markups.Vis>();
+        Zalvidor.Markups.Kinds.Of(MarkupType.Ellipse).Draw(m, new(new Mat(2, 0, 0, 2, 0, 0), 2, 4, null!), body, []);
+        var geo = (Zalvidor.Markups.EllipseGeo)((Zalvidor.Markups.ShapeVis)body[0]).Geo;
+        Assert.Equal((40, 20), (Math.Round(geo.Rx, 9), Math.Round(geo.Ry, 9)));
+    }
 }
