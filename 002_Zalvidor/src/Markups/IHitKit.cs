@@ -8,5 +8,5 @@ public interface IHitKit
     /// <summary>
     /// closed tells Poly whether pts form a closed outline.
     /// </summary>
-    bool Poly(IReadOnlyList<Pt> pts, bool closed = false);
+    bool Poly(IReadOnlyList<Pt> pts, bool closed);
 }

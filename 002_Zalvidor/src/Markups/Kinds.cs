@@ -201,7 +201,7 @@ public sealed class CalloutKind : Kind
     {
         if (hit.Area(m.BoxCorners())) return true;
         var knees = m.CalloutKnees();
-        return m.CalloutTips().Select((t, i) => hit.Poly(new[] { knees[i], t })).Any(x => x);
+        return m.CalloutTips().Select((t, i) => hit.Poly(new[] { knees[i], t }, false)).Any(x => x);
     }
     public override PdfSpec Pdf { get; } = new Spec();
     private sealed class Spec : PdfSpec
@@ -264,7 +264,7 @@ public sealed class CloudCalloutKind : Kind
         sink.Seg(l[1], l[2]);
     }
     public override bool Touches(Model m, IHitKit hit) =>
-        hit.Area(m.BoxCorners()) || hit.Poly(m.CloudOutline(), true) || hit.Poly(m.CloudLeader());
+        hit.Area(m.BoxCorners()) || hit.Poly(m.CloudOutline(), true) || hit.Poly(m.CloudLeader(), false);
     public override PdfSpec Pdf { get; } = new Spec();
     private sealed class Spec : PdfSpec
     {
