@@ -350,7 +350,7 @@ public sealed class PolyKind(MarkupType type) : Kind
             }
         }
 
-        public override bool Reads => type is MarkupType.Polygon or MarkupType.Area;
+        public override bool Reads => type is MarkupType.Polygon or MarkupType.Polyline;
 
         public override Markup? Read(IAnnotReader r)
         {

@@ -92,4 +92,11 @@ public class ReadTests : IDisposable
         Assert.Equal(("ab", 0), (line.Text, line.Rest.Count));   // the moved piece stands alone
     }
 
+    [Fact]
+    public async Task APolylineAnnotationIsReadAsAPolyline()
+    {
+        var res = await engine.Open(Page("/Annots [6 0 R]"));
+        var m = Assert.Single(res.Markups);
+        Assert.Equal((Zalvidor.Model.MarkupType.Polyline, 3), (m.Type, m.Points.Count));
+    }
 }
