@@ -23,6 +23,7 @@ public static class Snapping
     {
         SnapKind.End => 0,
         SnapKind.Mid => 1,
+        SnapKind.On => 3,
         _ => 2,
     };
 
@@ -48,7 +49,7 @@ public static class Snapping
             double dist = (q - p).Length;
             if (dist > tol || ok is not null && !ok(q)) return;
             // Rank decides before distance, so an end 5 units away beats a crossing 1 unit away.
-            // Distance only breaks ties between kinds of the same rank, such as On against Int.
+            // Distance only breaks ties between kinds of the same rank, such as two ends.
             if (best is null || Rank(kind) < Rank(best.Kind)
                              || (Rank(kind) == Rank(best.Kind) && dist < bestD))
             {

@@ -59,6 +59,14 @@ public class ModelTests
     }
 
     [Fact]
+    public void TwoLinesSnapWhereTheyCross()
+    {
+        // (0,0)-(200,200) and (0,100)-(150,-50) cross at (50,50), far from their ends and middles.
+        var snap = Zalvidor.Markups.Snapping.Find(new Pt(51, 52), 5, [0, 0, 200, 200, 7, 0, 100, 150, -50, 7]);
+        Assert.Equal((new Pt(50, 50), Zalvidor.Markups.SnapKind.Int), (snap!.P, snap.Kind));
+    }
+
+    [Fact]
     public void ATurnedEllipseIsDrawnAtTheZoom()
     {
         var m = new Markup { Type = MarkupType.Ellipse, Points = [new Pt(0, 0), new Pt(40, 20)], Angle = 30 };
