@@ -324,8 +324,8 @@ public partial class MainWindow : Window, IInteractionHost
     {
         using (process)
         {
-            process.WaitForExit(ms);
-            return (process.HasExited ? process.ExitCode : 0, process.StandardError.ReadToEnd().Trim());
+            var error = process.StandardError.ReadToEndAsync();
+            return process.WaitForExit(ms) ? (process.ExitCode, error.Result.Trim()) : (0, "");
         }
     }
 }
