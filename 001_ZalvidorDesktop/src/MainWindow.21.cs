@@ -273,7 +273,7 @@ public partial class MainWindow : Window, IInteractionHost
 
 
     /// <summary>Drag a tab out: straight out or over another window puts it there,
-    /// anywhere else gives it a window of its own (§11: floating, not snapping).</summary>
+    /// anywhere else gives it a window of its own (floating, not snapping).</summary>
     public async Task TearOut(DocTab t, PixelPoint? at = null)
     {
         // Pending file work and PDF text are finished before the tab is moved.

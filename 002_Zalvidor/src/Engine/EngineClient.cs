@@ -48,7 +48,7 @@ public sealed class EngineClient : IDisposable
     public Task<OpenResult> Open(byte[] bytes, bool editAnnots = true, bool native = true)
         => Call(e => e.Open(bytes, editAnnots, native));
 
-    /// <summary>§5.2 — render the given annotations natively for one page.</summary>
+    /// <summary>Render the given annotations natively for one page.</summary>
     public Task<bool> ShowNative(int docId, int page, IReadOnlyCollection<string> ids)
         => Call(e => e.ShowNative(docId, page, ids));
 
@@ -74,7 +74,7 @@ public sealed class EngineClient : IDisposable
                                       Dictionary<string, byte[]>? fonts = null)
         => Call(e => e.SetTextEdits(docId, page, edits, fonts));
 
-    /// <summary>§3.4 pre-flight: the glyphs of <c>chars</c> the intended
+    /// <summary>Pre-flight: the glyphs of <c>chars</c> the intended
     /// typeface cannot show.</summary>
     public Task<GlyphCheck> MissingInFont(int docId, int page, string? ps, byte[]? bytes, string chars)
         => Call(e => e.MissingInFont(docId, page, ps, bytes, chars));
@@ -122,12 +122,12 @@ public sealed class EngineClient : IDisposable
     public Task<IReadOnlyList<PageInfo>> PageInfos(IReadOnlyList<(int DocId, int Page, int Turn)> reqs)
         => Call(e => e.PageInfos(reqs));
 
-    /// <summary>§5.11 — the polyline scene of a page; <c>within</c> scopes
+    /// <summary>The polyline scene of a page; <c>within</c> scopes
     /// the request to a region.</summary>
     public Task<LineWork> Geometry(int docId, int page, double[]? within = null)
         => Call(e => e.Geometry(docId, page, within));
 
-    /// <summary>§6.6 — asynchronous tile render through the render pool.
+    /// <summary>Asynchronous tile render through the render pool.
     /// Higher <paramref name="priority"/> starts first.</summary>
     public Task<RenderResult?> Render(string key, RenderRequest req, int priority = 1)
         => Pool.Render(key, req, priority);

@@ -136,7 +136,7 @@ public static partial class EngineTypes
          : s.Bold == true ? "Helvetica-Bold"
          : s.Italic == true ? "Helvetica-Oblique" : "Helvetica";
 
-    /// <summary>§8.5 — the turned stamp frame for a placement: off-page origin,
+    /// <summary>The turned stamp frame for a placement: off-page origin,
     /// its box size swapped on odd turns.</summary>
     public static Box TurnedFrame(Box box, int turn)
     {

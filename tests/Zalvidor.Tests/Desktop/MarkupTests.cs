@@ -20,7 +20,7 @@ using M = Avalonia.Input.RawInputModifiers;
 
 namespace Zalvidor.Tests.Desktop;
 
-// Issue 12: drawing and editing markups, from the window, as a user would.
+// Drawing and editing markups, from the window, as a user would.
 public class MarkupTests
 {
     // A 400 x 300 page with a red square from (20, 20) to (80, 80), opened in a new window.
