@@ -725,11 +725,11 @@ public sealed partial class PdfEngine
             double y = hf.Baseline(top, page_info.Height);
 
             // Into the page's own frame, the text kept upright on screen
-            var (nx, ny) = LateralToZalvidor(x, y, ref frame);
+            var (nx, ny) = ToPage(x, y, ref frame);
             Pdfium.FPDFPageObj_Transform(text_object, ia, ib, -ic, -id, nx, ny);
 
             Pdfium.FPDFPageObj_SetFillColor(text_object,
-                Pal(1, ref frame), Pal(3, ref frame), Pal(5, ref frame), 0xFF);
+                HfInk(1, ref frame), HfInk(3, ref frame), HfInk(5, ref frame), 0xFF);
             // The Artifact mark with PMKP_HF set is what lets this text be found and taken off
             // again.
             var item = Pdfium.FPDFPageObj_AddMark(text_object, "Artifact");

@@ -201,12 +201,12 @@ public sealed partial class PdfEngine
         }
     }
 
-    private static (double X, double Y) LateralToZalvidor(double x, double y, ref PaintFrame f)
+    private static (double X, double Y) ToPage(double x, double y, ref PaintFrame f)
         => (f.ia * (x - f.e) + f.ic * (y - f.f), f.ib * (x - f.e) + f.id * (y - f.f));
     /// <summary>
     /// Reads the two hex digits at offset k of the color, so "ff" gives 255.
     /// </summary>
-    private static uint Pal(int k, ref PaintFrame f) => Convert.ToUInt32(f.hf.Color.Substring(k, 2), 16);
+    private static uint HfInk(int k, ref PaintFrame f) => Convert.ToUInt32(f.hf.Color.Substring(k, 2), 16);
 
     private static List<Glyph> GlyphsOf(int k, ref TextScan q) => q.glyphs.GetValueOrDefault(q.objs[k]) ?? new List<Glyph>();
 
