@@ -290,7 +290,7 @@ public sealed partial class PdfEngine
 		{
 			// Reading stops as soon as Walk reports truncation.
 			for (int i = 0, n = FPDFPage_CountObjects(page); i < n && !sink.truncated; i++)
-				Walk(FPDFPage_GetObject(page, i), Mat.Identity, 0, ref sink);
+				CollectLines(FPDFPage_GetObject(page, i), Mat.Identity, 0, ref sink);
 		}
 		finally { FPDF_ClosePage(page); }
 		return new LineWork(sink.segs.ToArray(), sink.flags.ToArray(), sink.truncated);

@@ -166,7 +166,7 @@ public sealed partial class PdfEngine
             }
         }
     }
-    private static void Walk(nint obj, Mat parent, int depth, ref SegmentSink r)
+    private static void CollectLines(nint obj, Mat parent, int depth, ref SegmentSink r)
     {
         int ty = Pdfium.FPDFPageObj_GetType(obj);
         if (ty is 2 or 5 && ClippedOff(obj, parent, ref r)) return;
@@ -174,7 +174,7 @@ public sealed partial class PdfEngine
         else if (ty == 5 && depth < 8)
         {
             var m = Mat.Mul(parent, ObjMat(obj)); int n = Pdfium.FPDFFormObj_CountObjects(obj);
-            for (int i = 0; i < n && !r.truncated; i++) Walk(Pdfium.FPDFFormObj_GetObject(obj, (uint)i), m, depth + 1, ref r);
+            for (int i = 0; i < n && !r.truncated; i++) CollectLines(Pdfium.FPDFFormObj_GetObject(obj, (uint)i), m, depth + 1, ref r);
         }
     }
 
