@@ -349,7 +349,7 @@ public partial class MainWindow : Window, IInteractionHost
             if (known is { Bytes: { } b } && PdfEngine.EditingAllowed(PdfEngine.FsTypeOf(b)))
                 inlay = (known.Value.Name, b);
             if (inlay == null)
-                return $"The font {(Regex6(first.Font) is { Length: > 0 } fn ? fn : "of this text")} is {PdfEngine.EditingRestriction(first.FsType)}: "
+                return $"The font {(StripSubsetPrefix(first.Font) is { Length: > 0 } fn ? fn : "of this text")} is {PdfEngine.EditingRestriction(first.FsType)}: "
                      + "its text can't be edited in place. Select it and use Replace to cover it";
         }
         return new PdfTextRun(first, inlay, line);
@@ -358,7 +358,7 @@ public partial class MainWindow : Window, IInteractionHost
     /// <summary>
     /// Drops a six-capital-letter subset prefix: "ABCDEF+Helvetica" becomes "Helvetica".
     /// </summary>
-    static string Regex6(string font) => System.Text.RegularExpressions.Regex.Replace(font, @"^[A-Z]{6}\+", "");
+    static string StripSubsetPrefix(string font) => System.Text.RegularExpressions.Regex.Replace(font, @"^[A-Z]{6}\+", "");
 
     public async Task EditPdfTextAt(int page, int i)
     {

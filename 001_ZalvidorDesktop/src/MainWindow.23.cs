@@ -120,7 +120,7 @@ public partial class MainWindow : Window, IInteractionHost {
         }
         public T Named<T>(string name, T el) where T : Control { named[name] = el; return el; }
         /// <summary>A labelled drop-down row; the caller fills its items.</summary>
-        public ComboBox Bod(string label, string name) {
+        public ComboBox ComboRow(string label, string name) {
             var row = Row();
             row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, MinWidth = 120, Margin = new Thickness(0, 0, 8, 0) });
             var box = Named(name, new ComboBox { MinWidth = 200 });

@@ -217,10 +217,10 @@ public partial class MainWindow
         var page = viewer.CurrentPage();
         var s = store.ScaleFor(page);
         var d = new Options(this, "Units and precision", "OK");
-        var unitSel = d.Bod("Length", "unit");
+        var unitSel = d.ComboRow("Length", "unit");
         foreach (var (u, name) in UnitNames) unitSel.Items.Add(new ComboBoxItem { Content = name, Tag = Model.Measure.UnitName(u) });
-        var precSel = d.Bod("Precision", "prec");
-        var areaSel = d.Bod("Area and volume", "area");
+        var precSel = d.ComboRow("Precision", "prec");
+        var areaSel = d.ComboRow("Area and volume", "area");
         // Square and Meter first, then the rest in enum order. areaRow keeps this order, so list
         // index and array index match.
         Zalvidor.Model.AreaUnit[] areas = [Zalvidor.Model.AreaUnit.Mm, Zalvidor.Model.AreaUnit.M, .. Enum.GetValues<Zalvidor.Model.AreaUnit>().Except([Zalvidor.Model.AreaUnit.Mm, Zalvidor.Model.AreaUnit.M])];
