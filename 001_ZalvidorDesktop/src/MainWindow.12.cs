@@ -299,7 +299,7 @@ public partial class MainWindow : Window, IInteractionHost
         var paper = dialog.Named("paper", new ComboBox { ItemsSource = Papers, SelectedItem = savedPaper, MinWidth = 120 });
         foreach (var (label, c) in new (string, Control)[] { ("Printer", printer), ("Copies", copies), ("Paper", paper) })
         {
-            var row = (Panel)dialog.Row();
+            var row = dialog.Row();
             row.Children.Add(new TextBlock { Text = label, Width = 70, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(c);
         }

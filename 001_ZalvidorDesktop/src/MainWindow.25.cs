@@ -420,6 +420,6 @@ public partial class MainWindow : Window, IInteractionHost
         /// Pictures are drawn into the page image first, so their content is read too. The reader's
         /// factor is floor(R/1.8), at least 1, e.g. R=4 gives 2.
         /// </summary>
-        internal List<OcrLine> Read() { MainWindow.DrawPictures(rgba, pics, info.Matrix, R, 0, 0); return reader.Read(rgba, lang, Math.Max(1, (int)Math.Floor((double)R / 1.8)), progress, ct); }
+        internal List<OcrLine> Read() { MainWindow.DrawPictures(rgba, pics, info.Matrix, R, 0, 0); return reader.Read(rgba, lang, Math.Max(1, (int)Math.Floor(R / 1.8)), progress, ct); }
     }
 }

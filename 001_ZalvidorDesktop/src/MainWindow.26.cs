@@ -414,7 +414,7 @@ public partial class MainWindow : Window, IInteractionHost
 
         internal ComboBox Combo(string label, string name)
         {
-            var row = (Panel)d.Row();
+            var row = d.Row();
             row.Children.Add(new TextBlock { Text = label, Width = 110, VerticalAlignment = VerticalAlignment.Center });
             var combo = d.Named(name, new ComboBox { Width = 200 });
             row.Children.Add(combo);

@@ -78,7 +78,7 @@ public partial class MainWindow : Window, IInteractionHost
         /// </summary>
         internal void Unlock() { owner.store.UpdateMany(owner.store.SelectedIds, x => x.Locked = null, true); }
         internal void Lock() { owner.store.UpdateMany(owner.store.SelectedIds, x => x.Locked = true, true); }
-        internal void ShowProperties() { owner.BtnPanel.IsChecked = true; ((ToggleButton)owner.sideTabs["props"]).IsChecked = true; }
+        internal void ShowProperties() { owner.BtnPanel.IsChecked = true; owner.sideTabs["props"].IsChecked = true; }
         internal void Deselect() { owner.store.Select(null); }
         internal void PasteOnBlank() { owner.tools.PasteAt(at, false); }
         internal void PasteOnBlankKeeping() { owner.tools.PasteAt(at, true); }

@@ -94,7 +94,7 @@ public partial class MainWindow : Window, IInteractionHost
         {
             // Saves typed text first so it survives the rebuild.
             Save();
-            rows = Math.Max(1, Math.Min(100, rows));
+            rows = Math.Max(1, Math.Min(MaxRows, rows));
             cols = Math.Max(1, Math.Min(MaxCols, cols));
             // Overlapping cells are kept and new ones start empty. For example, 2×3 resized to 3×2
             // keeps the top-left 2×2 and leaves the third row blank.

@@ -147,7 +147,7 @@ public partial class MainWindow : Window, IInteractionHost
         {
             Hint($"Splitting into {groups.Count} files…");
             var files = await engine.Split(d.Result.DocId, SaveRequestOf(d),
-                groups.Select(g => (IReadOnlyList<int>)g).ToList());
+                groups);
             var saved = new List<string>();
             // The engine returns the files in the order of the groups, so names[i] belongs to
             // files[i].
