@@ -36,20 +36,20 @@ public partial class MainWindow
         d.Note("Finds what changed since an earlier revision of these drawings: removed, added, moved and reworded. You go through the changes in the Compare panel and cloud the ones you keep.");
         d.Body.Children.Add(new TextBlock { Text = "Earlier revision", FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 0, 0, 4) });
         RadioButton? tabR = null, recentR = null, fileR;
-        ComboBox? tabs2 = null;
+        ComboBox? peerBox = null;
         ComboBox? recents = null;
         if (peers.Count > 0)
         {
             tabR = d.Named("src=tab", d.Radio("An open document", "src", src == "tab"));
-            tabs2 = d.Named("tab", new ComboBox { Margin = new Thickness(20, 0, 0, 6), HorizontalAlignment = HorizontalAlignment.Left });
+            peerBox = d.Named("tab", new ComboBox { Margin = new Thickness(20, 0, 0, 6), HorizontalAlignment = HorizontalAlignment.Left });
             foreach (DocTab t in peers)
-                tabs2.Items.Add(UiExt.Tip(new ComboBoxItem { Content = t.Name, Tag = t.Name }, t.Path ?? t.Name));
+                peerBox.Items.Add(UiExt.Tip(new ComboBoxItem { Content = t.Name, Tag = t.Name }, t.Path ?? t.Name));
             // Set before the handler below is attached, so the preselection does not check this
             // radio button.
-            tabs2.SelectedIndex = 0;
+            peerBox.SelectedIndex = 0;
             // Picking a tab in the list also selects "An open document" as the source.
-            tabs2.SelectionChanged += (_, _) => { tabR.IsChecked = true; };
-            d.Body.Children.Add(tabs2);
+            peerBox.SelectionChanged += (_, _) => { tabR.IsChecked = true; };
+            d.Body.Children.Add(peerBox);
         }
         if (recent.Count > 0)
         {
@@ -82,7 +82,7 @@ public partial class MainWindow
             if (tabR?.IsChecked == true)
             {
                 // The list was filled in peers order, so the selected index picks the same tab.
-                DocTab t = peers[tabs2!.SelectedIndex];
+                DocTab t = peers[peerBox!.SelectedIndex];
                 nameBefore = t.Name;
                 earlier = PagesOfState(t).Select(p => new EarlierRef(p.Src, p.Index, p.Rotate, p.Label)).ToList();
             }
@@ -108,7 +108,7 @@ public partial class MainWindow
             if (!StillShown(cur, "Compare")) return;
             // peers is a snapshot, so it still holds a tab that has since been closed; tabs shows
             // whether it is still open.
-            if (tabR?.IsChecked == true && !tabs.Contains(peers[tabs2!.SelectedIndex])) { Notice("Compare was not done: the earlier revision's tab was closed meanwhile"); return; }
+            if (tabR?.IsChecked == true && !tabs.Contains(peers[peerBox!.SelectedIndex])) { Notice("Compare was not done: the earlier revision's tab was closed meanwhile"); return; }
             (List<SheetPlan> plans, List<EarlierPage> pagesOut) = planned.Value;
             // The close callback captures this copy, which stays set after keep is cleared.
             int? owned = keep;

@@ -82,28 +82,28 @@ public partial class MainWindow : Window, IInteractionHost
 		// The results, editable before anything changes
 		var check = new Options(this, $"Names for {todo.Count} page(s)", "OK");
 		check.Note($"{todo.Values.Count(v => v.Length > 0)} of {todo.Count} page(s) had text in that box{(token.IsCancellationRequested ? " (cancelled: the rest are not read)" : "")}{(skipped.Length > 0 ? " (stopped: " + skipped + ")" : "")}. Change any, then OK.");
-		var g2 = new Grid();
-		g2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-		g2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+		var namesGrid = new Grid();
+		namesGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+		namesGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 		var show = new Dictionary<int, TextBox>();
-		var r4 = 0;
+		var gridRow = 0;
 		foreach (var kv in todo)
 		{
 			var i = kv.Key;
 			var sugg = kv.Value;
-			g2.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			namesGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			var lb = new TextBlock { Text = $"Page {i + 1}", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 10, 1) };
 			// A page with no text keeps its current label as the default.
 			var tb = check.Named("p" + i, new TextBox { Text = sugg.Length > 0 ? sugg : (store.Pages.FirstOrDefault(p => p.Uid == refs[scope.IndexOf(i)].Uid)?.Label ?? ""), Margin = new Thickness(0, 1, 0, 1) }.Tip("(no text found: its number)"));
-			Grid.SetRow(lb, r4);
-			Grid.SetRow(tb, r4);
+			Grid.SetRow(lb, gridRow);
+			Grid.SetRow(tb, gridRow);
 			Grid.SetColumn(tb, 1);
-			g2.Children.Add(lb);
-			g2.Children.Add(tb);
+			namesGrid.Children.Add(lb);
+			namesGrid.Children.Add(tb);
 			show[i] = tb;
-			r4++;
+			gridRow++;
 		}
-		check.Body.Children.Add(new ScrollViewer { Content = g2, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+		check.Body.Children.Add(new ScrollViewer { Content = namesGrid, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 		if (!check.Ask()) return;
 		store.SetLabels(show.ToDictionary(kv => refs[scope.IndexOf(kv.Key)].Uid, kv => kv.Value.Text!));
 		Notice($"Named {show.Keys.Count(i => store.Pages.FirstOrDefault(p => p.Uid == refs[scope.IndexOf(i)].Uid)?.Label != null)} page(s)");

@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IInteractionHost
         var edited = store.TextEdits.Select(e => (e.Src, e.Index)).ToHashSet();
         ocrCancel = new CancellationTokenSource();
         var cancel = ocrCancel.Token;
-        var read1 = new Dictionary<string, List<OcrText>>();
+        var readByPage = new Dictionary<string, List<OcrText>>();
         var skipped = 0; var failWhy = "";
         ShowProgress("Preparing…", 0);
         try
@@ -92,7 +92,7 @@ public partial class MainWindow : Window, IInteractionHost
                     // pages are kept.
                     if (cancel.IsCancellationRequested) break;   // a little finished, never half a page
                     NeedOcrFont(found);
-                    read1[pdf.Src + ":" + pdf.Index] = found;
+                    readByPage[pdf.Src + ":" + pdf.Index] = found;
                 }
                 catch (OperationCanceledException) { break; }
                 catch (Exception ex) { failWhy = ex.Message; break; }   // one bad page does not lose the ones read
@@ -104,23 +104,23 @@ public partial class MainWindow : Window, IInteractionHost
         // The user may have switched tabs during the run, so the text goes to whichever store
         // holds this tab now.
         var inBackground = shown != tab;
-        if (read1.Count > 0)
+        if (readByPage.Count > 0)
         {
             // the tab in view takes the text at once; a tab in the background takes it into its kept state
-            if (!inBackground) store.SetOcr(read1);
-            else if (tab.State is { } state) { var m = new MarkupStore(); m.UseState(state); m.SetOcr(read1); tab.State = m.TakeState(); RenderTabs(); }
+            if (!inBackground) store.SetOcr(readByPage);
+            else if (tab.State is { } state) { var m = new MarkupStore(); m.UseState(state); m.SetOcr(readByPage); tab.State = m.TakeState(); RenderTabs(); }
         }
-        var lines = read1.Values.Sum(l => l.Count);
-        Notice(string.Join(" · ", new[] { read1.Count > 0 ? read1.Count + " page(s) read: " + lines + " line(s) of text" : "No page read",
+        var lines = readByPage.Values.Sum(l => l.Count);
+        Notice(string.Join(" · ", new[] { readByPage.Count > 0 ? readByPage.Count + " page(s) read: " + lines + " line(s) of text" : "No page read",
                 skipped > 0 ? skipped + " with text of their own left out" : "", cancelled ? "cancelled" : "",
                 failWhy.Length > 0 ? "stopped: " + failWhy : "" }.Where(x => x.Length > 0))
             + (inBackground ? " (in " + tab.Name + ")" : ""));
-        if (show.IsChecked == true && read1.Count > 0)
+        if (show.IsChecked == true && readByPage.Count > 0)
         {
             // drawn has one entry per source page, so First gives the place used in the page
             // label.
             var placeOf = drawn.GroupBy(t => t.Pdf.Src + ":" + t.Pdf.Index).ToDictionary(g => g.Key, g => g.First().p);
-            ShowTextWindow("Text read from " + read1.Count + " page(s)", string.Join("\n\n", read1.Select(kv =>
+            ShowTextWindow("Text read from " + readByPage.Count + " page(s)", string.Join("\n\n", readByPage.Select(kv =>
                 "— page " + (placeOf[kv.Key] + 1) + " —\n" + TextOf(kv.Value))));
         }
     }
