@@ -200,10 +200,10 @@ public partial class MainWindow : Window, IInteractionHost
             try
             {
                 var n = Pdfium.FPDF_GetPageCount(doc);
-                var cw = Win.GetDeviceCaps(dc, 8); // printable area size in device units
-                var ch = Win.GetDeviceCaps(dc, 10);
+                var cw = Win.GetDeviceCaps(dc, Win.HORZRES); // printable area size in device units
+                var ch = Win.GetDeviceCaps(dc, Win.VERTRES);
                 // Dots per inch turn PDF points (1/72 inch) into device units.
-                double dpiX = Win.GetDeviceCaps(dc, 88), dpiY = Win.GetDeviceCaps(dc, 90);
+                double dpiX = Win.GetDeviceCaps(dc, Win.LOGPIXELSX), dpiY = Win.GetDeviceCaps(dc, Win.LOGPIXELSY);
                 var doc_info = new Win.DOCINFOW { cbSize = Marshal.SizeOf<Win.DOCINFOW>(), lpszDocName = title, lpszOutput = output };
                 if (Win.StartDocW(dc, ref doc_info) <= 0) throw new InvalidOperationException("The printer could not start the print job");
                 try
@@ -229,7 +229,7 @@ public partial class MainWindow : Window, IInteractionHost
                                 double scale = Math.Min(cw / pdfW, ch / pdfH); // fit the page to the printable area
                                 int rx = (int)Math.Round(pdfW * scale), ry = (int)Math.Round(pdfH * scale);
                                 Pdfium.FPDF_RenderPage(dc, page, (cw - rx) / 2, (ch - ry) / 2, rx, ry, rotate ? 1 : 0,
-                                    0x01 | 0x800); // FPDF_ANNOT | FPDF_PRINTING
+                                    Pdfium.FPDF_ANNOT | Pdfium.FPDF_PRINTING);
                             }
                             finally { Pdfium.FPDF_ClosePage(page); }
                         }

@@ -220,7 +220,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
         List<SearchHit> hits = search.Hits.ToList();
         if (hits.Count == 0) return;
         findCount.Text = "Replacing…";
-        int edited = 0, covered = 0, markups = 0, not = 0;
+        int edited = 0, covered = 0, markups = 0, notReplaced = 0;
         string firstWhy = "";
         await store.Batch(async () =>
         {
@@ -231,7 +231,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
                 if (m.Outcome == TextOutcome.Edited) markups++;
                 else
                 {
-                    not++;
+                    notReplaced++;
                     if (firstWhy.Length == 0 && m.Why != null) firstWhy = m.Why;
                 }
             }
@@ -242,7 +242,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
                 else if (r.Outcome == TextOutcome.Covered) covered++;
                 else if (r.Outcome != TextOutcome.Unchanged)
                 {
-                    not++;
+                    notReplaced++;
                     if (firstWhy.Length == 0 && r.Why != null) firstWhy = r.Why;
                 }
             }
@@ -254,7 +254,7 @@ public partial class MainWindow : Window, Ui.IInteractionHost
         if (covered > 0) how.Add($"{covered} covered by text boxes (the font lacks a character, or the text could not be changed in place; removed on save)");
         if (markups > 0) how.Add($"{markups} in markups");
         Notice($"Replaced {done} of {hits.Count}{(how.Count > 0 ? ": " + string.Join(", ", how) : "")}"
-            + (not > 0 ? $" · {not} not replaced{(firstWhy.Length > 0 ? " (" + firstWhy + ")" : "")}" : "")
+            + (notReplaced > 0 ? $" · {notReplaced} not replaced{(firstWhy.Length > 0 ? " (" + firstWhy + ")" : "")}" : "")
             + (done > 0 ? " · Ctrl+Z undoes it" : ""));
         await RunSearch(q);                                          // recount what's left
     }

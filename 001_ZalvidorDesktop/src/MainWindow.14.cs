@@ -183,7 +183,7 @@ public partial class MainWindow : Window, IInteractionHost
                 var x0 = Math.Max(0, box.X0 - margin); var y0 = Math.Max(0, box.Y0 - margin); var x1 = Math.Min(page.Width, box.X1 + margin); var y1 = Math.Min(page.Height, box.Y1 + margin);
                 // Sizes are at least 1 so the scale divisions never divide by zero.
                 var crop = Math.Max(1, x1 - x0); var cropH = Math.Max(1, y1 - y0);
-                var shownScale = Math.Min(SideMin / crop, 160 / cropH); const double maxResolution = 8;
+                var shownScale = Math.Min(PicW / crop, PicH / cropH); const double maxResolution = 8;
                 // Pixels are rendered at twice the shown size, capped at 8. For example, cropH 400
                 // gives 160/400 = 0.4 shown and 0.8 rendered, when the width is not the tighter
                 // limit.

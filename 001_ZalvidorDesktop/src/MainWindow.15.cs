@@ -94,7 +94,7 @@ public partial class MainWindow : Window, IInteractionHost
     public void SetLeftOpen(bool open)
     {
         LeftOpen = open;
-        ShowColumn(LeftCol, LeftSplitCol, LeftSplit, open, "pmk.leftWidth", LeftDefault, 140, LeftMax);
+        ShowColumn(LeftCol, LeftSplitCol, LeftSplit, open, "pmk.leftWidth", LeftDefault, LeftMin, LeftMax);
         LeftPanel.IsVisible = open;
         AppSettings.Set("pmk.leftPanel", open ? "1" : "0");
         // Opening renders in full because SyncSide refreshes only overlays, and only while the
@@ -257,10 +257,10 @@ public partial class MainWindow : Window, IInteractionHost
         {
             // Cut and Delete are disabled only when every selected markup is locked by
             // store.IsLocked; the lock toggle below reads the Locked flag instead.
-            bool anyLocked = sel.All(store.IsLocked);
+            bool allStoreLocked = sel.All(store.IsLocked);
             bool allLocked = sel.All(x => x.Locked == true);
             // Copies the whole selection but removes only markups not flagged Locked.
-            Item("Cut", () => { tools.Copy(); foreach (Markup x in sel.Where(x => x.Locked != true).ToList()) store.Remove(x.Id); }, "Ctrl+X", anyLocked);
+            Item("Cut", () => { tools.Copy(); foreach (Markup x in sel.Where(x => x.Locked != true).ToList()) store.Remove(x.Id); }, "Ctrl+X", allStoreLocked);
             Item("Copy", tools.Copy, "Ctrl+C");
             Item("Paste", () => tools.Paste(false), "Ctrl+V");
             Item("Paste in Place", () => tools.Paste(true), "Ctrl+Shift+V");
@@ -269,15 +269,15 @@ public partial class MainWindow : Window, IInteractionHost
             if (pickedArrow)
             {
                 Item("Delete this arrow", () => tools.RemovePickedArrow(),
-                     "Del", anyLocked);
-                Item("Delete callout", tools.DeleteSelection, null, anyLocked);
+                     "Del", allStoreLocked);
+                Item("Delete callout", tools.DeleteSelection, null, allStoreLocked);
             }
-            else Item("Delete", tools.DeleteSelection, "Del", anyLocked);
+            else Item("Delete", tools.DeleteSelection, "Del", allStoreLocked);
             Sep();
             // Stacking.Names and Stacking.Keys must hold an entry for every StackMove value, or
             // building the menu throws.
             foreach (StackMove m in Enum.GetValues<StackMove>())
-                Item(Stacking.Names[m], () => ArrangeSelection(m), Stacking.Keys[m], anyLocked);
+                Item(Stacking.Names[m], () => ArrangeSelection(m), Stacking.Keys[m], allStoreLocked);
             Sep();
             if (allLocked) Item("Unlock", () => store.UpdateMany(sel.Select(x => x.Id), x => x.Locked = false));
             else Item("Lock", () => store.UpdateMany(sel.Select(x => x.Id), x => x.Locked = true));
@@ -353,7 +353,7 @@ public partial class MainWindow : Window, IInteractionHost
     /// <summary>Whether the side viewer is showing; it gates the split layout.</summary>
     public bool SideActive { get; private set; }
 
-    void InitSide2()
+    void InitSideView()
     {
         sideViewer = new PageViewer(engine, "L");
         Pan.Attach(sideViewer);

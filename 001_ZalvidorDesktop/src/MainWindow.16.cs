@@ -277,7 +277,7 @@ public partial class MainWindow : IInteractionHost
     }
 
     /// <summary>A picture file kept among the saved signatures and pictures.</summary>
-    async Task AddPictureFromUrl(string path)
+    async Task AddPictureFromFile(string path)
     {
         try
         {
@@ -356,7 +356,7 @@ public partial class MainWindow : IInteractionHost
         d.Body.Children.Add(strokes);
         d.Body.Children.Add(pic);
         if (!d.Ask()) return;
-        if ((file.Text ?? "").Length > 0) _ = AddPictureFromUrl(file.Text);
+        if ((file.Text ?? "").Length > 0) _ = AddPictureFromFile(file.Text);
         if ((strokes.Text ?? "").Length > 0)
         {
             foreach (string shape in strokes.Text.Split('|'))

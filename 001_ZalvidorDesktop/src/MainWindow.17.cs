@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IInteractionHost
         void Build() => ed.Build();
         void Resize(int rows, int cols) => ed.Resize(rows, cols);
         void SyncCells() => ed.Save();
-        var rowsIn = TableDim("Rows", "rows", t.Rows, 100);
+        var rowsIn = TableDim("Rows", "rows", t.Rows, MaxRows);
         var colsIn = TableDim("Columns", "cols", t.Cols, MaxCols);
         var hdr = d.Named("header", d.Check("First row is a header", t.Header, row));
         (ed.rowsIn, ed.colsIn, ed.hdr) = (rowsIn, colsIn, hdr);

@@ -237,7 +237,7 @@ public partial class MainWindow : Window, IInteractionHost
         ? e.KeyModifiers | KeyModifiers.Control
         : e.KeyModifiers;
 
-    bool ctrlShiftRotate(KeyEventArgs e)
+    bool CtrlShiftRotate(KeyEventArgs e)
     {
         var m = ModsOf(e) & ~KeyModifiers.Meta;
         if (shown == null || m != (KeyModifiers.Shift | KeyModifiers.Control)) return false;
@@ -253,7 +253,7 @@ public partial class MainWindow : Window, IInteractionHost
         if (!IsEnabled) { e.Handled = true; return; }
         // Text boxes and the pages panel handle their own keys; the panel's rotate keys are here.
         if (e.Source is TextBox) return;
-        if (ctrlShiftRotate(e)) { e.Handled = true; return; }
+        if (CtrlShiftRotate(e)) { e.Handled = true; return; }
         if (pagesPanel.IsKeyboardFocusWithin) return;
         if (shown != null && tools.Key(e)) { e.Handled = true; return; }
         var m = ModsOf(e) & ~KeyModifiers.Meta;

@@ -299,7 +299,7 @@ public partial class MainWindow : Window, IInteractionHost
     private static GridSplitter Splitter() => new()
     {
         Background = Avalonia.Media.Brushes.Transparent, ResizeDirection = GridResizeDirection.Columns,
-        ResizeBehavior = GridResizeBehavior.PreviousAndNext, MinWidth = 5
+        ResizeBehavior = GridResizeBehavior.PreviousAndNext, MinWidth = SplitW
     };
 
     /// <summary>The stored width of a rail or the bar: a float, clamped, the default when
@@ -325,7 +325,7 @@ public partial class MainWindow : Window, IInteractionHost
             col.MaxWidth = max;
         }
 
-        split.Width = new(open ? 5 : 0);
+        split.Width = new(open ? SplitW : 0);
         splitter.IsVisible = open;
     }
 }

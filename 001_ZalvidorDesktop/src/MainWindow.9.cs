@@ -219,7 +219,7 @@ public partial class MainWindow : Window, IInteractionHost
 		if (spot is not { } s) return;
 		// The old entry for this path is dropped and the new one put first, so each path appears
 		// once.
-		var arr = LastViews().Where(x => !string.Equals(x.Path, path, PathCase)).Prepend((Path: path, Spot: s)).Take(100);
+		var arr = LastViews().Where(x => !string.Equals(x.Path, path, PathCase)).Prepend((Path: path, Spot: s)).Take(LastViewsMax);
 		AppSettings.Set(LastViewsKey, JsonSerializer.Serialize(arr.Select(x => new { path = x.Path, page = x.Spot.Page, x = Math.Round(x.Spot.X, 2), y = Math.Round(x.Spot.Y, 2), zoom = Math.Round(x.Spot.Zoom, 4) })));
 	}
 

@@ -124,7 +124,7 @@ public partial class MainWindow
         // The parts, each wiring its own controls.
         InitTools();
         InitSide();
-        InitSide2();
+        InitSideView();
         InitGroups();
         InitLinks();
         InitFind();
