@@ -2,7 +2,7 @@ using Zalvidor.Model;
 
 namespace Zalvidor.Engine;
 
-// The state that the lifted helpers in PdfEngine.9.cs share, passed by ref.
+// The state that the lifted helpers in PdfEngine.LineWorkAndTextRuns.cs share, passed by ref.
 public sealed partial class PdfEngine
 {
     /// <summary>Line work being collected: the rectangles it is limited to, four floats and a flag per segment.</summary>

@@ -1,5 +1,0 @@
-namespace Zalvidor.Engine;
-
-public sealed partial class PdfEngine
-{
-}
