@@ -1,6 +1,5 @@
 using ModelContextProtocol;
 using Zalvidor.Engine;
-using Pdfium = Zalvidor.Engine.EngineClient;
 using Zalvidor.Model;
 using Zalvidor.Fonts;
 

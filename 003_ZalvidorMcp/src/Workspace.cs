@@ -2,7 +2,6 @@ using System.Text.Json;
 using ModelContextProtocol;
 using Zalvidor.Engine;
 using Zalvidor.Fonts;
-using Pdfium = Zalvidor.Engine.EngineClient;
 using Zalvidor.Model;
 
 namespace Zalvidor.Mcp;
@@ -39,7 +38,7 @@ public sealed partial class Workspace : IDisposable
     /// Bumps when a tool's parameters or return shape change, so a client holding a tracked
     /// schema can redo it.
     public const int ToolsVersion = 2;
-    public Pdfium Engine { get; } = new(Png.Sink, 2);
+    public EngineClient Engine { get; } = new(Png.Sink, 2);
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly Dictionary<string, OpenDoc> docs = new();
     private int next;

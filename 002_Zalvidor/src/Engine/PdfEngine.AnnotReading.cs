@@ -169,12 +169,12 @@ public sealed partial class PdfEngine {
             var bb = Model.Markups.Bbox(mk.AllPoints());
             // Indices follow WrittenOf's order: left, top, right, bottom. The bbox keeps its inset
             // from each edge of the rect, so only the inner box stretches.
-            double l0 = w.R[0], b0 = w.R[1], r0 = w.R[2], t0 = w.R[3];   // last written, PDF user space
-            double nx = now.R[0], ny = now.R[1], nt = now.R[2], nr = now.R[3];   // now on disk
-            double ix0 = nx + (bb.X0 - l0);
-            double ix1 = nt - (r0 - bb.X1);
-            double iy0 = nr + (bb.Y0 - t0);
-            double iy1 = ny - (b0 - bb.Y1);
+            double left0 = w.R[0], top0 = w.R[1], right0 = w.R[2], bottom0 = w.R[3];   // last written, PDF user space
+            double left1 = now.R[0], top1 = now.R[1], right1 = now.R[2], bottom1 = now.R[3];   // now on disk
+            double ix0 = left1 + (bb.X0 - left0);
+            double ix1 = right1 - (right0 - bb.X1);
+            double iy0 = bottom1 + (bb.Y0 - bottom0);
+            double iy1 = top1 - (top0 - bb.Y1);
             // A frame-local point's PDF-space offset from the box: the scale is the box ratio
             double sx = bb.Width != 0 ? (ix1 - ix0) / bb.Width : 1;
             double sy = bb.Height != 0 ? (iy1 - iy0) / bb.Height : 1;

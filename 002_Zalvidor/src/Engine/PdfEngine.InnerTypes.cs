@@ -282,12 +282,12 @@ public sealed partial class PdfEngine
         public Dictionary<int, NativePage> Native = new();
         public Dictionary<int, List<TextEdit>> TextEdits = new();
         public Dictionary<int, List<IntPtr>> OcrOrig = new();
-        public System.Collections.Generic.List<(uint N, string Kind, int)> Aux;
+        public System.Collections.Generic.List<(uint Obj, string Holder, int Page)> Aux;
         public EditedFile Edited;
         public IntPtr Pristine;
         public ContentEdit.PdfFile File;
         public IntPtr OcrHelv;
-        public (IntPtr Name, IntPtr Res) OcrFont;
+        public (IntPtr Font, IntPtr Bytes) OcrFont;
     }
 
     private sealed class EditedFile

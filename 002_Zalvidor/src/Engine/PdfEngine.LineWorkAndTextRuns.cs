@@ -255,7 +255,7 @@ public sealed partial class PdfEngine
     /// A null array counts as [0, 0], so null matches a zero move. Only the first two elements are
     /// compared.
     /// </summary>
-    internal static bool Authorized(double[]? f1, double[]? f2)
+    internal static bool SameMove(double[]? f1, double[]? f2)
         => Math.Abs((f1?[0] ?? 0) - (f2?[0] ?? 0)) < 0.001 && Math.Abs((f1?[1] ?? 0) - (f2?[1] ?? 0)) < 0.001;
 
     /// <summary>Whether text objects <paramref name="a"/> and <paramref name="b"/> can be joined: both whole
@@ -267,7 +267,7 @@ public sealed partial class PdfEngine
         var next = EditOf(b, ref q);
         // A blank edit on either side makes the pair joinable whatever the moves are.
         if (next is not null && Blank(next) || first is not null && Blank(first)) return true;
-        return Authorized(first?.Move, next?.Move);
+        return SameMove(first?.Move, next?.Move);
     }
 
     private static string Joined(Func<TextPiece, string> f, ref RunChain q)

@@ -68,8 +68,8 @@ public sealed partial class PdfEngine
             if (d.OcrHelv == 0) d.OcrHelv = Pdfium.FPDFText_LoadStandardFont(d.Ptr, "Helvetica");
             // A custom font is loaded only the first time bytes are given, and later bytes are
             // ignored while it stays loaded. Without one, the handle passed on is zero.
-            if (d.OcrFont.Name == 0 && font is not null) d.OcrFont = LoadFontInto(d.Ptr, font);
-            WriteOcr(d.Ptr, pg, lines, d.OcrHelv, d.OcrFont.Name);
+            if (d.OcrFont.Font == 0 && font is not null) d.OcrFont = LoadFontInto(d.Ptr, font);
+            WriteOcr(d.Ptr, pg, lines, d.OcrHelv, d.OcrFont.Font);
         }
         finally { Pdfium.FPDF_ClosePage(pg); }
     }
@@ -118,10 +118,10 @@ public sealed partial class PdfEngine
             foreach (var o in list) Pdfium.FPDFPageObj_Destroy(o);
         d.OcrOrig.Clear();
         if (d.OcrHelv != 0) { Pdfium.FPDFFont_Close(d.OcrHelv); d.OcrHelv = 0; }
-        if (d.OcrFont.Name != 0)
+        if (d.OcrFont.Font != 0)
         {
-            Pdfium.FPDFFont_Close(d.OcrFont.Name);
-            NativeMemory.Free((void*)d.OcrFont.Res);
+            Pdfium.FPDFFont_Close(d.OcrFont.Font);
+            NativeMemory.Free((void*)d.OcrFont.Bytes);
             // Resetting the handles makes a second call do nothing.
             d.OcrFont = default;
         }
@@ -155,15 +155,15 @@ public sealed partial class PdfEngine
     // The annotations of a page that are taken off a copy of it: those the
     // document imported from elsewhere, form fields, and links that point at a
     // page. The fields and links are counted for the result-notice.
-    private static (List<int> Keep, Dropped Tally) LeftBehind(Doc d, IntPtr page, int index)
+    private static (List<int> Remove, Dropped Tally) LeftBehind(Doc d, IntPtr page, int index)
     {
         int n = Pdfium.FPDFPage_GetAnnotCount(page);
         // Annotations the document brought in from elsewhere
-        var kept = (index < d.Imported.Count ? d.Imported[index] : new List<ImportedSlot>())
+        var imported = (index < d.Imported.Count ? d.Imported[index] : new List<ImportedSlot>())
             .Select(s => s.Index)
             .ToHashSet();
-        // Despite its name, keep collects the annotations to take off, in ascending index order.
-        var keep = new List<int>();
+        // The annotations to take off, in ascending index order.
+        var remove = new List<int>();
         int fields = 0, links = 0;
         for (int i = 0; i < n; i++)
         {
@@ -172,22 +172,22 @@ public sealed partial class PdfEngine
             int subtype = Pdfium.FPDFAnnot_GetSubtype(annot);
             // The imported check comes first, so an imported field or link is taken off but not
             // counted. Subtype 20 is a form widget and 2 a link, as PDFium numbers them.
-            if (kept.Contains(i))
-                keep.Add(i);
+            if (imported.Contains(i))
+                remove.Add(i);
             else if (subtype == 20)
             {
                 fields++;
-                keep.Add(i);
+                remove.Add(i);
             }
             else if (subtype == 2 && LinksToPage(d.Ptr, annot))
             {
                 links++;
-                keep.Add(i);
+                remove.Add(i);
             }
             // Every handle is closed, whichever branch it went through.
             Pdfium.FPDFPage_CloseAnnot(annot);
         }
-        return (keep, new(fields, links));
+        return (remove, new(fields, links));
     }
 
     // Pages copied out of a document as it was first read into a new one.
@@ -213,18 +213,18 @@ public sealed partial class PdfEngine
                 // source page.
                 var page = Pdfium.FPDF_LoadPage(src, idx[i]);
                 if (page == 0) continue;
-                var (keep, drop) = LeftBehind(d, page, idx[i]);
+                var (remove, drop) = LeftBehind(d, page, idx[i]);
                 Pdfium.FPDF_ClosePage(page);
                 fields += drop.Fields;
                 links += drop.Links;
                 // A page with nothing to take off is not loaded again.
-                if (keep.Count == 0) continue;
+                if (remove.Count == 0) continue;
 
                 var p = Pdfium.FPDF_LoadPage(native, i);
                 if (p == 0) continue;
                 // The indices were found on the source page and are used on the copy as they
                 // stand.
-                RemoveAnnots(p, keep, null);
+                RemoveAnnots(p, remove, null);
                 Pdfium.FPDF_ClosePage(p);
             }
             // The header and footer settings go with the pages
@@ -259,7 +259,7 @@ public sealed partial class PdfEngine
                 if (pg == 0)
                     throw new InvalidOperationException($"Page {n + 1} could not be copied");
                 // The annotations to take off are found on the source page before it is copied.
-                var (keep, drop) = LeftBehind(d, pg, i);
+                var (remove, drop) = LeftBehind(d, pg, i);
                 Pdfium.FPDF_ClosePage(pg);
                 fields += drop.Fields;
                 links += drop.Links;
@@ -273,7 +273,7 @@ public sealed partial class PdfEngine
                     throw new InvalidOperationException($"Page {n + 1} could not be copied");
                 try
                 {
-                    RemoveAnnots(page, keep, null);
+                    RemoveAnnots(page, remove, null);
                     if (d.HfOff) StripHeaderFooter(page);
 
                     // A crop or a turn shows the page's own box; scaling the
@@ -572,7 +572,7 @@ public sealed partial class PdfEngine
                                 unchanged.Add(g.Key);
                         RemoveAnnots(page, slots.Where(s => !unchanged.Contains(s.Id)).Select(s => s.Index).ToList());
                     }
-                    else RemoveAnnots(page, LeftBehind(src, page, p.Index).Keep);
+                    else RemoveAnnots(page, LeftBehind(src, page, p.Index).Remove);
                     if (src.HfOff) StripHeaderFooter(page);
                     if (p.Rotate % 4 != 0) Pdfium.FPDFPage_SetRotation(page, ((Pdfium.FPDFPage_GetRotation(page) + p.Rotate) % 4 + 4) % 4);
                     foreach (var r in req.Redactions ?? []) if (r.Page == k && r.Redact is { Count: > 0 } rd) RedactText(page, Model.Markups.Bbox(rd));

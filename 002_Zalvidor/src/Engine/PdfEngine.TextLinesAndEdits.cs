@@ -284,10 +284,10 @@ public sealed partial class PdfEngine
             var solvedMoves = moves.Select(m => {
                 // Want is turned into text space: along Dir, then across it. With Dir (0,1) and
                 // Want (3,4) this gives 4 along and -3 across.
-                double observedX = m.Item1.Want[0] * m.Item1.Dir.Item1 + m.Item1.Want[1] * m.Item1.Dir.Item2;
-                double observedRise = m.Item1.Want[1] * m.Item1.Dir.Item1 - m.Item1.Want[0] * m.Item1.Dir.Item2;
-                return (MovePlan: m.Item1, ObservedX: m.Item2, ObservedRise: m.Item3, ObservedXinText: observedX, ObservedRiseInText: observedRise,
-                    Exact: Math.Abs(m.Item2 - observedX) < 0.01 * m.Item1.Size && Math.Abs(m.Item3 - observedRise) < 0.01 * m.Item1.Size);
+                double wantX = m.Item1.Want[0] * m.Item1.Dir.Item1 + m.Item1.Want[1] * m.Item1.Dir.Item2;
+                double wantRise = m.Item1.Want[1] * m.Item1.Dir.Item1 - m.Item1.Want[0] * m.Item1.Dir.Item2;
+                return (MovePlan: m.Item1, ObservedX: m.Item2, ObservedRise: m.Item3, WantX: wantX, WantRise: wantRise,
+                    Exact: Math.Abs(m.Item2 - wantX) < 0.01 * m.Item1.Size && Math.Abs(m.Item3 - wantRise) < 0.01 * m.Item1.Size);
             }).ToList();
             // Converged when every run's leftover shift and every move's error are under 1% of
             // their size.
@@ -296,13 +296,13 @@ public sealed partial class PdfEngine
             // The leftover shift is turned into a kern per 1000 of the size. A shift of 0.6 at
             // size 12 adds 50.
             foreach (var r in runs) r.Item1.Kern += r.Item2 / r.Item3 * 1000;
-            foreach (var (move, observedX, observedRise, xNow, riseNow, _) in solvedMoves) {
+            foreach (var (move, observedX, observedRise, wantX, wantRise, _) in solvedMoves) {
                 // The gains KA and KP are re-estimated from the last step only when that step and
                 // its result were large enough to divide by. Otherwise the previous gain is kept.
                 if (Math.Abs(move.Lead) > 1e-6 && Math.Abs(observedX) > 1e-4) move.KA = observedX / -move.Lead;
                 if (Math.Abs(move.Rise - move.Base) > 1e-6 && Math.Abs(observedRise) > 1e-4) move.KP = observedRise / (move.Rise - move.Base);
-                move.Lead = -xNow / move.KA;
-                move.Rise = move.Base + riseNow / move.KP;
+                move.Lead = -wantX / move.KA;
+                move.Rise = move.Base + wantRise / move.KP;
             }
         }
         if (planned.Count > 0) Verify(update, planned);
