@@ -111,7 +111,7 @@ public sealed partial class PdfEngine {
             int n = FPDFPage_GetAnnotCount(page);
             for (int i = 0; i < n; i++) {
                 nint a = FPDFPage_GetAnnot(page, i);
-                string data = a != 0 ? GetString(a, "PMKP_Data") : "";
+                string data = a != 0 ? GetString(a, EngineTypes.DataKey) : "";
                 if (a != 0) FPDFPage_CloseAnnot(a);
                 if (data.Length > 0) {
                     using var doc2 = JsonDocument.Parse(data);

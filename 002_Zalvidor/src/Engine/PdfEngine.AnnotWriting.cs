@@ -90,7 +90,7 @@ public sealed partial class PdfEngine
     {
         // W is taken from the annotation at write time and replaces whatever the stored record
         // held.
-        SetString(a, "PMKP_Data", Json.Write(stored with { W = WrittenOf(a) }));
+        SetString(a, EngineTypes.DataKey, Json.Write(stored with { W = WrittenOf(a) }));
     }
 
     // --------------------------- Font-backed free text ---------------------------
@@ -210,8 +210,8 @@ public sealed partial class PdfEngine
         SetString(an, "Subj", mk.Subject);
         // The suffix keeps this stamp's NM distinct from the owner's. PMKP_Leader links it back to
         // the owner.
-        SetString(an, "NM", mk.Id + "-font");
-        SetString(an, "PMKP_Leader", owner);
+        SetString(an, "NM", mk.Id + EngineTypes.FontTextSuffix);
+        SetString(an, EngineTypes.LeaderKey, owner);
         var (cr, cg, cb) = EngineTypes.Rgb(Markups.TextColorOf(s));
         // Wrap/align/stack run in display space: the rotation wrapper turns the band (a 90-turn
         // swaps its natural proportions) and lays the block's baseline orthogonally across it.
@@ -421,7 +421,7 @@ public sealed partial class PdfEngine
         SetString(a, "Subj", mk.Subject);
         SetString(a, "NM", mk.Id);
         WriteDates(a, mk);
-        SetString(a, "PMKP_Data", Json.Write(new StoredData(1, mk, null, null)));
+        SetString(a, EngineTypes.DataKey, Json.Write(new StoredData(1, mk, null, null)));
         return a;
     }
     private static void WriteDates(nint a, Markup mk)
@@ -452,7 +452,7 @@ public sealed partial class PdfEngine
                 SetString(s, "T", who);
                 SetString(s, "Contents", $"{st} set by {who}");
                 SetString(s, "NM", mk.Id + "-status");
-                SetString(s, "PMKP_Leader", mk.Id);
+                SetString(s, EngineTypes.LeaderKey, mk.Id);
                 Pdfium.FPDFPage_CloseAnnot(s);
             }
         }
@@ -472,7 +472,7 @@ public sealed partial class PdfEngine
             SetString(rn, "NM", rp.Id);
             string rd = EngineTypes.PdfDate(rp.Date);
             if (rd.Length > 0) { SetString(rn, "M", rd); SetString(rn, "CreationDate", rd); }
-            SetString(rn, "PMKP_Leader", mk.Id);
+            SetString(rn, EngineTypes.LeaderKey, mk.Id);
             Pdfium.FPDFPage_CloseAnnot(rn);
         }
     }

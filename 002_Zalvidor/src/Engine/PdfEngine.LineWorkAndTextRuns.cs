@@ -215,7 +215,7 @@ public sealed partial class PdfEngine
     private static bool WholeRun(int k, ref TextScan q)
     {
         var g = GlyphsOf(k, ref q);
-        if (g.Count == 0 || Marked(q.objs[k], "PMKP_OCR") || Marked(q.objs[k], "PMKP_HF")) return false;
+        if (g.Count == 0 || Marked(q.objs[k], EngineTypes.OcrMark) || Marked(q.objs[k], EngineTypes.HfMark)) return false;
         return RunsOf(g, DrawnSize(q.objs[k])).Count == 1 && q.edits.Where(e => e.Op == k).All(e => e.From == 0 && e.To == g.Count);
     }
 

@@ -34,7 +34,7 @@ public sealed partial class PdfEngine
                 for (int i = 0; i < n; i++)
                 {
                     var o = Pdfium.FPDFPage_GetObject(pg, i);
-                    if (o == 0 || !Marked(o, "PMKP_OCR")) continue;
+                    if (o == 0 || !Marked(o, EngineTypes.OcrMark)) continue;
                     added.Add(o);
                 }
                 // Objects are removed only after the scan. Taking one off while counting through
@@ -46,7 +46,7 @@ public sealed partial class PdfEngine
                 if (added.Count > 0) Pdfium.FPDFPage_GenerateContent(pg);
             }
             else
-                StripMarked(pg, "PMKP_OCR");
+                StripMarked(pg, EngineTypes.OcrMark);
 
             if (lines is null)
             {
@@ -97,7 +97,7 @@ public sealed partial class PdfEngine
                 if (string.IsNullOrWhiteSpace(char.ConvertFromUtf32((int)c))) continue;
                 var text = Pdfium.FPDFText_GetTextObject(tp, i);
                 if (!under.TryGetValue(text, out var mine))
-                    under[text] = mine = text != 0 && Marked(text, "PMKP_OCR");
+                    under[text] = mine = text != 0 && Marked(text, EngineTypes.OcrMark);
                 if (mine) sure = true; else real++;
             }
             return new(real, sure);
@@ -228,8 +228,8 @@ public sealed partial class PdfEngine
                 Pdfium.FPDF_ClosePage(p);
             }
             // The header and footer settings go with the pages
-            var hf = GetMeta(src, "PMKP_HeaderFooter");
-            if (hf != null && hf.Length > 0) SetMeta(native, "PMKP_HeaderFooter", hf);
+            var hf = GetMeta(src, EngineTypes.HfKey);
+            if (hf != null && hf.Length > 0) SetMeta(native, EngineTypes.HfKey, hf);
 
             return (Open(WriteDoc(native), true, false), new(fields, links));
         }
@@ -402,9 +402,9 @@ public sealed partial class PdfEngine
                     // Scales are rekeyed by position in the new file. In group [4, 7], a scale on
                     // page 7 is written under "1".
                     if (taken.Count > 0)
-                        SetMeta(doc, "PMKP_Scales", Json.Write(taken));
+                        SetMeta(doc, EngineTypes.ScalesKey, Json.Write(taken));
                     if (req.Layers.Count > 0)
-                        SetMeta(doc, "PMKP_Layers", Json.Write(req.Layers));
+                        SetMeta(doc, EngineTypes.LayersKey, Json.Write(req.Layers));
                     // Labels are picked by built-document page. A page past the end of the list
                     // gets none.
                     slots.Add(Labelled(PdfPost.WithSpecRd(WriteDoc(doc), calloutsWritten),
@@ -437,9 +437,9 @@ public sealed partial class PdfEngine
                     .Where(x => req.Scales.ContainsKey(x.Src))
                     .ToDictionary(x => x.Out.ToString(), x => req.Scales[x.Src]);
                 if (taken.Count > 0)
-                    SetMeta(doc, "PMKP_Scales", Json.Write(taken));
+                    SetMeta(doc, EngineTypes.ScalesKey, Json.Write(taken));
                 if (req.Layers.Count > 0)
-                    SetMeta(doc, "PMKP_Layers", Json.Write(req.Layers));
+                    SetMeta(doc, EngineTypes.LayersKey, Json.Write(req.Layers));
                 return Labelled(PdfPost.WithSpecRd(WriteDoc(doc), calloutsWritten),
                     req.Labels is { } labels ? idx.Select(k => k < labels.Count ? labels[k] : null).ToList() : null);
             }
@@ -578,7 +578,7 @@ public sealed partial class PdfEngine
                     foreach (var r in req.Redactions ?? []) if (r.Page == k && r.Redact is { Count: > 0 } rd) RedactText(page, Model.Markups.Bbox(rd));
                     if (req.Ocr?.FirstOrDefault(o => o.DocId == p.DocId && o.Index == p.Index) is { } ocr)
                     {
-                        StripMarked(page, "PMKP_OCR");
+                        StripMarked(page, EngineTypes.OcrMark);
                         WriteOcr(native, page, ocr.Lines, StandardFont("Helvetica"), req.OcrFont is { } of ? OcrFontFor(of) : 0);
                     }
                     // From and To count pages from 1, and a To of 0 runs to the last page.
@@ -597,9 +597,9 @@ public sealed partial class PdfEngine
             }
             if (req.Bookmarks is not null) WriteOutline(native, req.Bookmarks);
             // Written even when empty, so settings the file had before do not come back.
-            SetMeta(native, "PMKP_Scales", Json.Write(req.Scales.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value)));
-            SetMeta(native, "PMKP_Layers", Json.Write(req.Layers));
-            SetMeta(native, "PMKP_HeaderFooter", req.HeaderFooter is { } h ? Json.Write(h) : "");
+            SetMeta(native, EngineTypes.ScalesKey, Json.Write(req.Scales.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value)));
+            SetMeta(native, EngineTypes.LayersKey, Json.Write(req.Layers));
+            SetMeta(native, EngineTypes.HfKey, req.HeaderFooter is { } h ? Json.Write(h) : "");
             // The fonts are closed while their document is still open.
             CloseFonts();
             return (native, buf, kept.Count < own, moves);
@@ -733,7 +733,7 @@ public sealed partial class PdfEngine
             // The Artifact mark with PMKP_HF set is what lets this text be found and taken off
             // again.
             var item = Pdfium.FPDFPageObj_AddMark(text_object, "Artifact");
-            if (item != 0) Pdfium.FPDFPageObjMark_SetIntParam(doc, text_object, item, "PMKP_HF", 1);
+            if (item != 0) Pdfium.FPDFPageObjMark_SetIntParam(doc, text_object, item, EngineTypes.HfMark, 1);
 
             Pdfium.FPDFPage_InsertObject(page, text_object);
         }

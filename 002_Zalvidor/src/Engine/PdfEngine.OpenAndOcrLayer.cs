@@ -39,7 +39,7 @@ public sealed partial class PdfEngine
 		{
 			try
 			{
-				var hs = GetMeta(ptr, "PMKP_HeaderFooter");
+				var hs = GetMeta(ptr, HfKey);
 				if (hs is { Length: > 0 }) { using var hj = JsonDocument.Parse(hs); hf = HeaderFooter.Sanitize(hj.RootElement); }
 			}
 			catch { }
@@ -103,7 +103,7 @@ public sealed partial class PdfEngine
 			{
 				// Scales saved in meta are applied after the per-page ones and override them. Keys
 				// that are not integers or fall outside 0..total-1 are skipped.
-				var ss = GetMeta(ptr, "PMKP_Scales");
+				var ss = GetMeta(ptr, ScalesKey);
 				if (ss is { Length: > 0 })
 				{
 					using var sj = JsonDocument.Parse(ss);
@@ -125,7 +125,7 @@ public sealed partial class PdfEngine
 
 		// layers a previous save stored in our meta
 		var layers = new List<Layer>();
-		if (editAnnots) { try { var ls = GetMeta(ptr, "PMKP_Layers"); if (ls is { Length: > 0 }) { using var lj = JsonDocument.Parse(ls); layers = Sanitize.Layers(lj.RootElement); } } catch { } }
+		if (editAnnots) { try { var ls = GetMeta(ptr, LayersKey); if (ls is { Length: > 0 }) { using var lj = JsonDocument.Parse(ls); layers = Sanitize.Layers(lj.RootElement); } } catch { } }
 		PublishSource(docId);
 		return new OpenResult(docId, pages, markups, scales, editAnnots ? ReadOutline(ptr) : [], images, layers, hf, ReadLabels(ptr, total), snaps, textLayer.Count > 0 ? textLayer : null);
 	}
@@ -333,7 +333,7 @@ public sealed partial class PdfEngine
 			var mark = FPDFPageObj_AddMark(o, "Span");
 			if (mark != 0)
 			{
-				FPDFPageObjMark_SetIntParam(doc, o, mark, "PMKP_OCR", 1);
+				FPDFPageObjMark_SetIntParam(doc, o, mark, OcrMark, 1);
 				// The quad is stored with at most three decimals in invariant format. The text is
 				// stored as base64 UTF-8 of the untrimmed, unreordered original, so it reads back
 				// exactly.
@@ -373,7 +373,7 @@ public sealed partial class PdfEngine
 		for (int i = 0, n = FPDFPage_CountObjects(page); i < n; i++)
 		{
 			var o = FPDFPage_GetObject(page, i);
-			if (o == 0 || !Marked(o, "PMKP_OCR")) continue;
+			if (o == 0 || !Marked(o, OcrMark)) continue;
 			// only a complete valid quad/text pair is trustworthy
 			var quad = MarkString(o, OcrQuadKey); var text64 = MarkString(o, OcrTextKey);
 			// One incomplete or invalid marked object discards the OCR of the whole page.

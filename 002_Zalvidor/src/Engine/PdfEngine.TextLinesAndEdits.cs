@@ -129,7 +129,7 @@ public sealed partial class PdfEngine
     // footer when they are stripped, and without those that font edits took the place of. The
     // shown page has these, then one object per font edit in list order.
     private static List<nint> ShownOriginals(Doc d, List<nint> pristineObjs, List<TextEdit> fontEdits) =>
-        [.. pristineObjs.Where((x, i) => !(d.HfOff && Marked(x, "PMKP_HF")) && !fontEdits.Any(e => e.Op == i))];
+        [.. pristineObjs.Where((x, i) => !(d.HfOff && Marked(x, EngineTypes.HfMark)) && !fontEdits.Any(e => e.Op == i))];
     private int ShownCharOf(Doc d, int pageIndex, int op) {
         var doc = Shown(d, pageIndex);
         var pristine = PristineOf(d);

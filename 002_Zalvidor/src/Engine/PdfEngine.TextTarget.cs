@@ -28,7 +28,7 @@ public sealed partial class PdfEngine
         try
         {
             var obj = Native.Pdfium.FPDFText_GetTextObject(tp, charIndex);
-            if (obj == 0 || Marked(obj, "PMKP_OCR")) return null;
+            if (obj == 0 || Marked(obj, EngineTypes.OcrMark)) return null;
             var target = -1;
             // target is the object's index among all page objects, text or not.
             for (var i = 0; i < Native.Pdfium.FPDFPage_CountObjects(page) && target < 0; i++)

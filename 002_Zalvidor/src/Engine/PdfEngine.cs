@@ -135,7 +135,7 @@ public sealed partial class PdfEngine
                 // The CL numbers are joined into one string, so each aux line can be compared
                 // against the main leader and skipped as a duplicate.
                 var rot = string.Join(" ", NumbersOf(file, dict.GetValueOrDefault("CL")));
-                var blob = file.Resolve(dict.GetValueOrDefault("BsiCLAux"));
+                var blob = file.Resolve(dict.GetValueOrDefault(AuxLinesKey));
                 if (blob is null || !blob.TrimStart().StartsWith('['))
                     continue;
                 var others = new List<List<Pt>>();
@@ -200,7 +200,7 @@ public sealed partial class PdfEngine
                 return true;
             var sub = Pdfium.FPDFAnnot_GetSubtype(a);
             // Link annots count only when this editor tagged them with PMKP_Data.
-            var ok = EditableSubtypes.Contains(sub) && (sub != ST.Link || GetString(a, "PMKP_Data").Length > 0);
+            var ok = EditableSubtypes.Contains(sub) && (sub != ST.Link || GetString(a, DataKey).Length > 0);
             Pdfium.FPDFPage_CloseAnnot(a);
             if (ok)
                 return true;
@@ -236,7 +236,7 @@ public sealed partial class PdfEngine
             {
                 var sub = Pdfium.FPDFAnnot_GetSubtype(a);
                 var leader = sub is >= ST.FreeText and <= ST.PolyLine or ST.Stamp
-                    ? GetString(a, "PMKP_Leader") : "";
+                    ? GetString(a, LeaderKey) : "";
                 // Group replies are recorded before the leader and subtype filters, so any grouped
                 // annot can pair up later.
                 if ((sub == ST.FreeText || sub == ST.Polygon)
@@ -260,7 +260,7 @@ public sealed partial class PdfEngine
                 }
                 if (!EditableSubtypes.Contains(sub))
                     continue;
-                var data = GetString(a, "PMKP_Data");
+                var data = GetString(a, DataKey);
                 Markup? m = null;
                 var writeOnly = false;
                 PageScale? fileScale = null;
@@ -354,7 +354,7 @@ public sealed partial class PdfEngine
                     if (usedIds.Contains(m.Id))
                         m.Id = Model.Markups.NewId();
                     // Only heuristic callouts are queued for extra leader lines from BsiCLAux.
-                    if (!readOnly && sub == ST.FreeText && m.Type == MarkupType.Callout && Pdfium.FPDFAnnot_HasKey(a, "BsiCLAux") != 0)
+                    if (!readOnly && sub == ST.FreeText && m.Type == MarkupType.Callout && Pdfium.FPDFAnnot_HasKey(a, AuxLinesKey) != 0)
                     {
                         var objNum = Pdfium.EPDFAnnot_GetObjectNumber(a);
                         if (objNum > 0)

@@ -145,7 +145,7 @@ public sealed partial class PdfEngine
             // names stay distinct per markup. Whitespace-only labels are skipped without using a
             // count.
             SetString(ann, "NM", mk.Id + LabelSuffix + (n > 0 ? n.ToString() : ""));
-            SetString(ann, "PMKP_Leader", mk.Id);
+            SetString(ann, EngineTypes.LeaderKey, mk.Id);
             WriteDates(ann, mk);
             var (lr, lg, lb) = EngineTypes.Rgb(lbl.Color);
             // The background is built in line-local units with corner radius 2 and placed by the
@@ -301,8 +301,8 @@ public sealed partial class PdfEngine
         WriteDates(ap, data ?? mk);
         // The scale is stored only with a non-empty measurement and when pageScale is set.
         var stored = data != null ? new StoredData(1, data, meas.Length > 0 && pageScale ? scale : null, null) : null;
-        if (stored == null) SetString(ap, "PMKP_Leader", ofId);
-        else SetString(ap, "PMKP_Data", Json.Write(stored));
+        if (stored == null) SetString(ap, EngineTypes.LeaderKey, ofId);
+        else SetString(ap, EngineTypes.DataKey, Json.Write(stored));
         var after = new AfterSteps();
         kind.Pdf.Write(mk, new Writer(this, page, ap, ofId ?? mk.Id, after, mk.Style));
         if (kind.Pdf.Appearance) GenerateAppearance(ap);
@@ -360,7 +360,7 @@ public sealed partial class PdfEngine
         SetString(ap, "Subj", mk.Subject);
         // k keeps several leaders of one markup distinct.
         SetString(ap, "NM", mk.Id + "-arrow" + k);
-        SetString(ap, "PMKP_Leader", mk.Id);
+        SetString(ap, EngineTypes.LeaderKey, mk.Id);
         GenerateAppearance(ap);
         Pdfium.FPDFPage_CloseAnnot(ap);
     }
@@ -408,5 +408,5 @@ public sealed partial class PdfEngine
         if (dirty) Pdfium.FPDFPage_GenerateContent(page);
     }
 
-    private static void StripHeaderFooter(nint page) => StripMarked(page, "PMKP_HF");
+    private static void StripHeaderFooter(nint page) => StripMarked(page, EngineTypes.HfMark);
 }

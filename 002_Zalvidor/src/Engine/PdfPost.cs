@@ -342,11 +342,11 @@ public static partial class PdfPost
             {
                 // A referenced annotation is read only if its object held a "-font)" hit.
                 var d = own[i] ?? (PdfSyntax.RefOf(elems[i]) is { } er && inObj.Contains(er.Num) ? Target(i) : null);
-                string? boxId = d is not null && Get(d, "Subtype") == "/Stamp" && Has(d, "PMKP_Leader")
+                string? boxId = d is not null && Get(d, "Subtype") == "/Stamp" && Has(d, EngineTypes.LeaderKey)
                     ? StringOf(Get(d, "NM")) : null;
-                if (d is null || boxId is null || !boxId.EndsWith("-font", StringComparison.Ordinal)) continue;
+                if (d is null || boxId is null || !boxId.EndsWith(EngineTypes.FontTextSuffix, StringComparison.Ordinal)) continue;
                 // For example "a7-font" names the box "a7".
-                string baseId = boxId[..^"-font".Length];
+                string baseId = boxId[..^EngineTypes.FontTextSuffix.Length];
                 bool IsSlab(List<KeyValuePair<string, string>>? e)
                         => e is not null && Get(e, "Subtype") == "/FreeText" && StringOf(Get(e, "NM")) == baseId;
                 // the FreeText box with the cover's name: inline entries first, then referenced ones
