@@ -58,8 +58,8 @@ public sealed partial class Interaction
         var pv = viewer.PageAt(at);
         if (pv == null) return false;
         // Overlays get the press before any tool.
-        if (Table?.Down(at, clicks, Mods!().HasFlag(KeyModifiers.Shift), false) ?? false) return true;
-        if (Extra?.Down(at, clicks, Mods!().HasFlag(KeyModifiers.Shift), false) ?? false) return true;
+        if (Table?.Down(at, clicks, Mods().HasFlag(KeyModifiers.Shift), false) ?? false) return true;
+        if (Extra?.Down(at, clicks, Mods().HasFlag(KeyModifiers.Shift), false) ?? false) return true;
         // A double click does not capture the mouse or record downAt.
         if (clicks == 2) { Dbl(pv, at); return true; }
         downAt = at;
@@ -80,7 +80,7 @@ public sealed partial class Interaction
             else ReleaseMouseCapture();
             return;
         }
-        var mods = Mods!();
+        var mods = Mods();
         if (Tool == "select")
         {
             if (HandleAt(pv, at) is { } hd)
@@ -238,7 +238,7 @@ public sealed partial class Interaction
     /// <summary>Mouse moved — drives the drag in progress, snap highlights and link pointers.</summary>
     public void PointerMove(Point at, bool leftDown)
     {
-        lastPointer = at; lastMods = Mods!();
+        lastPointer = at; lastMods = Mods();
         var pv = viewer.PageAt(at);
         if (pv != null) host.Coords(pv.Info.Index, viewer.ToPage(pv, at));
         if (Table?.Move(at) ?? false) return;
@@ -269,7 +269,7 @@ public sealed partial class Interaction
                     double baseDeg = before.Angle ?? 0;
                     // Shift snaps the resulting absolute angle, not the delta, to 15°: base 10 and
                     // drag 22 give 32, rounded to 30, so deg becomes 20.
-                    if (Mods!().HasFlag(KeyModifiers.Shift)) deg = Math.Floor((baseDeg + deg) / 15 + 0.5) * 15 - baseDeg;
+                    if (Mods().HasFlag(KeyModifiers.Shift)) deg = Math.Floor((baseDeg + deg) / 15 + 0.5) * 15 - baseDeg;
                     if (!h.Moved)
                     {
                         // Turns under 0.05° are ignored until real movement, so a click on the
@@ -287,7 +287,7 @@ public sealed partial class Interaction
                 // "k" handles follow the raw pointer; the rest snap.
                 var target = parts[0] == "k" ? PtOf(h.Pv, at) : Spt(h.Pv, at, LockFrom(store.Get(h.Id), parts), h.Id);
                 if (!h.Moved) { store.Checkpoint(); h.Moved = true; }
-                bool shift = Mods!().HasFlag(KeyModifiers.Shift);
+                bool shift = Mods().HasFlag(KeyModifiers.Shift);
                 store.Update(h.Id, mk => DragHandle(mk, parts, target, shift), false);
                 break;
             case CloudText ct when ct.Pv == pv && !ct.Clicked:
@@ -329,7 +329,7 @@ public sealed partial class Interaction
                 if (!tm.Moved && Math.Sqrt(mdx * mdx + mdy * mdy) < 4) return;
                 tm.Moved = true;
                 // Shift keeps only the larger axis of the drag.
-                if (Mods!().HasFlag(KeyModifiers.Shift)) { if (Math.Abs(mdx) > Math.Abs(mdy)) mdy = 0; else mdx = 0; }
+                if (Mods().HasFlag(KeyModifiers.Shift)) { if (Math.Abs(mdx) > Math.Abs(mdy)) mdy = 0; else mdx = 0; }
                 var pt = viewer.ToPage(tm.Pv, new Point(tm.From.X + mdx, tm.From.Y + mdy));
                 host.TextMove(tm.Pv.Info.Index, TextMovePhase.Move, new Pt(pt.X - tm.Start.X, pt.Y - tm.Start.Y));
                 break;

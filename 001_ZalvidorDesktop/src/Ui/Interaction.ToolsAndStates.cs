@@ -78,7 +78,7 @@ public sealed partial class Interaction
     /// same name would make ToDictionary throw when the class is first used.
     /// </summary>
     static readonly Dictionary<string, MarkupType> TypeOfTool =
-        ((MarkupType[])Enum.GetValues(typeof(MarkupType))).ToDictionary(
+        Enum.GetValues<MarkupType>().ToDictionary(
             t => JsonSerializer.Serialize(t, Json.Options).Trim('"'));
 
     static readonly IImmutableBrush Accent = new ImmutableSolidColorBrush(Color.FromRgb(31, 111, 235));

@@ -32,7 +32,7 @@ public sealed partial class Interaction
     private Point? downAt;
     private List<string> downSel = [];
     private bool spaceDown;
-    private (string LinkLabel, int Digits)? counting;     // typing link-label digits, Enter applies
+    private (string Id, int Page)? counting;     // the running count markup and its page
     private (string Key, int W, int H)? pendingImage;   // image picked, waiting to be placed
     private (string Key, int W, int H)? givenImage;     // an already loaded picture to place next
     private (string Id, int I)? arrowPick;            // Tab-cycled arrow in click order
@@ -127,7 +127,7 @@ public sealed partial class Interaction
         // Cancel runs while the old state is still current, so a text move is restored and its
         // page redrawn before the tool changes.
         Cancel();
-        counting = null;     // a pending link-label shouldn't leak onto the next markup
+        counting = null;     // a running count shouldn't go on into the next tool
         CutoutFor = null;
         Tool = t;
         if (t != "select") store.Select((string?)null);   // the selection belongs to the gesture, not the tab

@@ -155,7 +155,7 @@ public sealed partial class PdfEngine
             scales ??= [1.0, 1.0];
             // Recorded for the dash step queued by Border. That step reads this field when it
             // runs, so Border and LineEndings may be called in either order.
-            heads = (int)start != 0 || (uint)end != 0;
+            heads = start != LineEnd.None || end != LineEnd.None;
             Pdfium.EPDFAnnot_SetLineEndings(annot, (int)start, (int)end);
             // Factors for ends set to None are dropped, so a scale on a missing head never queues
             // work.

@@ -83,7 +83,7 @@ public sealed partial class PdfEngine
 				}
 			markups.AddRange(r.Markups);
 			// The first image stored under a key wins; later pages cannot replace it.
-			foreach (var pair in one.Images ?? new()) { var _img = (pair.Key, pair.Value); images.TryAdd(_img.Key, _img.Value); }
+			foreach (var pair in one.Images ?? new()) images.TryAdd(pair.Key, pair.Value);
 			if (r.Scale != null) scales[index] = Measure.ForUserUnit(r.Scale, one.Info.UserUnit);
 			if (one.Ocr != null) textLayer[index] = one.Ocr;
 			imported.Add(r.Slots);
