@@ -39,7 +39,7 @@ namespace Zalvidor.Tests.Live
 
         public int Start(string pdf, bool allowed)
         {
-            var desktop = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Zalvidor.Tests"), "001_ZalvidorDesktop") + "ZALVIDOR";
+            var desktop = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Zalvidor.Tests"), "Zalvidor.Desktop") + "ZALVIDOR";
             var psi = new ProcessStartInfo("xvfb-run", ["-a", "-s", "-screen 0 1280x800x24", desktop, pdf, "--viewport", "1280x800"]);
             psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(Path.GetDirectoryName(pdf)!, ".config");
             if (allowed) psi.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
