@@ -28,7 +28,7 @@ public partial class MainWindow : Window, IInteractionHost
         public Options d = null!;
         public TableData t;
         public List<List<TextBox>> boxes = null!;
-        public UniformGrid2 grid = null!;
+        public Grid grid = null!;
         public NumberBox rowsIn = null!;
         public NumberBox colsIn = null!;
         public CheckBox hdr = null!;

@@ -40,7 +40,7 @@ public partial class MainWindow : Window, IInteractionHost
         var hdr = d.Named("header", d.Check("First row is a header", t.Header, row));
         (ed.rowsIn, ed.colsIn, ed.hdr) = (rowsIn, colsIn, hdr);
         d.Note("Tab moves to the next cell. Rows copied from Excel can be pasted into a cell. Colours, line width and font size: Properties.");
-        var grid = ed.grid = new UniformGrid2();
+        var grid = ed.grid = new Grid();
         var host = new ScrollViewer { Content = grid, MaxHeight = 420,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };

@@ -7,8 +7,6 @@ namespace Zalvidor.Desktop;
 
 public partial class MainWindow
 {
-    private sealed class UniformGrid2 : Grid;
-
     /// One result row.
     private sealed partial record SearchHit(int Page, int A, int B, string? Id = null, (int R, int C)? Cell = null);
 }
