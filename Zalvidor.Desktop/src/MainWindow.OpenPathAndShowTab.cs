@@ -340,7 +340,7 @@ public partial class MainWindow : Window, IInteractionHost
     public MarkupStore Store => store;
 
     /// <summary>The dpr the drawn pictures are rendered at.</summary>
-    double Dpi => RenderScaling;
+    double Dpr => RenderScaling;
 
     void DrawMarkups(int? page = null)
     {
@@ -348,7 +348,7 @@ public partial class MainWindow : Window, IInteractionHost
         {
             return;
         }
-        var dpr = Dpi;
+        var dpr = Dpr;
         // Pages with no visible markups get an empty list below, so whatever was drawn on them
         // before is cleared.
         var byPage = store.Markups.Where(store.IsVisible).GroupBy(m => m.Page).ToDictionary(g => g.Key, g => (IReadOnlyList<Markup>)[.. g]);

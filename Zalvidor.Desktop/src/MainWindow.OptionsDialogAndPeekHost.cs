@@ -199,7 +199,7 @@ public partial class MainWindow : Window, IInteractionHost {
             // Pages past the shown range draw nothing.
             if (page >= w.ShownPages.Count) return;
             var ms = w.store.Markups.Where(m => m.Page == page && w.store.IsVisible(m)).ToList();
-            layer.Show(ms, w.ShownPages[page].Info.Matrix, zoom, w.store.ScaleOf, w.DrawnByPage, w.Dpi);
+            layer.Show(ms, w.ShownPages[page].Info.Matrix, zoom, w.store.ScaleOf, w.DrawnByPage, w.Dpr);
         }
         public (string Label, PeekTarget Target, Action Go)? LinkAt(int page, Pt p) {
             var l = w.LinkTargetAt(page, p);

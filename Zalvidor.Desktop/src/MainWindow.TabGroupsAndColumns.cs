@@ -148,12 +148,12 @@ public partial class MainWindow : Window, IInteractionHost
     private void DrawOtherMarkups()
     {
         if (otherShown == null) return;
-        var layer = Dpi;
+        var dpr = Dpr;
         var byPage = otherStore.Markups.Where(otherStore.IsVisible).GroupBy(m => m.Page)
             .ToDictionary(g => g.Key, g => (IReadOnlyList<Markup>)g.ToList());
         foreach (var pv in paneViewer.Pages)
             pv.Markups.Show(byPage.GetValueOrDefault(pv.Info.Index, []), pv.Info.Matrix, paneViewer.Zoom,
-                otherStore.ScaleOf, otherShown.DrawnByPage ?? NoneDrawnByPage, layer);
+                otherStore.ScaleOf, otherShown.DrawnByPage ?? NoneDrawnByPage, dpr);
     }
 
     private Avalonia.Media.Imaging.Bitmap OtherPictureOf(string id)

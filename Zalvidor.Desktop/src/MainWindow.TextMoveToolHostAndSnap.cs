@@ -535,7 +535,7 @@ public partial class MainWindow
             return;
         }
 
-        var dpi = Dpi;
+        var dpr = Dpr;
 
         // The overlay is drawn last, so it lies over the header, footer and text layer.
         viewer.Pages[page].Tools.Draw(
@@ -544,7 +544,7 @@ public partial class MainWindow
             {
                 DrawHeaderFooter(page, dc);
                 DrawTextLayer(page, dc);
-                tools.DrawOverlay(page, dc, dpi);
+                tools.DrawOverlay(page, dc, dpr);
             });
     }
 

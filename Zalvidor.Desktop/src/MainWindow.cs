@@ -467,7 +467,7 @@ public partial class MainWindow : Window, IInteractionHost
             // The page is fitted into 140 wide by CmbThumbH high, then scaled by the screen
             // density, capped at 2. A 612-wide page gets at most 140 / 612 ≈ 0.23 before that
             // scale.
-            double z = Math.Min(140 / p.Width, CmbThumbH / p.Height) * Math.Min(2, Dpi);
+            double z = Math.Min(140 / p.Width, CmbThumbH / p.Height) * Math.Min(2, Dpr);
             var rendered = await engine.Render($"cmb:{res.DocId}", new(res.DocId, 0, z), 1);
             return (rendered?.Image as Bitmap, res.Pages.Count);
         }
