@@ -107,7 +107,7 @@ public partial class MainWindow : Window, IInteractionHost
     public void Predraw(string path)
     {
         var full = System.IO.Path.GetFullPath(path);
-        if (!prefetched.TryGetValue(full, out var bytes))
+        if (!prefetched.TryGetValue(full, out var fetch))
         {
             return;
         }
@@ -119,7 +119,7 @@ public partial class MainWindow : Window, IInteractionHost
         var spot = WhereLeft(full);
         // The engine is copied to a local before the continuation runs on the thread pool.
         var eng = engine;
-        predrawn[full] = bytes.ContinueWith(t =>
+        predrawn[full] = fetch.ContinueWith(t =>
         {
             if (t.IsCompletedSuccessfully && t.Result.Result is { Pages.Count: > 0 } o)
             {
