@@ -814,7 +814,7 @@ public static partial class ContentEdit
             if (page?.Val is not VDict pd) throw Fail("the page cannot be found in the PDF");
             var sid = next++;
             var stream = Deflate(content);
-            byte[] streamBody = [.. L1($"<< /Length {stream.Length} /Filter /FlateDecode >>\nstream\n"), .. stream, .. L1("")];
+            byte[] streamBody = [.. L1($"<< /Length {stream.Length} /Filter /FlateDecode >>\nstream\n"), .. stream, .. L1("\nendstream")];
             objs.Add((sid, 0, streamBody));
             var body = new List<string> { "<<" };
             foreach (var (key, s, e) in pd.Spans)

@@ -90,4 +90,13 @@ public class WriteTests : IDisposable
         Assert.True(Is(220, 95, 0xffffff) && Is(130, 95, 0xffffff) && Is(180, 99, 0xffffff));
         Assert.Contains(Enumerable.Range(130, 60), x => Enumerable.Range(78, 15).Any(y => px[(y * 300 + x) * 4 + 2] - px[(y * 300 + x) * 4 + 1] > 100));
     }
+
+    // An in-place text edit writes its page as an incremental update, which reads back whole.
+    [Fact]
+    public void AnEditedPageIsAppendedAsAWholeStream()
+    {
+        var update = ContentEdit.AppendUpdate(ContentEdit.PdfFile.Open(TestPdf.Plan()), [(3, "BT /F1 20 Tf 30 150 Td (Hello there) Tj ET"u8.ToArray())]);
+        // read back with a line feed after it
+        Assert.Equal("BT /F1 20 Tf 30 150 Td (Hello there) Tj ET\n"u8.ToArray(), ContentEdit.PageContent(ContentEdit.PdfFile.Open(update), 3));
+    }
 }
