@@ -245,7 +245,7 @@ public partial class MainWindow
         void Preview()
         {
             var l = SelectedUnit();
-            example.Text = Model.Measure.IsLinear(l) ? "12.5 = " + Model.Measure.FmtLength(12.5 / s.UnitsPerPoint, Model.Measure.WithUnits(s, l, Math.Max(0, precSel.SelectedIndex), null)) : Model.Measure.UnitName(l);
+            example.Text = Model.Measure.IsLinear(l) ? "12.5 = " + Model.Measure.FmtLength(12.5, new PageScale { UnitsPerPoint = 1, Unit = l, Precision = Math.Max(0, precSel.SelectedIndex) }) : Model.Measure.UnitName(l);
         }
         // If the unit is not listed, nothing is selected and SelectedUnit falls back to the first
         // entry.

@@ -297,6 +297,12 @@ public class MeasureTests
         await File.WriteAllBytesAsync(path, TestPdf.Plan());
         var w = await Open(path);
         Choose(w, "50");
+        // The dialog's example is 12.5 in the unit chosen there (centimetres), at its precision.
+        string? example = null;
+        Ui.OnDialog(d => { Ui.All<ComboBox>(d).First().SelectedIndex = 1; example = Ui.Text(d); d.Close(); });
+        Choose(w, "units");
+        await Ui.Until(() => example != null);
+        Assert.Contains("12.5 = 12.5 cm", example);
         Choose(w, "units", "unit=ft&prec=0.001&all=0");
         var want = w.Store.ScaleFor(0);
         Assert.True(await w.SavePdf());
